@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace BelviNex.Client.Views;
+public partial class CustomersView : UserControl { public CustomersView() => InitializeComponent(); }
