@@ -42,7 +42,7 @@ public sealed partial class AutomaticLabelQueue : ObservableObject
         // Start is refused during a running poll, so the old poll cannot continue under the new
         // generation.
         if (_running) throw new InvalidOperationException("Attendi la conclusione del tentativo precedente.");
-        if (!_session.IsLoggedIn || !_session.Can(Permission.GestireStampa) || _session.Connection != ConnectionState.Online || _settings.Machine.TerminalId is not > 0) throw new InvalidOperationException("Serve una sessione collegata con permesso di gestione stampa.");
+        if (!_session.IsLoggedIn || !_session.Can(Permission.PrintManage) || _session.Connection != ConnectionState.Online || _settings.Machine.TerminalId is not > 0) throw new InvalidOperationException("Serve una sessione collegata con permesso di gestione stampa.");
         var printer = _printing.PrinterFor("etichetta_prodotto");
         if (string.IsNullOrWhiteSpace(printer)) throw new InvalidOperationException("Configura la stampante etichette.");
         // A bad label profile makes Start fail before anything is enabled.
@@ -63,7 +63,7 @@ public sealed partial class AutomaticLabelQueue : ObservableObject
         var site = _session.SiteCode; var terminal = _settings.Machine.TerminalId; var printer = _printing.PrinterFor("etichetta_prodotto");
         // Checked between steps. Any change of generation, token, permission, site, terminal or
         // printer ends the poll.
-        bool StillCurrent() => Enabled && generation == _generation && token == _api.SessionToken && _session.IsLoggedIn && _session.Can(Permission.GestireStampa) && _session.Connection == ConnectionState.Online && site == _session.SiteCode && terminal == _settings.Machine.TerminalId && printer == _printing.PrinterFor("etichetta_prodotto");
+        bool StillCurrent() => Enabled && generation == _generation && token == _api.SessionToken && _session.IsLoggedIn && _session.Can(Permission.PrintManage) && _session.Connection == ConnectionState.Online && site == _session.SiteCode && terminal == _settings.Machine.TerminalId && printer == _printing.PrinterFor("etichetta_prodotto");
         try
         {
             await _dispatch.RunOnceAsync(async () => (await _api.GetAllPagesAsync<PrintJobDto>("api/v1/print/jobs/page?status=" + Uri.EscapeDataString("in_coda") + "&siteCode=" + Uri.EscapeDataString(site))).Items,

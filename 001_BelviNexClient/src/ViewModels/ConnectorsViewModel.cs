@@ -30,7 +30,7 @@ public sealed partial class ConnectorsViewModel(AppServices app) : ViewModelBase
     /// The "completa" mode is offered only to users with HardwareManage; others can only pick
     /// "standard".
     /// </summary>
-    public IReadOnlyList<string> Modes => Can(Permission.HardwareManage) ? ["standard", "completa"] : ["standard"];
+    public IReadOnlyList<string> Modes => Can(Permission.TerminalsManage) ? ["standard", "completa"] : ["standard"];
 
     public IReadOnlyList<Consent> Consents { get; } =
     [
@@ -89,7 +89,7 @@ public sealed partial class ConnectorsViewModel(AppServices app) : ViewModelBase
 
     [ObservableProperty] public partial string CountSummary { get; set; } = "";
 
-    public bool CanManage => Can(Permission.HardwareManage);
+    public bool CanManage => Can(Permission.TerminalsManage);
 
     public void OnNavigatedTo()
     {

@@ -23,8 +23,8 @@ public sealed partial class CustomersViewModel(AppServices app) : ViewModelBase(
 
     public bool HasSelection => Selected is not null;
     public bool IsEditing => Draft is not null;
-    public bool CanEdit => Can(Permission.CustomersWrite);
-    public bool CanMerge => Can(Permission.CustomersMerge);
+    public bool CanEdit => Can(Permission.CustomersEdit);
+    public bool CanMerge => Can(Permission.CustomersEdit);
 
     public void OnNavigatedTo()
     {

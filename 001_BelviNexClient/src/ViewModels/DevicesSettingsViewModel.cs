@@ -112,7 +112,7 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
 
     public ObservableCollection<PosPaymentDto> PosPayments { get; } = [];
 
-    public bool CanConfigure => Can(Permission.DevicesConfigure);
+    public bool CanConfigure => Can(Permission.TerminalsManage);
 
     public bool IsAdmin => Session.IsAdmin;
 

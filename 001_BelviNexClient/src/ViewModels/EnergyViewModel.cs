@@ -57,7 +57,7 @@ public sealed partial class EnergyViewModel : ViewModelBase, INavigationAware, I
 
     public bool IsEditing => Draft is not null;
 
-    public bool CanEdit => Can(Permission.EnergyCaseEdit);
+    public bool CanEdit => Can(Permission.EnergyEdit);
 
     partial void OnSelectedChanged(EnergyCaseDto? value) => OnPropertyChanged(nameof(HasSelection));
 

@@ -15,7 +15,7 @@ public sealed partial class FiscalCloseViewModel : ViewModelBase
     public ObservableCollection<string> ManualSteps { get; } = [];
 
     public FiscalCloseViewModel(AppServices app) : base(app) { }
-    public bool CanClose => Can(Permission.FiscalClose);
+    public bool CanClose => Can(Permission.CashClosure);
     public bool HasOverview => Overview is not null;
     /// <summary>Azzeramento diretto Form 200: richiede supporto
     /// cassa, nessuna stampa Z10 appena inviata non confermata e nessuna

@@ -66,7 +66,7 @@ public sealed partial class PortalsViewModel : ViewModelBase, INavigationAware
         _poll.Tick += async (_, _) => await PollAsync();
     }
 
-    public bool CanEdit => Can(Permission.PortalSearch);
+    public bool CanEdit => Can(Permission.TelecomEdit);
     public bool IsAdmin => Session.IsAdmin;
 
     public bool HasLookup => Lookup is not null;

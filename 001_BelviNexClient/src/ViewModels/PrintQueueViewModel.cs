@@ -39,15 +39,15 @@ public sealed partial class PrintQueueViewModel(AppServices app) : ViewModelBase
     /// Multiply in long so a very large PageNumber cannot overflow int when compared with Total.
     /// </summary>
     public bool HasNext => PageNumber * (long)PageSize < Total;
-    public bool CanConfirm => Can(Permission.ReconcilePrintJobs)
+    public bool CanConfirm => Can(Permission.PrintManage)
         && Selected?.Job is { Kind: not "scontrino_fiscale", Status: "incerto" or "errore" };
     /// <summary>
     /// Cancel also allows jobs still queued, which Confirm does not.
     /// </summary>
-    public bool CanCancel => CanConfirm || (Can(Permission.ReconcilePrintJobs) && Selected?.Job is { Kind: not "scontrino_fiscale", Status: "in_coda" });
-    public bool CanRetry => Can(Permission.ReconcilePrintJobs)
+    public bool CanCancel => CanConfirm || (Can(Permission.PrintManage) && Selected?.Job is { Kind: not "scontrino_fiscale", Status: "in_coda" });
+    public bool CanRetry => Can(Permission.PrintManage)
         && Selected?.Job is { Kind: not "scontrino_fiscale", Status: "errore" or "annullato" };
-    public bool CanPrintLabel => Can(Permission.ReconcilePrintJobs)
+    public bool CanPrintLabel => Can(Permission.PrintManage)
         && Selected?.Job is { Kind: "etichetta_prodotto" or "etichetta_riparazione", Status: "in_coda" } job
         && (job.TerminalId is null || job.TerminalId == App.Settings.Machine.TerminalId);
     public string SelectedInfo => Selected is null

@@ -64,9 +64,9 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigationAware,
     [ObservableProperty] private string _inventoryReason = "";
     [ObservableProperty] private string _labelCopies = "1";
 
-    public bool CanEdit => Can(Permission.ProductsWrite);
-    public bool CanSeeCosts => Can(Permission.ViewCosts);
-    public bool CanEditPrices => Can(Permission.EditPrices);
+    public bool CanEdit => Can(Permission.ProductsEdit);
+    public bool CanSeeCosts => Can(Permission.CostsView);
+    public bool CanEditPrices => Can(Permission.PricesEdit);
     public bool CanTransfer => Can(Permission.StockTransfer);
     public bool CanInventory => Can(Permission.StockInventory);
     public bool CanIncrease => Can(Permission.StockIncrease);

@@ -29,8 +29,8 @@ public sealed partial class RechargesViewModel : ViewModelBase, INavigationAware
         _poll.Tick += async (_, _) => await PollSessionAsync();
     }
 
-    public bool CanOperate => Can(Permission.SaleCreate);
-    public bool CanPrint => Can(Permission.ReceiptPrint);
+    public bool CanOperate => Can(Permission.SalesCreate);
+    public bool CanPrint => Can(Permission.PrintManage);
     /// <summary>
     /// Only "queued" and "open" count as active. Every other status, or a null session, is treated
     /// as finished.

@@ -72,14 +72,14 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
     public bool IsEditing => Draft is not null;
     public bool CanCreate => Can(Permission.RepairsCreate);
     public bool CanEdit => Can(Permission.RepairsEdit);
-    public bool CanSecrets => Can(Permission.RepairSecrets);
+    public bool CanSecrets => Can(Permission.RepairsSecretsView);
     public bool CanCancel => Can(Permission.RepairsCancel);
     /// <summary>
     /// Delivery is possible only from ready status and with permission to sell. Selecting another
     /// repair notifies these flags again.
     /// </summary>
-    public bool CanDeliver => Selected?.Status == "pronto" && Can(Permission.Sell);
-    public bool CanIncome => Selected is not null && !RepairStatus.IsClosed(Selected.Status) && Can(Permission.Sell);
+    public bool CanDeliver => Selected?.Status == "pronto" && Can(Permission.SalesCreate);
+    public bool CanIncome => Selected is not null && !RepairStatus.IsClosed(Selected.Status) && Can(Permission.SalesCreate);
 
     public void OnNavigatedTo()
     {

@@ -41,8 +41,8 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigationAware
         new("articolo", "Articolo"),
         new("gestore", "Gestore")
     ];
-    public bool CanAll => Can(Permission.ViewCompanySales);
-    public bool CanSca => Can(Permission.ManageCompany);
+    public bool CanAll => Can(Permission.SalesViewAllSites);
+    public bool CanSca => Can(Permission.SalesInternalSca);
     public string Summary => Report is null ? "" : $"Lordo netto resi {Money.Format(Report.Total.GrossCents)} · Imponibile {Money.Format(Report.Total.NetCents)} · Documenti {Report.Total.Documents} · Variazione periodo precedente {(Report.ChangePercent is null ? "non disponibile" : Report.ChangePercent + "%")}";
 
     /// <summary>

@@ -80,8 +80,8 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
     [ObservableProperty] private Choice? _refundMethod;
     [ObservableProperty] private bool _restock = true;
 
-    public bool CanCancel => Can(Permission.SaleCancel);
-    public bool CanReturn => Can(Permission.SaleReturn);
+    public bool CanCancel => Can(Permission.SalesCancel);
+    public bool CanReturn => Can(Permission.SalesReturn);
 
     public SalesViewModel(AppServices app) : base(app)
     {
@@ -140,8 +140,8 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
     [RelayCommand]
     private void NewTelecomSale() => App.Navigation.Navigate<TelecomViewModel>().StartCheckout(Customer);
 
-    public bool CanSca => Can(Permission.ScaUse);
-    public bool CanDiscount => Can(Permission.SaleDiscount);
+    public bool CanSca => Can(Permission.SalesInternalSca);
+    public bool CanDiscount => Can(Permission.SalesDiscount);
 
     public bool HasCustomer => Customer is not null;
     public bool HasLines => Cart.Count > 0;

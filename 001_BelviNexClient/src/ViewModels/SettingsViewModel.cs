@@ -197,8 +197,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigationAware
         }
     });
 
-    public bool CanSettings => Can(Permission.ImpostazioniModifica);
-    public bool CanServer => Can(Permission.ServerGestione);
+    public bool CanSettings => Can(Permission.SettingsEdit);
+    public bool CanServer => Can(Permission.ServerControl);
     public bool IsEditingRule => RuleDraft is not null;
 
     /// <summary>
@@ -250,7 +250,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigationAware
             Replace(VatCodes, await Api.GetAsync<List<VatCodeDto>>("api/v1/vat-codes?includeInactive=true"));
             // Markup rules are fetched only with pricing permission; without it, the list keeps
             // whatever it already held.
-            if (Can(Permission.PrezziModifica)) Replace(Rules, await Api.GetAsync<List<MarkupRuleDto>>("api/v1/pricing/rules?includeInactive=true"));
+            if (Can(Permission.PricesEdit)) Replace(Rules, await Api.GetAsync<List<MarkupRuleDto>>("api/v1/pricing/rules?includeInactive=true"));
 
             Replace(Printers, App.Printing.Printers());
             // A saved printer that is no longer installed yields null, which shows as no

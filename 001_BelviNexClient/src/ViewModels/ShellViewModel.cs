@@ -95,7 +95,7 @@ public sealed partial class ShellViewModel : ViewModelBase
         {
             // Polling runs only for logged-in operators allowed to use chat; realtime chat events
             // trigger the same refresh sooner.
-            if (Session.IsLoggedIn && Can(Permission.SendMessages))
+            if (Session.IsLoggedIn && Can(Permission.ChatUse))
             {
                 _ = RefreshChatNoticeAsync();
             }
@@ -365,12 +365,12 @@ public sealed partial class ShellViewModel : ViewModelBase
         // updates also require an administrator even when the permission is held.
         var items = AllItems
             .Where(i => i.Key != "catalogo-fornitori"
-                        || Can(Permission.ManageSales)
-                        || Can(Permission.ManageProvidersAccess) && Can(Permission.ManageSupplierOffers))
+                        || Can(Permission.SalesCreate)
+                        || Can(Permission.SiteSettingsEdit) && Can(Permission.SupplierPriceListsManage))
             .Where(i => i.Key != "sito-admin"
-                        || Can(Permission.ManageWebsiteOperations)
-                        || Can(Permission.ManageWebsiteAnalytics)
-                        || Can(Permission.ManageProvidersAccess))
+                        || Can(Permission.SiteSettingsEdit)
+                        || Can(Permission.SiteSettingsEdit)
+                        || Can(Permission.SiteSettingsEdit))
             .Where(i => i.Key is not ("listini" or "aggiornamenti") || Session.IsAdmin)
             .Where(i => !i.Required.HasValue || Can(i.Required.Value))
             .Where(i => !Simplified || i.InSimplified)
@@ -449,9 +449,9 @@ public sealed partial class ShellViewModel : ViewModelBase
         }
 
         if (item.Key == "sito-admin"
-            && !Can(Permission.ManageWebsiteOperations)
-            && !Can(Permission.ManageWebsiteAnalytics)
-            && !Can(Permission.ManageProvidersAccess))
+            && !Can(Permission.SiteSettingsEdit)
+            && !Can(Permission.SiteSettingsEdit)
+            && !Can(Permission.SiteSettingsEdit))
         {
             Notifier.Warning("Funzione non abilitata.");
             return;
@@ -626,7 +626,7 @@ public sealed partial class ShellViewModel : ViewModelBase
     {
         // _loadingNotice stops the 2-second poll and realtime events from running overlapping
         // requests; it is only read and written on the UI thread.
-        if (!Session.IsLoggedIn || !Can(Permission.SendMessages) || _loadingNotice)
+        if (!Session.IsLoggedIn || !Can(Permission.ChatUse) || _loadingNotice)
         {
             return;
         }
@@ -743,30 +743,30 @@ public sealed partial class ShellViewModel : ViewModelBase
     {
         new NavItem("dashboard", "Dashboard", "\uE80F", typeof(DashboardViewModel), InSimplified: true),
         new NavItem("preferenze", "Le mie tabelle", "\uE713", typeof(TablePreferencesViewModel), InSimplified: true),
-        new NavItem("vendite", "Vendite", "\uE7BF", typeof(SalesViewModel), Permission.ManageSales, InSimplified: true),
+        new NavItem("vendite", "Vendite", "\uE7BF", typeof(SalesViewModel), Permission.SalesCreate, InSimplified: true),
         new NavItem("riparazioni", "Riparazioni", "\uE90F", typeof(RepairsViewModel), InSimplified: true),
-        new NavItem("magazzino", "Magazzino", "\uE7B8", typeof(ProductsViewModel), Permission.ManageProducts, InSimplified: true),
-        new NavItem("aggiornamenti", "Aggiornamenti PC", "\uE895", typeof(UpdatesViewModel), Permission.ManageSystemSettings, InSimplified: false),
-        new NavItem("listini", "Listini e maggiorazioni", "\uE8EC", typeof(PriceBatchesViewModel), Permission.ManagePriceBatches, InSimplified: false),
+        new NavItem("magazzino", "Magazzino", "\uE7B8", typeof(ProductsViewModel), Permission.ProductsEdit, InSimplified: true),
+        new NavItem("aggiornamenti", "Aggiornamenti PC", "\uE895", typeof(UpdatesViewModel), Permission.SettingsEdit, InSimplified: false),
+        new NavItem("listini", "Listini e maggiorazioni", "\uE8EC", typeof(PriceBatchesViewModel), Permission.PricesEdit, InSimplified: false),
         new NavItem("catalogo-fornitori", "Catalogo fornitori", "\uE7B8", typeof(SupplierCatalogViewModel), InSimplified: true),
         new NavItem("sito-admin", "Sito e quotatori", "\uE713", typeof(SiteAdminViewModel), InSimplified: true),
         new NavItem("clienti", "Clienti", "\uE716", typeof(CustomersViewModel), InSimplified: true),
         new NavItem("fornitori", "Fornitori", "\uE7EF", typeof(SuppliersViewModel), InSimplified: false),
         new NavItem("gestori", "Gestori telefonici", "\uE8EA", typeof(TelecomViewModel), InSimplified: true),
-        new NavItem("portali", "Portali e attivazioni", "\uE8EA", typeof(ConnectorsViewModel), Permission.AccessProviderPortals, InSimplified: false),
+        new NavItem("portali", "Portali e attivazioni", "\uE8EA", typeof(ConnectorsViewModel), Permission.TelecomEdit, InSimplified: false),
         new NavItem("energia", "Energia e gas", "\uE945", typeof(EnergyViewModel), InSimplified: false),
-        new NavItem("ricariche", "Ricariche Kolme", "\uE717", typeof(RechargesViewModel), Permission.ManageSales, InSimplified: true),
-        new NavItem("business", "Vodafone Business", "\uE8EA", typeof(VodafoneBusinessViewModel), Permission.AccessProviderPortals, InSimplified: false),
-        new NavItem("cassa", "Cassa", "\uE8C7", typeof(CashViewModel), Permission.HandleCash, InSimplified: true),
-        new NavItem("chat", "Chat interna", "\uE8BD", typeof(ChatViewModel), Permission.SendMessages, InSimplified: true),
-        new NavItem("amministrazione", "Amministrazione", "\uE821", typeof(AdminViewModel), Permission.AccessAdministration, InSimplified: false),
-        new NavItem("importazione", "Importazione Danea", "\uE8B5", typeof(ImportViewModel), Permission.ImportData, InSimplified: false),
-        new NavItem("impostazioni", "Impostazioni", "\uE713", typeof(SettingsViewModel), Permission.ManageSystemSettings, InSimplified: false),
-        new NavItem("tesoreria", "Tesoreria e conti", "\uE8C7", typeof(TreasuryViewModel), Permission.AccessAdministration, InSimplified: false),
-        new NavItem("analisi", "Analisi operative", "\uE9D9", typeof(StatisticsViewModel), Permission.AccessReports, InSimplified: false),
-        new NavItem("report", "Report e statistiche", "\uE9D2", typeof(ReportsViewModel), Permission.AccessReports, InSimplified: true),
+        new NavItem("ricariche", "Ricariche Kolme", "\uE717", typeof(RechargesViewModel), Permission.SalesCreate, InSimplified: true),
+        new NavItem("business", "Vodafone Business", "\uE8EA", typeof(VodafoneBusinessViewModel), Permission.TelecomEdit, InSimplified: false),
+        new NavItem("cassa", "Cassa", "\uE8C7", typeof(CashViewModel), Permission.CashClosure, InSimplified: true),
+        new NavItem("chat", "Chat interna", "\uE8BD", typeof(ChatViewModel), Permission.ChatUse, InSimplified: true),
+        new NavItem("amministrazione", "Amministrazione", "\uE821", typeof(AdminViewModel), Permission.AdminArea, InSimplified: false),
+        new NavItem("importazione", "Importazione Danea", "\uE8B5", typeof(ImportViewModel), Permission.ImportRun, InSimplified: false),
+        new NavItem("impostazioni", "Impostazioni", "\uE713", typeof(SettingsViewModel), Permission.SettingsEdit, InSimplified: false),
+        new NavItem("tesoreria", "Tesoreria e conti", "\uE8C7", typeof(TreasuryViewModel), Permission.AdminArea, InSimplified: false),
+        new NavItem("analisi", "Analisi operative", "\uE9D9", typeof(StatisticsViewModel), Permission.ReportsView, InSimplified: false),
+        new NavItem("report", "Report e statistiche", "\uE9D2", typeof(ReportsViewModel), Permission.ReportsView, InSimplified: true),
         new NavItem("trasporti", "Trasporti fra sedi", "\uE806", typeof(TransportsViewModel), InSimplified: true),
-        new NavItem("diagnostica", "Diagnostica", "\uE9D9", typeof(DiagnosticsViewModel), Permission.AccessDiagnostics, InSimplified: false),
-        new NavItem("stampe", "Coda di stampa", "\uE749", typeof(PrintQueueViewModel), Permission.ManagePrintQueue, InSimplified: true)
+        new NavItem("diagnostica", "Diagnostica", "\uE9D9", typeof(DiagnosticsViewModel), Permission.DiagnosticsView, InSimplified: false),
+        new NavItem("stampe", "Coda di stampa", "\uE749", typeof(PrintQueueViewModel), Permission.PrintManage, InSimplified: true)
     };
 }

@@ -117,9 +117,9 @@ public sealed partial class SiteAdminViewModel : ViewModelBase
     [ObservableProperty] private string state = "Premi Carica dal sito. I dati sono condivisi con il CMS; serve il collegamento approvato e la relativa delega sul sito.";
     public SiteAdminViewModel(AppServices app) : base(app) { }
 
-    public bool CanInbox => Can(Permission.ViewCustomers);
-    public bool CanQuotes => Can(Permission.ManageQuoteConfiguration);
-    public bool CanSettings => Can(Permission.ManageSiteSettings);
+    public bool CanInbox => Can(Permission.CustomersEdit);
+    public bool CanQuotes => Can(Permission.SiteQuotesEdit);
+    public bool CanSettings => Can(Permission.SiteSettingsEdit);
 
     [RelayCommand]
     private Task Load() => RunAsync(async () =>

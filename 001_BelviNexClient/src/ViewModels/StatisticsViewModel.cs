@@ -24,7 +24,7 @@ public sealed partial class StatisticsViewModel : ViewModelBase, INavigationAwar
 
         // The "all sites" entry, with an empty code, appears only for admins or users with the
         // statistics permission; others choose among single sites.
-        SiteChoices = [.. ((Session.IsAdmin || Can(Permission.Stats)) ? new[] { new Choice("", "Tutte le sedi") } : []),
+        SiteChoices = [.. ((Session.IsAdmin || Can(Permission.SalesViewAllSites)) ? new[] { new Choice("", "Tutte le sedi") } : []),
                        .. SiteCodes.All.Select(s => new Choice(s, SiteLabel(s)))];
         // Starts on the user's own site when it is in the list, otherwise on the first entry.
         SiteChoice = SiteChoices.FirstOrDefault(c => c.Code == SiteCode) ?? SiteChoices[0];

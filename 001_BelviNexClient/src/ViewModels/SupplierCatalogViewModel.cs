@@ -26,15 +26,15 @@ public sealed partial class SupplierCatalogViewModel : ViewModelBase
     [ObservableProperty] bool editable; [ObservableProperty] bool acknowledgeDated;
     [ObservableProperty] decimal markupPercent; [ObservableProperty] decimal markupEuro; [ObservableProperty] decimal vatPercent = 22;
     public SupplierCatalogViewModel(AppServices app):base(app){}
-    public bool CanManage=>Can(Permission.ManageSupplierSalePrices)&&Can(Permission.ImportSupplierPricelists);
-    public bool CanSell=>Can(Permission.SellGoods);
+    public bool CanManage=>Can(Permission.SupplierPriceListsManage)&&Can(Permission.SupplierPriceListsManage);
+    public bool CanSell=>Can(Permission.SalesCreate);
     [ObservableProperty] string mailAddress = "listini@mailbox.example";
     [ObservableProperty] string mailFolder = "ELRAVIA Listini";
     [ObservableProperty] bool mailEnabled;
     [ObservableProperty] bool clearCredential;
     [ObservableProperty] bool mailLoaded;
     [ObservableProperty] string mailState = "Casella non ancora caricata.";
-    public bool CanMail=>Session.IsAdmin&&Can(Permission.ManageSupplierMailSettings);
+    public bool CanMail=>Session.IsAdmin&&Can(Permission.SupplierPriceListsManage);
     partial void OnSearchChanged(string value)=>Filter();
     /// <summary>
     /// Matching is case-insensitive over description, brand and supplier joined by spaces; an empty

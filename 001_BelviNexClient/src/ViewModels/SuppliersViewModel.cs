@@ -20,7 +20,7 @@ public sealed partial class SuppliersViewModel : ViewModelBase, INavigationAware
 
     public bool HasSelection => Selected is not null;
     public bool IsEditing => Draft is not null;
-    public bool CanEdit => Can(Permission.MasterDataWrite);
+    public bool CanEdit => Can(Permission.SuppliersEdit);
 
     partial void OnSelectedChanged(SupplierDto? value)
     {

@@ -100,10 +100,10 @@ public sealed partial class TelecomViewModel : ViewModelBase, INavigationAware, 
 
     public bool HasSelection => Selected is not null;
     public bool IsEditing => Draft is not null;
-    public bool CanEdit => Can(Permission.TelecomManage);
+    public bool CanEdit => Can(Permission.TelecomEdit);
 
-    public bool CanEditOffers => Can(Permission.TelecomOfferManage);
-    public bool SeesAllCommissions => Can(Permission.TelecomSeeAllCommissions);
+    public bool CanEditOffers => Can(Permission.TelecomEdit);
+    public bool SeesAllCommissions => Can(Permission.TelecomCommissionsAll);
 
     public void OnNavigatedTo()
     {

@@ -21,7 +21,7 @@ public static class AdminEndpoints
         {
             var (d, source) = await LoadDataset(http, options);
             return Results.Ok(importer.Preview(d, source));
-        }).RequireOperator(Permission.Import);
+        }).RequireOperator(Permission.ImportRun);
 
         danea.MapPost("/run", async (HttpRequest http, DaneaImporter importer, ServerOptions options, RequestContext ctx) =>
         {
@@ -37,9 +37,9 @@ public static class AdminEndpoints
             // The import runs synchronously within the request, so a large dataset holds the call
             // open until it finishes.
             return Results.Ok(importer.Import(d, source, null, importOptions, ctx.Actor));
-        }).RequireOperator(Permission.Import);
+        }).RequireOperator(Permission.ImportRun);
 
-        danea.MapGet("/runs", (SystemStore system) => Results.Ok(system.ImportRuns())).RequireOperator(Permission.Import);
+        danea.MapGet("/runs", (SystemStore system) => Results.Ok(system.ImportRuns())).RequireOperator(Permission.ImportRun);
 
         var settings = api.MapGroup("/settings");
         // Any logged-in operator may read settings; the admin flag is passed so that the store can
@@ -53,12 +53,12 @@ public static class AdminEndpoints
             var body = await reader.ReadToEndAsync();
             system.SaveSetting(key, body, ctx.Actor);
             return Results.NoContent();
-        }).RequireOperator(Permission.ManageSettings);
+        }).RequireOperator(Permission.SettingsEdit);
 
         // Without a limit, at most 200 audit entries are returned.
         api.MapGet("/audit", (string? entity, string? entityId, long? operatorId, string? from, string? to, int? limit, SystemStore system, RequestContext ctx) =>
             Results.Ok(system.Audit(entity, entityId, operatorId, from, to, limit ?? 200, ctx.RequirePrincipal())))
-           .RequireOperator(Permission.ViewAudit);
+           .RequireOperator(Permission.AuditView);
 
         var server = api.MapGroup("/server");
         server.MapPost("/backup", (SystemStore system, ServerOptions options, RequestContext ctx) =>
@@ -66,7 +66,7 @@ public static class AdminEndpoints
             var path = system.Backup(options.BackupDirectory);
             system.Log("info", "backup", "manual", $"Backup manuale creato: {Path.GetFileName(path)}", ctx.Terminal?.Id, ctx.Principal?.OperatorId);
             return Results.Ok(new { path, size = new FileInfo(path).Length });
-        }).RequireOperator(Permission.ManageDevices);
+        }).RequireOperator(Permission.ServerControl);
 
         // Sorting by descending file name puts the newest backup first, as long as names embed a
         // sortable timestamp after the prefix.
@@ -76,7 +76,7 @@ public static class AdminEndpoints
                 .OrderByDescending(f => f)
                 .Select(f => new { name = Path.GetFileName(f), size = new FileInfo(f).Length, createdAt = File.GetCreationTimeUtc(f).ToString("o") })
                 .ToList()
-            : [])).RequireOperator(Permission.ManageDevices);
+            : [])).RequireOperator(Permission.ServerControl);
 
         server.MapPost("/backups/{name}/verify", (string name, ServerOptions options) =>
         {
@@ -95,12 +95,12 @@ public static class AdminEndpoints
             // two checks running at once never share files and the live database is not touched.
             var tempDir = Path.Combine(options.DataDirectory, "restore-tests", Guid.NewGuid().ToString("N"));
             return Results.Ok(BackupBundle.RestoreToEmpty(path, tempDir));
-        }).RequireOperator(Permission.ManageDevices);
+        }).RequireOperator(Permission.ServerControl);
 
         // This route catches every other action under /server; the default delay before it takes
         // effect is 5 seconds.
         server.MapPost("/{action}", (string action, int? delaySeconds, ServerControl control, RequestContext ctx) =>
-            Results.Ok(control.Request(action, ctx.Actor, delaySeconds ?? 5))).RequireOperator(Permission.ManageDevices);
+            Results.Ok(control.Request(action, ctx.Actor, delaySeconds ?? 5))).RequireOperator(Permission.ServerControl);
     }
 
     private static async Task<(DaneaDataset Dataset, string Source)> LoadDataset(HttpRequest http, ServerOptions options)

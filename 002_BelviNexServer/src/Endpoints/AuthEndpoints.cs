@@ -76,18 +76,18 @@ public static class AuthEndpoints
             var principal = ctx.RequirePrincipal();
             // Whether the store includes extra data depends on AdminOperators, and the extra grant
             // and deny lists are cleared for callers without it.
-            var all = organization.Operators(principal.Has(Permission.AdminOperators)).Select(OrganizationStore.ToDto);
+            var all = organization.Operators(principal.Has(Permission.OperatorsManage)).Select(OrganizationStore.ToDto);
             // Senza la gestione operatori i permessi aggiuntivi non vengono mostrati.
-            return Results.Ok(principal.Has(Permission.AdminOperators)
+            return Results.Ok(principal.Has(Permission.OperatorsManage)
                 ? all
                 : all.Select(o => o with { ExtraGrant = Array.Empty<string>(), ExtraDeny = Array.Empty<string>() }));
         }).RequireOperator();
         // Creating and updating operators need AdminOperators, while listing needs only a
         // logged-in operator.
         operators.MapPost("", (OperatorUpsertRequest request, OrganizationStore organization, RequestContext ctx) =>
-            Results.Created("", OrganizationStore.ToDto(organization.CreateOperator(request, ctx.Actor)))).RequireOperator(Permission.AdminOperators);
+            Results.Created("", OrganizationStore.ToDto(organization.CreateOperator(request, ctx.Actor)))).RequireOperator(Permission.OperatorsManage);
 
         operators.MapPut("/{id:long}", (long id, OperatorUpsertRequest request, OrganizationStore organization, RequestContext ctx) =>
-            Results.Ok(OrganizationStore.ToDto(organization.UpdateOperator(id, request, ctx.Actor)))).RequireOperator(Permission.AdminOperators);
+            Results.Ok(OrganizationStore.ToDto(organization.UpdateOperator(id, request, ctx.Actor)))).RequireOperator(Permission.OperatorsManage);
     }
 }

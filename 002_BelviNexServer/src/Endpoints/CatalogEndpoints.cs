@@ -20,7 +20,7 @@ public static class CatalogEndpoints
             .RequireOperator();
         api.MapPut("/vat-codes/{code}", (string code, VatCodeDto request, CatalogStore s, RequestContext ctx) =>
                 Results.Ok(s.UpsertVatCode(request with { Code = code }, ctx.Actor)))
-            .RequireOperator(Permission.Pricing);
+            .RequireOperator(Permission.PricesEdit);
 
         api.MapGet("/categories", (CatalogStore s) => Results.Ok(s.CategoryTree())).RequireOperator();
         api.MapPost("/categories", (CategoryUpsertRequest request, CatalogStore s, RequestContext ctx) =>
@@ -39,10 +39,10 @@ public static class CatalogEndpoints
                 var principal = ctx.RequirePrincipal();
                 Page<ProductDto> result = s.Search(new ProductsQuery(q, categoryId, kind, active ?? true, lowStock,
                     siteCode ?? principal.SiteCode, page ?? 1, pageSize ?? 100));
-                return Results.Ok(principal.Has(Permission.Costs) ? result
+                return Results.Ok(principal.Has(Permission.CostsView) ? result
                     : result with { Items = result.Items.Select(CatalogStore.HideCosts).ToList() });
             })
-            .RequireOperator(Permission.StockRead);
+            .RequireOperator(Permission.StockView);
         products.MapGet("/next-code", (CatalogStore s) => Results.Ok(new { code = s.NextProductCode() }))
             .RequireOperator();
         products.MapGet("/lookup/{code}", (string code, CatalogStore s, StockStore stock, RequestContext ctx) =>
@@ -53,7 +53,7 @@ public static class CatalogEndpoints
             {
                 return Results.Ok(new
                 {
-                    product = principal.Has(Permission.Costs) ? product : CatalogStore.HideCosts(product),
+                    product = principal.Has(Permission.CostsView) ? product : CatalogStore.HideCosts(product),
                     serial = (SerialUnitDto?)null
                 });
             }
@@ -67,25 +67,25 @@ public static class CatalogEndpoints
             ProductDto? owner = s.GetDto(serial.ProductId);
             return Results.Ok(new
             {
-                product = owner is null ? null : principal.Has(Permission.Costs) ? owner : CatalogStore.HideCosts(owner),
-                serial = principal.Has(Permission.Costs) ? serial : serial with { PurchaseCostCents = null }
+                product = owner is null ? null : principal.Has(Permission.CostsView) ? owner : CatalogStore.HideCosts(owner),
+                serial = principal.Has(Permission.CostsView) ? serial : serial with { PurchaseCostCents = null }
             });
         }).RequireOperator();
         products.MapGet("/{id:long}", (long id, CatalogStore s, RequestContext ctx) =>
         {
             ProductDto dto = s.GetDto(id) ?? throw new NotFoundException("Articolo non trovato.");
-            return Results.Ok(ctx.RequirePrincipal().Has(Permission.Costs) ? dto : CatalogStore.HideCosts(dto));
+            return Results.Ok(ctx.RequirePrincipal().Has(Permission.CostsView) ? dto : CatalogStore.HideCosts(dto));
         }).RequireOperator();
         products.MapPost("", (ProductUpsertRequest request, CatalogStore s, RequestContext ctx) =>
         {
             var principal = ctx.RequirePrincipal();
-            return Results.Created("", s.Create(request, ctx.Actor, principal.Has(Permission.Costs)));
+            return Results.Created("", s.Create(request, ctx.Actor, principal.Has(Permission.CostsView)));
         }).RequireOperator(Permission.ProductsEdit);
         products.MapPut("/{id:long}", (long id, ProductUpsertRequest request, CatalogStore s, RequestContext ctx) =>
         {
             var principal = ctx.RequirePrincipal();
-            return Results.Ok(s.Update(id, request, ctx.Actor, principal.Has(Permission.Costs),
-                principal.Has(Permission.PriceLists)));
+            return Results.Ok(s.Update(id, request, ctx.Actor, principal.Has(Permission.CostsView),
+                principal.Has(Permission.PricesEdit)));
         }).RequireOperator(Permission.ProductsEdit);
 
         var stock = api.MapGroup("/stock");
@@ -94,17 +94,17 @@ public static class CatalogEndpoints
         {
             ctx.RequirePrincipal().RequireSite(siteCode);
             return Results.Ok(s.InventorySnapshot(id, siteCode));
-        }).RequireOperator(Permission.StockAdjust);
+        }).RequireOperator(Permission.StockInventory);
         stock.MapPost("/adjust", (StockAdjustRequest request, StockStore s, RequestContext ctx) =>
         {
             var principal = ctx.RequirePrincipal();
             principal.RequireSite(request.SiteCode);
             bool isIncrease = request.MovementType is "carico" or "reso"
                 || (request.MovementType == "rettifica" && request.QuantityDelta > 0);
-            principal.Require(isIncrease ? Permission.StockIn : Permission.StockOut);
+            principal.Require(isIncrease ? Permission.StockIncrease : Permission.StockDecrease);
             if (request.UnitCostCents.HasValue)
             {
-                principal.Require(Permission.Costs);
+                principal.Require(Permission.CostsView);
             }
 
             return Results.Ok(s.Adjust(request, ctx.Actor));
@@ -124,35 +124,35 @@ public static class CatalogEndpoints
         {
             ctx.RequirePrincipal().RequireSite(request.SiteCode);
             return Results.Ok(s.Inventory(request, ctx.Actor));
-        }).RequireOperator(Permission.StockAdjust);
+        }).RequireOperator(Permission.StockInventory);
         stock.MapGet("/movements", (long? productId, string? siteCode, string? from, string? to, int? limit,
             StockStore s, RequestContext ctx) =>
             {
                 var principal = ctx.RequirePrincipal();
                 IReadOnlyList<StockMovementDto> result = s.Movements(productId, siteCode ?? (principal.IsAdmin ? null : principal.SiteCode), from, to, limit ?? 500);
-                return Results.Ok(principal.Has(Permission.Costs) ? result
+                return Results.Ok(principal.Has(Permission.CostsView) ? result
                     : result.Select(m => m with { UnitCostCents = null }).ToList());
             })
-            .RequireOperator(Permission.StockRead);
+            .RequireOperator(Permission.StockView);
         stock.MapGet("/serials", (long? productId, string? siteCode, string? status, string? q, int? limit,
             StockStore s, RequestContext ctx) =>
             {
                 IReadOnlyList<SerialUnitDto> result = s.SerialUnits(productId, siteCode, status, q, limit ?? 500);
-                return Results.Ok(ctx.RequirePrincipal().Has(Permission.Costs) ? result
+                return Results.Ok(ctx.RequirePrincipal().Has(Permission.CostsView) ? result
                     : result.Select(item => item with { PurchaseCostCents = null }).ToList());
             })
-            .RequireOperator(Permission.StockRead);
+            .RequireOperator(Permission.StockView);
         stock.MapPost("/serials", (SerialUnitCreateRequest request, StockStore s, RequestContext ctx) =>
         {
             var principal = ctx.RequirePrincipal();
             principal.RequireSite(request.SiteCode);
             if (request.PurchaseCostCents.HasValue)
             {
-                principal.Require(Permission.Costs);
+                principal.Require(Permission.CostsView);
             }
 
             return Results.Created("", s.CreateSerial(request, ctx.Actor));
-        }).RequireOperator(Permission.StockIn);
+        }).RequireOperator(Permission.StockIncrease);
         stock.MapGet("/value", (string? siteCode, StockStore s, RequestContext ctx) =>
         {
             var principal = ctx.RequirePrincipal();
@@ -163,22 +163,22 @@ public static class CatalogEndpoints
                 site,
                 units,
                 retailCents = retail,
-                costCents = principal.Has(Permission.Costs) ? cost : (long?)null,
+                costCents = principal.Has(Permission.CostsView) ? cost : (long?)null,
                 lowStockCount = s.LowStockCount(site)
             });
-        }).RequireOperator(Permission.StockRead);
+        }).RequireOperator(Permission.StockView);
 
         var pricing = api.MapGroup("/pricing");
         pricing.MapGet("/rules", (bool? includeInactive, CatalogStore s) =>
                 Results.Ok(s.MarkupRules(includeInactive ?? false).Select(CatalogStore.ToDto)))
-            .RequireOperator(Permission.PriceLists);
+            .RequireOperator(Permission.PricesEdit);
         pricing.MapPost("/rules", (MarkupRuleUpsertRequest request, CatalogStore s, RequestContext ctx) =>
                 Results.Created("", CatalogStore.ToDto(s.SaveMarkupRule(null, request, ctx.Actor))))
-            .RequireOperator(Permission.Pricing);
+            .RequireOperator(Permission.PricesEdit);
         pricing.MapPut("/rules/{id:long}", (long id, MarkupRuleUpsertRequest request, CatalogStore s, RequestContext ctx) =>
                 Results.Ok(CatalogStore.ToDto(s.SaveMarkupRule(id, request, ctx.Actor))))
-            .RequireOperator(Permission.Pricing);
+            .RequireOperator(Permission.PricesEdit);
         pricing.MapPost("/suggest", (PriceSuggestRequest request, CatalogStore s) => Results.Ok(s.Suggest(request)))
-            .RequireOperator(Permission.PriceLists);
+            .RequireOperator(Permission.PricesEdit);
     }
 }

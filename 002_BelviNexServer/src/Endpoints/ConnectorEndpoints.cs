@@ -13,45 +13,45 @@ public static class ConnectorEndpoints
     public static void Map(WebApplication app, RouteGroupBuilder api)
     {
         api.MapGet("/connectors/agents", (ConnectorStore s, RequestContext ctx) => s.Agents(ctx.RequirePrincipal()))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
         // Enrolling and revoking agents needs DesktopConnectionsManage, while listing them needs
         // only NativeCarriersManage.
         api.MapPost("/connectors/agents", (ConnectorEnrollRequest r, ConnectorStore s, RequestContext ctx) => s.Enroll(r, ctx.RequirePrincipal(), ctx.Actor))
-            .RequireOperator(Permission.DesktopConnectionsManage);
+            .RequireOperator(Permission.TerminalsManage);
         api.MapPost("/connectors/agents/{id}/revoke", (string id, ConnectorStore s, RequestContext ctx) =>
             {
                 s.Revoke(id, ctx.RequirePrincipal(), ctx.Actor);
                 return Results.Ok(new { saved = true });
             })
-            .RequireOperator(Permission.DesktopConnectionsManage);
+            .RequireOperator(Permission.TerminalsManage);
         // A missing page defaults to 1.
         api.MapGet("/native-carriers/portal-customer-lookups", (string? store, int? page, ConnectorStore s, RequestContext ctx) =>
                 s.Lookups(store, page ?? 1, ctx.RequirePrincipal()))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
         api.MapPost("/native-carriers/portal-customer-lookups", (ConnectorLookupRequest r, ConnectorStore s, RequestContext ctx) =>
                 s.CreateLookup(r, ctx.RequirePrincipal(), ctx.Actor))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
         api.MapGet("/native-carriers/portal-customer-lookups/{id:long}", (long id, ConnectorStore s, RequestContext ctx) =>
                 s.GetLookup(id, ctx.RequirePrincipal()))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
         api.MapPost("/connectors/standard-offers", (ConnectorOfferPolicyRequest r, ConnectorStore s, RequestContext ctx) =>
             {
                 s.SetStandardOffer(r, ctx.RequirePrincipal(), ctx.Actor);
                 return Results.Ok(new { saved = true });
             })
-            .RequireOperator(Permission.DesktopConnectionsManage);
+            .RequireOperator(Permission.TerminalsManage);
         api.MapGet("/native-carriers/activations", (string? store, int? page, ConnectorStore s, RequestContext ctx) =>
                 s.Activations(store, page ?? 1, ctx.RequirePrincipal()))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
         api.MapPost("/native-carriers/activations", (ConnectorActivationRequest r, ConnectorStore s, RequestContext ctx) =>
                 s.CreateActivation(r, ctx.RequirePrincipal(), ctx.Actor))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
         api.MapGet("/native-carriers/activations/{id:long}/history", (long id, ConnectorStore s, RequestContext ctx) =>
                 s.ActivationHistory(id, ctx.RequirePrincipal()))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
         api.MapPost("/native-carriers/activations/{id:long}/reconcile", (long id, ConnectorReconcileRequest r, ConnectorStore s, RequestContext ctx) =>
                 s.Reconcile(id, r, ctx.RequirePrincipal(), ctx.Actor))
-            .RequireOperator(Permission.NativeCarriersManage);
+            .RequireOperator(Permission.TelecomEdit);
 
         // Routes for helper agents, outside the operator api group; the filter authenticates the
         // connector key before every handler and keeps replies out of caches.

@@ -32,17 +32,17 @@ public static class CustomerEndpoints
 
         customers.MapPost("", (CustomerUpsertRequest request, CustomerStore store, RequestContext ctx) =>
             Results.Created("", CustomerStore.ToDto(store.Create(request, ctx.Actor)))
-        ).RequireOperator(Permission.EditCustomers);
+        ).RequireOperator(Permission.CustomersEdit);
 
         customers.MapPut("/{id:long}", (long id, CustomerUpsertRequest request, CustomerStore store, RequestContext ctx) =>
             Results.Ok(CustomerStore.ToDto(store.Update(id, request, ctx.Actor)))
-        ).RequireOperator(Permission.EditCustomers);
+        ).RequireOperator(Permission.CustomersEdit);
 
         // The order of the ids matters: keepId is the record that survives and is returned,
         // mergeId is the one merged into it. Merging needs its own MergeCustomers permission.
         customers.MapPost("/{keepId:long}/merge/{mergeId:long}", (long keepId, long mergeId, CustomerStore store, RequestContext ctx) =>
             Results.Ok(CustomerStore.ToDto(store.Merge(keepId, mergeId, ctx.Actor)))
-        ).RequireOperator(Permission.MergeCustomers);
+        ).RequireOperator(Permission.CustomersEdit);
 
         var suppliers = api.MapGroup("/suppliers");
         // Suppliers are listed with no paging, unlike customers; inactive ones are hidden unless
@@ -57,9 +57,9 @@ public static class CustomerEndpoints
         // Writes need EditSuppliers, while reads need only a logged-in operator.
         suppliers.MapPost("", (SupplierUpsertRequest request, SupplierStore store, RequestContext ctx) =>
             Results.Created("", SupplierStore.ToDto(store.Create(request, ctx.Actor)))
-        ).RequireOperator(Permission.EditSuppliers);
+        ).RequireOperator(Permission.SuppliersEdit);
         suppliers.MapPut("/{id:long}", (long id, SupplierUpsertRequest request, SupplierStore store, RequestContext ctx) =>
             Results.Ok(SupplierStore.ToDto(store.Update(id, request, ctx.Actor)))
-        ).RequireOperator(Permission.EditSuppliers);
+        ).RequireOperator(Permission.SuppliersEdit);
     }
 }

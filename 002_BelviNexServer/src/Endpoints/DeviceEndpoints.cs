@@ -61,7 +61,7 @@ public static class DeviceEndpoints
                 "elravia-connector/1",
                 "1.15.0",
                 "0.6.3"));
-        }).RequireOperator(Permission.ManageSettings);
+        }).RequireOperator(Permission.SettingsEdit);
 
         g.MapGet("/connector-status", (ConnectorKey key) => Results.Ok(new
         {
@@ -76,7 +76,7 @@ public static class DeviceEndpoints
 
         g.MapPost("/portal-customer-lookups", (PortalLookupRequest request, LegacyConnectorStore store, RequestContext ctx) =>
             Results.Created("", store.CreateLookup(request, ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.ActivateSim);
+        .RequireOperator(Permission.TelecomEdit);
 
         g.MapGet("/portal-customer-lookups/{id:long}", (long id, LegacyConnectorStore store, RequestContext ctx) =>
             Results.Ok(store.Lookup(id, ctx.RequirePrincipal()) ?? throw new NotFoundException("Ricerca cliente non trovata.")))
@@ -90,7 +90,7 @@ public static class DeviceEndpoints
 
         g.MapPost("/portal-customer-lookups/{id:long}/import", (long id, LegacyConnectorStore store, RequestContext ctx) =>
             Results.Ok(store.ImportLookup(id, ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.ActivateSim);
+        .RequireOperator(Permission.TelecomEdit);
 
         g.MapGet("/live-offers", (long lookupId, LegacyConnectorStore store, RequestContext ctx) =>
             Results.Ok(store.LiveOffers(lookupId, ctx.RequirePrincipal())))
@@ -103,7 +103,7 @@ public static class DeviceEndpoints
 
         g.MapPost("/activations", (ActivationCreateRequest request, LegacyConnectorStore store, RequestContext ctx) =>
             Results.Created("", store.CreateActivation(request, ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.ActivateSim);
+        .RequireOperator(Permission.TelecomEdit);
 
         g.MapGet("/activations/{id:long}", (long id, LegacyConnectorStore store, RequestContext ctx) =>
             Results.Ok(store.Activation(id, ctx.RequirePrincipal())))
@@ -111,11 +111,11 @@ public static class DeviceEndpoints
 
         g.MapPost("/activations/{id:long}/open-next", (long id, LegacyConnectorStore store, RequestContext ctx) =>
             Results.Ok(new { ok = true, message = "Comando inviato al Gateway del PC Vodafone.", activation = store.OpenNext(id, ctx.RequirePrincipal(), ctx.Actor) }))
-        .RequireOperator(Permission.ActivateSim);
+        .RequireOperator(Permission.TelecomEdit);
 
         g.MapPost("/supplier-quotes", (SupplierQuoteRequest request, SupplierQuoteStore store, RequestContext ctx) =>
             Results.Created("", store.Request(request, ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.CreateQuote);
+        .RequireOperator(Permission.SiteQuotesEdit);
 
         // Access to the repair part is checked before jobs and quotes are read, so an operator
         // cannot list quotes for a part outside their reach.
@@ -133,7 +133,7 @@ public static class DeviceEndpoints
             // with source "manual" and the operator's id.
             store.RequirePartAccess(request.RepairPartId, principal);
             return Results.Created("", new { id = store.AddManual(request, "manual", principal.OperatorId) });
-        }).RequireOperator(Permission.CreateQuote);
+        }).RequireOperator(Permission.SiteQuotesEdit);
     }
 
     private static void MapRecharges(RouteGroupBuilder g)
@@ -142,7 +142,7 @@ public static class DeviceEndpoints
             Results.Ok(store.Overview(Site(ctx, siteCode), ctx.RequirePrincipal(), connectors))).RequireOperator();
 
         g.MapPost("/sessions", (RechargeSessionRequest request, RechargeStore store, RequestContext ctx) =>
-            Results.Created("", new { session = store.OpenConnectorSession(request, ctx.RequirePrincipal(), ctx.Actor) })).RequireOperator(Permission.ViewPos);
+            Results.Created("", new { session = store.OpenConnectorSession(request, ctx.RequirePrincipal(), ctx.Actor) })).RequireOperator(Permission.SalesCreate);
 
         g.MapGet("/sessions/{id}", (string id, RechargeStore store, RequestContext ctx) =>
         {
@@ -163,7 +163,7 @@ public static class DeviceEndpoints
             // SiteCode falls back to the operator's own branch.
             var session = store.OpenNativeSession(Site(ctx, request.SiteCode), ctx.RequirePrincipal(), ctx.Actor);
             return Results.Created("", new { session });
-        }).RequireOperator(Permission.ViewPos);
+        }).RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/native/receipt", (NativeReceiptBody d, RechargeStore store, RequestContext ctx) =>
         {
@@ -182,13 +182,13 @@ public static class DeviceEndpoints
                         result.StatusCode == 403 ? "forbidden" : "conflict"),
                     statusCode: result.StatusCode);
             return Results.Json(new { ok = true, receiptId = result.ReceiptId, duplicate = result.Duplicate }, statusCode: result.StatusCode);
-        }).RequireOperator(Permission.ViewPos);
+        }).RequireOperator(Permission.SalesCreate);
 
         g.MapGet("/native/orders", (string? siteCode, RechargeStore store, RequestContext ctx) =>
             Results.Ok(new { orders = store.Orders(Site(ctx, siteCode), ctx.RequirePrincipal()) })).RequireOperator();
 
         g.MapPost("/native/orders", (KolmeOrderRequest request, RechargeStore store, RequestContext ctx) =>
-            Results.Created("", new { order = store.CreateOrder(request, ctx.RequirePrincipal(), ctx.Actor) })).RequireOperator(Permission.ViewPos);
+            Results.Created("", new { order = store.CreateOrder(request, ctx.RequirePrincipal(), ctx.Actor) })).RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/native/orders/{id}/receipt", (string id, RechargeReceiptInput receipt, RechargeStore store, RequestContext ctx) =>
         {
@@ -200,10 +200,10 @@ public static class DeviceEndpoints
                     new ApiError(result.Error ?? "Ricevuta non acquisita.", null, "conflict"),
                     statusCode: result.StatusCode);
             return Results.Json(new { ok = true, receiptId = result.ReceiptId, duplicate = result.Duplicate }, statusCode: result.StatusCode);
-        }).RequireOperator(Permission.ViewPos);
+        }).RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/native/orders/{id}/{action}", (string id, string action, OrderActionBody? body, RechargeStore store, RequestContext ctx) =>
-            Results.Ok(new { ok = true, order = store.OrderAction(id, action, body?.Confirmation, ctx.RequirePrincipal(), ctx.Actor) })).RequireOperator(Permission.ViewPos);
+            Results.Ok(new { ok = true, order = store.OrderAction(id, action, body?.Confirmation, ctx.RequirePrincipal(), ctx.Actor) })).RequireOperator(Permission.SalesCreate);
 
         g.MapGet("/receipts/{id:long}", (long id, RechargeStore store, RequestContext ctx) =>
             Results.Ok(new { receipt = store.Receipt(id, ctx.RequirePrincipal()) ?? throw new NotFoundException("Ricevuta non trovata.") })).RequireOperator();
@@ -212,26 +212,26 @@ public static class DeviceEndpoints
         {
             var receipt = await fiscal.PrintRechargeReceiptAsync(id, ctx.RequirePrincipal(), ctx.Actor, ct);
             return Results.Ok(new { receipt });
-        }).RequireOperator(Permission.EmitFiscal);
+        }).RequireOperator(Permission.SalesCreate);
 
         // A missing confirmation is passed on as an empty string rather than null.
         g.MapPost("/receipts/{id:long}/reset-print", (long id, OrderActionBody body, RechargeStore store, RequestContext ctx) =>
             Results.Ok(new { receipt = store.ResetPrint(id, body.Confirmation ?? "", ctx.RequirePrincipal(), ctx.Actor) }))
-        .RequireOperator(Permission.EmitFiscal);
+        .RequireOperator(Permission.SalesCreate);
 
         // Order matters: the permission is checked, then the sale must exist and belong to a
         // branch the operator may use, then the receipt must be visible to the operator, and only
         // then is the link written.
         g.MapPost("/receipts/{id:long}/link-sale", (long id, LinkSaleBody body, RechargeStore store, SalesStore sales, RequestContext ctx) =>
         {
-            ctx.RequirePrincipal().Require(Permission.ViewPos);
+            ctx.RequirePrincipal().Require(Permission.SalesCreate);
             RequireSale(body.SaleId, sales, ctx);
             // The result is discarded; the call is made for its null check and access check,
             // turning an unknown or hidden receipt into a 404 before linking.
             _ = store.Receipt(id, ctx.RequirePrincipal()) ?? throw new NotFoundException("Ricevuta non trovata.");
             store.LinkSale(id, body.SaleId);
             return Results.Ok(new { ok = true });
-        }).RequireOperator(Permission.ViewPos);
+        }).RequireOperator(Permission.SalesCreate);
     }
 
     /// <summary>
@@ -281,25 +281,25 @@ public static class DeviceEndpoints
         {
             // The permission is checked again inside the handler in addition to the endpoint
             // requirement.
-            ctx.RequirePrincipal().Require(Permission.ManageSettings);
+            ctx.RequirePrincipal().Require(Permission.SettingsEdit);
             return Results.Ok(store.SettingsDto(Site(ctx, siteCode)));
-        }).RequireOperator(Permission.ManageSettings);
+        }).RequireOperator(Permission.SettingsEdit);
 
         g.MapPut("/settings", (string? siteCode, PosSettingsRequest request, PosStore store, RequestContext ctx) =>
             Results.Ok(store.SaveSettings(Site(ctx, siteCode), request, ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.ManageSettings);
+        .RequireOperator(Permission.SettingsEdit);
 
         g.MapPost("/probe", async (string? siteCode, PosService pos, RequestContext ctx, CancellationToken ct) =>
         {
             var result = await pos.ProbeAsync(Site(ctx, siteCode), ctx.RequirePrincipal(), ctx.Actor, ct);
             return Results.Ok(result);
-        }).RequireOperator(Permission.ManageSettings);
+        }).RequireOperator(Permission.SettingsEdit);
 
         g.MapPost("/pay", async (PosPayRequest request, PosService pos, RequestContext ctx, CancellationToken ct) =>
         {
             var result = await pos.PayAsync(request, ctx.RequirePrincipal(), ctx.Actor, ct);
             return Results.Ok(result);
-        }).RequireOperator(Permission.ViewPos);
+        }).RequireOperator(Permission.SalesCreate);
 
         // Payments are listed at most 100 per call for the resolved branch.
         g.MapGet("/payments", (string? siteCode, PosStore store, RequestContext ctx) =>
@@ -318,29 +318,29 @@ public static class DeviceEndpoints
         // the write.
         g.MapPost("/payments/{id}/link-sale", (string id, LinkSaleBody body, PosStore store, SalesStore sales, RequestContext ctx) =>
         {
-            ctx.RequirePrincipal().Require(Permission.ViewPos);
+            ctx.RequirePrincipal().Require(Permission.SalesCreate);
             RequireSale(body.SaleId, sales, ctx);
             // Called only so that a payment the operator cannot see fails before Link runs.
             store.Payment(id, ctx.RequirePrincipal());
             store.Link(id, body.SaleId);
             return Results.Ok(new { ok = true });
-        }).RequireOperator(Permission.ViewPos);
+        }).RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/abandon", (string? siteCode, PosAbandonRequest request, PosStore store, RequestContext ctx) =>
         {
             store.Abandon(request.RequestId, Site(ctx, siteCode), ctx.RequirePrincipal());
             return Results.Ok(new { ok = true });
-        }).RequireOperator(Permission.ViewPos);
+        }).RequireOperator(Permission.SalesCreate);
     }
 
     private static void MapFiscal(RouteGroupBuilder g)
     {
         g.MapGet("/settings", (string? siteCode, FiscalDeviceStore store, RequestContext ctx) =>
-            Results.Ok(store.Settings(Site(ctx, siteCode)))).RequireOperator(Permission.ManageSettings);
+            Results.Ok(store.Settings(Site(ctx, siteCode)))).RequireOperator(Permission.SettingsEdit);
 
         g.MapPut("/settings", (string? siteCode, FiscalSettingsRequest request, FiscalDeviceStore store, RequestContext ctx) =>
             Results.Ok(store.SaveSettings(Site(ctx, siteCode), request, ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.ManageSettings);
+        .RequireOperator(Permission.SettingsEdit);
 
         g.MapGet("/enabled", (string? siteCode, FiscalDeviceStore store, RequestContext ctx) =>
         {
@@ -365,13 +365,13 @@ public static class DeviceEndpoints
             var scan = store.Settings(principal.SiteCode).EcrIp;
             var found = await FiscalDeviceService.DiscoverAsync(port, scan, ct);
             return Results.Ok(new { devices = found, port });
-        }).RequireOperator(Permission.ManageSettings);
+        }).RequireOperator(Permission.SettingsEdit);
 
         g.MapPost("/sales/{saleId:long}/emit", async (long saleId, FiscalEmitRequest request, FiscalDeviceService fiscal, RequestContext ctx, CancellationToken ct) =>
         {
             var job = await fiscal.EmitSaleAsync(saleId, request?.PaymentMethod, ctx.RequirePrincipal(), ctx.Actor, ct);
             return Results.Ok(job);
-        }).RequireOperator(Permission.EmitFiscal);
+        }).RequireOperator(Permission.SalesCreate);
 
         g.MapGet("/sales/{saleId:long}/jobs", (long saleId, FiscalDeviceStore store, SalesStore sales, RequestContext ctx) =>
         {
@@ -382,7 +382,7 @@ public static class DeviceEndpoints
         // Missing receipt number or note are passed on as empty strings.
         g.MapPost("/sales/{saleId:long}/reconcile", (long saleId, ReconcileBody body, FiscalDeviceStore store, RequestContext ctx) =>
             Results.Ok(store.Reconcile(saleId, body.ReceiptNumber ?? "", body.Note ?? "", ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.EmitFiscal);
+        .RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/cancel-open", async (FiscalDailyCloseRequest body, FiscalDeviceService fiscal, RequestContext ctx, CancellationToken ct) =>
         {
@@ -390,7 +390,7 @@ public static class DeviceEndpoints
             // branch.
             var site = Site(ctx, body?.SiteCode);
             return Results.Ok(await fiscal.CancelOpenDocumentAsync(site, ctx.RequirePrincipal(), ctx.Actor, ct));
-        }).RequireOperator(Permission.ManageSettings);
+        }).RequireOperator(Permission.SettingsEdit);
 
         g.MapGet("/daily-close", (string? siteCode, string? day, FiscalDeviceStore store, RequestContext ctx) =>
             Results.Ok(store.DailyClose(Site(ctx, siteCode), day, ctx.RequirePrincipal()))).RequireOperator();
@@ -399,24 +399,24 @@ public static class DeviceEndpoints
         // records the mode "guided_manual" and leaves the two device fields null.
         g.MapPost("/daily-close/start", (FiscalDailyCloseRequest body, FiscalDeviceStore store, RequestContext ctx) =>
             Results.Created("", store.StartClosure(Site(ctx, body?.SiteCode), body?.Day, "guided_manual", null, null, ctx.RequirePrincipal(), ctx.Actor)))
-        .RequireOperator(Permission.ManageOperators);
+        .RequireOperator(Permission.OperatorsManage);
 
         g.MapPost("/daily-close/direct/print", async (FiscalDailyCloseRequest body, FiscalDeviceService fiscal, RequestContext ctx, CancellationToken ct) =>
         {
             var site = Site(ctx, body?.SiteCode);
             return Results.Created("", await fiscal.PrintZ10Async(site, body?.Day, ctx.RequirePrincipal(), ctx.Actor, ct));
-        }).RequireOperator(Permission.ManageOperators);
+        }).RequireOperator(Permission.OperatorsManage);
 
         // Takes an existing closure id, confirming one begun through the direct print route.
         g.MapPost("/daily-close/{id:long}/direct-reset", async (long id, FiscalDeviceService fiscal, RequestContext ctx, CancellationToken ct) =>
             Results.Ok(await fiscal.ConfirmZ10Async(id, ctx.RequirePrincipal(), ctx.Actor, ct)))
-        .RequireOperator(Permission.ManageOperators);
+        .RequireOperator(Permission.OperatorsManage);
 
         // Completes the closure with the operator's Ok flag and note; the final argument is always
         // true on this route.
         g.MapPost("/daily-close/{id:long}/confirm", (long id, FiscalDailyCloseConfirmRequest body, FiscalDeviceStore store, RequestContext ctx) =>
             Results.Ok(store.CompleteClosure(id, body.Ok, null, body.Note, ctx.RequirePrincipal(), ctx.Actor, true)))
-        .RequireOperator(Permission.ManageOperators);
+        .RequireOperator(Permission.OperatorsManage);
     }
 
     /// <summary>

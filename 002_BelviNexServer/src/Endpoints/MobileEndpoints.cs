@@ -13,7 +13,7 @@ public static class MobileEndpoints
         // enabled.
         g.MapGet("/push", (MobilePushStore store, ApplePushOptions options, RequestContext ctx)
             => Results.Ok(new { applePushConfigured = options.Configured, enabledForDevice = store.Enabled(ctx.Session.Session) })
-            ).RequireTerminal().RequireOperator(BelviNex.Core.Security.Permission.Automation);
+            ).RequireTerminal().RequireOperator(BelviNex.Core.Security.Permission.MobileAlertsReceive);
         g.MapPost("/push", (MobilePushStore.Registration request,
             MobilePushStore store,
             ApplePushOptions options,
@@ -23,7 +23,7 @@ public static class MobileEndpoints
             // its own.
             store.Register(request, ctx.Session.Session, ctx.RequirePrincipal());
             return Results.Ok(new { applePushConfigured = options.Configured, enabledForDevice = true });
-        }).RequireTerminal().RequireOperator(BelviNex.Core.Security.Permission.Automation);
+        }).RequireTerminal().RequireOperator(BelviNex.Core.Security.Permission.MobileAlertsReceive);
         // Disabling requires no Automation permission, so any operator session can always opt out
         // of push.
         g.MapDelete("/push", (MobilePushStore store, RequestContext ctx) =>
@@ -33,6 +33,6 @@ public static class MobileEndpoints
         }).RequireTerminal().RequireOperator();
         // With no "after" value the inbox starts from 0, which returns events from the beginning.
         g.MapGet("/events", (long? after, MobilePushStore store, RequestContext ctx) =>
-            Results.Ok(store.Inbox(ctx.RequirePrincipal(), after ?? 0))).RequireTerminal().RequireOperator(BelviNex.Core.Security.Permission.Automation);
+            Results.Ok(store.Inbox(ctx.RequirePrincipal(), after ?? 0))).RequireTerminal().RequireOperator(BelviNex.Core.Security.Permission.MobileAlertsReceive);
     }
 }

@@ -48,15 +48,15 @@ public static class PairingEndpoints
         // Every terminal endpoint below requires the AdminTerminals permission, including the
         // plain listing.
         terminals.MapGet("", (OrganizationStore organization) =>
-            Results.Ok(organization.Terminals().Select(OrganizationStore.ToDto))).RequireOperator(Permission.AdminTerminals);
+            Results.Ok(organization.Terminals().Select(OrganizationStore.ToDto))).RequireOperator(Permission.TerminalsManage);
 
         terminals.MapPost("/{id:long}/approve", (long id, TerminalApproveRequest request, OrganizationStore organization, RequestContext ctx) =>
-            Results.Ok(OrganizationStore.ToDto(organization.ApproveTerminal(id, request, ctx.Actor)))).RequireOperator(Permission.AdminTerminals);
+            Results.Ok(OrganizationStore.ToDto(organization.ApproveTerminal(id, request, ctx.Actor)))).RequireOperator(Permission.TerminalsManage);
 
         terminals.MapPost("/{id:long}/revoke", (long id, OrganizationStore organization, RequestContext ctx) =>
-            Results.Ok(OrganizationStore.ToDto(organization.RevokeTerminal(id, ctx.Actor)))).RequireOperator(Permission.AdminTerminals);
+            Results.Ok(OrganizationStore.ToDto(organization.RevokeTerminal(id, ctx.Actor)))).RequireOperator(Permission.TerminalsManage);
 
         terminals.MapPut("/{id:long}", (long id, TerminalUpdateRequest request, OrganizationStore organization, RequestContext ctx) =>
-            Results.Ok(OrganizationStore.ToDto(organization.UpdateTerminal(id, request, ctx.Actor)))).RequireOperator(Permission.AdminTerminals);
+            Results.Ok(OrganizationStore.ToDto(organization.UpdateTerminal(id, request, ctx.Actor)))).RequireOperator(Permission.TerminalsManage);
     }
 }

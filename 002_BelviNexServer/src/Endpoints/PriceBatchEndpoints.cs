@@ -24,29 +24,29 @@ namespace BelviNex.Server.Endpoints
             // either value.
             g.MapGet("", (int? page, int? pageSize, PriceBatchStore store, RequestContext ctx) =>
                 Results.Ok(store.List(ctx.RequirePrincipal(), page ?? 1, pageSize ?? 50)))
-             .RequireOperator(Permission.PricingManage);
+             .RequireOperator(Permission.PricesEdit);
 
             g.MapPost("/preview", (PriceBatchPreviewRequest r, PriceBatchStore store, RequestContext ctx) =>
                 Results.Ok(store.Preview(r, ctx.RequirePrincipal(), ctx.Actor)))
-             .RequireOperator(Permission.PricingManage);
+             .RequireOperator(Permission.PricesEdit);
 
             g.MapGet("/{id:long}", (long id, PriceBatchStore store, RequestContext ctx) =>
                 Results.Ok(store.Get(id, ctx.RequirePrincipal())))
-             .RequireOperator(Permission.PricingManage);
+             .RequireOperator(Permission.PricesEdit);
 
             // Batch lines default to 100 per page, larger than the batch list because a single
             // batch can touch many items.
             g.MapGet("/{id:long}/lines", (long id, int? page, int? pageSize, PriceBatchStore store, RequestContext ctx) =>
                 Results.Ok(store.Lines(id, ctx.RequirePrincipal(), page ?? 1, pageSize ?? 100)))
-             .RequireOperator(Permission.PricingManage);
+             .RequireOperator(Permission.PricesEdit);
 
             g.MapPost("/{id:long}/apply", (long id, PriceBatchActionRequest r, PriceBatchStore store, RequestContext ctx) =>
                 Results.Ok(store.Apply(id, r, ctx.RequirePrincipal(), ctx.Actor)))
-             .RequireOperator(Permission.PricingManage);
+             .RequireOperator(Permission.PricesEdit);
 
             g.MapPost("/{id:long}/cancel", (long id, PriceBatchActionRequest r, PriceBatchStore store, RequestContext ctx) =>
                 Results.Ok(store.Cancel(id, r, ctx.RequirePrincipal(), ctx.Actor)))
-             .RequireOperator(Permission.PricingManage);
+             .RequireOperator(Permission.PricesEdit);
 
             g.MapGet("/{id:long}/export", (long id, string? format, PriceBatchStore store, RequestContext ctx) =>
             {
@@ -59,7 +59,7 @@ namespace BelviNex.Server.Endpoints
                     ? "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
                     : "text/csv";
                 return Results.File(bytes, mime, $"elravia-lotto-{id}.{(format == "xlsx" ? "xlsx" : "csv")}");
-            }).RequireOperator(Permission.PricingManage);
+            }).RequireOperator(Permission.PricesEdit);
         }
     }
 }

@@ -49,32 +49,32 @@ public static class RepairEndpoints
 
         g.MapPost("", (RepairCreateRequest request, RepairStore store, RequestContext ctx) =>
             Results.Created("", store.Create(request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.RepairCreate);
+            .RequireOperator(Permission.RepairsCreate);
 
         g.MapPut("/{id:long}", (long id, RepairUpdateRequest request, RepairStore store, RequestContext ctx) =>
             Results.Ok(store.Update(id, request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.RepairEdit);
+            .RequireOperator(Permission.RepairsEdit);
 
         // Delivery goes through SalesStore and needs RegisterSale rather than a repair permission.
         g.MapPost("/{id:long}/deliver", (long id, RepairDeliveryRequest request, SalesStore store, RequestContext ctx) =>
             Results.Ok(store.DeliverRepair(id, request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.RegisterSale);
+            .RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/{id:long}/parts", (long id, RepairPartRequest request, RepairStore store, RequestContext ctx) =>
             Results.Ok(store.AddPart(id, request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.RepairEdit);
+            .RequireOperator(Permission.RepairsEdit);
 
         // The status comes as a raw path segment and is passed to the store unchecked here.
         g.MapPost("/{id:long}/parts/{partId:long}/{status}", (long id, long partId, string status,
             RepairStore store, RequestContext ctx) =>
             Results.Ok(store.SetPartStatus(id, partId, status, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.RepairEdit);
+            .RequireOperator(Permission.RepairsEdit);
 
         g.MapGet("/{id:long}/secrets", (long id, RepairStore store, RequestContext ctx) =>
         {
             RepairSecretsDto? secrets = store.ReadSecrets(id, ctx.RequirePrincipal(), ctx.Actor);
             // A null result from the store becomes 204 rather than 404.
             return secrets is null ? Results.NoContent() : Results.Ok(secrets);
-        }).RequireOperator(Permission.RepairSecrets);
+        }).RequireOperator(Permission.RepairsSecretsView);
     }
 }

@@ -33,7 +33,7 @@ namespace BelviNex.Server.Endpoints
                 // The record is read again after the send so the response reflects any state the
                 // sync changed.
                 return Results.Ok(store.Get(id, ctx.RequirePrincipal()));
-            }).RequireOperator(Permission.RepairsManage);
+            }).RequireOperator(Permission.RepairsEdit);
 
             g.MapPost("/sync", async (long id, RepairTrackingStore store,
                 RepairTrackingService sync, RequestContext ctx, CancellationToken ct) =>
@@ -43,7 +43,7 @@ namespace BelviNex.Server.Endpoints
                 store.Get(id, ctx.RequirePrincipal());
                 await sync.SendAsync(id, ct);
                 return Results.Ok(store.Get(id, ctx.RequirePrincipal()));
-            }).RequireOperator(Permission.RepairsManage);
+            }).RequireOperator(Permission.RepairsEdit);
         }
     }
 }

@@ -27,10 +27,10 @@ public static class SalesEndpoints
             Principal p = ctx.RequirePrincipal();
             // Only operators with AccessD may pick the site; anyone else is silently scoped to
             // their own site whatever siteCode they send.
-            string scope = p.Has(Permission.AccessD) ? siteCode : p.SiteCode;
+            string scope = p.Has(Permission.SalesViewAllSites) ? siteCode : p.SiteCode;
             // Internal registrations appear in the list only for AccessE holders, matching the
             // check on the single-sale read.
-            bool showInternal = p.Has(Permission.AccessE);
+            bool showInternal = p.Has(Permission.SalesInternalSca);
             // Paging defaults to page 1 with 50 rows when the query omits them.
             return Results.Ok(store.Search(new SalesQuery(scope, from, to, customerId, q, status,
                 page ?? 1, pageSize ?? 50, showInternal)));
@@ -45,34 +45,34 @@ public static class SalesEndpoints
             // Reading an internal registration needs AccessE on top of the site check.
             if (sale.DocumentType == "registrazione_interna")
             {
-                ctx.RequirePrincipal().Require(Permission.AccessE);
+                ctx.RequirePrincipal().Require(Permission.SalesInternalSca);
             }
             return Results.Ok(sale);
         }).RequireOperator();
 
         g.MapPost("", (SaleCreateRequest request, SalesStore store, RequestContext ctx) =>
             Results.Created("", store.Create(request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.RegisterSale);
+            .RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/{id:long}/cancel", (long id, SaleCancelRequest request, SalesStore store, RequestContext ctx) =>
             Results.Ok(store.Cancel(id, request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.CancelSale);
+            .RequireOperator(Permission.SalesCancel);
 
         g.MapPost("/{id:long}/return", (long id, SaleReturnRequest request, SalesStore store, RequestContext ctx) =>
             Results.Ok(store.Return(id, request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.ReturnSale);
+            .RequireOperator(Permission.SalesReturn);
 
         g.MapPost("/{id:long}/fiscal/begin", (long id, FiscalStore store, RequestContext ctx) =>
             Results.Ok(store.Begin(id, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.FiscalDispatch);
+            .RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/{id:long}/fiscal/result", (long id, FiscalResultRequest request, FiscalStore store, RequestContext ctx) =>
             Results.Ok(store.Result(id, request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.FiscalDispatch);
+            .RequireOperator(Permission.SalesCreate);
 
         g.MapPost("/{id:long}/fiscal/reconcile", (long id, FiscalReconcileRequest request, FiscalStore store, RequestContext ctx) =>
             Results.Ok(store.Reconcile(id, request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.FiscalDispatch);
+            .RequireOperator(Permission.SalesCreate);
 
         var cash = api.MapGroup("/cash");
 
@@ -92,19 +92,19 @@ public static class SalesEndpoints
             principal.RequireSite(site);
             // The date defaults to today from the injected clock, so tests can fix it.
             return Results.Ok(store.CashSummary(site, date ?? Iso.Today(clock),
-                principal.Has(Permission.AccessE)));
-        }).RequireOperator(Permission.CashClose);
+                principal.Has(Permission.SalesInternalSca)));
+        }).RequireOperator(Permission.CashClosure);
 
         cash.MapPost("/close", (CashClosureRequest request, SalesStore store, RequestContext ctx) =>
             Results.Ok(store.Close(request, ctx.RequirePrincipal(), ctx.Actor)))
-            .RequireOperator(Permission.CashClose);
+            .RequireOperator(Permission.CashClosure);
 
         cash.MapGet("/closures", (string? siteCode, string? from, string? to, SalesStore store, RequestContext ctx) =>
         {
             Principal p = ctx.RequirePrincipal();
             // Without AccessD the siteCode parameter is ignored and the operator's own site is
             // used.
-            return Results.Ok(store.Closures(p.Has(Permission.AccessD) ? siteCode : p.SiteCode, from, to));
-        }).RequireOperator(Permission.CashClose);
+            return Results.Ok(store.Closures(p.Has(Permission.SalesViewAllSites) ? siteCode : p.SiteCode, from, to));
+        }).RequireOperator(Permission.CashClosure);
     }
 }

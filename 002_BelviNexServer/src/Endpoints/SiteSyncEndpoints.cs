@@ -48,7 +48,7 @@ namespace BelviNex.Server.Endpoints
                 // any status is returned.
                 Admin(ctx);
                 return Results.Ok(sync.Status());
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
 
             g.MapPut("/settings", (SiteSyncSettingsRequest request, SiteSyncStore store,
                 SiteSyncService sync, RequestContext ctx) =>
@@ -57,7 +57,7 @@ namespace BelviNex.Server.Endpoints
                 // anything is saved.
                 store.SaveSettings(request, Admin(ctx));
                 return Results.Ok(sync.Status());
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
 
             g.MapPost("/pair", async (SiteSyncPairRequest request, SiteSyncService sync,
                 RequestContext ctx, CancellationToken ct) =>
@@ -66,13 +66,13 @@ namespace BelviNex.Server.Endpoints
                 // the check.
                 SiteSyncStatusDto status = await sync.PairAsync(request, Admin(ctx), ct);
                 return Results.Ok(status);
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
 
             g.MapPost("/check", async (SiteSyncService sync, RequestContext ctx, CancellationToken ct) =>
             {
                 SiteSyncStatusDto status = await sync.CheckApprovalAsync(Admin(ctx), ct);
                 return Results.Ok(status);
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
 
             g.MapPost("/send", async (SiteSyncService sync, RequestContext ctx, CancellationToken ct) =>
             {
@@ -81,27 +81,27 @@ namespace BelviNex.Server.Endpoints
                 SiteSyncSendResultDto result = await sync.SendAsync(
                     Admin(ctx).OperatorId, ct);
                 return Results.Ok(result);
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
 
             g.MapPost("/unlink", (SiteSyncStore store, SiteSyncService sync, RequestContext ctx) =>
             {
                 store.Unlink(Admin(ctx));
                 return Results.Ok(sync.Status());
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
 
             // --- coda outbound ---
             g.MapGet("/outbox", (int? page, int? pageSize, SiteSyncOutboxStore outbox, RequestContext ctx) =>
                 outbox.List(Admin(ctx), page ?? 1, pageSize ?? 50))
-             .RequireOperator(Permission.SiteSyncManage);
+             .RequireOperator(Permission.SiteSettingsEdit);
 
             // The stored payload is written out as JSON text without being parsed again.
             g.MapGet("/outbox/{id:long}/payload", (long id, SiteSyncOutboxStore outbox, RequestContext ctx) =>
                 Results.Content(outbox.Payload(id, Admin(ctx)), "application/json"))
-             .RequireOperator(Permission.SiteSyncManage);
+             .RequireOperator(Permission.SiteSettingsEdit);
 
             g.MapGet("/outbox/{id:long}/attempts", (long id, SiteSyncOutboxStore outbox, RequestContext ctx) =>
                 outbox.Attempts(id, Admin(ctx)))
-             .RequireOperator(Permission.SiteSyncManage);
+             .RequireOperator(Permission.SiteSettingsEdit);
 
             g.MapPost("/outbox/{id:long}/retry", async (long id, SiteSyncRetryRequest request,
                 SiteSyncService sync, RequestContext ctx, CancellationToken ct) =>
@@ -110,13 +110,13 @@ namespace BelviNex.Server.Endpoints
                 // send attempt and returns its result.
                 SiteSyncSendResultDto result = await sync.RetryAsync(id, request, Admin(ctx), ct);
                 return Results.Ok(result);
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
 
             // The resolve call receives both the admin principal and the request actor.
             g.MapPost("/outbox/{id:long}/resolve", (long id, SiteSyncResolveRequest request,
                 SiteSyncOutboxStore outbox, RequestContext ctx) =>
                 outbox.Resolve(id, request, Admin(ctx), ctx.Actor))
-             .RequireOperator(Permission.SiteSyncManage);
+             .RequireOperator(Permission.SiteSettingsEdit);
 
             // --- snapshot di bootstrap ---
             g.MapGet("/snapshot", (SiteSyncStore store, RequestContext ctx) =>
@@ -128,7 +128,7 @@ namespace BelviNex.Server.Endpoints
                 // The snapshot is already serialized, so its JSON is returned as content instead
                 // of being serialized again.
                 return Results.Content(built.Json, "application/json");
-            }).RequireOperator(Permission.SiteSyncManage);
+            }).RequireOperator(Permission.SiteSettingsEdit);
         }
 
         /// <summary>Richiede il Principal e solleva <see cref="ForbiddenException"/> se non è

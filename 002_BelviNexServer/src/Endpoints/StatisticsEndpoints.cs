@@ -23,7 +23,7 @@ namespace BelviNex.Server.Endpoints
                 // them against the caller's principal.
                 var r = store.Resolve(ctx.RequirePrincipal(), siteCode, from, to, grouping);
                 return Results.Ok(store.Summary(r));
-            }).RequireOperator(Permission.StatisticsRead);
+            }).RequireOperator(Permission.ReportsView);
 
             g.MapGet("/sales", (string? siteCode, string? from, string? to,
                 int? limit, int? offset, StatisticsStore store, RequestContext ctx) =>
@@ -41,7 +41,7 @@ namespace BelviNex.Server.Endpoints
                     rows = rows.Take(take).ToList(),
                     hasMore = rows.Count > take,
                 });
-            }).RequireOperator(Permission.StatisticsRead);
+            }).RequireOperator(Permission.ReportsView);
         }
     }
 }

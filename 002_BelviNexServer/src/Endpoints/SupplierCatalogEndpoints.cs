@@ -23,22 +23,22 @@ public static class SupplierCatalogEndpoints
         g.MapGet("", async (SupplierCatalogStore store, SupplierSiteService site,
             RequestContext ctx, CancellationToken ct) =>
             await site.SellingCatalog(store.Catalog(ctx.RequirePrincipal()), ct))
-         .RequireOperator(Permission.ImportExport);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapGet("/imports", (SupplierCatalogStore store, RequestContext ctx) =>
                 store.Imports(ctx.RequirePrincipal()))
-         .RequireOperator(Permission.ManageSupplierCatalog);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         // The {id:long} constraint makes a non-numeric id miss the route, giving 404 rather than a
         // binding error.
         g.MapGet("/imports/{id:long}", (long id, SupplierCatalogStore store, RequestContext ctx) =>
                 store.Detail(id, ctx.RequirePrincipal()))
-         .RequireOperator(Permission.ManageSupplierCatalog);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         // The download name is always "listino.pdf", whatever file name was uploaded.
         g.MapGet("/imports/{id:long}/original", (long id, SupplierCatalogStore store, RequestContext ctx) =>
                 Results.File(store.Original(id, ctx.RequirePrincipal()), "application/pdf", "listino.pdf"))
-         .RequireOperator(Permission.ManageSupplierCatalog);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/upload", (SupplierUploadRequest request, SupplierCatalogStore store, RequestContext ctx) =>
         {
@@ -56,15 +56,15 @@ public static class SupplierCatalogEndpoints
             try { bytes = Convert.FromBase64String(request.Base64); }
             catch (FormatException) { throw new ValidationException("PDF non valido."); }
             return store.Import(request.FileName, bytes, ctx.RequirePrincipal(), ctx.Actor);
-        }).RequireOperator(Permission.ManageSupplierCatalog);
+        }).RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/imports/{id:long}/review", (long id, SupplierReviewRequest request, SupplierCatalogStore store, RequestContext ctx) =>
                 store.Review(id, request, ctx.RequirePrincipal(), ctx.Actor))
-         .RequireOperator(Permission.ManageSupplierCatalog);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/imports/{id:long}/publish", (long id, SupplierPublishRequest request, SupplierCatalogStore store, RequestContext ctx) =>
                 store.Publish(id, request, ctx.RequirePrincipal(), ctx.Actor))
-         .RequireOperator(Permission.ManageSupplierCatalog);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/imports/{id:long}/withdraw", (long id, SupplierPublishRequest request, SupplierCatalogStore store, RequestContext ctx) =>
         {
@@ -72,19 +72,19 @@ public static class SupplierCatalogEndpoints
             // fixed ok body, not the store's result.
             store.Withdraw(id, request.ExpectedRevision, ctx.RequirePrincipal(), ctx.Actor);
             return Results.Ok(new { ok = true });
-        }).RequireOperator(Permission.ManageSupplierCatalog);
+        }).RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/site/pull", async (SupplierSiteService site, RequestContext ctx, CancellationToken ct) =>
                 await site.Pull(ctx.RequirePrincipal(), ctx.Actor, ct))
-         .RequireOperator(Permission.ManageSupplierCatalog);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/site/publish", async (SupplierSiteService site, RequestContext ctx, CancellationToken ct) =>
                 await site.Publish(ctx.RequirePrincipal(), ct))
-         .RequireOperator(Permission.ManageSupplierCatalog);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapGet("/mail", (SupplierMailStore store, RequestContext ctx) =>
                 store.Get(ctx.RequirePrincipal()))
-         .RequireOperator(Permission.ManageInvoiceImports);
+         .RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/mail", (SupplierMailSettingsRequest request, SupplierMailStore store,
                 RequestContext ctx, HttpContext http) =>
@@ -101,10 +101,10 @@ public static class SupplierCatalogEndpoints
                     throw new ValidationException("Inserire la password per app dal PC server, collegato a localhost, oppure tramite HTTPS.");
             }
             return store.Save(request, ctx.RequirePrincipal(), ctx.Actor);
-        }).RequireOperator(Permission.ManageInvoiceImports);
+        }).RequireOperator(Permission.SupplierPriceListsManage);
 
         g.MapPost("/mail/check", async (SupplierMailService mail, RequestContext ctx, CancellationToken ct) =>
                 await mail.Check(ctx.RequirePrincipal(), ct))
-         .RequireOperator(Permission.ManageInvoiceImports);
+         .RequireOperator(Permission.SupplierPriceListsManage);
     }
 }

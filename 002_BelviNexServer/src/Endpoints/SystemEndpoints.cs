@@ -29,16 +29,16 @@ public static class SystemEndpoints
                 var alerts = new List<string>();
                 // Pending terminals are shown in the alert and in the DTO only to users who can
                 // approve them. Others see 0.
-                if (pending > 0 && p.Has(Permission.TerminalsApprove)) alerts.Add($"{pending} postazioni in attesa di approvazione.");
+                if (pending > 0 && p.Has(Permission.TerminalsManage)) alerts.Add($"{pending} postazioni in attesa di approvazione.");
                 if (late > 0) alerts.Add($"{late} riparazioni con consegna prevista entro oggi.");
                 var low = stock.LowStockCount(site);
                 if (low > 0) alerts.Add($"{low} articoli sotto scorta minima.");
                 // AdminStore is queried only with the AdministrationUse permission. Otherwise the
                 // count stays 0 and no alert is added.
-                var adminOpen = p.Has(Permission.AdministrationUse) ? admin.PendingCount(p) : 0;
+                var adminOpen = p.Has(Permission.AdminArea) ? admin.PendingCount(p) : 0;
                 if (adminOpen > 0) alerts.Add($"{adminOpen} scadenze amministrative entro 7 giorni.");
                 return Results.Ok(new DashboardDto(site, today, nOrders, day, paid, due, open, achieved, late, low,
-                    p.Has(Permission.TerminalsApprove) ? pending : 0, chat.UnreadCount(p), adminOpen,
+                    p.Has(Permission.TerminalsManage) ? pending : 0, chat.UnreadCount(p), adminOpen,
                     sales.Recent(site, 8), repairs.Recent(site, 8), alerts));
             }));
 
@@ -116,12 +116,12 @@ public static class SystemEndpoints
                     (long)(clock.UtcNow - ServerInfo.StartedAt).TotalSeconds,
                     Environment.MachineName, options.DatabasePath, system.DatabaseSize(), system.SchemaVersion(),
                     total, pendingTerminals, organization.ActiveSessions(), openRepairs,
-                    Iso.Now(clock), p.Has(Permission.SettingsManage) ? system.RecentEvents(30, "warn") : [],
+                    Iso.Now(clock), p.Has(Permission.SettingsEdit) ? system.RecentEvents(30, "warn") : [],
                     system.Setting<string>("import.reference_date") ?? "", lastBackup));
             }));
 
         EndpointAuth.RequireOperator(diag.MapGet("/events", (int? limit, string? level, SystemStore system) =>
-            Results.Ok(system.RecentEvents(limit ?? 200, level))), Permission.SettingsManage);
+            Results.Ok(system.RecentEvents(limit ?? 200, level))), Permission.SettingsEdit);
 
         // Un terminale puo' segnalare eventi al server, senza richiedere staff.
         EndpointAuth.RequireTerminal(diag.MapPost("/events", (ClientDiagnosticRequest request,

@@ -83,7 +83,7 @@ public static class UpdateEndpoints
         {
             Admin(ctx);
             return Results.Ok(hub.Overview());
-        }), Permission.ManageSettings);
+        }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapGet("/releases/{version}/manifest",
             (string version, UpdateStore store, RequestContext ctx) =>
@@ -91,7 +91,7 @@ public static class UpdateEndpoints
                 Admin(ctx);
                 return Results.Ok(store.Manifest(version)
                     ?? throw new NotFoundException("Release non trovata."));
-            }), Permission.ManageSettings);
+            }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/releases/import", async (
             HttpRequest request, UpdateHubService hub, RequestContext ctx, CancellationToken ct) =>
@@ -126,7 +126,7 @@ public static class UpdateEndpoints
             await using var package = packageFile.OpenReadStream();
             var release = await hub.ImportAsync(manifestJson, package, principal, ct);
             return Results.Created("", release);
-        }), Permission.ManageSettings);
+        }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/releases/import-url", async (
             UpdateImportRequest body, UpdateHubService hub,
@@ -138,46 +138,46 @@ public static class UpdateEndpoints
                 ?? throw new ValidationException("Indicare l'indirizzo del manifest.");
             var release = await hub.ImportFromUrlAsync(manifestUrl, principal, ct);
             return Results.Created("", release);
-        }), Permission.ManageSettings);
+        }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/releases/{version}/withdraw",
             (string version, UpdateStore store, RequestContext ctx) =>
             {
                 store.WithdrawRelease(version, Admin(ctx));
                 return Results.Ok(new { ok = true });
-            }), Permission.ManageSettings);
+            }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPut("/feed", (
             UpdateFeedSettingsRequest body, UpdateHubService hub, RequestContext ctx) =>
         {
             hub.SaveFeed(body, Admin(ctx), ctx.Actor);
             return Results.Ok(hub.Overview());
-        }), Permission.ManageSettings);
+        }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/assign", (
             UpdateAssignRequest body, UpdateStore store, RequestContext ctx) =>
             Results.Created("", store.Assign(body, Admin(ctx)))),
-            Permission.ManageSettings);
+            Permission.SettingsEdit);
 
         // When includeServer is omitted, it defaults to false.
         EndpointAuth.RequireOperator(group.MapPost("/rollouts/{id:long}/advance",
             (long id, bool? includeServer, UpdateStore store, RequestContext ctx) =>
                 Results.Ok(store.AdvanceRollout(id, includeServer ?? false, Admin(ctx)))),
-            Permission.ManageSettings);
+            Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/rollouts/{id:long}/stop",
             (long id, UpdateStore store, RequestContext ctx) =>
             {
                 store.StopRollout(id, Admin(ctx));
                 return Results.Ok(new { ok = true });
-            }), Permission.ManageSettings);
+            }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/targets/{id:long}/cancel",
             (long id, UpdateStore store, RequestContext ctx) =>
             {
                 store.CancelTarget(id, Admin(ctx));
                 return Results.Ok(new { ok = true });
-            }), Permission.ManageSettings);
+            }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/targets/{id:long}/defer",
             (long id, int? minutes, UpdateStore store, RequestContext ctx) =>
@@ -185,14 +185,14 @@ public static class UpdateEndpoints
                 // When minutes is omitted, the target is deferred by 60.
                 store.DeferTarget(id, minutes ?? 60, Admin(ctx));
                 return Results.Ok(new { ok = true });
-            }), Permission.ManageSettings);
+            }), Permission.SettingsEdit);
 
         EndpointAuth.RequireOperator(group.MapPost("/server/check", (
             ServerUpdateAgent agent, RequestContext ctx) =>
         {
             Admin(ctx);
             return Results.Ok(new { result = agent.TickOnce() });
-        }), Permission.ManageSettings);
+        }), Permission.SettingsEdit);
     }
 
     /// <summary>

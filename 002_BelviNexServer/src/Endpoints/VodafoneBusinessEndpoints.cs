@@ -18,19 +18,19 @@ public static class VodafoneBusinessEndpoints
         var group = api.MapGroup("/vodafone-business");
         EndpointAuth.RequireOperator(group.MapGet("/catalog", (
             VodafoneBusinessStore store, RequestContext ctx) => store.Catalog(ctx.RequirePrincipal())),
-            Permission.ViewPrices);
+            Permission.TelecomEdit);
         EndpointAuth.RequireOperator(group.MapGet("/imports", (
             VodafoneBusinessStore store, RequestContext ctx) => store.Imports(ctx.RequirePrincipal())),
-            Permission.ViewPrices);
+            Permission.TelecomEdit);
         EndpointAuth.RequireOperator(group.MapGet("/imports/{id:long}", (
             long id, VodafoneBusinessStore store, RequestContext ctx)
-            => store.Detail(id, ctx.RequirePrincipal())), Permission.ViewPrices);
+            => store.Detail(id, ctx.RequirePrincipal())), Permission.TelecomEdit);
         // The download name is always "vodafone-business.pdf", whatever name the file was imported
         // under.
         EndpointAuth.RequireOperator(group.MapGet("/imports/{id:long}/document", (
             long id, VodafoneBusinessStore store, RequestContext ctx) => Results.File(
                 store.Document(id, ctx.RequirePrincipal()), "application/pdf", "vodafone-business.pdf")),
-            Permission.ViewPrices);
+            Permission.TelecomEdit);
         EndpointAuth.RequireOperator(group.MapPost("/upload", (
             BusinessUploadRequest request, VodafoneBusinessStore store, RequestContext ctx) =>
         {
@@ -47,9 +47,9 @@ public static class VodafoneBusinessEndpoints
             catch (FormatException) { throw new ValidationException("Contenuto PDF non valido."); }
             // Without a client file name, the import is recorded as "listino-business.pdf".
             return store.Import(request.FileName ?? "listino-business.pdf", bytes, ctx.RequirePrincipal(), ctx.Actor);
-        }), Permission.ViewPrices);
+        }), Permission.TelecomEdit);
         EndpointAuth.RequireOperator(group.MapPost("/imports/{id:long}/activate", (
             long id, BusinessActivationRequest request, VodafoneBusinessStore store, RequestContext ctx)
-            => store.Activate(id, request, ctx.RequirePrincipal(), ctx.Actor)), Permission.ViewPrices);
+            => store.Activate(id, request, ctx.RequirePrincipal(), ctx.Actor)), Permission.TelecomEdit);
     }
 }

@@ -16,7 +16,7 @@ public sealed class ResponsePrivacyFilter : IEndpointFilter
         // Anonymous requests and results without a value body pass through unchanged.
         if (principal is null || result is not IValueHttpResult { Value: { } value }) return result;
         // Users holding both permissions skip the costly reserialisation.
-        if (principal.Has(Permission.ViewCosts) && principal.Has(Permission.ViewCommissions)) return result;
+        if (principal.Has(Permission.CostsView) && principal.Has(Permission.TelecomCommissionsAll)) return result;
 
         // Web defaults give camelCase names, which the key checks in Redact depend on.
         var node = JsonSerializer.SerializeToNode(value, value.GetType(), new JsonSerializerOptions(JsonSerializerDefaults.Web));
@@ -38,13 +38,13 @@ public sealed class ResponsePrivacyFilter : IEndpointFilter
         // Iterates over a snapshot because entries are replaced while looping.
         foreach (var (key, child) in obj.ToList())
         {
-            if (!principal.Has(Permission.ViewCosts)
+            if (!principal.Has(Permission.CostsView)
                 && key is "costCents" or "unitCostCents" or "purchaseCostCents" or "lastPurchaseCostCents" or "marginCents" or "costTotalCents")
             {
                 obj[key] = null;
                 continue;
             }
-            if (!principal.Has(Permission.ViewCommissions)
+            if (!principal.Has(Permission.TelecomCommissionsAll)
                 && key is "commissionCents" or "commissionBaseCents" or "commissionPercent")
             {
                 obj[key] = null;
@@ -52,7 +52,7 @@ public sealed class ResponsePrivacyFilter : IEndpointFilter
             }
             // Operators may see their own commission: the value stays only when the sibling
             // operatorId equals the caller's OperatorId.
-            if (!principal.Has(Permission.ViewCommissions) && key == "operatorCommissionCents"
+            if (!principal.Has(Permission.TelecomCommissionsAll) && key == "operatorCommissionCents"
                 && obj["operatorId"]?.GetValue<long?>() != principal.OperatorId)
             {
                 obj[key] = null;

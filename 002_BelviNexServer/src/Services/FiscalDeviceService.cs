@@ -113,7 +113,7 @@ public sealed class FiscalDeviceService
     /// <summary>Stampa non fiscale della ricevuta ricarica sulla Form 200, con prenotazione atomica per evitare
     /// una doppia stampa.</summary>
     public async Task<RechargeReceiptDto> PrintRechargeReceiptAsync(long receiptId, Principal principal, Actor actor, CancellationToken ct) {
-        principal.Require(Permission.RechargePerform);
+        principal.Require(Permission.SalesCreate);
         var receipt = _recharges.Receipt(receiptId, principal) ?? throw new NotFoundException("Ricevuta non trovata.");
         var cfg = _store.Settings(receipt.SiteCode);
         if (!cfg.Enabled || cfg.Mode != "tcp") throw new ConcurrencyException("Stampa Form 200 disabilitata per questa sede.");
@@ -174,7 +174,7 @@ public sealed class FiscalDeviceService
 
     /// <summary>Fase 1: stampa la Z10 sulla Form 200 senza azzeramento e registra la chiusura in attesa di conferma.</summary>
     public async Task<FiscalDailyClosureDto> PrintZ10Async(string siteCode, string? day, Principal principal, Actor actor, CancellationToken ct) {
-        principal.Require(Permission.FiscalClosureManage);
+        principal.Require(Permission.CashClosure);
         principal.RequireSite(siteCode);
         var cfg = _store.Settings(siteCode);
         if (!cfg.Enabled || string.IsNullOrEmpty(cfg.EcrIp) || cfg.Mode != "tcp")
@@ -204,7 +204,7 @@ public sealed class FiscalDeviceService
     /// <summary>Fase 2: dopo la conferma umana della stampa invia l'azzeramento Z10 (comando $1081).
     /// Senza conferma le memorie restano intatte e la chiusura può essere ripresa o annullata.</summary>
     public async Task<FiscalDailyClosureDto> ConfirmZ10Async(long closureId, Principal principal, Actor actor, CancellationToken ct) {
-        principal.Require(Permission.FiscalClosureManage);
+        principal.Require(Permission.CashClosure);
         var c = _store.Closure(closureId) ?? throw new NotFoundException("Chiusura non trovata.");
         principal.RequireSite(c.SiteCode);
         if (c.Mode != "direct_form200") throw new ConcurrencyException("Questa chiusura non prevede l'azzeramento diretto.");

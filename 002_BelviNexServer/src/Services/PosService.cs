@@ -45,7 +45,7 @@ public sealed class PosService(PosStore store, BelviNex.Data.Stores.SystemStore 
 
     public async Task<PosPaymentDto> PayAsync(PosPayRequest r, Principal principal, BelviNex.Data.Infrastructure.Actor actor, CancellationToken ct)
     {
-        principal.Require(Permission.Pay);
+        principal.Require(Permission.SalesCreate);
         // Without an explicit site the principal's own site is used, and it is checked either way.
         var site = r.SiteCode ?? principal.SiteCode;
         principal.RequireSite(site);

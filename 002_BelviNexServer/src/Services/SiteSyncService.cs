@@ -51,7 +51,7 @@ public sealed partial class SiteSyncService(SiteSyncStore store, SiteSyncOutboxS
     /// <summary>Richiede l'approvazione. Il token riapparirà in una risposta successiva e solo se approvato.</summary>
     public async Task<SiteSyncStatusDto> PairAsync(SiteSyncPairRequest request, Principal principal, CancellationToken ct)
     {
-        principal.Require(Permission.ManageSite);
+        principal.Require(Permission.SiteSettingsEdit);
         if (!principal.IsAdmin) throw new ForbiddenException("Collegamento riservato all'amministratore.");
         var url = SiteSyncValidator.NormalizeSiteUrl(request.SiteUrl);
         var name = string.IsNullOrWhiteSpace(request.DeviceName) ? Environment.MachineName :
@@ -103,7 +103,7 @@ public sealed partial class SiteSyncService(SiteSyncStore store, SiteSyncOutboxS
 
     public async Task<SiteSyncStatusDto> CheckApprovalAsync(Principal principal, CancellationToken ct)
     {
-        principal.Require(Permission.ManageSite);
+        principal.Require(Permission.SiteSettingsEdit);
         if (!principal.IsAdmin) throw new ForbiddenException("Collegamento riservato all'amministratore.");
         var s = _store.Get();
         // Checking approval requires a pending state with both site URL and link id present.
@@ -190,7 +190,7 @@ public sealed partial class SiteSyncService(SiteSyncStore store, SiteSyncOutboxS
 
     public async Task<SiteSyncSendResultDto> RetryAsync(long id, SiteSyncRetryRequest request, Principal principal, CancellationToken ct)
     {
-        principal.Require(Permission.ManageOutbox);
+        principal.Require(Permission.SiteSettingsEdit);
         if (!principal.IsAdmin) throw new ForbiddenException("Tentativo riservato all'amministratore.");
         if (!await Gate.WaitAsync(0, ct))
             throw new ConcurrencyException("Invio già in corso.", null);
@@ -299,9 +299,9 @@ public sealed partial class SiteSyncService(SiteSyncStore store, SiteSyncOutboxS
         // network call.
         principal.Require(scope switch
         {
-            "quotes" => Permission.ManageQuotes,
-            "site_settings" => Permission.ManageSite,
-            "supplier_inbox" => Permission.ManageSuppliers,
+            "quotes" => Permission.SiteQuotesEdit,
+            "site_settings" => Permission.SiteSettingsEdit,
+            "supplier_inbox" => Permission.SuppliersEdit,
             _ => throw new ValidationException("Funzione sito non valida.")
         });
         // supplier_inbox accepts only GET. Any body, even an empty object, is refused.

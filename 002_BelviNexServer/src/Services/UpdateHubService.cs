@@ -69,7 +69,7 @@ public sealed class UpdateHubService
 
 	public async Task<UpdateReleaseDto> ImportAsync(string manifestJson, Stream package, Principal principal, CancellationToken ct)
 	{
-		principal.Require(Permission.ManageUpdates);
+		principal.Require(Permission.ServerControl);
 		// The permission check is not enough on its own: only an administrator may import.
 		if (!principal.IsAdmin) throw new ForbiddenException("Solo l'amministratore può importare release.");
 		var manifest = ReleaseSigning.Parse(manifestJson) ?? throw new ValidationException("Manifest non leggibile (release.json).");
@@ -150,7 +150,7 @@ public sealed class UpdateHubService
 	/// </summary>
 	public async Task<UpdateReleaseDto> ImportFromUrlAsync(string manifestUrl, Principal principal, CancellationToken ct)
 	{
-		principal.Require(Permission.ManageUpdates);
+		principal.Require(Permission.ServerControl);
 		// Only absolute https addresses are accepted, so the feed token is never sent in clear
 		// text.
 		if (!Uri.TryCreate(manifestUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
@@ -204,7 +204,7 @@ public sealed class UpdateHubService
 	/// <summary>Feed di aggiornamento del server (https) e token di accesso, cifrato col segreto del server.</summary>
 	public void SaveFeed(UpdateFeedSettingsRequest request, Principal principal, BelviNex.Data.Infrastructure.Actor actor)
 	{
-		principal.Require(Permission.ManageUpdates);
+		principal.Require(Permission.ServerControl);
 		if (!string.IsNullOrWhiteSpace(request.FeedUrl))
 		{
 			if (!Uri.TryCreate(request.FeedUrl, UriKind.Absolute, out var feed) || feed.Scheme != Uri.UriSchemeHttps)

@@ -20,13 +20,13 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
     /// </summary>
     internal static AdminPayment RequirePayment(IDbConnection c, IDbTransaction? t, long id, Principal p)
     {
-        p.Require(Permission.HomeAdmin);
+        p.Require(Permission.AdminArea);
         return c.QuerySingleOrDefault<AdminPayment>("SELECT * FROM admin_payments WHERE id=@id AND (owner_id IS NULL OR owner_id=@op)", new { id, op = p.OperatorId }, t) ?? throw new NotFoundException("Scadenza non trovata.");
     }
 
     public IReadOnlyList<AdminPaymentDto> List(string? status, string? category, string? from, string? to, Principal p)
     {
-        p.Require(Permission.HomeAdmin);
+        p.Require(Permission.AdminArea);
         // Recurring copies and overdue statuses are refreshed before reading, so the list reflects
         // today's date.
         Generate();
@@ -37,7 +37,7 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
 
     public AdminPaymentDto Save(long? id, AdminPaymentUpsertRequest r, Principal p, Actor actor)
     {
-        p.Require(Permission.HomeAdmin);
+        p.Require(Permission.AdminArea);
         new Validator().OneOf(r.Category, AdminPaymentCategories.All, "Categoria").Require(r.Description, "Descrizione", 240).Positive((double)r.AmountCents, "Importo").Must(Iso.IsBusinessDate(r.DueDate), "Scadenza non valida.").OneOf(r.Recurrence, Recurrences.All, "Ricorrenza").ThrowIfInvalid();
         // The request id only deduplicates creations; edits rely on the version check instead.
         var requestId = id == null ? StoreHelpers.Clean(r.RequestId) : null;
@@ -200,7 +200,7 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
 
     public AdminPaymentDto Pay(long id, AdminPaymentPayRequest r, Principal p, Actor actor)
     {
-        p.Require(Permission.HomeAdmin);
+        p.Require(Permission.AdminArea);
         var now = Iso.Now(_clock);
         var (dto, change) = _db.InTransaction((c, t) =>
         {

@@ -20,7 +20,7 @@ public static class AttachmentAccess
         }
         if (type == "chat")
         {
-            p.Require(Permission.Chat);
+            p.Require(Permission.ChatUse);
             // Membership is required for every channel; site channels also need the caller's site,
             // unless the caller is admin.
             if (c.ExecuteScalar<long>("SELECT COUNT(*) FROM chat_channels ch JOIN chat_members m ON m.channel_id=ch.id WHERE ch.id=@id AND m.operator_id=@op AND (ch.kind<>'sede' OR ch.site_code=@site OR @admin=1)", new
@@ -37,7 +37,7 @@ public static class AttachmentAccess
         }
         if (type == "admin_payment")
         {
-            p.Require(Permission.HomeAdmin);
+            p.Require(Permission.AdminArea);
             // Uses the same owner rule as deadline loading, so private deadlines of others stay
             // hidden.
             if (c.ExecuteScalar<long>("SELECT COUNT(*) FROM admin_payments WHERE id=@id AND (owner_id IS NULL OR owner_id=@op)", new { id, op = p.OperatorId }, t) == 0)
@@ -48,7 +48,7 @@ public static class AttachmentAccess
         }
         if (type == "customer")
         {
-            p.Require(Permission.Customers);
+            p.Require(Permission.CustomersEdit);
             if (c.ExecuteScalar<long>("SELECT COUNT(*) FROM customers WHERE id=@id", new { id }, t) == 0)
             {
                 throw new NotFoundException("Cliente non trovato.");
@@ -57,7 +57,7 @@ public static class AttachmentAccess
         }
         // Unknown types are rejected before any table name reaches SQL, which keeps the
         // interpolated name to this fixed set.
-        var (table, perm) = type switch { "repair" => ("repairs", Permission.Repairs), "energy_case" => ("energy_cases", Permission.Energy), "telecom_case" => ("telecom_cases", Permission.Telecom), _ => throw new ValidationException("Tipo allegato non ammesso.") };
+        var (table, perm) = type switch { "repair" => ("repairs", Permission.RepairsEdit), "energy_case" => ("energy_cases", Permission.EnergyEdit), "telecom_case" => ("telecom_cases", Permission.TelecomEdit), _ => throw new ValidationException("Tipo allegato non ammesso.") };
         p.Require(perm);
         if (type == "repair")
         {

@@ -21,7 +21,7 @@ public sealed class CommissionStore
         var rule = Json.Serialize(new { offerVersion, sharePercent = percent, amountAt = amount, method = "aggregate-month-site-operator-v1", source = "offerta alla registrazione" });
         // The estimate is copied into confirmed only when the case is "attiva" and the principal
         // holds ViewMoney; otherwise confirmed starts at zero, and a null amount also gives zero.
-        var confirmed = status == "attiva" && p.Has(Permission.ViewMoney) ? amount ?? 0 : 0;
+        var confirmed = status == "attiva" && p.Has(Permission.TelecomCommissionsAll) ? amount ?? 0 : 0;
         _ = c.Execute("INSERT OR IGNORE INTO commission_ledger(case_id,estimated_cents,confirmed_cents,share_percent,rule_json,updated_at) VALUES(@id,@amount,@confirmed,@percent,@rule,@now)", new { id, amount, confirmed, percent, rule, now }, t);
     }
 
@@ -29,7 +29,7 @@ public sealed class CommissionStore
 
     public Page<CommissionEventDto> History(long id, Principal p, int page = 1, int pageSize = 50)
     {
-        p.Require(Permission.ViewMoney);
+        p.Require(Permission.TelecomCommissionsAll);
         page = Math.Max(1, page);
         pageSize = Math.Clamp(pageSize, 1, 100);
 
@@ -77,7 +77,7 @@ LIMIT @pageSize OFFSET @offset
     {
         var owner = c.QuerySingleOrDefault<Owner>("SELECT site_code,operator_id FROM telecom_cases WHERE id=@id", new { id }, t) ?? throw new NotFoundException("Pratica non trovata.");
         p.RequireSite(owner.SiteCode);
-        var canSeeMoney = p.Has(Permission.ViewMoney);
+        var canSeeMoney = p.Has(Permission.TelecomCommissionsAll);
         // Callers lacking ViewMoney may read only cases whose operator_id matches their own; a
         // null operator_id never matches.
         if (!canSeeMoney && owner.OperatorId != p.OperatorId) throw new ForbiddenException("Compenso di un altro operatore.");
@@ -92,7 +92,7 @@ LIMIT @pageSize OFFSET @offset
 
     public CommissionLedgerDto Apply(long id, CommissionActionRequest r, Principal p, Actor actor) => db.InTransaction((c, t) =>
     {
-        p.Require(Permission.ViewMoney);
+        p.Require(Permission.TelecomCommissionsAll);
         var v = new Validator().OneOf(r.Action, ["conferma", "pagamento", "storno"], "Operazione");
         v.Require(r.Reference, "Riferimento rendiconto", 250).Require(r.RequestId, "Identificativo", 80).NonNegative(r.AmountCents, "Importo").ThrowIfInvalid();
 

@@ -17,7 +17,7 @@ public sealed class ConnectorStore(SqliteDatabase db, IClock clock) {
     public const string Protocol = "elravia-native-connectors-v1";
     private string Now => Iso.Now(clock);
     private string Lease(int minutes) => Iso.Format(clock.UtcNow.AddMinutes(minutes));
-    private static void RequireUser(Principal p, string site) { p.Require(Permission.Connectors); p.RequireSite(site); }
+    private static void RequireUser(Principal p, string site) { p.Require(Permission.TelecomEdit); p.RequireSite(site); }
     private static string Required(string value, string label, int max) {
         var v = StoreHelpers.Clean(value);
         return v is null || v.Length > max ? throw new ValidationException($"{label}: valore mancante o troppo lungo.") : v;
@@ -43,7 +43,7 @@ public sealed class ConnectorStore(SqliteDatabase db, IClock clock) {
     }
 
     public ConnectorCredential Enroll(ConnectorEnrollRequest r, Principal p, Actor actor) {
-        p.Require(Permission.ManageConnectors); p.RequireSite(r.Store);
+        p.Require(Permission.TerminalsManage); p.RequireSite(r.Store);
         if (!Regex.IsMatch(r.AgentId ?? "", "^[a-zA-Z0-9._:-]{8,100}$") || !SiteCodes.All.Contains(r.Store) || r.Kind is not ("next-gateway" or "browser-extension")) throw new ValidationException("Identità, sede o tipo agente non validi.");
         if (r.AllowActivations && r.Kind != "next-gateway") throw new ValidationException("Le attivazioni guidate richiedono il Gateway Next.");
         var device = Required(r.DeviceName, "Nome PC", 120); var key = Tokens.NewToken(32); var now = Now;
@@ -54,7 +54,7 @@ public sealed class ConnectorStore(SqliteDatabase db, IClock clock) {
         return new ConnectorCredential(r.AgentId, key);
     }
     public void Revoke(string id, Principal p, Actor actor) => db.InTransaction((c, t) => {
-        p.Require(Permission.ManageConnectors); var row = c.QuerySingleOrDefault<AgentRow>("SELECT * FROM connector_agents WHERE agent_id=@id", new { id }, t) ?? throw new NotFoundException("Agente non trovato.");
+        p.Require(Permission.TerminalsManage); var row = c.QuerySingleOrDefault<AgentRow>("SELECT * FROM connector_agents WHERE agent_id=@id", new { id }, t) ?? throw new NotFoundException("Agente non trovato.");
         p.RequireSite(row.Store); c.Execute("UPDATE connector_agents SET active=0 WHERE agent_id=@id", new { id }, t); StoreHelpers.Audit(c, t, actor, Now, "revoke", "connector_agent", id, null, null);
     });
     public Agent Authenticate(string key) {
@@ -65,7 +65,7 @@ public sealed class ConnectorStore(SqliteDatabase db, IClock clock) {
         return db.Read(c => { var row = c.QuerySingleOrDefault<AgentRow>("SELECT * FROM connector_agents WHERE key_hash=@hash AND active=1", new { hash }) ?? throw new ForbiddenException("Chiave connettore non valida."); return new Agent(row.AgentId, row.Store, row.Kind, row.AllowActivations, hash); });
     }
     public IReadOnlyList<ConnectorAgentDto> Agents(Principal p) {
-        p.Require(Permission.Connectors);
+        p.Require(Permission.TelecomEdit);
         // An agent shows as online only if it is active and was seen within the last 90 seconds.
         return db.Read(c => c.Query<AgentRow>("SELECT * FROM connector_agents WHERE @all=1 OR store=@site ORDER BY store,device_name", new { all = p.IsAdmin, site = p.SiteCode }).Select(x => new ConnectorAgentDto(x.AgentId, x.DeviceName, x.Store, x.Kind, x.Active, x.AllowActivations, x.LastSeen, x.Version, x.AccessState, x.Active && Iso.TryParse(x.LastSeen, out var seen) && seen >= clock.UtcNow.AddSeconds(-90))).ToList());
     }
@@ -168,7 +168,7 @@ public sealed class ConnectorStore(SqliteDatabase db, IClock clock) {
     /// The offer must appear by apiId in this store's latest successful lookup result. Saving the
     /// same store and offer again updates the enabled flag in place.
     /// </summary>
-    public void SetStandardOffer(ConnectorOfferPolicyRequest r, Principal p, Actor actor) => db.InTransaction((c, t) => { p.Require(Permission.ManageConnectors); var lookup = Lookup(c, t, r.LookupId); p.RequireSite(lookup.Store); if (lookup.Status != "found" || lookup.ResultJson is null || !Json.Deserialize<JsonElement>(lookup.ResultJson).GetProperty("offers").EnumerateArray().Any(x => Text(x, "apiId", 160) == r.OfferApiId) || string.IsNullOrWhiteSpace(r.OfferApiId)) throw new ValidationException("Seleziona un'offerta identificata nella ricerca corrente."); c.Execute("INSERT INTO connector_standard_offers(store,offer_api_id,enabled,updated_at,updated_by) VALUES(@Store,@OfferApiId,@Enabled,@now,@op) ON CONFLICT(store,offer_api_id) DO UPDATE SET enabled=excluded.enabled,updated_at=excluded.updated_at,updated_by=excluded.updated_by", new { lookup.Store, r.OfferApiId, r.Enabled, now = Now, op = p.OperatorId }, t); StoreHelpers.Audit(c, t, actor, Now, "standard_offer", "connector_lookup", lookup.Id, null, new { r.OfferApiId, r.Enabled }); });
+    public void SetStandardOffer(ConnectorOfferPolicyRequest r, Principal p, Actor actor) => db.InTransaction((c, t) => { p.Require(Permission.TerminalsManage); var lookup = Lookup(c, t, r.LookupId); p.RequireSite(lookup.Store); if (lookup.Status != "found" || lookup.ResultJson is null || !Json.Deserialize<JsonElement>(lookup.ResultJson).GetProperty("offers").EnumerateArray().Any(x => Text(x, "apiId", 160) == r.OfferApiId) || string.IsNullOrWhiteSpace(r.OfferApiId)) throw new ValidationException("Seleziona un'offerta identificata nella ricerca corrente."); c.Execute("INSERT INTO connector_standard_offers(store,offer_api_id,enabled,updated_at,updated_by) VALUES(@Store,@OfferApiId,@Enabled,@now,@op) ON CONFLICT(store,offer_api_id) DO UPDATE SET enabled=excluded.enabled,updated_at=excluded.updated_at,updated_by=excluded.updated_by", new { lookup.Store, r.OfferApiId, r.Enabled, now = Now, op = p.OperatorId }, t); StoreHelpers.Audit(c, t, actor, Now, "standard_offer", "connector_lookup", lookup.Id, null, new { r.OfferApiId, r.Enabled }); });
     public ConnectorActivationDto CreateActivation(ConnectorActivationRequest r, Principal p, Actor actor) {
         RequireUser(p, r.Store); Required(r.RequestId, "Identificativo", 120); if (!r.Confirmed) throw new ValidationException("Conferma esplicitamente la preparazione della pratica Next.");
         if (r.PrivacyCommercial is null || r.PrivacyProfiling is null || r.PrivacyLocation is null) throw new ValidationException("Registra separatamente tutte le scelte privacy del cliente.");

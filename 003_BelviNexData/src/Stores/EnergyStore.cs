@@ -45,7 +45,7 @@ public sealed class EnergyStore
     /// </summary>
     public EnergyCaseDto Save(long? id, EnergyCaseUpsertRequest r, Principal principal, Actor actor)
     {
-        principal.Require(Permission.EnergyCases);
+        principal.Require(Permission.EnergyEdit);
         principal.RequireSite(r.SiteCode);
 
         var validator = new Validator()

@@ -51,7 +51,7 @@ public sealed class FiscalDeviceStore
 
     public FiscalSettingsDto SaveSettings(string siteCode, FiscalSettingsRequest r, Principal principal, Actor actor)
     {
-        principal.Require(Permission.DevicesManage);
+        principal.Require(Permission.TerminalsManage);
         if (!SiteCodes.All.Contains(siteCode)) throw new ValidationException("Sede non valida.");
         // Only these two modes are accepted. Any other value, null included, is refused.
         string mode = r.Mode is "tcp" or "ela_file" ? r.Mode : throw new ValidationException("Modalità non valida (tcp | ela_file).");
@@ -296,7 +296,7 @@ public sealed class FiscalDeviceStore
     /// </summary>
     public FiscalJobDto Reconcile(long saleId, string receiptNumber, string note, Principal principal, Actor actor)
     {
-        principal.Require(Permission.FiscalReconcile);
+        principal.Require(Permission.CashClosure);
         string number = PortalText.Clean(receiptNumber, 40);
         string text = PortalText.Clean(note, 500);
         // The note must be at least 10 characters after cleaning, and the receipt number must not
@@ -408,7 +408,7 @@ public sealed class FiscalDeviceStore
     public FiscalDailyClosureDto StartClosure(string siteCode, string? dayText, string mode, string? ecrIp, string? z10Response,
         Principal principal, Actor actor)
     {
-        principal.Require(Permission.FiscalRegister);
+        principal.Require(Permission.CashClosure);
         principal.RequireSite(siteCode);
         string day = Iso.IsBusinessDate(dayText) ? dayText! : Iso.Today(_clock);
         string now = Iso.Now(_clock);
@@ -470,7 +470,7 @@ public sealed class FiscalDeviceStore
     public FiscalDailyClosureDto CompleteClosure(long id, bool ok, string? response, string? note,
         Principal principal, Actor actor, bool guidedOnly = false)
     {
-        principal.Require(Permission.FiscalRegister);
+        principal.Require(Permission.CashClosure);
         string now = Iso.Now(_clock);
         return _db.InTransaction((c, t) =>
         {

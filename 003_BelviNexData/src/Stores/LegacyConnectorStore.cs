@@ -284,7 +284,7 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
     public PortalLookupDto CreateLookup(PortalLookupRequest request, Principal principal, Actor actor)
     {
         var siteCode = request.SiteCode ?? principal.SiteCode;
-        principal.Require(Permission.TelecomPortalsManage);
+        principal.Require(Permission.TelecomEdit);
         principal.RequireSite(siteCode);
         if (!SiteCodes.All.Contains(siteCode)) throw new ValidationException("Sede non valida.");
         // An empty portal means wind-ng-pos.
@@ -476,7 +476,7 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
     /// <summary>Importa in anagrafica il risultato di una ricerca trovata e segna la ricerca come importata.</summary>
     public PortalCustomerImportDto ImportLookup(long lookupId, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TelecomPortalsManage);
+        principal.Require(Permission.TelecomEdit);
         var row = db.Read(c => c.QuerySingleOrDefault<LookupRow>("SELECT * FROM portal_lookup_jobs WHERE id = @id", new { id = lookupId })) ?? throw new NotFoundException("Ricerca cliente non trovata.");
         principal.RequireSite(row.SiteCode);
         // Only "found" lookups can be imported, and a lookup marked "imported" cannot be imported
@@ -610,7 +610,7 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
     /// <summary>Crea la pratica su un'offerta mobile NEXT di una ricerca cliente <c>found</c> o <c>imported</c> della stessa sede.</summary>
     public ActivationJobDto CreateActivation(ActivationCreateRequest r, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TelecomPortalsManage);
+        principal.Require(Permission.TelecomEdit);
         var siteCode = principal.SiteCode;
         // Up to 19 digits are kept, and at least 18 are required.
         var iccid = PortalText.Digits(r.Iccid, 19);
@@ -660,7 +660,7 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
     /// <summary>Richiede la riapertura di NEXT per una pratica in attesa di finalizzazione manuale.</summary>
     public ActivationJobDto OpenNext(long id, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TelecomPortalsManage);
+        principal.Require(Permission.TelecomEdit);
         var now = Iso.Now(clock);
         return db.InTransaction((c, t) =>
         {

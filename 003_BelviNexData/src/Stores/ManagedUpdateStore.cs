@@ -13,7 +13,7 @@ public sealed class ManagedUpdateStore(SqliteDatabase db,IClock clock)
  /// <summary>
  /// Both the Administration permission and the admin flag are required.
  /// </summary>
- public static void RequireAdmin(Principal p){p.Require(Permission.Administration);if(!p.IsAdmin)throw new ForbiddenException("Distribuzione riservata all'amministratore.");}
+ public static void RequireAdmin(Principal p){p.Require(Permission.AdminArea);if(!p.IsAdmin)throw new ForbiddenException("Distribuzione riservata all'amministratore.");}
  public static Version ParseVersion(string value){if(!Version.TryParse(value,out var v)||v.Major<0||v.Minor<0||v.Build<0)throw new ValidationException("Versione numerica richiesta (es. 0.1.0.59).");return v;}
  public IReadOnlyList<ManagedUpdateReleaseDto> List(Principal p){RequireAdmin(p);return db.Read(c=>c.Query<ReleaseRow>(ReleaseSelect+" ORDER BY id DESC").Select(Dto).ToArray());}
  public IReadOnlyList<ManagedUpdateTargetDto> Targets(Principal p){RequireAdmin(p);return db.Read(c=>c.Query<TargetRow>("SELECT u.*,t.name terminal_name,t.site_code FROM update_targets u JOIN terminals t ON t.id=u.terminal_id ORDER BY t.name").Select(r=>new ManagedUpdateTargetDto(r.ReleaseId,r.TerminalId,r.TerminalName,r.SiteCode,r.Component,r.State,r.InstalledVersion,r.Detail,r.UpdatedAt)).ToArray());}

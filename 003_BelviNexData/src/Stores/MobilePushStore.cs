@@ -26,7 +26,7 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
 
     public void Register(Registration request, Session session, Principal p)
     {
-        p.Require(Permission.RiceviNotificheVendite);
+        p.Require(Permission.MobileAlertsReceive);
         if (session.TerminalId is not { } terminal || p.TerminalId != terminal || session.OperatorId != p.OperatorId)
             throw new ForbiddenException("Abbinamento iPhone richiesto.");
         // Tokens must be even-length hex between 32 and 512 characters; they are lowercased next
@@ -62,7 +62,7 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
 
     public IReadOnlyList<Event> Inbox(Principal p, long after)
     {
-        p.Require(Permission.RiceviNotificheVendite);
+        p.Require(Permission.MobileAlertsReceive);
         // Returns at most the newest 100 events after the cursor, newest first; admins see every
         // shop.
         return db.Read(c => c.Query<Event>("SELECT * FROM mobile_events WHERE id>@after AND (@admin=1 OR site_code=@site) ORDER BY id DESC LIMIT 100",
@@ -85,7 +85,7 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
             // that same shop.
             if (op.Role is not "amministratore" && op.SiteCode is not null && op.SiteCode != session.SiteCode) return null;
             var p = new Principal(op.Id, op.Username, op.DisplayName, op.Role, session.SiteCode, terminal, Principal.Resolve(op.Role, op.ExtraPermissionsJson));
-            if (!p.Has(Permission.RiceviNotificheVendite) || op.MustChangePin) return null;
+            if (!p.Has(Permission.MobileAlertsReceive) || op.MustChangePin) return null;
             // Scans at most 100 events per call; if all are filtered out, the cursor still
             // advances and null is returned until the next call.
             foreach (var e in c.Query<Event>("SELECT * FROM mobile_events WHERE id>@seq ORDER BY id LIMIT 100", new { seq = device.LastEvent }, transaction: t))
@@ -113,11 +113,11 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
         return current?.SessionId == job.SessionId && current.Version == job.Version && current.Event.Id == job.Event.Id;
     }
 
-    public static bool Allowed(Event e, Principal p) => p.Has(Permission.RiceviNotificheVendite) && (p.IsAdmin || e.SiteCode == p.SiteCode) && e.Kind switch
+    public static bool Allowed(Event e, Principal p) => p.Has(Permission.MobileAlertsReceive) && (p.IsAdmin || e.SiteCode == p.SiteCode) && e.Kind switch
     {
         "sale" => true,
         "repair_new" or "repair_status" => true,
-        "stock_empty" => p.Has(Permission.GestisciMagazzino),
+        "stock_empty" => p.Has(Permission.StockInventory),
         _ => false
     };
     public static string Title(string kind) => kind switch { "sale" => "Nuova vendita in negozio", "repair_new" => "Nuova riparazione",

@@ -20,7 +20,7 @@ public sealed class PriceBatchStore(SqliteDatabase db, IClock clock, IChangeNoti
     /// Editing prices is not enough on its own: every operation in this store also requires an
     /// administrator.
     /// </summary>
-    private static void Require(Principal p) { p.Require(Permission.ProductsEditPrice); if (!p.IsAdmin) throw new ForbiddenException("Le maggiorazioni massive sono riservate all'amministratore."); }
+    private static void Require(Principal p) { p.Require(Permission.PricesEdit); if (!p.IsAdmin) throw new ForbiddenException("Le maggiorazioni massive sono riservate all'amministratore."); }
     public Page<PriceBatchDto> List(Principal p,int page=1,int pageSize=50)
     { Require(p); page=Math.Max(1,page); pageSize=Math.Clamp(pageSize,1,100); return _db.Read(c=>new Page<PriceBatchDto>(c.Query<BatchRow>("SELECT * FROM price_batches ORDER BY id DESC LIMIT @pageSize OFFSET @offset",new{pageSize,offset=(page-1L)*pageSize}).Select(Dto).ToArray(),c.ExecuteScalar<int>("SELECT COUNT(*) FROM price_batches"),page,pageSize)); }
     public PriceBatchDto Get(long id,Principal p){Require(p);return _db.Read(c=>Dto(Load(c,null,id)));}

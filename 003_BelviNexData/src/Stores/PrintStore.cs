@@ -29,7 +29,7 @@ public sealed class PrintStore
 
     public IReadOnlyList<LabelDestinationDto> LabelDestinations(Principal principal)
     {
-        principal.Require(Permission.TerminalCommands);
+        principal.Require(Permission.PrintManage);
         return _db.Read(c => c.Query<LabelDestinationDto>(
             "SELECT t.id AS TerminalId,t.name AS TerminalName,t.site_code AS SiteCode,p.printer_name AS PrinterName\r\n" +
             "            FROM terminals t JOIN printer_preferences p ON p.terminal_id=t.id\r\n" +
@@ -40,8 +40,8 @@ public sealed class PrintStore
 
     public PrintJobDto EnqueueProductLabel(ProductLabelRequest request, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TerminalCommands);
-        principal.Require(Permission.Sales);
+        principal.Require(Permission.PrintManage);
+        principal.Require(Permission.SalesCreate);
         // Copies are limited to 1 through 50, the same range the generic Enqueue uses.
         if (!Guid.TryParse(request.RequestId, out var requestGuid) || request.ProductId <= 0
             || request.ExpectedProductVersion <= 0 || request.Copies is < 1 or > 50)
@@ -136,7 +136,7 @@ public sealed class PrintStore
 
     public PrintJobDto Enqueue(PrintJobCreateRequest r, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TerminalCommands);
+        principal.Require(Permission.PrintManage);
         principal.RequireSite(r.SiteCode);
         new Validator().OneOf(r.SiteCode, SiteCodes.All, "Sede").OneOf(r.Kind, PrintJobKinds.All, "Tipo stampa")
             .Must(r.Copies is >= 1 and <= 50, "Copie: da 1 a 50.").Require(r.PayloadJson, "Contenuto", 200000).ThrowIfInvalid();
@@ -168,7 +168,7 @@ public sealed class PrintStore
     /// certificazione hardware del driver.</summary>
     public PrintJobDto ClaimLabel(long id, PrintLabelClaimRequest request, long terminalId, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TerminalCommands);
+        principal.Require(Permission.PrintManage);
         new Validator().Require(request.PrinterName, "Stampante", 500).Must(request.ExpectedVersion > 0, "Versione richiesta.").ThrowIfInvalid();
         var now = Iso.Now(_clock);
         var tx = _db.InTransaction((c, t) =>
@@ -293,7 +293,7 @@ public sealed class PrintStore
 
     public PrintJobDto Reconcile(long id, PrintJobReconcileRequest r, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TerminalCommands);
+        principal.Require(Permission.PrintManage);
         Reason(r.Reason);
         if (r.Status is not ("completato" or "annullato"))
         {
@@ -318,7 +318,7 @@ public sealed class PrintStore
 
     public PrintJobDto Retry(long id, PrintJobRetryRequest r, Principal principal, Actor actor)
     {
-        principal.Require(Permission.TerminalCommands);
+        principal.Require(Permission.PrintManage);
         Reason(r.Reason);
         return Change(id, r.ExpectedVersion, principal, actor, "retry", r.Reason, (c, t, job, now) =>
         {
@@ -377,7 +377,7 @@ public sealed class PrintStore
     public Page<PrintJobDto> ListPage(string? siteCode, long? terminalId, string? status, Principal principal,
         int page = 1, int pageSize = 100)
     {
-        principal.Require(Permission.TerminalCommands);
+        principal.Require(Permission.PrintManage);
         // Non-admins are pinned to their own site when no site is given. Admins with no site see
         // every site.
         siteCode ??= principal.IsAdmin ? null : principal.SiteCode;
@@ -420,7 +420,7 @@ public sealed class PrintStore
     /// <summary>Audit append-only di un lavoro: richiesta, presa in carico ed esito validato.</summary>
     public IReadOnlyList<PrintJobEventDto> Events(long id, Principal principal)
     {
-        principal.Require(Permission.TerminalCommands);
+        principal.Require(Permission.PrintManage);
         return _db.Read(c =>
         {
             var job = c.QuerySingleOrDefault<PrintJob>("SELECT * FROM print_jobs WHERE id=@id", new { id })

@@ -54,7 +54,7 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
     {
         // A request without a site code falls back to the principal's own site.
         var siteCode = r.SiteCode ?? principal.SiteCode;
-        principal.Require(Permission.StoreOperate); principal.RequireSite(siteCode);
+        principal.Require(Permission.SalesCreate); principal.RequireSite(siteCode);
         if (!SiteCodes.All.Contains(siteCode)) throw new ValidationException("Sede non valida.");
         var now = Iso.Now(clock);
         return db.InTransaction((c, t) =>
@@ -82,7 +82,7 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
     /// <summary>Apre, o riprende se già aperta, la sessione nativa dell'operatore.</summary>
     public RechargeSessionDto OpenNativeSession(string siteCode, Principal principal, Actor actor)
     {
-        principal.Require(Permission.StoreOperate); principal.RequireSite(siteCode);
+        principal.Require(Permission.SalesCreate); principal.RequireSite(siteCode);
         var now = Iso.Now(clock);
         return db.InTransaction((c, t) =>
         {
@@ -269,7 +269,7 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
     public KolmeOrderDto CreateOrder(KolmeOrderRequest r, Principal principal, Actor actor)
     {
         var siteCode = r.SiteCode ?? principal.SiteCode;
-        principal.Require(Permission.StoreOperate); principal.RequireSite(siteCode);
+        principal.Require(Permission.SalesCreate); principal.RequireSite(siteCode);
         if (!SiteCodes.All.Contains(siteCode)) throw new ValidationException("Sede non valida.");
         // The phone must be 3 followed by nine digits, ten digits in all. The catalogue IDs are 1
         // to 18 digits, the amount is from 1 to 100,000 cents, and the description is non-blank

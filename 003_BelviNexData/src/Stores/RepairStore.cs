@@ -89,7 +89,7 @@ public sealed class RepairStore
     public RepairDto RegisterLegacyBarcode(long id, RepairLegacyBarcodeRequest request,
                                            Principal principal, Actor actor)
     {
-        principal.Require(Permission.LegacyImport);
+        principal.Require(Permission.ImportRun);
         // The SHA-256 must be exactly 64 hex characters of either case. It is stored lowercased.
         if (!Ean13.TryParseInternal(request.Barcode, "280", out var semantic) ||
             string.IsNullOrWhiteSpace(request.SourceReference) || request.SourceReference.Length > 500 ||
@@ -130,7 +130,7 @@ public sealed class RepairStore
 
     public RepairDto Create(RepairCreateRequest request, Principal principal, Actor actor)
     {
-        principal.Require(Permission.RepairCreate);
+        principal.Require(Permission.RepairsCreate);
         principal.RequireSite(request.SiteCode);
         new Validator()
             .OneOf(request.SiteCode, SiteCodes.All, "Sede")
@@ -231,7 +231,7 @@ public sealed class RepairStore
 
     public RepairDto Update(long id, RepairUpdateRequest request, Principal principal, Actor actor)
     {
-        principal.Require(Permission.RepairUpdate);
+        principal.Require(Permission.RepairsEdit);
         var now = Iso.Now(clock);
         var result = db.InTransaction((c, t) =>
         {
@@ -256,11 +256,11 @@ public sealed class RepairStore
                 RepairWorkflow.EnsureTransition(r.Status, status, principal.IsAdmin);
                 if (status == "annullato")
                 {
-                    principal.Require(Permission.RepairCancel);
+                    principal.Require(Permission.RepairsCancel);
                     if (string.IsNullOrWhiteSpace(request.CancelReason))
                         throw new ValidationException("Indicare il motivo dell'annullamento.");
                 }
-                if (RepairStatus.IsClosed(r.Status)) principal.Require(Permission.RepairReopen);
+                if (RepairStatus.IsClosed(r.Status)) principal.Require(Permission.RepairsReopen);
                 // The total may come from this request or from the stored value. Zero counts as a
                 // total, for repairs under warranty.
                 if (status == "consegnato" && RepairWorkflow.RequiresTotalBeforeDelivery(status, request.TotalCents ?? r.TotalCents))
@@ -278,7 +278,7 @@ public sealed class RepairStore
                 if (r.SaleId is not null) throw new ValidationException("Riparazione già collegata alla vendita: gestire il rimborso dal documento di vendita.");
                 if (depTarget < r.DepositCents)
                 {
-                    principal.Require(Permission.CashRefund);
+                    principal.Require(Permission.SalesReturn);
                     if (string.IsNullOrWhiteSpace(request.EventNote) || request.EventNote.Trim().Length < 5)
                         throw new ValidationException("Indicare il motivo del rimborso acconto.");
                 }
@@ -343,7 +343,7 @@ public sealed class RepairStore
             // them untouched. Both paths require the read permission.
             if (request.Secrets is not null)
             {
-                principal.Require(Permission.RepairSecretsRead);
+                principal.Require(Permission.RepairsSecretsView);
                 if (HasContent(request.Secrets)) SaveSecrets(c, t, id, request.Secrets, now);
                 else c.Execute("DELETE FROM repair_secrets WHERE repair_id = @id", new { id }, t);
             }
@@ -363,7 +363,7 @@ public sealed class RepairStore
 
     public RepairDto AddPart(long repairId, RepairPartRequest request, Principal principal, Actor actor)
     {
-        principal.Require(Permission.RepairUpdate);
+        principal.Require(Permission.RepairsEdit);
         // Either a product or a description is required, so when the description is blank the
         // product is not null.
         new Validator().Positive(request.Quantity, "Quantità")
@@ -430,7 +430,7 @@ public sealed class RepairStore
 
     public RepairDto SetPartStatus(long repairId, long partId, string status, Principal principal, Actor actor)
     {
-        principal.Require(Permission.RepairUpdate);
+        principal.Require(Permission.RepairsEdit);
         if (status is not ("consumato" or "rilasciato")) throw new ValidationException("Stato ricambio non valido.");
         var now = Iso.Now(clock);
         var result = db.InTransaction((c, t) =>
@@ -518,7 +518,7 @@ public sealed class RepairStore
 
     public RepairSecretsDto? ReadSecrets(long repairId, Principal principal, Actor actor)
     {
-        principal.Require(Permission.RepairSecretsRead);
+        principal.Require(Permission.RepairsSecretsView);
         var now = Iso.Now(clock);
         return db.InTransaction((c, t) =>
         {

@@ -24,7 +24,7 @@ public sealed class RepairTrackingStore(SqliteDatabase db, IClock clock, SecretB
     {
         // Only enabling requires an approved site connection. Revoking is allowed even while the
         // site is disconnected.
-        p.Require(Permission.ManageIntegrations); var message = (request.Message ?? "").Trim(); if (message.Length > 1000) throw new ValidationException("Messaggio cliente: massimo 1000 caratteri."); SiteSyncStore.Settings s = site.Get(); if (request.Enabled && (s.Status != "approved" || s.Token == null)) throw new ValidationException("Collegare prima il sito e assegnare la delega Stato riparazioni al server."); var now = Iso.Now(clock);
+        p.Require(Permission.SiteSettingsEdit); var message = (request.Message ?? "").Trim(); if (message.Length > 1000) throw new ValidationException("Messaggio cliente: massimo 1000 caratteri."); SiteSyncStore.Settings s = site.Get(); if (request.Enabled && (s.Status != "approved" || s.Token == null)) throw new ValidationException("Collegare prima il sito e assegnare la delega Stato riparazioni al server."); var now = Iso.Now(clock);
         db.InTransaction((c, tx) =>
         {
             RepairRow repair = c.QuerySingleOrDefault<RepairRow>("SELECT id,site_code,current_site_code FROM repairs WHERE id=@id", new { id }, tx) ?? throw new NotFoundException("Riparazione non trovata."); Access(repair, p);

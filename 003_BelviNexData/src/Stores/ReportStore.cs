@@ -12,13 +12,13 @@ public sealed class ReportStore
     public ReportStore(SqliteDatabase db) { dhn = db; }
     public ReportDto Sales(ReportQuery query, Principal principal)
     {
-        principal.Require(Permission.ReportSales);
+        principal.Require(Permission.ReportsView);
         if (!Iso.IsBusinessDate(query.From) || !Iso.IsBusinessDate(query.To) || string.CompareOrdinal(query.From,query.To)>0) throw new ValidationException("Periodo non valido.");
         if (!new[]{ "giorno","mese","sede","operatore","articolo","gestore" }.Contains(query.GroupBy))throw new ValidationException("Raggruppamento non valido.");
         // Without the see-all permission the report is pinned to the principal's own site,
         // whatever site was asked for.
-        if (!principal.Has(Permission.SaleSeeAll)) query=query with{ SiteCode=principal.SiteCode};
-        if(query.IncludeInternal)principal.Require(Permission.BookingInternal);
+        if (!principal.Has(Permission.SalesViewAllSites)) query=query with{ SiteCode=principal.SiteCode};
+        if(query.IncludeInternal)principal.Require(Permission.SalesInternalSca);
         return dhn.Read(c =>
         {
             var from=DateOnly.ParseExact(query.From,"yyyy-MM-dd",CultureInfo.InvariantCulture);
@@ -54,7 +54,7 @@ SELECT s.id sale_id,s.site_code,s.operator_id,o.display_name operator_name,l.pro
             // Margin is shown only when the principal may see costs and every line has a net cost;
             // a return not put back in stock needs no cost and adds zero. Return lines carry
             // negative units and amounts, so sums are net of returns.
-            ReportRow row(string key,string label,IEnumerable<Line> items){var xs=items.ToList();var gross=xs.Sum(x=>x.GrossCents);var vat=xs.Sum(x=>x.VatCents);var missing=xs.Count(x=>(x.UnitCost is null||x.CostBasis!="net")&&(!x.IsReturn||x.Restock));var cost=!principal.Has(Permission.ProductSeeCost)||missing>0?null:(long?)xs.Sum(x=>x.IsReturn&&!x.Restock?0:Money.MultiplyQuantity(x.UnitCost.GetValueOrDefault(),x.Units));return new(key,label,xs.Where(x=>!x.IsReturn).Select(x=>x.SaleId).Distinct().Count(),xs.Sum(x=>x.Units),gross,vat,gross-vat,-xs.Where(x=>x.IsReturn).Sum(x=>x.GrossCents),cost,cost is null?null:gross-vat-cost.Value,missing);}
+            ReportRow row(string key,string label,IEnumerable<Line> items){var xs=items.ToList();var gross=xs.Sum(x=>x.GrossCents);var vat=xs.Sum(x=>x.VatCents);var missing=xs.Count(x=>(x.UnitCost is null||x.CostBasis!="net")&&(!x.IsReturn||x.Restock));var cost=!principal.Has(Permission.CostsView)||missing>0?null:(long?)xs.Sum(x=>x.IsReturn&&!x.Restock?0:Money.MultiplyQuantity(x.UnitCost.GetValueOrDefault(),x.Units));return new(key,label,xs.Where(x=>!x.IsReturn).Select(x=>x.SaleId).Distinct().Count(),xs.Sum(x=>x.Units),gross,vat,gross-vat,-xs.Where(x=>x.IsReturn).Sum(x=>x.GrossCents),cost,cost is null?null:gross-vat-cost.Value,missing);}
             var rows=filters.GroupBy(key).OrderBy(g=>g.Key).Select(g=>row(g.Key,label(g.First()),g)).ToList();
             var total=row("totale","Totale periodo",filters);
             // Gross of the previous period, net of its returns; the change is left null when it is

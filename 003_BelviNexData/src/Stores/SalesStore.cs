@@ -21,7 +21,7 @@ public sealed class SalesStore
     public SaleDto DeliverRepair(long repairId, RepairDeliveryRequest request, Principal principal, Actor actor)
     {
         principal.Require(Permission.SalesCreate);
-        principal.Require(Permission.RepairDelivery);
+        principal.Require(Permission.RepairsEdit);
         new Validator().NonNegative(request.ExpectedBalanceCents, "Saldo atteso").Must(request.ExpectedVersion > 0, "Versione scheda richiesta.").ThrowIfInvalid();
         // One payment per method is required. The per-method sums feed the POS match and the
         // change calculation.
@@ -50,7 +50,7 @@ public sealed class SalesStore
         // Any discount, whether on the whole sale or on a line, requires the discount permission
         // before anything is written.
         if (request.DiscountCents > 0 || request.Lines.Any(l => l.DiscountCents > 0)) principal.Require(Permission.SalesDiscount);
-        if (request.DocumentType == "registrazione_interna") principal.Require(Permission.Sca);
+        if (request.DocumentType == "registrazione_interna") principal.Require(Permission.SalesInternalSca);
         // A sale containing an SCA line must be an internal registration made only of SCA lines.
         if (request.Lines.Any(x => x.Kind == "sca"))
         {
@@ -95,7 +95,7 @@ public sealed class SalesStore
                 // or service are treated as "prodotto", and a free-text line without a product is
                 // a service.
                 var kind = line.Kind ?? (product is null ? "servizio" : product.Kind switch { "ricarica" => "ricarica", "ricambio" => "ricambio", "servizio" => "servizio", _ => "prodotto" });
-                if (kind == "sca") principal.Require(Permission.Sca);
+                if (kind == "sca") principal.Require(Permission.SalesInternalSca);
                 var unit = line.UnitPriceCents ?? product?.PriceCents ?? throw new ValidationException($"Prezzo mancante per «{description}».");
                 // Overriding a catalogue price counts as a discount, even when the new price is
                 // higher.
@@ -121,7 +121,7 @@ public sealed class SalesStore
             if (expectedRepairVersion is { } expVersion)
             {
                 principal.Require(Permission.SalesCreate);
-                principal.Require(Permission.RepairDelivery);
+                principal.Require(Permission.RepairsEdit);
                 var rp = c.QuerySingleOrDefault<Repair>("SELECT * FROM repairs WHERE id=@id", new { id = request.RepairId }, t) ?? throw new NotFoundException("Riparazione non trovata.");
                 principal.RequireSite(rp.CustodySite);
                 // The version check sits inside the same transaction as the insert, so a repair
@@ -540,7 +540,7 @@ public sealed class SalesStore
 
     public CashClosureDto Close(CashClosureRequest request, Principal principal, Actor actor)
     {
-        principal.Require(Permission.CashRegister);
+        principal.Require(Permission.CashClosure);
         principal.RequireSite(request.SiteCode);
         if (!Iso.IsBusinessDate(request.BusinessDate)) throw new ValidationException("Data non valida.");
         if (request.CashCountedCents < 0) throw new ValidationException("Contanti contati non validi.");
@@ -560,7 +560,7 @@ public sealed class SalesStore
             if (existing is not null && existing.Status == "chiusa" && !principal.IsAdmin)
                 throw new ValidationException("Chiusura già registrata per questa giornata.");
             // SCA amounts are included in the summary only for operators allowed to see them.
-            var summary = CashSummary(c, t, request.SiteCode, request.BusinessDate, request.OperatorId, principal.Has(Permission.Sca));
+            var summary = CashSummary(c, t, request.SiteCode, request.BusinessDate, request.OperatorId, principal.Has(Permission.SalesInternalSca));
             // Each expected figure is optional. Any one that no longer matches means new activity
             // since the screen was loaded.
             if ((request.ExpectedCashCents is { } expectedCash && expectedCash != summary.CashCents) ||

@@ -23,7 +23,7 @@ public sealed class SiteSyncOutboxStore(SqliteDatabase db, IClock clock)
     private const string ActiveStates = "('pending','dispatching','uncertain')";
     private static void Admin(Principal p)
     {
-        p.Require(Permission.Sales);
+        p.Require(Permission.SalesCreate);
         // The caller needs Sales permission and must also be an administrator.
         if (!p.IsAdmin) throw new ForbiddenException("Coda sito riservata all'amministratore.");
     }

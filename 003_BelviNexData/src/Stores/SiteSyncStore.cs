@@ -98,7 +98,7 @@ public sealed class SiteSyncStore
 
     public void SaveSettings(SiteSyncSettingsRequest request, Principal principal)
     {
-        principal.Require(Permission.SettingsManage);
+        principal.Require(Permission.SettingsEdit);
         // Only absolute https addresses are accepted, with no user info, query or fragment.
         // Trimming happens first, so surrounding spaces are tolerated.
         if (!Uri.TryCreate(request.SiteUrl?.Trim(), UriKind.Absolute, out var parsed)
@@ -130,7 +130,7 @@ public sealed class SiteSyncStore
     /// <see cref="PairingRequested"/>.</summary>
     public (string Token, string Hash, string Device, long Version, string SiteUrl) BeginPairing(string? deviceName, Principal principal)
     {
-        principal.Require(Permission.SettingsManage);
+        principal.Require(Permission.SettingsEdit);
         // When no name is given, a default is used. Names are cut to 100 characters.
         var name = StoreHelpers.Clean(deviceName) ?? "Server BELVINEX";
         if (name.Length > 100) name = name[..100];
@@ -196,7 +196,7 @@ public sealed class SiteSyncStore
 
     public void Unlink(Principal principal)
     {
-        principal.Require(Permission.SettingsManage);
+        principal.Require(Permission.SettingsEdit);
         var now = Iso.Now(clock);
         db.InTransaction((c, t) =>
         {

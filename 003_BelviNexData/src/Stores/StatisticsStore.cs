@@ -29,7 +29,7 @@ public sealed class StatisticsStore
     {
         // The base permission is checked before any input is parsed, so an unauthorised caller
         // learns nothing about validation.
-        principal.Require(Permission.StatisticsView);
+        principal.Require(Permission.ReportsView);
         var site = string.IsNullOrWhiteSpace(siteCode) ? null : siteCode.Trim();
         if (site is not null && !SiteCodes.IsValid(site)) throw new ValidationException("Sede non valida.");
         if (site is null)
@@ -37,7 +37,7 @@ public sealed class StatisticsStore
             // With no site given, anyone without the all-sites permission and not an admin is
             // silently narrowed to their own site. The others get a null site, which the queries
             // read as "every site".
-            if (!principal.IsAdmin && !principal.Has(Permission.StatisticsViewAllSites)) site = principal.SiteCode;
+            if (!principal.IsAdmin && !principal.Has(Permission.SalesViewAllSites)) site = principal.SiteCode;
         }
         else principal.RequireSite(site);
         var today = Iso.Today(clock);
@@ -64,12 +64,12 @@ public sealed class StatisticsStore
         // than ignored.
         var group = grouping == "month" ? "month" : grouping is null or "" or "day" ? (days > 92 ? "month" : "day") : throw new ValidationException("Raggruppamento non valido (day | month).");
         // Il segnale C:EP (costi d'acquisto) è riservato ai profili che lo hanno.
-        var costs = principal.Has(Permission.CostsViewEp);
+        var costs = principal.Has(Permission.CostsView);
         // Le commissioni altrui le vede solo il profilo C:T; gli altri vedono soltanto le proprie.
-        var allCommissions = principal.Has(Permission.TelecomCommissions);
+        var allCommissions = principal.Has(Permission.TelecomCommissionsAll);
         // The operator id and the cost, commission and internal flags are frozen into the scope
         // here. Every later query trusts the scope and does not re-check the principal.
-        return new Scope(site, start, end, group, costs, allCommissions, principal.OperatorId, principal.Has(Permission.SalesInternal));
+        return new Scope(site, start, end, group, costs, allCommissions, principal.OperatorId, principal.Has(Permission.SalesInternalSca));
     }
 
     public StatisticsDto Summary(Scope s) => db.Read(c =>

@@ -25,7 +25,7 @@ public sealed class SupplierCatalogStore
     /// <summary>
     /// Both permissions are required for every import, review and publish operation.
     /// </summary>
-    public static void Manage(Principal p) { p.Require(Permission.ImportSuppliers); p.Require(Permission.ManageCatalog); }
+    public static void Manage(Principal p) { p.Require(Permission.SupplierPriceListsManage); p.Require(Permission.ProductsEdit); }
 
     public IReadOnlyList<SupplierImportInfo> Imports(Principal p)
     {
@@ -168,7 +168,7 @@ public sealed class SupplierCatalogStore
     public IReadOnlyList<SupplierSellingOffer> Catalog(Principal p)
     {
         // Quote managers can read the catalogue without the import permissions.
-        if (!p.Has(Permission.ManageQuotes)) Manage(p);
+        if (!p.Has(Permission.SiteQuotesEdit)) Manage(p);
         // The cutoff is three days before the business date; offers whose list date is earlier, or
         // missing, are flagged as outdated.
         DateOnly today = DateOnly.Parse(Iso.BusinessDate(_clock.UtcNow), CultureInfo.InvariantCulture).AddDays(-3);

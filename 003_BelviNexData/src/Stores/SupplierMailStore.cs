@@ -9,7 +9,7 @@ namespace BelviNex.Data.Stores;
 
 public sealed class SupplierMailStore(SqliteDatabase db, IClock clock, SecretBox secrets)
 {
-    public static void Admin(Principal p) { if (!p.IsAdmin) throw new ForbiddenException("Collegamento email riservato all’amministratore."); p.Require(Permission.ManageUsers); }
+    public static void Admin(Principal p) { if (!p.IsAdmin) throw new ForbiddenException("Collegamento email riservato all’amministratore."); p.Require(Permission.OperatorsManage); }
     public SupplierMailSettings Get(Principal p) { Admin(p); return Public(Read()); }
     public SupplierMailSettings Save(SupplierMailSettingsRequest request, Principal p, Actor actor)
     {

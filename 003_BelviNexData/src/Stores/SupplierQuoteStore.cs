@@ -12,7 +12,7 @@ namespace BelviNex.Data.Stores;
 public sealed class SupplierQuoteStore(SqliteDatabase db, IClock clock)
 {
     public const int StaleMinutes = 5;
-    public SupplierQuoteJobDto Request(SupplierQuoteRequest r, Principal principal, Actor actor) { principal.Require(Permission.ManageSpareOrders); var now = Iso.Now(clock); return db.InTransaction((c, t) =>
+    public SupplierQuoteJobDto Request(SupplierQuoteRequest r, Principal principal, Actor actor) { principal.Require(Permission.SiteQuotesEdit); var now = Iso.Now(clock); return db.InTransaction((c, t) =>
     {
         var part = c.QuerySingleOrDefault<PartRow>("SELECT rp.id, rp.description, r.site_code, r.brand, r.model FROM repair_parts rp JOIN repairs r ON r.id = rp.repair_id WHERE rp.id = @id", new { id = r.RepairPartId }, t) ?? throw new NotFoundException("Ricambio non trovato.");
         // Site access is checked only after the part is found. Because of this, a missing part and

@@ -80,7 +80,7 @@ WITH basis AS (
 
     public Page<TelecomReminderDto> List(Principal p, string? siteCode = null, string? through = null, string? query = null, int page = 1, int pageSize = 50)
     {
-        p.Require(Permission.TelecomRead);
+        p.Require(Permission.TelecomEdit);
         if (siteCode is not null) p.RequireSite(siteCode);
         var scope = p.IsAdmin ? siteCode : p.SiteCode;
         Date(through, "Limite scadenze");
@@ -173,7 +173,7 @@ VALUES(@id,@key,@kind,@target,@due,@outcome,@note,@next,@op,@now,@request,@hash)
     private static void Date(string? date, string name) { if (date is not null && !Iso.IsBusinessDate(date)) throw new ValidationException(name + ": usare una data valida AAAA-MM-GG."); }
     private static SettingsRow Load(IDbConnection c, IDbTransaction? t, long id, Principal p)
     {
-        p.Require(Permission.TelecomRead);
+        p.Require(Permission.TelecomEdit);
         var s = c.QuerySingleOrDefault<SettingsRow>("""
 SELECT tc.id case_id,tc.site_code,cu.name customer_name,tc.carrier,tc.phone_number line_number,
 COALESCE(NULLIF(cu.phone,''),NULLIF(cu.phone2,'')) contact_phone,tc.contract_end,tc.callback_at,tc.version,tc.status,

@@ -98,7 +98,7 @@ public sealed class TelecomStore
     {
         // Users with TelecomManage see every figure. Everyone else loses the base and the total,
         // and sees the operator share only on their own cases.
-        if (principal.Has(Permission.TelecomManage)) return dto;
+        if (principal.Has(Permission.TelecomEdit)) return dto;
         return dto with
         {
             CommissionBaseCents = null,
@@ -189,10 +189,10 @@ public sealed class TelecomStore
         }
         // Only TelecomManage may send commission figures. Other roles must leave both fields null,
         // or the whole save is refused.
-        if (!principal.Has(Permission.TelecomManage) && (r.CommissionCents is not null || r.CommissionBaseCents is not null))
+        if (!principal.Has(Permission.TelecomEdit) && (r.CommissionCents is not null || r.CommissionBaseCents is not null))
             throw new ForbiddenException("Le provvigioni sono riservate all'amministrazione.");
         var offer = r.OfferId is null ? null : c.QuerySingleOrDefault<TelecomOffer>("SELECT * FROM telecom_offers WHERE id = @id", new { id = r.OfferId }, t);
-        var editing = principal.Has(Permission.TelecomManage);
+        var editing = principal.Has(Permission.TelecomEdit);
         // Read as separate scalars because `existing` is null when inserting. Both values are null
         // for a new case.
         var existingBase = id is null ? (long?)null : c.ExecuteScalar<long?>("SELECT commission_base_cents FROM telecom_cases WHERE id = @id", new { id }, t);
@@ -308,7 +308,7 @@ public sealed class TelecomStore
 
             // Without TelecomManage, the filters from the caller are replaced, so an operator sees
             // only their own cases at their own site.
-            if (!principal.Has(Permission.TelecomManage))
+            if (!principal.Has(Permission.TelecomEdit))
             {
                 operatorId = principal.OperatorId;
                 siteCode = principal.SiteCode;
@@ -338,7 +338,7 @@ public sealed class TelecomStore
                   static long share(Func<CommissionRollup, long> value, IGrouping<object, CommissionRollup> all) => (long)decimal.Round(all.Sum(x => value(x) * x.SharePercent / 100m), 0, MidpointRounding.AwayFromZero);
                   var confirmed = share(x => x.ConfirmedCents, g);
                   return new CommissionSummaryDto(g.Key.Period, g.Key.SiteCode, g.Key.OperatorId, g.Key.OperatorName, g.Count(),
-                      principal.Has(Permission.TelecomManage) ? g.Sum(x => x.ConfirmedCents) : null,
+                      principal.Has(Permission.TelecomEdit) ? g.Sum(x => x.ConfirmedCents) : null,
                       confirmed,
                       g.Select(x => x.SharePercent).Distinct().Count() == 1 ? (double)g.First().SharePercent : null,
                       "Regola aggregate-month-site-operator-v1: percentuale congelata per pratica, arrotondamento commerciale sulla somma mensile per sede e operatore, calendario Europe/Rome. Quote per pratica indicative; liquidazione dal riepilogo.",

@@ -7,16 +7,16 @@ public sealed class TreasuryStore
   /// Throws the not-found error both for a missing account and for another operator's personal
   /// account, so the two cases look the same to the caller.
   /// </summary>
-  internal static void RequireAccount(IDbConnection c,IDbTransaction? t,long id,Principal p) { p.Require(Permission.FinanceRead); if(c.ExecuteScalar<long>("SELECT COUNT(*) FROM treasury_accounts WHERE id=@id AND (owner_id IS NULL OR owner_id=@op)",new{id,op=p.OperatorId},t)==0) throw new NotFoundException("Conto non trovato."); }
+  internal static void RequireAccount(IDbConnection c,IDbTransaction? t,long id,Principal p) { p.Require(Permission.AdminArea); if(c.ExecuteScalar<long>("SELECT COUNT(*) FROM treasury_accounts WHERE id=@id AND (owner_id IS NULL OR owner_id=@op)",new{id,op=p.OperatorId},t)==0) throw new NotFoundException("Conto non trovato."); }
   /// <summary>
   /// The balance adds only movements booked on or after the opening date, since earlier ones are
   /// assumed to be inside the opening figure. Unallocated outflow sums, over outgoing movements
   /// only, the absolute amount minus allocations that have not been voided. For example, a -10000
   /// movement with 4000 allocated contributes 6000.
   /// </summary>
-  public IReadOnlyList<TreasuryAccountDto> Accounts(Principal p) { p.Require(Permission.FinanceRead); return _db.Read(c=>c.Query<Account>("SELECT a.*,a.opening_cents+COALESCE((SELECT SUM(amount_cents) FROM treasury_transactions t WHERE t.account_id=a.id AND t.booking_date>=a.opening_date),0) balance_cents,COALESCE((SELECT SUM(-amount_cents-(SELECT COALESCE(SUM(e.amount_cents),0) FROM admin_payment_events e WHERE e.bank_transaction_id=t.id AND NOT EXISTS(SELECT 1 FROM admin_payment_voids v WHERE v.event_id=e.id))) FROM treasury_transactions t WHERE t.account_id=a.id AND t.amount_cents<0),0) unallocated_out_cents FROM treasury_accounts a WHERE owner_id IS NULL OR owner_id=@op ORDER BY a.id",new{op=p.OperatorId}).Select(x=>new TreasuryAccountDto(x.Id,x.Name,x.Purpose,x.OwnerId,x.OpeningCents,x.OpeningDate,x.BalanceCents,x.UnallocatedOutCents)).ToList()); }
+  public IReadOnlyList<TreasuryAccountDto> Accounts(Principal p) { p.Require(Permission.AdminArea); return _db.Read(c=>c.Query<Account>("SELECT a.*,a.opening_cents+COALESCE((SELECT SUM(amount_cents) FROM treasury_transactions t WHERE t.account_id=a.id AND t.booking_date>=a.opening_date),0) balance_cents,COALESCE((SELECT SUM(-amount_cents-(SELECT COALESCE(SUM(e.amount_cents),0) FROM admin_payment_events e WHERE e.bank_transaction_id=t.id AND NOT EXISTS(SELECT 1 FROM admin_payment_voids v WHERE v.event_id=e.id))) FROM treasury_transactions t WHERE t.account_id=a.id AND t.amount_cents<0),0) unallocated_out_cents FROM treasury_accounts a WHERE owner_id IS NULL OR owner_id=@op ORDER BY a.id",new{op=p.OperatorId}).Select(x=>new TreasuryAccountDto(x.Id,x.Name,x.Purpose,x.OwnerId,x.OpeningCents,x.OpeningDate,x.BalanceCents,x.UnallocatedOutCents)).ToList()); }
   public TreasuryAccountDto CreateAccount(TreasuryAccountRequest r,Principal p,Actor actor)
-  { p.Require(Permission.FinanceRead); var name=StoreHelpers.Clean(r.Name)??""; var requestId=StoreHelpers.Clean(r.RequestId);
+  { p.Require(Permission.AdminArea); var name=StoreHelpers.Clean(r.Name)??""; var requestId=StoreHelpers.Clean(r.RequestId);
     new Validator().Require(name,"Nome conto",160).OneOf(r.Purpose,new[]{"operativo","imposte","riserva","personale","altro"},"Destinazione").Must(Iso.IsBusinessDate(r.OpeningDate),"Data saldo iniziale non valida.").ThrowIfInvalid();
     if(requestId!=null&&requestId.Length>120) throw new ValidationException("Identificativo richiesta troppo lungo.");
     // Only personal accounts get an owner. Accounts with a null owner are visible to every

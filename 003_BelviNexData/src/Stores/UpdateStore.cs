@@ -158,7 +158,7 @@ public sealed class UpdateStore
 
     public void WithdrawRelease(string version, Principal principal)
     {
-        principal.Require(Permission.AggiornamentiGestione);
+        principal.Require(Permission.ServerControl);
         var now = Iso.Now(clock);
         db.InTransaction((c, t) =>
         {
@@ -225,7 +225,7 @@ public sealed class UpdateStore
 
     public UpdateRolloutDto Assign(UpdateAssignRequest request, Principal principal)
     {
-        principal.Require(Permission.AggiornamentiGestione);
+        principal.Require(Permission.ServerControl);
         // Require checks the permission, and the distribution itself is additionally restricted to
         // administrators.
         if (!principal.IsAdmin) throw new ForbiddenException("Solo l'amministratore può distribuire aggiornamenti.");
@@ -294,7 +294,7 @@ public sealed class UpdateStore
     /// <summary>Estende la distribuzione graduale alle postazioni rimaste, se la pilota è già stata aggiornata.</summary>
     public UpdateRolloutDto AdvanceRollout(long rolloutId, bool includeServer, Principal principal)
     {
-        principal.Require(Permission.AggiornamentiGestione);
+        principal.Require(Permission.ServerControl);
         var now = Iso.Now(clock);
         return db.InTransaction((c, t) =>
         {
@@ -336,7 +336,7 @@ public sealed class UpdateStore
 
     public void StopRollout(long rolloutId, Principal principal)
     {
-        principal.Require(Permission.AggiornamentiGestione);
+        principal.Require(Permission.ServerControl);
         var now = Iso.Now(clock);
         db.InTransaction((c, t) =>
         {
@@ -353,7 +353,7 @@ public sealed class UpdateStore
 
     public void CancelTarget(long targetId, Principal principal)
     {
-        principal.Require(Permission.AggiornamentiGestione);
+        principal.Require(Permission.ServerControl);
         var now = Iso.Now(clock);
         db.InTransaction((c, t) =>
         {
@@ -373,7 +373,7 @@ public sealed class UpdateStore
 
     public void DeferTarget(long targetId, int minutes, Principal principal)
     {
-        principal.Require(Permission.AggiornamentiGestione);
+        principal.Require(Permission.ServerControl);
         // Raw UTC is taken here, rather than Iso.Now, because the deferral deadline is computed by
         // adding minutes to it.
         var now = clock.UtcNow;

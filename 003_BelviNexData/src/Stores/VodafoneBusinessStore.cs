@@ -20,7 +20,7 @@ public sealed class VodafoneBusinessStore(SqliteDatabase db, IClock clock)
     /// <summary>Verifica permessi e autorizzazioni amministrative.</summary>
     private static void Admin(Principal p)
     {
-        p.Require(Permission.TelecomManage);
+        p.Require(Permission.TelecomEdit);
         // The permission alone is not enough: review also requires the admin flag.
         if (!p.IsAdmin)
             throw new ForbiddenException("Revisione dei listini riservata all'amministratore.");
@@ -38,7 +38,7 @@ public sealed class VodafoneBusinessStore(SqliteDatabase db, IClock clock)
     /// <summary>Recupera dati strutturati catalogo attivo.</summary>
     public BusinessCatalog Catalog(Principal p)
     {
-        p.Require(Permission.TelecomManage);
+        p.Require(Permission.TelecomEdit);
         return this._db.Read(c =>
         {
             // At most one row is expected to be active; with none, the catalog is returned with no
@@ -51,7 +51,7 @@ public sealed class VodafoneBusinessStore(SqliteDatabase db, IClock clock)
     /// <summary>Recupera dati particolareggiati informazioni documento.</summary>
     public BusinessCatalog Detail(long id, Principal p)
     {
-        p.Require(Permission.TelecomManage);
+        p.Require(Permission.TelecomEdit);
         return this._db.Read(c =>
         {
             Row row = c.QuerySingleOrDefault<Row>("SELECT * FROM business_documents WHERE id=@id", new { id }) ?? throw new NotFoundException("Documento non trovato.");
@@ -62,7 +62,7 @@ public sealed class VodafoneBusinessStore(SqliteDatabase db, IClock clock)
     /// <summary>Recupera dati documento principale PDF binario.</summary>
     public byte[] Document(long id, Principal p)
     {
-        p.Require(Permission.TelecomManage);
+        p.Require(Permission.TelecomEdit);
         return this._db.Read(c =>
         {
             Row row = c.QuerySingleOrDefault<Row>("SELECT * FROM business_documents WHERE id=@id", new { id }) ?? throw new NotFoundException("Documento non trovato.");

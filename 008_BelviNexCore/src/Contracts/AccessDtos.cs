@@ -1,4 +1,3 @@
-using BelviNex.Core.Entities;
 
 namespace BelviNex.Core.Contracts;
 

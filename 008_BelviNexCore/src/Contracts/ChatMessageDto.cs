@@ -13,3 +13,5 @@ public sealed record ChatMessageDto(
     long? AttachmentId,
     string? AttachmentName,
     string CreatedAt);
+
+public sealed record ChatChannelDto(long Id, string Kind, string Name, string? SiteCode, int UnreadCount, string? LastMessageAt);

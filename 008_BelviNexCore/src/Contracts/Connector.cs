@@ -105,3 +105,10 @@ public sealed record ConnectorSnapshotDto(
     IReadOnlyList<CarrierPortalDefinition> Definitions,
     IReadOnlyList<ConnectorPortalConnectionDto> Connections,
     IReadOnlyList<LegacyConnectorAgentDto> Agents);
+
+public sealed record ConnectorKeyDto(
+    string Key,
+    IReadOnlyList<string> ServerUrls,
+    string Protocol,
+    string ExtensionMinVersion,
+    string GatewayMinVersion);

@@ -34,3 +34,34 @@ public sealed record EnergyCaseDto(
     string CreatedAt,
     string UpdatedAt,
     long Version);
+
+public sealed record AttachmentDto(
+    long Id,
+    string RefType,
+    long RefId,
+    string FileName,
+    string? ContentType,
+    long SizeBytes,
+    string Sha256,
+    string CreatedAt);
+
+public sealed record EnergyCaseUpsertRequest(
+    string SiteCode,
+    long? CustomerId,
+    string Kind,
+    string? Pod,
+    string? Pdr,
+    string? CurrentProvider,
+    double? AnnualKwh,
+    double? AnnualSmc,
+    long? BillAmountCents,
+    string? OfferProvider,
+    string? OfferName,
+    string? OfferTermsJson,
+    string? ComparisonJson,
+    long? EstimatedSavingCents,
+    long? CommissionCents,
+    string Status,
+    string? Deadline,
+    string? Notes,
+    long? ExpectedVersion);

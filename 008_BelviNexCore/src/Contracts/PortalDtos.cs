@@ -31,3 +31,23 @@ public sealed record PortalLookupDto(
     string? OtpExpiresAt,
     PortalLookupProgressDto? Progress,
     string? ClaimedByAgent);
+
+public sealed record PortalCounterDto(string Label, string Value);
+
+public sealed record PortalServiceDto(
+    string Type,
+    string Number,
+    string? Label,
+    string? CurrentOffer,
+    string? Status,
+    string? PaymentType,
+    string? Technology,
+    string? SimSerial,
+    string? Imei,
+    string? Credit,
+    string? SubscriptionRef,
+    IReadOnlyList<PortalCounterDto> Counters);
+
+public sealed record PortalLookupProgressDto(int Percent, string Stage, string Message, int? EtaSeconds, string UpdatedAt);
+
+public sealed record PortalLookupRequest(string? SiteCode, string Portal, string Query, string ScanMode);

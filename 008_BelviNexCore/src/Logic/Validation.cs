@@ -103,3 +103,8 @@ public sealed class Validator
         if (_errors.Count > 0) throw new ValidationException(_errors);
     }
 }
+
+public sealed class ConflictException : Exception
+{
+    public ConflictException(string message) : base(message) { }
+}
