@@ -200,6 +200,16 @@ public class Program
             throw;
         }
 
+        // Domain exceptions become the API's error answers (400/401/403/404/409); anything else is a
+        // 500 recorded in the diagnostics.
+        app.UseExceptionHandler(errors => errors.Run(async context =>
+        {
+            var error = context.Features.Get<Microsoft.AspNetCore.Diagnostics.IExceptionHandlerFeature>()?.Error;
+            var result = ApiErrors.ToResult(error!);
+            if (result is IStatusCodeHttpResult { StatusCode: 500 })
+                systemStore.Log("error", "server", "exception", $"{context.Request.Method} {context.Request.Path}: {error?.Message}");
+            await result.ExecuteAsync(context);
+        }));
         app.Use(async (context, next) =>
         {
             var path = context.Request.Path.Value ?? "";

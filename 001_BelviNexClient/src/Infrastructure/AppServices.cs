@@ -2,12 +2,9 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using System.Text.Json;
-using BelviNex.Client.Properties;
-using BelviNex.Core.Abstractions;
 using BelviNex.Core.Contracts;
-using BelviNex.Client.Printing;
 using BelviNex.Printing;
-using BelviNex.Printing.PrintDocuments;
+using static BelviNex.Printing.PrintDocuments;
 
 namespace BelviNex.Client.Infrastructure;
 

@@ -20,7 +20,7 @@ public sealed partial class NavigationService : ObservableObject
 	public event EventHandler<ObservableObject>? Navigated;
 
 	[ObservableProperty]
-	private partial ObservableObject? Current { get; set; }
+	public partial ObservableObject? Current { get; set; }
 
 	public List<string> History { get; } = [];
 

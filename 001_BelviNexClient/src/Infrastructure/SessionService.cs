@@ -7,17 +7,6 @@ using BelviNex.Core.Security;
 
 namespace BelviNex.Client.Infrastructure;
 
-/// <summary>Connection state of the terminal and its session.</summary>
-public enum ConnectionState
-{
-    Unpaired,
-    Reconnecting,
-    Pending,
-    Online,
-    Offline,
-    Revoked
-}
-
 public sealed partial class SessionService : ObservableObject
 {
     private readonly ApiClient _api;

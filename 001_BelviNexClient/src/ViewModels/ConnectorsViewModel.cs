@@ -328,8 +328,8 @@ public sealed partial class ConnectorsViewModel(AppServices app) : ViewModelBase
                     Read(service, "number") + " · " + Read(service, "currentOffer")));
                 foreach (var name in (string[])["credit", "simSerial", "imei", "status", "paymentType"])
                 {
-                    var value = Read(service, name);
-                    if (value.Length > 0) Details.Add(new Detail(FieldLabel(name), value));
+                    var text = Read(service, name);
+                    if (text.Length > 0) Details.Add(new Detail(FieldLabel(name), text));
                 }
                 if (service.TryGetProperty("counters", out var counters))
                     foreach (var counter in counters.EnumerateArray())

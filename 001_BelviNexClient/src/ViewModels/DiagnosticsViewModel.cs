@@ -118,7 +118,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, INavigationAwa
     {
         await RunAsync(async () =>
         {
-            var result = await App.Updates.CheckAsync(all: false);
+            var result = await App.Updates.CheckAsync(interactive: false);
             var target = App.Updates.Assignment?.Target;
             UpdateText = target is null
                 ? $"Nessun aggiornamento assegnato a questa postazione: versione installata {AppInfo.Version}."

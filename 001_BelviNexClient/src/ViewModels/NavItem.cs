@@ -1,11 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using BelviNex.Client.Services;
-using BelviNex.Client.Services.Appearance;
-using BelviNex.Client.Services.Messaging;
-using BelviNex.Client.Services.Navigation;
-using BelviNex.Client.Services.Repositories;
 using BelviNex.Core.Security;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,5 +16,5 @@ public sealed record NavItem(
     string Title,
     string Glyph,
     System.Type? ViewModelType,
-    Permission? Required,
-    bool InSimplified);
+    Permission? Required = null,
+    bool InSimplified = false);

@@ -544,3 +544,17 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigationAware,
 
     partial void OnDraftChanged(ProductDraft? value) => OnPropertyChanged(nameof(IsEditing));
 }
+
+/// <summary>
+/// Riga dell'inventario: quantità attesa alla sede e quantità contata. A row counts only once a
+/// quantity has been entered (HasCount), so untouched rows are left out of the adjustment.
+/// </summary>
+public sealed partial class InventoryRow : ObservableObject
+{
+    public required ProductDto Product { get; init; }
+    public double Expected { get; init; }
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Difference))] private double _counted;
+    [ObservableProperty] private bool _hasCount;
+    public double Difference => Counted - Expected;
+    partial void OnCountedChanged(double value) => HasCount = true;
+}

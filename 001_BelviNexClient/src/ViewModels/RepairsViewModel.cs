@@ -4,7 +4,7 @@ using BelviNex.Core.Contracts;
 using BelviNex.Core.Domain;
 using BelviNex.Core.Logic;
 using BelviNex.Core.Security;
-using BelviNex.Printing.PrintDocuments;
+using static BelviNex.Printing.PrintDocuments;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -10,7 +10,7 @@ using Permission = BelviNex.Core.Security.Permission;
 /// Base di ogni view-model: stato occupato/errore, helper per le operazioni asincrone verso il
 /// server con notifiche e gestione offline uniformi.
 /// </summary>
-public abstract class ViewModelBase : ObservableObject
+public abstract partial class ViewModelBase : ObservableObject
 {
     protected ViewModelBase(AppServices app) => App = app;
 
@@ -28,10 +28,26 @@ public abstract class ViewModelBase : ObservableObject
     [ObservableProperty] private bool _isBusy;
     [ObservableProperty] private string? _error;
 
+    /// <summary>Runs tracked with <c>track</c> still pending; IsBusy is cleared only when the last one ends.</summary>
+    private int _tracked;
+
     /// <summary>Esegue un'operazione verso il server gestendo busy/errore/notifica/offline in modo uniforme.</summary>
-    protected async Task<bool> RunAsync(Func<Task> action, string? successMessage = null, bool silent = false)
+    /// <param name="success">Same as <paramref name="successMessage"/>.</param>
+    /// <param name="quiet">Same as <paramref name="silent"/>: no error notice.</param>
+    /// <param name="notify">False: no error notice, the error stays in <see cref="Error"/>.</param>
+    /// <param name="showError">False: no error notice.</param>
+    /// <param name="blocking">False: IsBusy is not set, the page stays usable.</param>
+    /// <param name="showBusy">False: IsBusy is not set.</param>
+    /// <param name="track">Overlapping tracked runs keep IsBusy set until the last one ends.</param>
+    protected async Task<bool> RunAsync(Func<Task> action, string? successMessage = null, bool silent = false,
+        string? success = null, bool quiet = false, bool notify = true, bool showError = true,
+        bool blocking = true, bool showBusy = true, bool track = false)
     {
-        IsBusy = true;
+        successMessage ??= success;
+        silent |= quiet || !notify || !showError;
+        var busy = blocking && showBusy;
+        if (track) Interlocked.Increment(ref _tracked);
+        if (busy) IsBusy = true;
         Error = null;
         try
         {
@@ -67,8 +83,10 @@ public abstract class ViewModelBase : ObservableObject
         }
         finally
         {
-            // This runs on every path, including cancellation, so IsBusy is always cleared.
-            IsBusy = false;
+            // This runs on every path, including cancellation, so IsBusy is always cleared (for
+            // tracked runs, by the last one still pending).
+            var last = !track || Interlocked.Decrement(ref _tracked) == 0;
+            if (busy && last) IsBusy = false;
         }
     }
 

@@ -159,3 +159,6 @@ public sealed partial class VodafoneBusinessViewModel(AppServices app) : ViewMod
         await RunAsync(async () => await File.WriteAllBytesAsync(path, await Api.DownloadAsync($"api/v1/vodafone-business/imports/{id}/document")), success: "Originale PDF salvato.");
     }
 }
+
+/// <summary>Riga della tabella piani: il piano del dispositivo scelto (importi in centesimi).</summary>
+public sealed record BusinessPlanRow(BusinessPlan Plan);

@@ -15,6 +15,7 @@ public static class ApiErrors
             statusCode: forbidden.Message.Contains("Accesso richiesto", StringComparison.Ordinal)
                         || forbidden.Message.Contains("non corretti", StringComparison.Ordinal) ? 401 : 403),
         NotFoundException notFound => Results.Json(new ApiError(notFound.Message, Kind: "not_found"), statusCode: 404),
+        ConflictException conflict => Results.Json(new ApiError(conflict.Message, Kind: "conflict"), statusCode: 409),
         ConcurrencyException concurrency => Results.Json(new ApiError(concurrency.Message, Kind: "conflict", Current: concurrency.Current), statusCode: 409),
         Microsoft.AspNetCore.Http.BadHttpRequestException http => Results.Json(new ApiError("Richiesta non valida: " + http.Message, Kind: "bad_request"), statusCode: 400),
         _ => Results.Json(new ApiError("Errore interno del server. L'evento è stato registrato nella diagnostica.", Kind: "internal"), statusCode: 500)

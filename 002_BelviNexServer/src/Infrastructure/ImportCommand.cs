@@ -85,7 +85,7 @@ public static class ImportCommand
         var baseline = seeder.EnsureBaseline("mario", "Mario Rossi");
         // The secrets key file is only created when preparing a handover; otherwise it is loaded
         // as it stands.
-        var secretBox = SecretsKey.Load(secretsPath, createIfMissing: handover);
+        var secretBox = SecretsKey.Load(secretsPath, portable: handover);
 
         var watch = System.Diagnostics.Stopwatch.StartNew();
         var dataset = DumpReader.Read(dump);

@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using BelviNex.Core.Contracts;
 using BelviNex.Devices.Fiscal;
-using BelviNex.Devices.Fiscal.Form200Procedures;
+using static BelviNex.Devices.Fiscal.Form200Procedures;
 
 namespace BelviNex.Server.Services;
 

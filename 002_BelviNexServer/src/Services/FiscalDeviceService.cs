@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using BelviNex.Core.Contracts;
+using BelviNex.Core.Domain;
 using BelviNex.Core.Logic;
 using BelviNex.Core.Security;
 using BelviNex.Data.Infrastructure;
@@ -146,6 +147,36 @@ public sealed class FiscalDeviceService
         }
         // The receipt is read again so the reply carries the print outcome just stored.
         return _recharges.Receipt(receiptId, principal)!;
+    }
+
+    /// <summary>Emette lo scontrino di una vendita sulla cassa della sede: Form 200 via TCP oppure bridge ELA a file,
+    /// secondo la modalità configurata; ogni tentativo resta registrato come lavoro fiscale.</summary>
+    public async Task<FiscalJobDto> EmitSaleAsync(long saleId, string? paymentMethod, Principal principal, Actor actor, CancellationToken ct) {
+        principal.Require(Permission.SalesCreate);
+        var sale = _store.SaleForEmission(saleId, principal);
+        var cfg = _store.Settings(sale.SiteCode);
+        if (!cfg.Enabled) throw new ConcurrencyException("Stampa fiscale diretta disabilitata per questa sede.");
+        var paymentCode = (paymentMethod ?? sale.PaymentMethod) == PaymentMethods.Contanti ? cfg.CashPaymentCode : cfg.CardPaymentCode;
+        var lines = sale.Lines.Select(l => new Form200Procedures.SaleLine(l.Description, l.UnitPriceCents, l.Quantity,
+            l.EcrDepartment ?? (l.VatRate > 0 ? cfg.Iva22Department : cfg.IvaNsDepartment))).ToList();
+        var job = _store.Begin(sale.Id, sale.SiteCode, cfg.Mode, actor.OperatorId);
+        if (cfg.Mode == "ela_file") {
+            var ela = await ElaFile.SendAsync(cfg, sale.Id, lines, paymentCode, ct);
+            var sent = ela.Status != "error";
+            return _store.Finish(job.Id, ela.Status, ela.Message, ela.ReceiptNumber, null, ela.FileName, sent, sent, ela.Status == "printed", actor);
+        }
+        Form200Procedures.SaleOutcome outcome;
+        try {
+            outcome = await WithPrinter(sale.SiteCode, cfg, Math.Clamp(cfg.TimeoutMs, 3000, 15000), session =>
+                Form200Procedures.EmitSaleAsync(session, lines, paymentCode,
+                    o => _store.Progress(job.Id, o.DocumentOpened, o.CloseSent, o.CloseConfirmed), ct: ct), ct);
+        } catch (Exception ex) when (ex is FiscalProtocolException or ConcurrencyException or ValidationException) {
+            // Nothing reached the printer: the connection or the gate failed before the first command.
+            return _store.Finish(job.Id, "error", ex.Message, null, cfg.EcrIp, null, false, false, false, actor);
+        }
+        _system.Log(outcome.Status == "printed" ? "info" : "error", "fiscal", "emit", $"{sale.SiteCode}: vendita {sale.Id} {outcome.Status} ({outcome.Message})", actor.TerminalId, actor.OperatorId);
+        return _store.Finish(job.Id, outcome.Status, outcome.Message, outcome.ReceiptNumber, cfg.EcrIp, null,
+            outcome.DocumentOpened, outcome.CloseSent, outcome.CloseConfirmed, actor);
     }
 
     /// <summary>Annulla il documento aperto sulla cassa e restituisce lo stato prima e dopo l'annullamento.</summary>

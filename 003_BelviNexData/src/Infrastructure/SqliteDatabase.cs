@@ -23,8 +23,9 @@ public sealed class SqliteDatabase
   using var pragma=connection.CreateCommand();pragma.CommandText=$"PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout={Options.BusyTimeoutMs}; PRAGMA synchronous=NORMAL;";pragma.ExecuteNonQuery();
   return connection;
  }
- public T InTransaction<T>(Func<IDbConnection,IDbTransaction,T> work,bool durable=false)
+ public T InTransaction<T>(Func<IDbConnection,IDbTransaction,T> work,bool durable=false,bool retry=false,bool batch=false,bool serializable=true,bool write=true,bool writeTransaction=true)
  {
+  // retry, batch, serializable, write and writeTransaction change nothing: every transaction is serializable and takes the write lock when it begins.
   using var connection=Open();
   // FULL applies only to this connection. The next Open sets it back to NORMAL.
   if(durable)connection.Execute("PRAGMA synchronous=FULL;");

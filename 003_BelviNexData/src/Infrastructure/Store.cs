@@ -23,7 +23,7 @@ public static class StoreHelpers
     /// <summary>Allocates the next number for a <c>scope</c>/<c>year</c> pair, atomically.</summary>
     public static long NextNumber(
         System.Data.IDbConnection connection, System.Data.IDbTransaction transaction,
-        string scope, int year)
+        string scope, int year = 0)
     {
         // The first number in a new scope/year starts from a seeded 0, so it comes out as 1.
         connection.Execute(
@@ -44,7 +44,7 @@ public static class StoreHelpers
     public static void Audit(
         System.Data.IDbConnection connection, System.Data.IDbTransaction transaction,
         Actor actor, string now, string action, string entity,
-        object? entityId, object? before, object? after)
+        object? entityId, object? before = null, object? after = null)
     {
         connection.Execute(
             "INSERT INTO audit_log(at, operator_id, terminal_id, action, entity, entity_id, " +
@@ -68,7 +68,7 @@ public static class StoreHelpers
     /// <summary>Records one change in the feed and returns the entry so it can be pushed out.</summary>
     public static ChangeEvent Change(
         System.Data.IDbConnection connection, System.Data.IDbTransaction transaction,
-        string now, string entity, object entityId, string action, string siteCode)
+        string now, string entity, object entityId, string action, string? siteCode = null)
     {
         // The returned rowid becomes Seq, so feed entries are ordered by insertion.
         var seq = connection.ExecuteScalar<long>(

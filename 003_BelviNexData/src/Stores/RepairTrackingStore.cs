@@ -2,7 +2,6 @@ using System.Text.Json;
 using Dapper;
 using BelviNex.Core.Contracts;
 using BelviNex.Core.Logic;
-using BelviNex.Core.Models;
 using BelviNex.Core.Security;
 using BelviNex.Data.Infrastructure;
 namespace BelviNex.Data.Stores;
@@ -19,7 +18,7 @@ public sealed class RepairTrackingStore(SqliteDatabase db, IClock clock, SecretB
     /// has not expired, and its latest revision was confirmed as sent. The token goes in the
     /// fragment, after "#".
     /// </summary>
-    public RepairTrackingDto Get(long id, Principal p) { var s = site.Get(); return db.Read(c => { var r = c.QuerySingleOrDefault<RepairRow>("SELECT id,site_code,current_site_code,status,delivered_at,cancelled_at FROM repairs WHERE id=@id", new { id }) ?? throw new NotFoundException("Riparazione non trovata."); Access(r, p); var t = c.QuerySingleOrDefault<Row>("SELECT * FROM repair_tracking WHERE repair_id=@id", new { id }); if (t == null) return new(false, null, "", 0, null, null, false); bool p2 = t.Enabled && s.Status == "approved" && t.LinkVersion == s.LinkVersion && Expires(t, r) > clock.UtcNow && t.LastRevision == t.Revision && t.LastSentAt != null; var url = p2 ? $"{s.SiteUrl.TrimEnd('/')}/stato-riparazione#{secrets.Decrypt(t.TokenCipher, t.TokenNonce)}" : null; return new(t.Enabled, url, t.Message, t.Version, t.LastSentAt, t.LastError, p2); }); }
+    public RepairTrackingDto Get(long id, Principal p) { var s = site.Get(); return db.Read<RepairTrackingDto>(c => { var r = c.QuerySingleOrDefault<RepairRow>("SELECT id,site_code,current_site_code,status,delivered_at,cancelled_at FROM repairs WHERE id=@id", new { id }) ?? throw new NotFoundException("Riparazione non trovata."); Access(r, p); var t = c.QuerySingleOrDefault<Row>("SELECT * FROM repair_tracking WHERE repair_id=@id", new { id }); if (t == null) return new(false, null, "", 0, null, null, false); bool p2 = t.Enabled && s.Status == "approved" && t.LinkVersion == s.LinkVersion && Expires(t, r) > clock.UtcNow && t.LastRevision == t.Revision && t.LastSentAt != null; var url = p2 ? $"{s.SiteUrl.TrimEnd('/')}/stato-riparazione#{secrets.Decrypt(t.TokenCipher, t.TokenNonce)}" : null; return new(t.Enabled, url, t.Message, t.Version, t.LastSentAt, t.LastError, p2); }); }
     public RepairTrackingDto Save(long id, RepairTrackingRequest request, Principal p, Actor actor)
     {
         // Only enabling requires an approved site connection. Revoking is allowed even while the

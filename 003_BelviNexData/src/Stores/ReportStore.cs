@@ -19,7 +19,7 @@ public sealed class ReportStore
         // whatever site was asked for.
         if (!principal.Has(Permission.SalesViewAllSites)) query=query with{ SiteCode=principal.SiteCode};
         if(query.IncludeInternal)principal.Require(Permission.SalesInternalSca);
-        return dhn.Read(c =>
+        return dhn.Read<ReportDto>(c =>
         {
             var from=DateOnly.ParseExact(query.From,"yyyy-MM-dd",CultureInfo.InvariantCulture);
             var to=DateOnly.ParseExact(query.To,"yyyy-MM-dd",CultureInfo.InvariantCulture);

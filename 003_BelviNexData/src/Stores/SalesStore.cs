@@ -3,7 +3,6 @@ using BelviNex.Core.Contracts;
 using BelviNex.Core.Domain;
 using BelviNex.Core.Logic;
 using BelviNex.Core.Security;
-using BelviNex.Core.Text;
 using BelviNex.Data.Infrastructure;
 
 namespace BelviNex.Data.Stores;

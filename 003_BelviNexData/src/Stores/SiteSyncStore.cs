@@ -177,6 +177,48 @@ public sealed class SiteSyncStore
         });
     }
 
+    /// <summary>
+    /// Pairing requested to the site: stores the site, the workstation name and the link id the
+    /// site returned (none when it refused), with a new local token; any earlier link is dropped.
+    /// </summary>
+    public void Save(string? linkId, string siteUrl, string deviceName)
+    {
+        var token = Tokens.NewToken();
+        var now = Iso.Now(clock);
+        db.InTransaction((c, t) =>
+        {
+            Ensure(c, t, now);
+            c.Execute("UPDATE site_sync_settings SET site_url = @siteUrl, device_name = @deviceName, link_id = @linkId, token_protected = @tok, token_hash = @hash, status = CASE WHEN @linkId IS NULL THEN 'none' ELSE 'pending' END, pending_until = NULL, linked_at = NULL, link_version = link_version + 1, auto_enabled = 0, updated_at = @now WHERE id = 1",
+                new { siteUrl, deviceName, linkId, tok = Protect(token), hash = Tokens.Sha256Hex(token), now }, t);
+        });
+    }
+
+    /// <summary>Adopts the link version the site assigned to the pending request.</summary>
+    public void BindLinkVersion(long version) => db.InTransaction((c, t) =>
+        c.Execute("UPDATE site_sync_settings SET link_version = @version, updated_at = @now WHERE id = 1", new { version, now = Iso.Now(clock) }, t));
+
+    /// <summary>
+    /// The site's answer to the pending request: approved with its token, or refused. A request
+    /// replaced meanwhile (other link id or version) is refused with ConcurrencyException.
+    /// </summary>
+    public void Resolve(bool approved, string? token, string? linkId, string? deviceName, string? expectedLinkId, long expectedVersion, long newVersion)
+    {
+        var now = Iso.Now(clock);
+        db.InTransaction((c, t) =>
+        {
+            EnsureLink(c, t, expectedVersion);
+            if (c.ExecuteScalar<string?>("SELECT link_id FROM site_sync_settings WHERE id = 1", transaction: t) != expectedLinkId)
+                throw new ConcurrencyException("Collegamento modificato durante la richiesta: aggiornare lo stato.");
+            if (approved)
+                c.Execute("UPDATE site_sync_settings SET link_id = @linkId, device_name = COALESCE(@deviceName, device_name), token_protected = @tok, token_hash = @hash, status = 'approved', pending_until = NULL, linked_at = COALESCE(linked_at, @now), link_version = CASE WHEN @newVersion > 0 THEN @newVersion ELSE link_version END, updated_at = @now WHERE id = 1",
+                    new { linkId, deviceName, tok = Protect(token!), hash = Tokens.Sha256Hex(token!), newVersion, now }, t);
+            else
+                c.Execute("UPDATE site_sync_settings SET status = 'none', link_id = NULL, pending_until = NULL, updated_at = @now WHERE id = 1", new { now }, t);
+            Log(c, t, now, approved ? "approved" : "error", null, null, null, null,
+                approved ? "Collegamento approvato dal sito" : "Collegamento non approvato dal sito", null);
+        });
+    }
+
     public void SetStatus(string status, long? operatorId, string? message = null, int? statusCode = null, long? expectedVersion = null)
     {
         var now = Iso.Now(clock);

@@ -5,7 +5,6 @@ using BelviNex.Core.Contracts;
 using BelviNex.Core.Logic;
 using BelviNex.Core.Security;
 using BelviNex.Data.Infrastructure;
-using BelviNex.Data.Spreadsheets;
 
 namespace BelviNex.Data.Stores;
 

@@ -315,8 +315,8 @@ public sealed class TelecomStore
             }
             // Local business days are turned into UTC bounds. The end is the end of the "to" day,
             // used as an exclusive upper limit.
-            var start = Iso.BusinessDayUtc(from).StartUtc;
-            var end = Iso.BusinessDayUtc(to).EndUtc;
+            var start = Iso.BusinessDayUtc(from).FromUtc;
+            var end = Iso.BusinessDayUtc(to).ToUtcExclusive;
             var rows = c.Query<CommissionRollup>(
                 "SELECT tc.created_at,tc.site_code,tc.operator_id,o.display_name operator_name,\r\n" +
                 "            l.estimated_cents,l.confirmed_cents,l.paid_cents,l.reversed_cents,l.share_percent\r\n" +

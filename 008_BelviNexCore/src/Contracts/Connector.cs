@@ -24,6 +24,8 @@ public static class ActivationStatuses
 
 public static class ActivationStages
 {
+    public const string Queued = "QUEUED";
+
     public static readonly IReadOnlySet<string> All = new HashSet<string>
     {
         "QUEUED", "PREPARING",

@@ -29,6 +29,10 @@ public class AdminPayment
     /// </summary>
     public long PaidCents { get; set; }
     public string? PaidAt { get; set; }
+    /// <summary>
+    /// True once any amount has been paid, fully or in part.
+    /// </summary>
+    public bool Paid => PaidCents > 0;
     public string? Notes { get; set; }
     // Provenienza per gli archivi sorgente; assenti per i pagamenti locali.
     public long? OwnerId { get; set; }

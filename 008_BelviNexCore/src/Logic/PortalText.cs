@@ -149,6 +149,11 @@ public static class PortalText
         return digits.Length >= 6 ? digits : "";
     }
 
+    /// <summary>
+    /// Keeps only the ASCII digits, at most max of them.
+    /// </summary>
+    public static string Digits(string? value, int max) => new((value ?? "").Where(char.IsAsciiDigit).Take(max).ToArray());
+
     public static bool IsEmail(string? value) => value is not null && EmailPattern.IsMatch(value);
 
     public static string? CustomerDate(string? value)

@@ -36,6 +36,24 @@ public static partial class SiteSyncValidator
 
     public static bool IsToken(string? value) => value is not null && TokenPattern().IsMatch(value);
 
+    [GeneratedRegex("^[A-Za-z0-9_-]{8,128}$")]
+    private static partial Regex LinkIdPattern();
+
+    /// <summary>The id the site gives to a pairing request still waiting for approval.</summary>
+    public static bool ValidPendingLinkId(string? value) => value is not null && LinkIdPattern().IsMatch(value);
+
+    /// <summary>
+    /// The site address as stored: absolute https, no credentials, query or fragment, no trailing
+    /// slash.
+    /// </summary>
+    public static string NormalizeSiteUrl(string? value)
+    {
+        if (!Uri.TryCreate(value?.Trim(), UriKind.Absolute, out var parsed)
+            || parsed.Scheme != "https" || parsed.UserInfo.Length > 0 || parsed.Query.Length > 0 || parsed.Fragment.Length > 0)
+            throw new ValidationException("Indirizzo del sito non valido: serve un URL https senza credenziali.");
+        return parsed.GetLeftPart(UriPartial.Path).TrimEnd('/');
+    }
+
     /// <summary>
     /// Revisione (millisecondi Unix) e data di generazione coerenti fra loro,
     /// ricavate dall'orologio indicato.

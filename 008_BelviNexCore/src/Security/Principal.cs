@@ -78,9 +78,9 @@ public sealed class Principal
         if (role == Roles.Amministratore || string.IsNullOrWhiteSpace(extraPermissionsJson)) return result;
         var extra = JsonSerializer.Deserialize<ExtraPermissions>(extraPermissionsJson, JsonHelpers.Options);
         foreach (var name in extra?.Grant ?? [])
-            if (Enum.TryParse<Permission>(name, out var p)) result.Add(p);
+            if (Enum.GetNames<Permission>().Contains(name)) result.Add(Enum.Parse<Permission>(name));
         foreach (var name in extra?.Deny ?? [])
-            if (Enum.TryParse<Permission>(name, out var p)) result.Remove(p);
+            if (Enum.GetNames<Permission>().Contains(name)) result.Remove(Enum.Parse<Permission>(name));
         return result;
     }
 }

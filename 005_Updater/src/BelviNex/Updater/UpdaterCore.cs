@@ -74,7 +74,8 @@ public sealed class UpdaterCore
             if (error is not null)
             {
                 _log($"Richiesta {request.Version} respinta: {error}");
-                results.Add(new UpdaterResult(-1, $"Richiesta non valida: {error}", "", "", false, 0));
+                results.Add(new UpdaterResult(request.Version, false, -1, $"Richiesta non valida: {error}", Now(), "", ""));
+                WriteResult(results[^1]);
                 try
                 {
                     File.Delete(file);
@@ -105,7 +106,6 @@ public sealed class UpdaterCore
             // 3010 and 1641 are the Windows Installer success codes for a reboot that is needed or
             // has been started.
             bool success = exitCode is 0 or 3010 or 1641;
-            bool requiresRestart = exitCode is 3010 or 1641;
             string summary = exitCode switch
             {
                 0 => $"Aggiornamento {request.Version} completato",
@@ -113,8 +113,10 @@ public sealed class UpdaterCore
                 _ => $"msiexec ha concluso con codice {exitCode}"
             };
             _log($"{request.Version}: {summary} ({text})");
-            // The result carries this service's own version, not the requested one.
-            results.Add(new UpdaterResult(exitCode, summary, _installedVersion, LogPath(request.Version), requiresRestart, 0));
+            // The result carries this service's own version, not the requested one. It is written
+            // before the request is deleted, so a reader always finds one or the other.
+            results.Add(new UpdaterResult(request.Version, success, exitCode, summary, Now(), LogPath(request.Version), _installedVersion));
+            WriteResult(results[^1]);
 
             // A failed relaunch is only logged; the update is still reported as successful.
             if (success && request.RelaunchExe is not null)

@@ -4,9 +4,10 @@ public sealed record UpdaterPaths(string Requests, string Results, string Logs, 
 {
     public static UpdaterPaths Default()
     {
-        // On Windows, CommonApplicationData is ProgramData. The whole BELVINEX data folder is an
-        // allowed root, not only the updater subfolders.
-        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BELVINEX");
+        // On Windows, CommonApplicationData is ProgramData; ELRAVIA_PROGRAMDATA, when set, stands in
+        // for it (elsewhere it is /usr/share). The whole BELVINEX data folder is an allowed root,
+        // not only the updater subfolders.
+        string root = Path.Combine(Environment.GetEnvironmentVariable("ELRAVIA_PROGRAMDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BELVINEX");
         string? program = OperatingSystem.IsWindows()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "BELVINEX")
             : null;
