@@ -169,7 +169,7 @@ public sealed class DaneaImporter
                     productIds[p.SourceKey] = productId;
                     foreach (var (listNo, prices) in p.PriceLists)
                         if (priceListIds.TryGetValue(listNo.ToString(), out var listId))
-                            c.Execute("INSERT OR IGNORE INTO product_prices(product_id, price_list_id, net_cents, gross_cents) VALUES (@id, @listId, @net, @gross)", new { id = productId, listId, net = DaneaImporter.Cents(prices.Net), gross = DaneaImporter.Cents(prices.Gross) }, t);
+                            c.Execute("INSERT OR IGNORE INTO product_prices(product_id, price_list_id, net_cents, gross_cents) VALUES (@id, @listId, @net, @gross)", new { id = productId, listId, net = DaneaImporter.Cents(prices.NetPrice), gross = DaneaImporter.Cents(prices.GrossPrice) }, t);
                     record("TArticoli", p.SourceKey, "products", productId, "importato", activeRecord ? null : "Disattivato: Listino 1 senza prezzo positivo; revisione amministrativa necessaria.");
                 }
                 // Preserve imported product ids on ordinary replays without replacing local records above.
@@ -334,7 +334,7 @@ public sealed class DaneaImporter
         long total = DaneaImporter.Cents(d.GrossTotal) ?? 0;
         // The VAT rate is stored as 0, and each breakdown gross is net plus tax in cents. For
         // example, 10.00 net and 2.20 tax give 1000, 220 and 1220.
-        var vat = d.VatSummary.Select(v => new VatBreakdownDto(v.Code, 0, DaneaImporter.Cents(v.Net) ?? 0, DaneaImporter.Cents(v.Tax) ?? 0, (DaneaImporter.Cents(v.Net) ?? 0) + (DaneaImporter.Cents(v.Tax) ?? 0))).ToList();
+        var vat = d.VatSummary.Select(v => new VatBreakdownDto(v.VatCode, 0, DaneaImporter.Cents(v.Net) ?? 0, DaneaImporter.Cents(v.Vat) ?? 0, (DaneaImporter.Cents(v.Net) ?? 0) + (DaneaImporter.Cents(v.Vat) ?? 0))).ToList();
         long saleId = c.ExecuteScalar<long>("INSERT INTO sales(number, numbering, site_code, operator_id, customer_id, document_type, status, business_date, subtotal_cents, discount_cents, total_cents, vat_breakdown_json, fiscal_status, notes, repair_id, source, source_key, created_at, updated_at)\n            VALUES (@number, @numbering, @site, @op, @customerId, @documentType, 'completata', @date, @total, 0, @total, @vat, 'non_richiesto', @notes, @repairId, @Source, @key, @created, @created); SELECT last_insert_rowid();", new { number = d.Number, numbering, site, op = operatorId, customerId, documentType, date = d.Date, total, vat = Json.Serialize(vat), notes = notes ?? d.Notes, repairId, Source, key = sourceKey ?? d.SourceKey, created }, t);
         int line = 0;
         foreach (var r in d.Rows)

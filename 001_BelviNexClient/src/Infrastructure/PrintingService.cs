@@ -94,7 +94,7 @@ public sealed class PrintingService
     { var profile = LabelProfile(); PrinterService.PrintLabel(area => PrintDocuments.RepairLabel(repair, profile, area), PrinterFor("etichetta_riparazione"), "Etichetta " + repair.DisplayNumber, profile, 1); }
     public void Receipt(SaleDto sale, CompanyInfo company, string siteName)
     { PrinterService.Print(global::BelviNex.Printing.PrintDocuments.Receipt(sale, company, siteName, 80), PrinterFor("ricevuta"), "Ricevuta " + sale.DisplayNumber, 80); }
-    public void RepairDocument(RepairDto repair, CompanyInfo company, string siteName, bool delivery, RepairSecretsDto? secrets)
+    public void RepairDocument(RepairDto repair, CompanyInfo company, string siteName, bool delivery, RepairSecretsDto? secrets = null)
     { PrinterService.Print(global::BelviNex.Printing.PrintDocuments.RepairDocument(repair, company, siteName, delivery, secrets), PrinterFor("documento_riparazione"), (delivery ? "Consegna " : "Accettazione ") + repair.DisplayNumber, 210, 297); }
     public void CashClosure(CashSummaryDto summary, string siteName, string operatorName)
     { PrinterService.Print(global::BelviNex.Printing.PrintDocuments.CashClosure(summary, siteName, operatorName), PrinterFor("chiusura_cassa"), "Chiusura cassa " + summary.BusinessDate, 80); }

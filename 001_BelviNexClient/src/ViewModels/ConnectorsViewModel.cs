@@ -214,7 +214,7 @@ public sealed partial class ConnectorsViewModel(AppServices app) : ViewModelBase
         var request = new ConnectorActivationRequest(
             SiteCode, Lookup.Id, Offer.ApiId, Iccid.Trim(), Phone.Trim(), Email.Trim(),
             Commercial.Value.Value, Profiling.Value.Value, Location.Value.Value, Mode, _activationKey!,
-            ConfirmForceSimSwap: true);
+            Confirmed: true);
 
         await RunAsync(async () =>
             {

@@ -98,5 +98,5 @@ public sealed partial class CustomerDraft : ObservableObject
         Notes: Clean(Notes),
         ConsentMarketing: ConsentMarketing,
         Active: Active,
-        Version: Id is null ? null : Version);
+        ExpectedVersion: Id is null ? null : Version);
 }

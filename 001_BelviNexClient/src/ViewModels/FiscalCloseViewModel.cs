@@ -200,7 +200,7 @@ public sealed partial class FiscalCloseViewModel : ViewModelBase
         await RunAsync(async () =>
         {
             var job = await Api.PostAsync<FiscalJobDto>($"api/v1/fiscal/sales/{SelectedUnresolved.Id}/emit",
-                new FiscalEmitRequest());
+                new FiscalEmitRequest(PaymentMethod: null));
             Notifier.Info(job.Message ?? job.Status);
             await Reload();
         });

@@ -395,7 +395,7 @@ public sealed partial class PortalsViewModel : ViewModelBase, INavigationAware
         {
             var job = await Api.PostAsync<ActivationJobDto>("api/v1/carriers/activations",
                 new ActivationCreateRequest(null, Lookup.Id, SelectedOffer.Id, iccid, ContactPhone.Trim(), ContactEmail.Trim(),
-                    PrivacyCommercial, PrivacyProfiling, PrivacyLocation));
+                    PrivacyCommercial, PrivacyProfiling, PrivacyLocation, TelecomCaseId: null));
             ActivationFormVisible = false;
             await LoadActivationsAsync();
             // Selects the new job after the reload so its progress shows at once; this is null if

@@ -414,7 +414,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigationAware,
             }
             await Api.PostAsync<TransportDto>("api/v1/stock/transfer",
                 new StockTransferRequest(Selected.Id, TransferFrom.Code, TransferTo.Code,
-                    quantity, IdempotencyKey: _transferKey));
+                    quantity, null, RequestId: _transferKey));
             // Cleared only after a successful post. If the post throws, the key survives and a
             // retry of the same transfer sends it again.
             _transferKey = null;

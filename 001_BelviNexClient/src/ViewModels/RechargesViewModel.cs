@@ -284,28 +284,28 @@ public sealed partial class RechargesViewModel : ViewModelBase, INavigationAware
         {
             var line = new SaleLineRequest(
                 ProductId: null,
-                CatalogVariantId: null,
-                DescriptionSnapshot: $"Ricarica {SelectedReceipt.Description} · " +
-                                     $"{SelectedReceipt.Phone} · Kolme {SelectedReceipt.ExternalId}",
+                SerialUnitId: null,
+                Description: $"Ricarica {SelectedReceipt.Description} · " +
+                             $"{SelectedReceipt.Phone} · Kolme {SelectedReceipt.ExternalId}",
                 Kind: "ricarica",
-                Qty: 1d,
+                Quantity: 1d,
                 UnitPriceCents: SelectedReceipt.AmountCents,
-                VatRate: 0L,
-                VatNature: "NS74");
+                DiscountCents: 0L,
+                VatCode: "NS74");
             var request = new SaleCreateRequest(
                 SiteCode: SiteCode,
-                Customer: null,
-                DocType: "vendita_banco",
+                CustomerId: null,
+                DocumentType: "vendita_banco",
                 Lines: [line],
-                InvoicedCents: 0L,
+                DiscountCents: 0L,
                 Payments: [new PaymentRequest(method, SelectedReceipt.AmountCents, null)],
-                Note: "Ricarica Kolme " + SelectedReceipt.ExternalId,
-                ClientUuid: "kolme-income:" + SelectedReceipt.Id,
-                OriginalSaleId: null,
-                RequirePrintedDocument: false,
+                Notes: "Ricarica Kolme " + SelectedReceipt.ExternalId,
+                IdempotencyKey: "kolme-income:" + SelectedReceipt.Id,
+                RepairId: null,
+                RequestFiscalPrint: false,
                 Telecom: null,
-                RecargaItem: null,
-                KolmeReceiptId: SelectedReceipt.Id);
+                PosRequestId: null,
+                RechargeReceiptId: SelectedReceipt.Id);
             var sale = await Api.PostAsync<SaleDto>("api/v1/sales", request);
             await LoadAsync();
             Notifier.Success("Incasso registrato: vendita " + sale.DisplayNumber + ".");

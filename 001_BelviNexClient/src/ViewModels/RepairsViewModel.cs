@@ -328,7 +328,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
                         // A printer error shows up once instead of twice.
                         if (await RunAsync(async () =>
                             {
-                                App.Printing.RepairDocument(created, await App.CompanyAsync(), Session.SiteName, forCustomer: false);
+                                App.Printing.RepairDocument(created, await App.CompanyAsync(), Session.SiteName, delivery: false);
                             }, "Modulo di accettazione accodato."))
                         {
                             await RunAsync(() =>
@@ -523,7 +523,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
         await RunAsync(async () =>
         {
             var job = await Api.PostAsync<SupplierQuoteJobDto>("api/v1/carriers/supplier-quotes",
-                new SupplierQuoteRequest(part.Id));
+                new SupplierQuoteRequest(part.Id, ""));
             // L'utente potrebbe aver cambiato ricambio durante l'attesa.
             if (QuotesPart?.Id != part.Id)
             {
@@ -657,7 +657,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
         var repair = Selected;
         await RunAsync(async () =>
         {
-            App.Printing.RepairDocument(await ForCustomerPrint(repair), await App.CompanyAsync(), Session.SiteName, forCustomer: false);
+            App.Printing.RepairDocument(await ForCustomerPrint(repair), await App.CompanyAsync(), Session.SiteName, delivery: false);
         }, "Modulo di accettazione inviato.");
     }
 
@@ -671,7 +671,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
         var repair = Selected;
         await RunAsync(async () =>
         {
-            App.Printing.RepairDocument(await ForCustomerPrint(repair), await App.CompanyAsync(), Session.SiteName, forCustomer: true);
+            App.Printing.RepairDocument(await ForCustomerPrint(repair), await App.CompanyAsync(), Session.SiteName, delivery: true);
         }, "Ricevuta di consegna inviata.");
     }
 

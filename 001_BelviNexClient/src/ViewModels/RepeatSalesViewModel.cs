@@ -35,6 +35,20 @@ public sealed partial class CartLine : ObservableObject
     partial void OnUnitPriceCentsChanged(long value) => OnPropertyChanged(nameof(TotalCents));
     partial void OnDiscountCentsChanged(long value) => OnPropertyChanged(nameof(TotalCents));
 
+    /// <summary>Line for one scanned serialised unit: quantity 1 at its product's price.</summary>
+    public static CartLine FromSerial(ProductDto product, SerialUnitDto serial) => new()
+    {
+        ProductId = product.Id,
+        ProductCode = product.Code,
+        Description = product.Description,
+        UnitPriceCents = product.PriceCents,
+        ListPriceCents = product.PriceCents,
+        VatCode = product.VatCode,
+        VatRate = product.VatRate,
+        SerialUnitId = serial.Id,
+        SerialOrImei = serial.Imei ?? serial.Serial,
+    };
+
     public SaleLineRequest ToRequest() => new(ProductId, SerialUnitId, Description, Kind, Quantity, UnitPriceCents, DiscountCents, VatCode);
     /// <summary>
     /// VatCode is asserted non-null here, so lines built without one must not reach this

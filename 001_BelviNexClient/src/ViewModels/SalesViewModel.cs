@@ -304,9 +304,14 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
             var bits = BarcodeInput.InverterCodeBits(code);
             for (var i = 0; i < bits.Length && product is null; i++)
             {
-                var r = await Api.GetAsync<LookupResult>($"api/v1/barcode/{Uri.EscapeDataString(bits[i])}?siteCode={SiteCode}");
-                product = r.Product;
-                serial = r.Serial;
+                // The server answers 404 when nothing matches, so the next code of the chain is tried.
+                try
+                {
+                    var r = await Api.GetAsync<LookupResult>($"api/v1/products/lookup/{Uri.EscapeDataString(bits[i])}");
+                    product = r.Product;
+                    serial = r.Serial;
+                }
+                catch (ApiException ex) when (ex.StatusCode == 404) { }
             }
 
             // Codice di presa in carico (barcode ERO1 / UUID geografico): collega la pratica e aggiunge la riparazione al carrello.
@@ -710,7 +715,7 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
             // With central fiscal emission enabled, the local profile is not used at all.
             if (CentralFiscalConfigured)
             {
-                var central = await Api.PostAsync<FiscalJobDto>($"api/v1/fiscal/sales/{sale.Id}/emit", new FiscalEmitRequest());
+                var central = await Api.PostAsync<FiscalJobDto>($"api/v1/fiscal/sales/{sale.Id}/emit", new FiscalEmitRequest(PaymentMethod: null));
                 if (central.Status == "printed")
                     Notifier.Success("Documento fiscale emesso: " + (central.ReceiptNumber ?? "numero da verificare") + ".");
                 else
@@ -732,15 +737,15 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
             }
             try
             {
-                var filePath = await fiscal.SendReceiptAsync(sale);
+                var filePath = await fiscal.SendReceiptAsync(sale, default);
                 await Api.PostAsync<FiscalDispatchDto>($"api/v1/sales/{sale.Id}/fiscal/result",
-                    new FiscalResultRequest(dispatch.DispatchKey, "inviato", FilePath: filePath,
-                        Message: "File consegnato a ELA; emissione da verificare sul registratore."));
+                    new FiscalResultRequest(dispatch.DispatchKey, "inviato", Reference: Path.GetFileName(filePath),
+                        Note: "File consegnato a ELA; emissione da verificare sul registratore."));
                 Notifier.Success("File consegnato a ELA. Verificare il documento emesso prima di confermarlo.");
             }
             catch
             {
-                try { await Api.PostAsync<FiscalDispatchDto>($"api/v1/sales/{sale.Id}/fiscal/result", new FiscalResultRequest(dispatch.DispatchKey, "incerto", Message: "Invio interrotto: verificare il registratore prima di qualsiasi altra operazione.")); } catch { }
+                try { await Api.PostAsync<FiscalDispatchDto>($"api/v1/sales/{sale.Id}/fiscal/result", new FiscalResultRequest(dispatch.DispatchKey, "incerto", Reference: null, Note: "Invio interrotto: verificare il registratore prima di qualsiasi altra operazione.")); } catch { }
                 throw;
             }
         });

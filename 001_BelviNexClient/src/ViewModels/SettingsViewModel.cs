@@ -534,7 +534,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigationAware
         if (confirmation?.Trim().ToUpperInvariant() != "ARRESTA") return;
         await RunAsync(async () =>
         {
-            var result = await Api.PostAsync<ControlResult>("api/v1/server/stop");
+            var result = await Api.PostAsync<ControlResult>("api/v1/server/shutdown");
             ServerMessage = $"Arresto programmato alle {Iso.ToLocalDisplay(result.ScheduledAt, true)} ({result.ActiveSessions} sessioni attive).";
         }, "Arresto richiesto.", false);
     }

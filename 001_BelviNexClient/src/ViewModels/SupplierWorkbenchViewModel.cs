@@ -10,6 +10,8 @@ public sealed class SupplierOperation{public string Message{get;set;}="";}
 public sealed class SupplierSellingRow(SupplierSellingOffer value){public string Supplier=>value.Supplier;public string Description=>value.Description;public string SourceDate=>value.SourceDate;public decimal? Price=>value.PublicPriceCents is null?null:value.PublicPriceCents.Value/100m;public string Availability=>value.Stale?"Listino datato · da riconfermare":value.Availability=="incoming"?"In arrivo · da confermare":value.Availability=="unavailable"?"Non disponibile":"A listino · da confermare";public string PriceState=>value.SitePriceConfirmed?"Prezzo confermato dal sito":"Prezzo gestionale · sito non confermato";}
 public sealed partial class SupplierEditRow : ObservableObject{public int Page{get;}
 readonly long id; [ObservableProperty] private string description = ""; [ObservableProperty] private string brand = ""; [ObservableProperty] private decimal? costEuro; [ObservableProperty] private decimal? priceEuro; [ObservableProperty] private string vatBasis = "unknown"; [ObservableProperty] private string availability = "listed"; [ObservableProperty] private bool reviewed; [ObservableProperty] private bool enabled;
+/// <summary>The row is included in the offer (same flag as Enabled).</summary>
+public bool Included{get=>Enabled;set=>Enabled=value;}
 /// <summary>
 /// Cents become euros by exact decimal division, so 1999 cents shows as 19.99. The id and page are
 /// kept for Value().

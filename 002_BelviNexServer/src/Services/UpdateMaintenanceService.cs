@@ -35,7 +35,7 @@ public sealed class UpdateMaintenanceGate
 
 public static class UpdatePaths
 {
-  public static string Root=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"BELVINEX");
+  public static string Root=>Path.Combine(Environment.GetEnvironmentVariable("ELRAVIA_PROGRAMDATA")??Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"BELVINEX");
   public static string Downloads=>Path.Combine(Root,"updates");
   public static string Requests=>Path.Combine(Root,"updater","requests");
   public static string Results=>Path.Combine(Root,"updater","results");

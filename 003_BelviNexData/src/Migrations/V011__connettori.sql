@@ -100,7 +100,7 @@ CREATE TABLE connector_standard_offers (
 
 -- Legacy browser connector and carrier portals (LegacyConnectorStore; RechargeStore reads the
 -- agents). On databases of the earlier branch legacy_connector_agents is the renamed old
--- connector_agents, hence IF NOT EXISTS.
+-- connector_agents and these tables may already exist, hence IF NOT EXISTS.
 CREATE TABLE IF NOT EXISTS legacy_connector_agents (
     agent_id    TEXT NOT NULL PRIMARY KEY,
     device_name TEXT,
@@ -112,7 +112,7 @@ CREATE TABLE IF NOT EXISTS legacy_connector_agents (
     updated_at  TEXT
 );
 
-CREATE TABLE connector_portal_connections (
+CREATE TABLE IF NOT EXISTS connector_portal_connections (
     id              INTEGER PRIMARY KEY,
     agent_id        TEXT NOT NULL,
     portal          TEXT NOT NULL,
@@ -127,7 +127,7 @@ CREATE TABLE connector_portal_connections (
     UNIQUE (agent_id, portal)
 );
 
-CREATE TABLE connector_portal_mappings (
+CREATE TABLE IF NOT EXISTS connector_portal_mappings (
     id              INTEGER PRIMARY KEY,
     agent_id        TEXT NOT NULL,
     portal          TEXT NOT NULL,
@@ -140,7 +140,7 @@ CREATE TABLE connector_portal_mappings (
     created_at      TEXT
 );
 
-CREATE TABLE portal_customers (
+CREATE TABLE IF NOT EXISTS portal_customers (
     id                INTEGER PRIMARY KEY,
     portal            TEXT NOT NULL,
     site_code         TEXT NOT NULL,
@@ -167,7 +167,7 @@ CREATE TABLE portal_customers (
     UNIQUE (portal, site_code, external_key)
 );
 
-CREATE TABLE portal_lookup_jobs (
+CREATE TABLE IF NOT EXISTS portal_lookup_jobs (
     id               INTEGER PRIMARY KEY,
     site_code        TEXT NOT NULL,
     portal           TEXT NOT NULL,
@@ -184,7 +184,7 @@ CREATE TABLE portal_lookup_jobs (
     updated_at       TEXT
 );
 
-CREATE TABLE portal_live_offers (
+CREATE TABLE IF NOT EXISTS portal_live_offers (
     id            INTEGER PRIMARY KEY,
     lookup_job_id INTEGER NOT NULL,
     site_code     TEXT NOT NULL,
@@ -198,7 +198,7 @@ CREATE TABLE portal_live_offers (
     created_at    TEXT
 );
 
-CREATE TABLE portal_activation_jobs (
+CREATE TABLE IF NOT EXISTS portal_activation_jobs (
     id                   INTEGER PRIMARY KEY,
     site_code            TEXT NOT NULL,
     portal               TEXT NOT NULL,

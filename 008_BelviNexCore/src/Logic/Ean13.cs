@@ -100,6 +100,14 @@ public static class BarcodeInput
     /// </summary>
     public static string Normalize(string raw) => raw.Trim().Replace("\r", "").Replace("\n", "");
 
+    /// <summary>
+    /// Candidate codes of one scan, in the order they are tried: the whole code first, then each
+    /// part of a chained label (parts separated by spaces, tabs, ';', ',' or '|'), without repeats.
+    /// </summary>
+    public static string[] InverterCodeBits(string code)
+        => new[] { code }.Concat(code.Split([' ', '\t', ';', ',', '|'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            .Distinct().ToArray();
+
     public static bool LooksLikeImei(string value)
         => value.Length == 15 && value.All(char.IsAsciiDigit) && LuhnValid(value);
 
