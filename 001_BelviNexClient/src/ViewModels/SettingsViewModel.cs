@@ -539,8 +539,11 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigationAware
         }, "Arresto richiesto.", false);
     }
 
-    public sealed record BackupInfo(string File, long SizeBytes, string CreatedAt);
-    private sealed record BackupResult(string File, long SizeBytes);
+    // The server answers { name, size, createdAt } and { path, size }.
+    public sealed record BackupInfo([property: System.Text.Json.Serialization.JsonPropertyName("name")] string File,
+        [property: System.Text.Json.Serialization.JsonPropertyName("size")] long SizeBytes, string CreatedAt);
+    private sealed record BackupResult([property: System.Text.Json.Serialization.JsonPropertyName("path")] string File,
+        [property: System.Text.Json.Serialization.JsonPropertyName("size")] long SizeBytes);
 
     private sealed record ControlResult(
         int ActiveSessions, int ConnectedClients, string Action, string ScheduledAt);

@@ -86,7 +86,7 @@ public sealed class InitialDatabaseService
             // The key is loaded as portable, so the temporary key file stays plain and is not
             // DPAPI-rewritten.
             var totals=loader.Import(Path.Combine(temporary,"database.db"),SecretsKey.Load(Path.Combine(temporary,"secrets.key"),true),principal.OperatorId);
-            system.Log("info","initial-database","imported","Database iniziale "+manifest.Version+" scaricato e importato; impronta "+manifest.Sha256,userId:principal.OperatorId);
+            system.Log("info","initial-database","imported","Database iniziale "+manifest.Version+" scaricato e importato; impronta "+manifest.Sha256,operatorId:principal.OperatorId);
             return new(manifest.Version,totals,"Database scaricato e caricato. Accessi e impostazioni della postazione sono stati conservati.");
         }catch(HttpRequestException)
         {

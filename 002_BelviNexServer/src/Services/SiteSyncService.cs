@@ -53,7 +53,7 @@ public sealed partial class SiteSyncService(SiteSyncStore store, SiteSyncOutboxS
     {
         principal.Require(Permission.SiteSettingsEdit);
         if (!principal.IsAdmin) throw new ForbiddenException("Collegamento riservato all'amministratore.");
-        var url = SiteSyncValidator.NormalizeSiteUrl(request.SiteUrl);
+        var url = SiteSyncValidator.NormalizeSiteUrl(_store.Get().SiteUrl);
         var name = string.IsNullOrWhiteSpace(request.DeviceName) ? Environment.MachineName :
             request.DeviceName.Trim();
         if (name.Length > 80 || name.Contains(':') || name.Any(char.IsControl))
@@ -100,6 +100,10 @@ public sealed partial class SiteSyncService(SiteSyncStore store, SiteSyncOutboxS
         if (!response.IsSuccessStatusCode) throw new ValidationException("Sito non raggiungibile o richiesta non riuscita. Stato di collegamento invariato.");
         return Status();
     }
+
+    /// <summary>The link version the site assigns in its answer (<c>link_version</c>), 0 when absent.</summary>
+    private static long LinkVersion(JsonElement root) =>
+        root.TryGetProperty("link_version", out var v) && v.TryGetInt64(out var n) ? n : 0;
 
     public async Task<SiteSyncStatusDto> CheckApprovalAsync(Principal principal, CancellationToken ct)
     {

@@ -1,6 +1,7 @@
 using BelviNex.Core.Contracts;
 using BelviNex.Core.Logic;
 using BelviNex.Core.Security;
+using BelviNex.Data.Infrastructure;
 using BelviNex.Data.Stores;
 using Microsoft.Extensions.Configuration;
 using System.Globalization;

@@ -111,9 +111,9 @@ CREATE TABLE cash_closures (
     version            INTEGER NOT NULL DEFAULT 1
 );
 
--- POS card payments (owner: PosStore). id is the caller's request id (PosPaymentDto.Id is a
--- string); SalesStore reads site_code, operator_id, status, sale_id and amount_cents and links
--- sale_id. Closed/result/resolution follow PosPaymentDto.
+-- POS card payments (PosStore, PosStore.PosPaymentRow via SELECT *). id is the caller's request
+-- id (PosPaymentDto.Id is a string); status new -> pending -> approved | declined | uncertain,
+-- not_sent, abandoned; endpoint is the terminal "host:port"; SalesStore links sale_id once.
 CREATE TABLE pos_payments (
     id              TEXT NOT NULL PRIMARY KEY,
     site_code       TEXT NOT NULL,
@@ -131,7 +131,8 @@ CREATE TABLE pos_payments (
 );
 
 -- POS terminal configuration per site (PosSettingsDto / PosSettingsRequest / Ecr17 PosEndpoint);
--- Verified is verified_at IS NOT NULL. locked_by/locked_at hold the terminal lock.
+-- Verified is verified_at IS NOT NULL. locked_by/locked_at are for a persisted terminal lock
+-- (PosStore currently keeps its lock in memory and leaves them NULL).
 CREATE TABLE pos_settings (
     site_code        TEXT NOT NULL PRIMARY KEY,
     host             TEXT,

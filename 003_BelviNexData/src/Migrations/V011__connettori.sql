@@ -1,7 +1,8 @@
 -- V011 connectors. Version 11 is fixed by the Migrator, which renumbers the old
--- V010__connettori record to V011__connettori (so no script may use version 10), and moves an old
--- connector_agents table that has site_code aside as legacy_connector_agents: the current
--- connector_agents table therefore must never get a site_code column.
+-- V010__connettori record to V011__connettori (version 10 stays unused: a script with that number
+-- would run again on databases of the earlier branch), and moves an old connector_agents table
+-- that has site_code aside as legacy_connector_agents: the current connector_agents table
+-- therefore must never get a site_code column.
 --
 -- Native connector protocol (ConnectorStore): agents, portal lookups, guided activations.
 
