@@ -53,12 +53,12 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
 
     public bool Enabled(Session session) => db.Read(c => c.ExecuteScalar<long>(
         "SELECT COUNT(*) FROM mobile_push_devices WHERE terminal_id=@terminal AND session_id=@id AND enabled=1",
-        new { terminal = session.TerminalId, session.Id }) == 1);
+        new { terminal = session.TerminalId, id = session.Id }) == 1);
     /// <summary>
     /// Also bumps version, so in-flight deliveries for this session can no longer complete.
     /// </summary>
     public void Disable(Session session) => db.Read(c => c.Execute("UPDATE mobile_push_devices SET enabled=0,version=version+1 WHERE terminal_id=@terminal AND session_id=@id",
-        new { terminal = session.TerminalId, session.Id }));
+        new { terminal = session.TerminalId, id = session.Id }));
 
     public IReadOnlyList<Event> Inbox(Principal p, long after)
     {

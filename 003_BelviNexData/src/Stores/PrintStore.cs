@@ -231,7 +231,7 @@ public sealed class PrintStore
             c.Execute(
                 "UPDATE print_jobs SET status='in_stampa',terminal_id=@terminalId,attempts=attempts+1,version=version+1,\r\n                claim_token=@token,lease_expires_at=@expires,updated_at=@now WHERE id=@id",
                 new { terminalId, token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
-                    expires = Iso.Format(_clock.UtcNow + ClaimDuration), now, job.Id }, t);
+                    expires = Iso.Format(_clock.UtcNow + ClaimDuration), now, id = job.Id }, t);
             job = Get(c, t, job.Id);
             expired.Add(Record(c, t, job, new Actor(null, terminalId, siteCode), now, "claim"));
             return (Dto(job, true), expired);
@@ -444,7 +444,7 @@ public sealed class PrintStore
             // The claim token and lease are left in place here. A terminal that finishes late can
             // still report its result, because Complete accepts the uncertain status.
             c.Execute("UPDATE print_jobs SET status='incerto',error_message=@reason,version=version+1,updated_at=@now WHERE id=@id",
-                new { reason = "Conferma non ricevuta entro il termine. Verificare la stampante e la postazione prima di un eventuale nuovo invio.", now, job.Id }, t);
+                new { reason = "Conferma non ricevuta entro il termine. Verificare la stampante e la postazione prima di un eventuale nuovo invio.", now, id = job.Id }, t);
             var updated = Get(c, t, job.Id);
             changes.Add(Record(c, t, updated, Actor.System, now, "lease_expired",
                 "Conferma non ricevuta entro il termine. Verificare la stampante e la postazione prima di un eventuale nuovo invio."));
