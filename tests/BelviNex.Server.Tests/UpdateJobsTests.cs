@@ -267,8 +267,9 @@ public sealed class UpdateJobsTests(UpdateJobsFixture f) : IClassFixture<UpdateJ
         Assert.Equal(["/i", package], File.ReadAllLines(standInLog)[1..3]);
         Assert.True(File.Exists(Path.Combine(f.ProgramData, "BELVINEX", "updater", "results", "1.3.0.json")));
 
-        // After a handoff the target stays "installing" until the next start settles it against the
-        // running version; the stand-in replaced nothing, so the server is still 1.0.0.
+        // A handoff leaves the target "installing" (set in the database here, as this machine stops at
+        // the service check); the next start settles it against the running version. The stand-in
+        // replaced nothing, so the server is still 1.0.0 and records the update as not done.
         await f.RestartAsync(() =>
         {
             using var db = new SqliteConnection($"Data Source={Path.Combine(f.Data, "elravia.db")};Pooling=False");
