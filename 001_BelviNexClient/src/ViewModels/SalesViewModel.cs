@@ -324,7 +324,7 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
                     try
                     {
                         var found = await Api.GetAsync<Page<RepairDto>>(
-                            $"api/v1/repairs?kind=repair&status=open&q={Uri.EscapeDataString(bit)}&pageSize=5");
+                            $"api/v1/repairs?kind=repair&activeOnly=true&q={Uri.EscapeDataString(bit)}&pageSize=5");
                         if (found.Items.Count == 1) { matched = found.Items[0]; break; }
                     }
                     catch (Exception ex) { issue = ex; break; }
@@ -344,9 +344,9 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
             {
                 if (serial is not null)
                 {
-                    // Serialised units must be in stock and unassigned to a site; each unit can
-                    // appear in the cart once.
-                    if (serial.Status != "in_stock" || serial.SiteCode is not null)
+                    // Serialised units must be available, at this site or unassigned to a site (as
+                    // the server checks on sale); each unit can appear in the cart once.
+                    if (serial.Status != "disponibile" || (serial.SiteCode is not null && serial.SiteCode != SiteCode))
                         Notifier.Warning("Articolo non più disponibile nel magazzino comune.");
                     else if (Cart.Any(l => l.SerialUnitId == serial.Id))
                         Notifier.Warning("Questo articolo è già nel carrello.");

@@ -160,11 +160,11 @@ public static class CatalogEndpoints
             (long cost, long retail, double units) = s.StockValue(site);
             return Results.Ok(new
             {
-                site,
+                siteCode = site,
                 units,
                 retailCents = retail,
                 costCents = principal.Has(Permission.CostsView) ? cost : (long?)null,
-                lowStockCount = s.LowStockCount(site)
+                lowStock = s.LowStockCount(site)
             });
         }).RequireOperator(Permission.StockView);
 

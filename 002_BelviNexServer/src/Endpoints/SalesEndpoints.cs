@@ -21,7 +21,7 @@ public static class SalesEndpoints
     {
         var g = api.MapGroup("/sales");
 
-        g.MapGet("", (string siteCode, string? from, string? to, long? customerId,
+        g.MapGet("", (string? siteCode, string? from, string? to, long? customerId,
                 string? q, string? status, int? page, int? pageSize, SalesStore store, RequestContext ctx) =>
         {
             Principal p = ctx.RequirePrincipal();
