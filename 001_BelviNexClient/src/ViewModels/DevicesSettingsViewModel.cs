@@ -225,7 +225,7 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
             PosVerified = pos.Verified;
 
             var page = await Api.GetAsync<PosPaymentsDto>($"api/v1/pos/payments?siteCode={site}");
-            Replace(PosPayments, page.Rows);
+            Replace(PosPayments, page.Payments);
 
             // The connector key and its last-contact status are fetched only for admins, so for
             // other users these fields keep their previous values.
@@ -428,7 +428,7 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
         await RunAsync(async () =>
         {
             var page = await Api.GetAsync<PosPaymentsDto>($"api/v1/pos/payments?siteCode={SiteCodeSelected}");
-            Replace(PosPayments, page.Rows);
+            Replace(PosPayments, page.Payments);
         }, null, true);
     }
 
@@ -507,5 +507,5 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
 
     private sealed record ConnectorSeenDto(string? LastSeenVersion, string? LastSeenAt);
 
-    private sealed record PosPaymentsDto(List<PosPaymentDto> Rows);
+    private sealed record PosPaymentsDto(List<PosPaymentDto> Payments);
 }

@@ -176,7 +176,7 @@ public sealed partial class FiscalCloseViewModel : ViewModelBase
         await RunAsync(async () =>
         {
             await Api.PostAsync<FiscalJobDto>($"api/v1/fiscal/sales/{SelectedUnresolved.Id}/reconcile",
-                new { documentNumber = ReconcileNumber.Trim(), note = ReconcileNote.Trim() });
+                new { receiptNumber = ReconcileNumber.Trim(), note = ReconcileNote.Trim() });
             // The fields are cleared only after a successful reconcile. If the call fails, the
             // staff input is kept.
             ReconcileNumber = "";
