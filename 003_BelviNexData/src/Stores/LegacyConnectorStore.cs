@@ -206,7 +206,7 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
                 }
             }
             // An existing link is never replaced. Only an unlinked record gets customer_id set.
-            if (linked != null && row.CustomerId == null) c.Execute("UPDATE portal_customers SET customer_id = @linked WHERE id = @id", new { linked, row.Id }, t);
+            if (linked != null && row.CustomerId == null) c.Execute("UPDATE portal_customers SET customer_id = @linked WHERE id = @id", new { linked, id = row.Id }, t);
             // The record counts as "create" only if no row with this portal, site and key existed
             // before the upsert.
             StoreHelpers.Audit(c, t, actor, now, existing == null ? "create" : "update", "portal_customer", row.Id, null, new { portal, siteCode, key = PortalText.Redact(key, 80), agentId });
@@ -370,7 +370,7 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
             // The update is guarded on status = 'queued', so when two agents pick the same row,
             // only one update touches it. The other gets 0 and returns null instead of a second
             // claim.
-            var claimed = c.Execute("UPDATE portal_lookup_jobs SET status = 'working', claimed_by_agent = @agentId, claimed_at = @now, updated_at = @now WHERE id = @id AND status = 'queued'", new { agentId, now = Iso.Format(now), row.Id }, t);
+            var claimed = c.Execute("UPDATE portal_lookup_jobs SET status = 'working', claimed_by_agent = @agentId, claimed_at = @now, updated_at = @now WHERE id = @id AND status = 'queued'", new { agentId, now = Iso.Format(now), id = row.Id }, t);
             if (claimed == 0) return null;
             // Progress is seeded at 2% so the dashboard shows the start before the agent sends its
             // first update.
@@ -621,7 +621,7 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
         var now = Iso.Now(clock);
         return db.InTransaction((c, t) =>
         {
-            var offer = c.QuerySingleOrDefault<OfferWithLookupRow>("SELECT o.*, j.query_type, j.query_value, j.status lookup_status FROM portal_live_offers o JOIN portal_lookup_jobs j ON j.id = o.lookup_job_id WHERE o.id = @offerId AND o.lookup_job_id = @lookupId AND o.site_code = @siteCode AND o.portal = 'vodafone-next'", new { r.OfferId, r.LookupId, siteCode }, t) ?? throw new NotFoundException("Offerta NEXT non trovata nella ricerca corrente.");
+            var offer = c.QuerySingleOrDefault<OfferWithLookupRow>("SELECT o.*, j.query_type, j.query_value, j.status lookup_status FROM portal_live_offers o JOIN portal_lookup_jobs j ON j.id = o.lookup_job_id WHERE o.id = @offerId AND o.lookup_job_id = @lookupId AND o.site_code = @siteCode AND o.portal = 'vodafone-next'", new { offerId = r.OfferId, lookupId = r.LookupId, siteCode }, t) ?? throw new NotFoundException("Offerta NEXT non trovata nella ricerca corrente.");
             // Offers from lookups that stored no API id cannot be activated.
             if (string.IsNullOrEmpty(offer.ApiId)) throw new ConcurrencyException("Questa offerta proviene da una vecchia ricerca. Ripeti la ricerca cliente per ottenere l'identificativo API.");
             // The lookup must still be found or imported. This is checked inside the same
@@ -713,13 +713,13 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
                 // The guard on status = 'queued' makes a concurrent claim of the same row affect 0
                 // rows. The agent then gets an empty result. Stage moves from QUEUED to PREPARING,
                 // and percent never drops below 2.
-                if (c.Execute("UPDATE portal_activation_jobs SET status = 'working', claimed_by_agent = @agentId, claimed_at = @now, stage = CASE WHEN stage = 'QUEUED' THEN 'PREPARING' ELSE stage END, percent = MAX(percent, 2), message = COALESCE(message, 'Preparazione pratica NEXT…'), updated_at = @now WHERE id = @id AND status = 'queued'", new { agentId, now = nowText, row.Id }, t) == 0)
+                if (c.Execute("UPDATE portal_activation_jobs SET status = 'working', claimed_by_agent = @agentId, claimed_at = @now, stage = CASE WHEN stage = 'QUEUED' THEN 'PREPARING' ELSE stage END, percent = MAX(percent, 2), message = COALESCE(message, 'Preparazione pratica NEXT…'), updated_at = @now WHERE id = @id AND status = 'queued'", new { agentId, now = nowText, id = row.Id }, t) == 0)
                     return new ClaimedActivation(null, null);
                 // The row is read again so the agent receives the stage, percent and message this
                 // update just set.
-                row = c.QuerySingle<ActivationRow>("SELECT * FROM portal_activation_jobs WHERE id = @id", new { row.Id }, t);
+                row = c.QuerySingle<ActivationRow>("SELECT * FROM portal_activation_jobs WHERE id = @id", new { id = row.Id }, t);
             }
-            else c.Execute("UPDATE portal_activation_jobs SET claimed_at = @now, updated_at = @now WHERE id = @id", new { now = nowText, row.Id }, t);
+            else c.Execute("UPDATE portal_activation_jobs SET claimed_at = @now, updated_at = @now WHERE id = @id", new { now = nowText, id = row.Id }, t);
             return new ClaimedActivation(ToConnectorJob(row), null);
         });
     }

@@ -62,18 +62,18 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
             Expire(c, t);
             var agent = c.QuerySingleOrDefault<AgentRow>(
                 "SELECT * FROM legacy_connector_agents WHERE agent_id = @agentId AND site_code = @siteCode AND last_seen >= @since",
-                new { r.AgentId, siteCode, since = Iso.Format(clock.UtcNow.AddSeconds(-90)) }, t);
+                new { agentId = r.AgentId, siteCode, since = Iso.Format(clock.UtcNow.AddSeconds(-90)) }, t);
             // A missing agent, one not seen in the last 90 seconds, one at another site, or one
             // with no version or an older version all end here with the same error.
             if (agent?.Version is null || !ExtensionVersion.IsMatch(agent.Version))
                 throw new ConcurrencyException("Serve il connettore 1.15.0 o successivo, collegato alla sede selezionata.");
             // Counts queued or open sessions for this agent at any site. This runs after Expire,
             // so stale sessions do not keep the PC busy.
-            var busy = c.ExecuteScalar<long>("SELECT COUNT(*) FROM recharge_sessions WHERE agent_id = @agentId AND status IN ('queued','open')", new { r.AgentId }, t);
+            var busy = c.ExecuteScalar<long>("SELECT COUNT(*) FROM recharge_sessions WHERE agent_id = @agentId AND status IN ('queued','open')", new { agentId = r.AgentId }, t);
             if (busy > 0) throw new ConcurrencyException("Questo PC ha già una sessione aperta. Riprendila o chiudila prima.");
             var id = Guid.NewGuid().ToString();
             c.Execute("INSERT INTO recharge_sessions(id, site_code, agent_id, created_by, status, transport, expires_at, created_at) VALUES (@id, @siteCode, @agentId, @op, 'queued', 'connector', @expires, @now)",
-                new { id, siteCode, r.AgentId, op = principal.OperatorId, expires = NowMs + SessionMinutes * 60_000L, now }, t);
+                new { id, siteCode, agentId = r.AgentId, op = principal.OperatorId, expires = NowMs + SessionMinutes * 60_000L, now }, t);
             StoreHelpers.Audit(c, t, actor, now, "open", "kolme_recharge", id, null, new { siteCode, r.AgentId });
             return ToDto(c.QuerySingle<SessionRow>("SELECT * FROM recharge_sessions WHERE id = @id", new { id }, t));
         });
@@ -141,7 +141,7 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
         if (s is null) return null;
         // The claimed session moves to 'open' inside the same transaction as the select. A second
         // poll then no longer finds it as 'queued'.
-        c.Execute("UPDATE recharge_sessions SET status = 'open' WHERE id = @id", new { s.Id }, t);
+        c.Execute("UPDATE recharge_sessions SET status = 'open' WHERE id = @id", new { id = s.Id }, t);
         return ToDto(s) with { Status = "open" };
     });
 
@@ -195,10 +195,10 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
         var id = c.ExecuteScalar<long>(
             "INSERT INTO recharge_receipts(external_id, session_id, site_code, agent_id, phone, description, amount_cents, receipt_text, source_url, created_at) " +
             "VALUES (@ExternalId, @sessionId, @siteCode, @agentId, @Phone, @Description, @AmountCents, @ReceiptText, @SourceUrl, @now); SELECT last_insert_rowid();",
-            new { receipt.ExternalId, sessionId = s.Id, s.SiteCode, s.AgentId, receipt.Phone, receipt.Description, receipt.AmountCents, receipt.ReceiptText, receipt.SourceUrl, now = Iso.Now(clock) }, t);
+            new { receipt.ExternalId, sessionId = s.Id, siteCode = s.SiteCode, agentId = s.AgentId, receipt.Phone, receipt.Description, receipt.AmountCents, receipt.ReceiptText, receipt.SourceUrl, now = Iso.Now(clock) }, t);
         // Moving the session to 'received' closes it. Any later receipt with a different external
         // ID fails the 'open' check above.
-        c.Execute("UPDATE recharge_sessions SET status = 'received' WHERE id = @id", new { s.Id }, t);
+        c.Execute("UPDATE recharge_sessions SET status = 'received' WHERE id = @id", new { id = s.Id }, t);
         return new ImportOutcome(201, id, false, null);
     }
 
@@ -282,7 +282,7 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
         return db.InTransaction((c, t) =>
         {
             // Un numero con operazione aperta non riceve un secondo invio.
-            if (c.ExecuteScalar<long>("SELECT COUNT(*) FROM kolme_orders WHERE phone = @phone AND status IN ('prepared','uncertain')", new { r.Phone }, t) > 0)
+            if (c.ExecuteScalar<long>("SELECT COUNT(*) FROM kolme_orders WHERE phone = @phone AND status IN ('prepared','uncertain')", new { phone = r.Phone }, t) > 0)
                 throw new ConcurrencyException("Questo numero ha una ricarica da verificare. Recupera prima l'esito: non inviare un duplicato.");
             var id = Guid.NewGuid().ToString();
             c.Execute("INSERT INTO kolme_orders(id, created_by, site_code, phone, operator_id, size_id, description, amount_cents, baseline_id, created_at) VALUES (@id, @op, @siteCode, @Phone, @OperatorId, @SizeId, @Description, @AmountCents, @BaselineId, @now)",

@@ -159,7 +159,7 @@ WITH basis AS (
             long eventId = c.ExecuteScalar<long>("""
 INSERT INTO telecom_followup_events(case_id,schedule_key,kind,target_date,due_on,outcome,note,next_check_on,operator_id,created_at,request_id,request_hash)
 VALUES(@id,@key,@kind,@target,@due,@outcome,@note,@next,@op,@now,@request,@hash); SELECT last_insert_rowid();
-""", new { id, key = r.ScheduleKey, kind = due.Kind, target = due.TargetDate, due = due.DueOn, r.Outcome, note, next = r.NextCheckOn, op = p.OperatorId, now, request = r.RequestId, hash }, t);
+""", new { id, key = r.ScheduleKey, kind = due.Kind, target = due.TargetDate, due = due.DueOn, outcome = r.Outcome, note, next = r.NextCheckOn, op = p.OperatorId, now, request = r.RequestId, hash }, t);
             if (r.NextCheckOn is not null && due.Kind != "callback" && settings.CallbackAt is not null && settings.CallbackAt != r.NextCheckOn) throw new ValidationException("Esiste già un controllo programmato: modificarlo nelle impostazioni della pratica prima di ripianificare.");
             c.Execute("UPDATE telecom_cases SET callback_at=CASE WHEN @next IS NOT NULL THEN @next WHEN @kind='callback' THEN NULL ELSE callback_at END,version=version+1,updated_at=@now WHERE id=@id", new { id, next = r.NextCheckOn, kind = due.Kind, now }, t);
             StoreHelpers.Audit(c, t, actor with { OperatorId = p.OperatorId }, now, "followup_result", "telecom_case", id, null, new { key = r.ScheduleKey, r.Outcome, note, next = r.NextCheckOn, eventId });
