@@ -231,7 +231,7 @@ public sealed class PrintStore
             c.Execute(
                 "UPDATE print_jobs SET status='in_stampa',terminal_id=@terminalId,attempts=attempts+1,version=version+1,\r\n                claim_token=@token,lease_expires_at=@expires,updated_at=@now WHERE id=@id",
                 new { terminalId, token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
-                    expires = Iso.Format(_clock.UtcNow + ClaimDuration), now, job.Id }, t);
+                    expires = Iso.Format(_clock.UtcNow + ClaimDuration), now, id = job.Id }, t);
             job = Get(c, t, job.Id);
             expired.Add(Record(c, t, job, new Actor(null, terminalId, siteCode), now, "claim"));
             return (Dto(job, true), expired);

@@ -1,0 +1,348 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using BelviNex.Core.Contracts;
+using ExcelDataReader;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using UglyToad.PdfPig.Content;
+
+namespace BelviNex.Server.Tests;
+
+/// <summary>The demo server shared by the back-office job tests: demo catalogue and stock at colli-aminei.</summary>
+public sealed class BackOfficeServer : IAsyncLifetime
+{
+    public ServerHost Host { get; } = new();
+    public Task InitializeAsync()
+    {
+        Host.Environment["ELRAVIA_Elravia__Demo"] = "true";
+        return Host.InitializeAsync();
+    }
+    public Task DisposeAsync() => Host.DisposeAsync();
+}
+
+/// <summary>
+/// Back-office jobs through the real server, with the routes and bodies of the client view models
+/// (Admin, Treasury, Reports, Statistics, PriceBatches, SupplierCatalog, PrintQueue, Chat, Import,
+/// Settings); then the rules and error paths they rest on.
+/// </summary>
+public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixture<BackOfficeServer>
+{
+    private readonly ServerHost _server = fixture.Host;
+    private Api Admin => _server.Admin;
+    private static readonly string Today = DateTime.Now.ToString("yyyy-MM-dd");
+
+    private static AdminPaymentUpsertRequest Payment(string description, long cents, string due, string recurrence = "nessuna", long? version = null)
+        => new("fornitore", description, "Fornitore Srl", cents, due, recurrence, "colli-aminei", null!, version, false, null!);
+
+    private Task<AdminPaymentDto> PaymentAsync(long id)
+        => Admin.GetAsync<List<AdminPaymentDto>>("api/v1/admin/payments").ContinueWith(t => t.Result.Single(x => x.Id == id));
+
+    [Fact]
+    public async Task Payments_DueSeriesPayHistoryVoidAndReminders()
+    {
+        var due = DateTime.Now.AddDays(3).ToString("yyyy-MM-dd");
+        var rent = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Affitto negozio", 120000, due, "mensile"));
+        Assert.Equal("da_pagare", rent.Status);
+
+        // The series generates the next deadlines up to 90 days ahead (MaintenanceService runs the
+        // same generation every 15 minutes).
+        await Admin.PostAsync<JsonElement>($"api/v1/admin/payments/{rent.Id}/series/true");
+        var series = (await Admin.GetAsync<List<AdminPaymentDto>>("api/v1/admin/payments")).Where(x => x.Description == "Affitto negozio").ToList();
+        Assert.InRange(series.Count, 3, 4);
+        Assert.All(series, x => Assert.Equal(series[0].SeriesId, x.SeriesId));
+        Assert.Equal(DateTime.Parse(due).AddMonths(1).ToString("yyyy-MM-dd"), series[1].DueDate);
+
+        rent = await PaymentAsync(rent.Id);
+        var partial = await Admin.PostAsync<AdminPaymentDto>($"api/v1/admin/payments/{rent.Id}/pay",
+            new AdminPaymentPayRequest(20000, null!, null!, rent.Version, $"manual:{rent.Id}:{rent.Version}:20000"));
+        Assert.Equal(("parziale", 20000L), (partial.Status, partial.PaidCents));
+        var paid = await Admin.PostAsync<AdminPaymentDto>($"api/v1/admin/payments/{rent.Id}/pay",
+            new AdminPaymentPayRequest(100000, null!, null!, partial.Version, $"manual:{rent.Id}:{partial.Version}:100000"));
+        Assert.Equal("pagato", paid.Status);
+
+        var history = await Admin.GetAsync<List<PaymentEventDto>>($"api/v1/admin/payments/{rent.Id}/history");
+        Assert.Equal([20000L, 100000L], history.Select(x => x.AmountCents));
+        var voided = await Admin.PostAsync<AdminPaymentDto>($"api/v1/admin/payments/{rent.Id}/history/{history[1].Id}/void",
+            new PaymentVoidRequest("void:" + history[1].Id, "Bonifico respinto dalla banca", paid.Version));
+        Assert.Equal(("parziale", 20000L), (voided.Status, voided.PaidCents));
+        history = await Admin.GetAsync<List<PaymentEventDto>>($"api/v1/admin/payments/{rent.Id}/history");
+        Assert.Equal("Bonifico respinto dalla banca", history[1].VoidReason);
+
+        var reminders = await Admin.GetAsync<List<PaymentReminderDto>>("api/v1/admin/reminders");
+        var reminder = Assert.Single(reminders, x => x.PaymentId == rent.Id);
+        Assert.Equal((100000L, "entro 7 giorni"), (reminder.RemainingCents, reminder.Urgency));
+
+        // Stopping the series keeps what was generated.
+        await Admin.PostAsync<JsonElement>($"api/v1/admin/payments/{rent.Id}/series/false");
+        Assert.Equal(series.Count, (await Admin.GetAsync<List<AdminPaymentDto>>("api/v1/admin/payments")).Count(x => x.Description == "Affitto negozio"));
+    }
+
+    [Fact]
+    public async Task Treasury_StatementPreviewedCommittedAndAllocated()
+    {
+        var account = await Admin.PostAsync<TreasuryAccountDto>("api/v1/treasury/accounts",
+            new TreasuryAccountRequest("Conto BCC", "operativo", 500000, "2025-01-01"));
+        var bill = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Bolletta luce", 18000, DateTime.Now.AddDays(10).ToString("yyyy-MM-dd")));
+
+        var csv = "Data contabile;Data valuta;Descrizione;Importo;Riferimento\r\n" +
+                  "03/02/2025;03/02/2025;Addebito ENEL bolletta;-180,00;CRO1001\r\n" +
+                  "04/02/2025;04/02/2025;Incasso POS;1.250,50;CRO1002\r\n" +
+                  "05/02/2025;05/02/2025;Riga rotta;abc;CRO1003\r\n";
+        var preview = await UploadStatement(account.Id, "estratto.csv", csv);
+        Assert.Equal(["nuova", "nuova", "errore"], preview.Rows.Select(x => x.Status));
+        Assert.Equal([-18000L, 125050L], preview.Rows.Take(2).Select(x => x.AmountCents));
+
+        var committed = await Admin.PostAsync<TreasuryImportPreview>($"api/v1/treasury/imports/{preview.Id}/commit",
+            new TreasuryImportCommitRequest([preview.Rows[0].Row, preview.Rows[1].Row], false));
+        Assert.Equal("completato", committed.Status);
+        var accounts = await Admin.GetAsync<List<TreasuryAccountDto>>("api/v1/treasury/accounts");
+        Assert.Equal(500000 - 18000 + 125050, accounts.Single(x => x.Id == account.Id).BalanceCents);
+
+        var transactions = await Admin.GetAsync<List<TreasuryTransactionDto>>($"api/v1/treasury/accounts/{account.Id}/transactions");
+        var outflow = transactions.Single(x => x.AmountCents == -18000);
+        var allocated = await Admin.PostAsync<AdminPaymentDto>($"api/v1/treasury/transactions/{outflow.Id}/allocate",
+            new TreasuryAllocationRequest(bill.Id, 18000, bill.Version, Guid.NewGuid().ToString("N"), "ENEL febbraio"));
+        Assert.Equal(("pagato", "2025-02-03"), (allocated.Status, allocated.PaidAt));
+        Assert.Equal(18000, (await Admin.GetAsync<List<TreasuryTransactionDto>>($"api/v1/treasury/accounts/{account.Id}/transactions")).Single(x => x.Id == outflow.Id).AllocatedCents);
+        Assert.Equal(outflow.Id, Assert.Single(await Admin.GetAsync<List<PaymentEventDto>>($"api/v1/admin/payments/{bill.Id}/history")).BankTransactionId);
+
+        // The same file again gives back the same import; a new file repeating a reference is a duplicate.
+        Assert.Equal(preview.Id, (await UploadStatement(account.Id, "estratto.csv", csv)).Id);
+        var again = await UploadStatement(account.Id, "estratto-2.csv", csv.Replace("Riga rotta;abc", "Altro;-1,00"));
+        Assert.Equal(["duplicata", "duplicata", "nuova"], again.Rows.Select(x => x.Status));
+    }
+
+    private async Task<TreasuryImportPreview> UploadStatement(long accountId, string fileName, string text)
+    {
+        var form = new MultipartFormDataContent();
+        var part = new ByteArrayContent(Encoding.UTF8.GetBytes(text));
+        part.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        form.Add(part, "file", fileName);
+        using var response = await Admin.Http.PostAsync($"api/v1/treasury/accounts/{accountId}/preview", form);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        return JsonSerializer.Deserialize<TreasuryImportPreview>(body, ServerHost.Json)!;
+    }
+
+    private async Task<SaleDto> SellAsync(string productCode, int quantity)
+    {
+        var product = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=" + Uri.EscapeDataString(productCode))).Items.First();
+        var total = product.PriceCents * quantity;
+        return await Admin.PostAsync<SaleDto>("api/v1/sales", new SaleCreateRequest("colli-aminei", null, "vendita_banco",
+            [new SaleLineRequest(product.Id, null, product.Description, "prodotto", quantity, product.PriceCents, 0, product.VatCode)],
+            0, [new PaymentRequest("contanti", total, null)], null, Guid.NewGuid().ToString("N"), null));
+    }
+
+    [Fact]
+    public async Task Reports_SalesPeriodExportedAsCsvAndXlsx_StatisticsByGrouping()
+    {
+        await SellAsync("Cavo USB-C", 2);
+        await SellAsync("Auricolari", 1);
+        var query = $"from={Today}&to={Today}&groupBy=articolo&siteCode=colli-aminei&includeInternal=false";
+        var report = await Admin.GetAsync<ReportDto>("api/v1/reports/sales?" + query);
+        var cable = report.Rows.Single(x => x.Label == "Cavo USB-C 1 m");
+        Assert.Equal((1, 2.0, 1980L), (cable.Documents, cable.Units, cable.GrossCents));
+        Assert.True(report.Total.GrossCents >= 1980 + 2990);
+
+        var csv = Encoding.UTF8.GetString(await Admin.Http.GetByteArrayAsync("api/v1/reports/sales/export?" + query + "&format=csv"));
+        Assert.StartsWith("\uFEFFRaggruppamento;Documenti;", csv);
+        Assert.Contains("Cavo USB-C 1 m;1;2;19,8;", csv);
+
+        var xlsx = await Admin.Http.GetByteArrayAsync("api/v1/reports/sales/export?" + query + "&format=xlsx");
+        var sheet = ReadSheet(xlsx);
+        Assert.Equal("Raggruppamento", sheet[0][0]);
+        var row = sheet.Single(r => (r[0] as string) == "Cavo USB-C 1 m");
+        Assert.Equal((1.0, 2.0, 19.8), (Convert.ToDouble(row[1]), Convert.ToDouble(row[2]), Convert.ToDouble(row[3])));
+        Assert.Equal("Totale periodo", sheet[^1][0]);
+
+        var stats = await Admin.GetAsync<StatisticsDto>($"api/v1/statistics?from={Today}&to={Today}&siteCode=colli-aminei&grouping=day");
+        Assert.Equal("day", stats.Grouping);
+        Assert.True(Assert.Single(stats.Periods).TotalCents >= 1980 + 2990);
+        Assert.Contains(stats.ByCategory, x => x.Label == "Cavi");
+        var monthly = await Admin.GetAsync<StatisticsDto>($"api/v1/statistics?from={Today}&to={Today}&siteCode=colli-aminei&grouping=month");
+        Assert.Equal(Today[..7], Assert.Single(monthly.Periods).Period);
+        var rows = await Admin.GetAsync<JsonElement>($"api/v1/statistics/sales?from={Today}&to={Today}&siteCode=colli-aminei&limit=5000&offset=0");
+        Assert.False(rows.GetProperty("hasMore").GetBoolean());
+        Assert.True(rows.GetProperty("rows").GetArrayLength() >= 2);
+    }
+
+    [Fact]
+    public async Task PriceBatches_PreviewAppliedAnotherCancelled_Exported()
+    {
+        var cable = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=Pellicola")).Items.Single();
+        var batch = await Admin.PostAsync<PriceBatchDto>("api/v1/pricing/batches/preview",
+            new PriceBatchPreviewRequest("Pellicola", null!, null, "gross", 250, "Aumento fornitore pellicole", Guid.NewGuid().ToString("N")));
+        Assert.Equal(("draft", 1), (batch.State, batch.Products));
+        var line = Assert.Single((await Admin.GetAsync<Page<PriceBatchLineDto>>($"api/v1/pricing/batches/{batch.Id}/lines?pageSize=100&page=1")).Items);
+        Assert.Equal((cable.PriceCents, cable.PriceCents + 250), (line.OldGrossCents, line.NewGrossCents));
+        Assert.Equal(cable.PriceCents, (await Admin.GetAsync<ProductDto>($"api/v1/products/{cable.Id}")).PriceCents);
+
+        var applied = await Admin.PostAsync<PriceBatchDto>($"api/v1/pricing/batches/{batch.Id}/apply", new PriceBatchActionRequest(batch.Version));
+        Assert.Equal("applied", applied.State);
+        Assert.Equal(cable.PriceCents + 250, (await Admin.GetAsync<ProductDto>($"api/v1/products/{cable.Id}")).PriceCents);
+
+        var other = await Admin.PostAsync<PriceBatchDto>("api/v1/pricing/batches/preview",
+            new PriceBatchPreviewRequest("Cover", null!, null, "net", 100, "Prova da archiviare", Guid.NewGuid().ToString("N")));
+        var cancelled = await Admin.PostAsync<PriceBatchDto>($"api/v1/pricing/batches/{other.Id}/cancel", new PriceBatchActionRequest(other.Version));
+        Assert.Equal("cancelled", cancelled.State);
+        var list = await Admin.GetAsync<Page<PriceBatchDto>>("api/v1/pricing/batches?pageSize=100&page=1");
+        Assert.Contains(list.Items, x => x.Id == batch.Id && x.State == "applied");
+
+        var csv = Encoding.UTF8.GetString(await Admin.Http.GetByteArrayAsync($"api/v1/pricing/batches/{batch.Id}/export?format=csv"));
+        Assert.Contains(cable.Code + ";Pellicola vetro iPhone 15;22;15;17,5;gross;2,5", csv);
+        var sheet = ReadSheet(await Admin.Http.GetByteArrayAsync($"api/v1/pricing/batches/{batch.Id}/export?format=xlsx"));
+        Assert.Equal((double)batch.Id, Convert.ToDouble(sheet[1][0]));
+        Assert.Equal(17.5, Convert.ToDouble(sheet[1][6]));
+    }
+
+    /// <summary>A one-page price list in the layout SupplierPdfParser reads: rows between thin rules, prices in the right column.</summary>
+    private static byte[] SupplierPdf(string date, params (string Label, string Right)[] rows)
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText("Listino Techlist - listini@fornitore-uno.example - aggiornato al " + date, 10, new PdfPoint(40, 780), font);
+        var y = 740.0;
+        page.DrawLine(new PdfPoint(30, y), new PdfPoint(565, y), 0.5);
+        foreach (var (label, right) in new[] { ("DESCRIZIONE", "PREZZO") }.Concat(rows))
+        {
+            page.AddText(label, 9, new PdfPoint(40, y - 14), font);
+            page.AddText(right, 9, new PdfPoint(500, y - 14), font);
+            y -= 20;
+            page.DrawLine(new PdfPoint(30, y), new PdfPoint(565, y), 0.5);
+        }
+        return builder.Build();
+    }
+
+    [Fact]
+    public async Task SupplierCatalog_PdfUploadedReviewedPublishedWithdrawn()
+    {
+        var pdf = SupplierPdf(DateTime.Now.ToString("dd/MM/yyyy"),
+            ("APPLE iPhone 15 128GB Nero", "612,50"), ("SAMSUNG Galaxy A55 5G Blu", "289,90"), ("XIAOMI Redmi Note 13 Pro", "IN ARRIVO"));
+        var detail = await Admin.PostAsync<SupplierImportDetail>("api/v1/supplier-catalog/upload", new SupplierUploadRequest("listino-techlist.pdf", Convert.ToBase64String(pdf)));
+        Assert.Equal(("Techlist", Today), (detail.Document.Supplier, detail.Document.SourceDate));
+        Assert.Equal([61250L, 28990L, null], detail.Items.Select(x => x.CostCents));
+        Assert.Equal(["APPLE", "SAMSUNG", "XIAOMI"], detail.Items.Select(x => x.Brand));
+        Assert.Equal("incoming", detail.Items[2].Availability);
+        Assert.Contains(await Admin.GetAsync<List<SupplierImportInfo>>("api/v1/supplier-catalog/imports"), x => x.Id == detail.Document.Id);
+        Assert.Equal(pdf, await Admin.Http.GetByteArrayAsync($"api/v1/supplier-catalog/imports/{detail.Document.Id}/original"));
+
+        var reviewed = await Admin.PostAsync<SupplierImportDetail>($"api/v1/supplier-catalog/imports/{detail.Document.Id}/review",
+            new SupplierReviewRequest(detail.Document.Revision, detail.Items.Select(x => x with { PublicPriceCents = 79900, VatBasis = "net", Reviewed = true, Enabled = x.CostCents != null }).ToArray()));
+        var published = await Admin.PostAsync<SupplierImportDetail>($"api/v1/supplier-catalog/imports/{detail.Document.Id}/publish",
+            new SupplierPublishRequest(reviewed.Document.Revision, true, false));
+        Assert.Equal("pubblicato", published.Document.Status);
+        var catalog = await Admin.GetAsync<List<SupplierSellingOffer>>("api/v1/supplier-catalog");
+        Assert.Equal(["APPLE iPhone 15 128GB Nero", "SAMSUNG Galaxy A55 5G Blu"], catalog.Select(x => x.Description));
+        Assert.All(catalog, x => Assert.Equal((79900L, false), (x.PublicPriceCents, x.Stale)));
+
+        await Admin.PostAsync($"api/v1/supplier-catalog/imports/{detail.Document.Id}/withdraw", new SupplierPublishRequest(published.Document.Revision, true, false));
+        Assert.Equal("verificato", (await Admin.GetAsync<SupplierImportDetail>($"api/v1/supplier-catalog/imports/{detail.Document.Id}")).Document.Status);
+        Assert.Empty(await Admin.GetAsync<List<SupplierSellingOffer>>("api/v1/supplier-catalog"));
+    }
+
+    private async Task<long> TerminalIdAsync(string token)
+        => (await new Api(_server.BaseAddress, token, null).GetAsync<JsonElement>("api/v1/pairing/status")).GetProperty("terminalId").GetInt64();
+
+    [Fact]
+    public async Task PrintQueue_LabelsQueuedClaimedReported_RetriedReconciled_Preferences()
+    {
+        var terminal = new Api(_server.BaseAddress, Admin.TerminalToken, null);
+        var terminalId = await TerminalIdAsync(Admin.TerminalToken!);
+        await terminal.PutAsync<JsonElement>("api/v1/print/preferences", new PrinterPreferenceDto("etichetta_prodotto", "Zebra GK420", "50x30", "{\"dpi\":203}"));
+        await terminal.PutAsync<JsonElement>("api/v1/print/preferences", new PrinterPreferenceDto("ricevuta", "Epson TM-T20", null!, null!));
+        var preferences = await terminal.GetAsync<List<PrinterPreferenceDto>>("api/v1/print/preferences");
+        Assert.Contains(new PrinterPreferenceDto("etichetta_prodotto", "Zebra GK420", "50x30", "{\"dpi\":203}"), preferences);
+        Assert.Contains(preferences, x => x.PrinterName == "Epson TM-T20");
+        Assert.Contains(await Admin.GetAsync<List<LabelDestinationDto>>("api/v1/print/label-destinations"), x => x.TerminalId == terminalId && x.PrinterName == "Zebra GK420");
+
+        // A product label for this terminal, printed as AutomaticLabelQueue does: list, claim-label, result.
+        var product = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=Caricatore")).Items.Single();
+        var queued = await Admin.PostAsync<PrintJobDto>("api/v1/print/product-labels", new ProductLabelRequest(Guid.NewGuid().ToString(), product.Id, product.Version, terminalId, 2));
+        Assert.Equal(("in_coda", "Zebra GK420"), (queued.Status, queued.PrinterName));
+        var page = await Admin.GetAsync<Page<PrintJobDto>>("api/v1/print/jobs/page?status=in_coda&siteCode=colli-aminei&page=1");
+        var job = Assert.Single(page.Items, x => x.Id == queued.Id);
+        Assert.True(BelviNex.Core.Logic.AutomaticLabelDispatch.Eligible(job, "colli-aminei", terminalId, "Zebra GK420"));
+        var claimed = await Admin.PostAsync<PrintJobDto>($"api/v1/print/jobs/{job.Id}/claim-label", new PrintLabelClaimRequest(job.Version, "Zebra GK420"));
+        Assert.Equal("in_stampa", claimed.Status);
+        Assert.Contains("\"priceCents\":" + product.PriceCents, claimed.PayloadJson);
+        var done = await Admin.PostAsync<PrintJobDto>($"api/v1/print/jobs/{job.Id}/result", new PrintJobResultRequest("completato", null, claimed.ClaimToken));
+        Assert.Equal("completato", done.Status);
+
+        // A second label taken by the terminal's polling claim fails; the operator requeues it,
+        // it fails again and is reconciled as printed after checking the printer.
+        var second = await Admin.PostAsync<PrintJobDto>("api/v1/print/product-labels", new ProductLabelRequest(Guid.NewGuid().ToString(), product.Id, product.Version, terminalId, 1));
+        var polled = await terminal.PostAsync<PrintJobDto>("api/v1/print/jobs/claim");
+        Assert.Equal(second.Id, polled.Id);
+        var failed = await terminal.PostAsync<PrintJobDto>($"api/v1/print/jobs/{polled.Id}/result", new PrintJobResultRequest("errore", "Carta esaurita", polled.ClaimToken));
+        var requeued = await Admin.PostAsync<PrintJobDto>($"api/v1/print/jobs/{polled.Id}/retry", new PrintJobRetryRequest(failed.Version, "Carta ricaricata, stampante pronta"));
+        Assert.Equal(("in_coda", 1), (requeued.Status, requeued.Attempts));
+        var polledAgain = await terminal.PostAsync<PrintJobDto>("api/v1/print/jobs/claim");
+        failed = await terminal.PostAsync<PrintJobDto>($"api/v1/print/jobs/{polledAgain.Id}/result", new PrintJobResultRequest("errore", "Timeout spooler", polledAgain.ClaimToken));
+        var reconciled = await Admin.PostAsync<PrintJobDto>($"api/v1/print/jobs/{polled.Id}/reconcile", new PrintJobReconcileRequest("completato", failed.Version, "Etichetta uscita, verificata sul rotolo"));
+        Assert.Equal(("completato", 2), (reconciled.Status, reconciled.Attempts));
+        var events = await Admin.GetAsync<List<PrintJobEventDto>>($"api/v1/print/jobs/{polled.Id}/events");
+        Assert.Equal(["create", "claim", "result", "retry", "claim", "result", "reconcile"], events.Select(x => x.Action).Reverse());
+        Assert.Equal(HttpStatusCode.NoContent, await terminal.StatusAsync(HttpMethod.Post, "api/v1/print/jobs/claim"));
+    }
+
+    private async Task<(Api Api, long Id)> ClerkAsync(string username, string pin)
+    {
+        var list = await Admin.GetAsync<List<OperatorDto>>("api/v1/operators");
+        if (list.FirstOrDefault(x => x.Username == username) is not { } op)
+            op = await Admin.PostAsync<OperatorDto>("api/v1/operators", new { username, displayName = "Luca Bianchi", role = "operatore", siteCode = "colli-aminei", pin, active = true, extraGrant = Array.Empty<string>(), extraDeny = Array.Empty<string>() });
+        return (await _server.LoginAsync(Admin.TerminalToken!, username, pin), op.Id);
+    }
+
+    [Fact]
+    public async Task Chat_SeededChannels_MessageReadByAnother_DirectConversation_Unread()
+    {
+        var (clerk, _) = await ClerkAsync("lbianchi", "735190");
+        var adminChannels = await Admin.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels");
+        Assert.Equal(["generale", "sede", "sede", "sede"], adminChannels.Select(x => x.Kind));
+        var clerkChannels = await clerk.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels");
+        Assert.Equal([("generale", null), ("sede", "colli-aminei")], clerkChannels.Select(x => (x.Kind, x.SiteCode)));
+        var general = clerkChannels[0];
+
+        var sent = await Admin.PostAsync<ChatMessageDto>($"api/v1/chat/channels/{general.Id}/messages", new ChatSendRequest("Inventario sabato alle 9", null, Guid.NewGuid().ToString("N")));
+        Assert.Equal("Giulia Verdi", sent.SenderName);
+        var unread = (await clerk.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.Id == general.Id).UnreadCount;
+        Assert.True(unread >= 1);
+        var messages = await clerk.GetAsync<List<ChatMessageDto>>($"api/v1/chat/channels/{general.Id}/messages?after=0&limit=200");
+        Assert.Equal("Inventario sabato alle 9", messages[^1].Body);
+        await clerk.PostAsync($"api/v1/chat/channels/{general.Id}/read/{messages[^1].Id}");
+        Assert.Equal(0, (await clerk.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.Id == general.Id).UnreadCount);
+
+        var me = (await Admin.GetAsync<JsonElement>("api/v1/auth/me")).GetProperty("operator").GetProperty("id").GetInt64();
+        var direct = await clerk.PostAsync<ChatChannelDto>("api/v1/chat/direct", new ChatDirectRequest(me));
+        Assert.Equal(("privato", "Giulia Verdi"), (direct.Kind, direct.Name));
+        Assert.Equal(direct.Id, (await clerk.PostAsync<ChatChannelDto>("api/v1/chat/direct", new ChatDirectRequest(me))).Id);
+        await clerk.PostAsync<ChatMessageDto>($"api/v1/chat/channels/{direct.Id}/messages", new ChatSendRequest("Posso uscire alle 18?", null, Guid.NewGuid().ToString("N")));
+        var adminDirect = (await Admin.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.Id == direct.Id);
+        Assert.Equal(("Luca Bianchi", 1), (adminDirect.Name, adminDirect.UnreadCount));
+        Assert.True((await Admin.GetAsync<DashboardDto>("api/v1/dashboard")).UnreadMessages >= 1);
+        var reply = await Admin.PostAsync<ChatMessageDto>($"api/v1/chat/channels/{direct.Id}/messages", new ChatSendRequest("Sì, a domani", null, null));
+        Assert.Equal(0, (await Admin.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.Id == direct.Id).UnreadCount);
+        Assert.Equal(reply.Id, (await clerk.GetAsync<List<ChatMessageDto>>($"api/v1/chat/channels/{direct.Id}/messages?after={reply.Id - 1}&limit=200")).Single().Id);
+    }
+
+    private static List<object?[]> ReadSheet(byte[] xlsx)
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        using var reader = ExcelReaderFactory.CreateOpenXmlReader(new MemoryStream(xlsx));
+        var rows = new List<object?[]>();
+        while (reader.Read())
+        {
+            var row = new object?[reader.FieldCount];
+            for (var i = 0; i < row.Length; i++) row[i] = reader.GetValue(i);
+            rows.Add(row);
+        }
+        return rows;
+    }
+}
