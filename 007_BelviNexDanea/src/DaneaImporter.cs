@@ -192,7 +192,7 @@ public sealed class DaneaImporter
                     // On conflict, the quantity changes only when overwrite is requested. Location
                     // and minimum keep any local value and only fill in nulls.
                     c.Execute("INSERT INTO stock_levels(product_id, site_code, quantity, reserved, location, min_quantity, updated_at) VALUES (@productId, @site, @quantity, @reserved, @location, @min, @now)\n                        ON CONFLICT(product_id, site_code) DO UPDATE SET quantity = CASE WHEN @overwrite = 1 THEN excluded.quantity ELSE stock_levels.quantity END, location = COALESCE(stock_levels.location, excluded.location), min_quantity = COALESCE(stock_levels.min_quantity, excluded.min_quantity), updated_at = excluded.updated_at",
-                        new { productId, site = options.SiteCode, quantity, reserved = (double)sl.Reserved, sl.Location, min = sl.MinStock is null || sl.MinStock == 0m ? (double?)null : (double)sl.MinStock.Value, now, overwrite = options.OverwriteStockLevels ? 1 : 0 }, t);
+                        new { productId, site = options.SiteCode, quantity, reserved = (double)sl.Reserved, location = sl.Location, min = sl.MinStock is null || sl.MinStock == 0m ? (double?)null : (double)sl.MinStock.Value, now, overwrite = options.OverwriteStockLevels ? 1 : 0 }, t);
                     record("TArticoliMagazz", stockKey, "stock_levels", productId, "importato");
                 }
                 reconciliation["negativeStockProducts"] = negativeStockSource;

@@ -332,6 +332,142 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         Assert.Equal(reply.Id, (await clerk.GetAsync<List<ChatMessageDto>>($"api/v1/chat/channels/{direct.Id}/messages?after={reply.Id - 1}&limit=200")).Single().Id);
     }
 
+    private async Task<T> SendRawAsync<T>(string path, string body, string contentType, string? fileName = null)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(body, Encoding.UTF8) };
+        request.Content.Headers.ContentType = new MediaTypeHeaderValue(contentType) { CharSet = "utf-8" };
+        if (fileName != null) request.Headers.Add("X-File-Name", fileName);
+        using var response = await Admin.Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return JsonSerializer.Deserialize<T>(text, ServerHost.Json)!;
+    }
+
+    private const string EasyfattProducts = """
+        <?xml version="1.0" encoding="UTF-8"?>
+        <EasyfattProducts AppVersion="2" Creator="Danea Soft" Mode="full">
+          <Products>
+            <Product><Code>XML-001</Code><Description>Custodia libro Galaxy A55</Description><Category>Cover</Category><Vat Perc="22" Class="Imponibile">22</Vat><NetPrice1>12.30</NetPrice1><GrossPrice1>15.00</GrossPrice1><ManageWarehouse>true</ManageWarehouse></Product>
+            <Product><Code>XML-002</Code><Description>Alimentatore 65W GaN</Description><Category>Caricatori</Category><Vat Perc="22" Class="Imponibile">22</Vat><NetPrice1>28.69</NetPrice1><GrossPrice1>35.00</GrossPrice1><ManageWarehouse>true</ManageWarehouse></Product>
+          </Products>
+        </EasyfattProducts>
+        """;
+
+    /// <summary>A Danea dump folder as DumpReader reads it: schema.json plus one JSONL file per table.</summary>
+    private static string DaneaDump()
+    {
+        var dir = Directory.CreateTempSubdirectory("danea-dump-").FullName;
+        File.WriteAllText(Path.Combine(dir, "schema.json"), "{}");
+        File.WriteAllText(Path.Combine(dir, "TIva.jsonl"), """{"CodIva":"22","PercIva":22,"DescIva":"Iva 22%","ClasseIva":"Imponibile"}""" + "\n");
+        File.WriteAllText(Path.Combine(dir, "TArticoli.jsonl"),
+            """{"IDArticolo":1,"CodArticolo":"DMP-001","Desc":"Vetro temperato Redmi 13","NomeCategoria":"Pellicole","CodIva":"22","PrezzoNetto1":8.11,"PrezzoIvato1":9.90,"GestMagazzino":1}""" + "\n" +
+            """{"IDArticolo":2,"CodArticolo":"DMP-002","Desc":"Cavo Lightning 2 m","NomeCategoria":"Cavi","CodIva":"22","PrezzoNetto1":9.84,"PrezzoIvato1":12.00,"GestMagazzino":1}""" + "\n");
+        File.WriteAllText(Path.Combine(dir, "TArticoliMagazz.jsonl"), """{"IDArticolo":1,"Magazz":"Principale","QtaCaricata":5,"QtaScaricata":1}""" + "\n");
+        File.WriteAllText(Path.Combine(dir, "TAnagrafica.jsonl"), """{"IDAnagr":1,"CodAnagr":"C001","Nome":"Mario Esposito","Citta":"Napoli","Prov":"NA","Tel":"0811234567"}""" + "\n");
+        return dir;
+    }
+
+    [Fact]
+    public async Task DaneaImport_EasyfattXmlAndDumpFolder_PreviewedRunListed()
+    {
+        var xmlPreview = await SendRawAsync<ImportPreviewDto>("api/v1/import/danea/preview", EasyfattProducts, "application/xml", "articoli.xml");
+        Assert.Equal(("articoli.xml", 2), (xmlPreview.FileName, xmlPreview.SourceCounts["TArticoli"]));
+        var query = $"?siteCode=colli-aminei&referenceDate={Today}&overwriteStock=false";
+        var xmlRun = await SendRawAsync<JsonElement>("api/v1/import/danea/run" + query, EasyfattProducts, "application/xml", "articoli.xml");
+        Assert.Empty(xmlRun.GetProperty("errors").EnumerateArray());
+        Assert.Equal(1500, (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=XML-001")).Items.Single().PriceCents);
+
+        var dump = DaneaDump();
+        try
+        {
+            var dumpQuery = "dumpDirectory=" + Uri.EscapeDataString(dump);
+            var preview = await SendRawAsync<ImportPreviewDto>("api/v1/import/danea/preview?" + dumpQuery, "", "text/plain");
+            Assert.Equal((2, 1, 1), (preview.SourceCounts["TArticoli"], preview.SourceCounts["TAnagrafica"], preview.SourceCounts["TArticoliMagazz"]));
+            var run = await SendRawAsync<JsonElement>("api/v1/import/danea/run" + query + "&" + dumpQuery, "", "text/plain");
+            Assert.Empty(run.GetProperty("errors").EnumerateArray());
+            var glass = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=DMP-001")).Items.Single();
+            Assert.Equal(990, glass.PriceCents);
+            Assert.Contains((await Admin.GetAsync<Page<CustomerDto>>("api/v1/customers?q=Esposito")).Items, x => x.Name == "Mario Esposito");
+            var again = await SendRawAsync<ImportPreviewDto>("api/v1/import/danea/preview?" + dumpQuery, "", "text/plain");
+            Assert.True(again.AlreadyImported["TArticoli"] >= 2);
+        }
+        finally { Directory.Delete(dump, true); }
+
+        var runs = await Admin.GetAsync<List<ImportRunDto>>("api/v1/import/danea/runs");
+        Assert.True(runs.Count >= 2);
+        Assert.All(runs.Take(2), x => Assert.Equal("completato", x.Status));
+        Assert.Equal("articoli.xml", runs[1].FileName);
+    }
+
+    [Fact]
+    public async Task Settings_CompanySavedReadBack_DiagnosticsFromTerminal_Audit()
+    {
+        async Task Put(string key, string json)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Put, "api/v1/settings/" + Uri.EscapeDataString(key)) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+            using var response = await Admin.Http.SendAsync(request);
+            Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        }
+        var company = new { Name = "Belvi Telefonia Srl", VatNumber = "01234567890", Vat = "01234567890", Address = "Via Colli Aminei 10", Zip = "80131", City = "Napoli", Province = "NA", Country = "IT", Phone = "0815550101", Email = "info@belvi.example", Website = "" };
+        await Put("company", JsonSerializer.Serialize(company, ServerHost.Json));
+        await Put("telecom.operator_share_percent", "12.5");
+        await Put("ui.simplified_default", "true");
+        var values = (await Admin.GetAsync<SettingsDto>("api/v1/settings")).Values;
+        var saved = JsonSerializer.Deserialize<JsonElement>(values["company"]);
+        Assert.Equal(("Belvi Telefonia Srl", "80131"), (saved.GetProperty("name").GetString(), saved.GetProperty("zip").GetString()));
+        Assert.Equal(("12.5", "true"), (values["telecom.operator_share_percent"], values["ui.simplified_default"]));
+
+        // A terminal reports a client event without an operator session.
+        var terminal = new Api(_server.BaseAddress, Admin.TerminalToken, null);
+        Assert.Equal(HttpStatusCode.Accepted, await terminal.StatusAsync(HttpMethod.Post, "api/v1/diagnostics/events",
+            new ClientDiagnosticRequest("error", "stampa", "spooler", "Stampante etichette non raggiungibile", "{\"printer\":\"Zebra\"}")));
+        var events = await Admin.GetAsync<List<DiagnosticEventDto>>("api/v1/diagnostics/events?limit=200");
+        Assert.Contains(events, x => x.Area == "client:stampa" && x.Code == "spooler" && x.Level == "error" && x.TerminalId == 1);
+        var status = await Admin.GetAsync<ServerStatusDto>("api/v1/diagnostics/status");
+        Assert.Contains(status.RecentErrors, x => x.Area == "client:stampa");
+
+        var audit = await Admin.GetAsync<List<AuditEntryDto>>("api/v1/audit?limit=300&entity=settings");
+        var entry = audit.First(x => x.EntityId == "company");
+        Assert.Equal(("setting", "Giulia Verdi"), (entry.Action, entry.OperatorName));
+        Assert.Contains("Belvi Telefonia Srl", entry.AfterJson);
+    }
+
+    [Fact]
+    public async Task LiveChanges_FeedAndStreamDeliverJobEvents_MobileInbox()
+    {
+        var terminal = new Api(_server.BaseAddress, Admin.TerminalToken, null);
+        var before = await terminal.GetAsync<List<ChangeEventDto>>("api/v1/changes?since=0");
+        var since = before.Count == 0 ? 0 : before[^1].Seq;
+
+        using var stream = await terminal.Http.GetAsync("api/v1/changes/stream", HttpCompletionOption.ResponseHeadersRead);
+        Assert.Equal("text/event-stream", stream.Content.Headers.ContentType?.MediaType);
+        using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
+        Assert.Equal("event: hello", await reader.ReadLineAsync());
+
+        var general = (await Admin.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.Kind == "generale");
+        await Admin.PostAsync<ChatMessageDto>($"api/v1/chat/channels/{general.Id}/messages", new ChatSendRequest("Consegna corriere alle 11", null, null));
+        var sale = await SellAsync("Cover trasparente", 1);
+
+        var received = new List<ChangeEventDto>();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        while (!received.Any(x => x.Entity == "chat") || !received.Any(x => x.Entity == "sale"))
+        {
+            var line = await reader.ReadLineAsync(timeout.Token);
+            if (line!.StartsWith("data: ") && line.Contains("\"entity\""))
+                received.Add(JsonSerializer.Deserialize<ChangeEventDto>(line[6..], ServerHost.Json)!);
+        }
+        var chat = received.First(x => x.Entity == "chat");
+        Assert.Equal((general.Id.ToString(), "message"), (chat.EntityId, chat.Action));
+        var feed = await terminal.GetAsync<List<ChangeEventDto>>($"api/v1/changes?since={since}");
+        Assert.Contains(feed, x => x.Seq == chat.Seq && x.Entity == "chat");
+        Assert.Contains(feed, x => x.Entity == "sale" && x.EntityId == sale.Id.ToString());
+        Assert.All(feed, x => Assert.True(x.Seq > since));
+
+        var inbox = await Admin.GetAsync<List<JsonElement>>("api/v1/mobile/events?after=0");
+        var alert = inbox.First(x => x.GetProperty("kind").GetString() == "sale" && x.GetProperty("entityId").GetInt64() == sale.Id);
+        Assert.Equal("colli-aminei", alert.GetProperty("siteCode").GetString());
+    }
+
     private static List<object?[]> ReadSheet(byte[] xlsx)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);

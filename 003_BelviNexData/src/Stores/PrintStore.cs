@@ -444,7 +444,7 @@ public sealed class PrintStore
             // The claim token and lease are left in place here. A terminal that finishes late can
             // still report its result, because Complete accepts the uncertain status.
             c.Execute("UPDATE print_jobs SET status='incerto',error_message=@reason,version=version+1,updated_at=@now WHERE id=@id",
-                new { reason = "Conferma non ricevuta entro il termine. Verificare la stampante e la postazione prima di un eventuale nuovo invio.", now, job.Id }, t);
+                new { reason = "Conferma non ricevuta entro il termine. Verificare la stampante e la postazione prima di un eventuale nuovo invio.", now, id = job.Id }, t);
             var updated = Get(c, t, job.Id);
             changes.Add(Record(c, t, updated, Actor.System, now, "lease_expired",
                 "Conferma non ricevuta entro il termine. Verificare la stampante e la postazione prima di un eventuale nuovo invio."));
