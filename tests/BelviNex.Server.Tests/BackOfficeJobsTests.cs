@@ -1,16 +1,13 @@
-using System.Diagnostics;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using BelviNex.Core.Contracts;
 using ExcelDataReader;
+using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
-using UglyToad.PdfPig.Content;
 
 namespace BelviNex.Server.Tests;
 
@@ -52,7 +49,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
 
         // The series generates the next deadlines up to 90 days ahead (MaintenanceService runs the
         // same generation every 15 minutes).
-        await Admin.PostAsync<JsonElement>($"api/v1/admin/payments/{rent.Id}/series/true");
+        await Admin.SendAsync<JsonElement>(HttpMethod.Post, $"api/v1/admin/payments/{rent.Id}/series/true");
         var series = (await Admin.GetAsync<List<AdminPaymentDto>>("api/v1/admin/payments")).Where(x => x.Description == "Affitto negozio").ToList();
         Assert.InRange(series.Count, 3, 4);
         Assert.All(series, x => Assert.Equal(series[0].SeriesId, x.SeriesId));
@@ -79,7 +76,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         Assert.Equal((100000L, "entro 7 giorni"), (reminder.RemainingCents, reminder.Urgency));
 
         // Stopping the series keeps what was generated.
-        await Admin.PostAsync<JsonElement>($"api/v1/admin/payments/{rent.Id}/series/false");
+        await Admin.SendAsync<JsonElement>(HttpMethod.Post, $"api/v1/admin/payments/{rent.Id}/series/false");
         Assert.Equal(series.Count, (await Admin.GetAsync<List<AdminPaymentDto>>("api/v1/admin/payments")).Count(x => x.Description == "Affitto negozio"));
     }
 
@@ -118,10 +115,12 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         Assert.Equal(["duplicata", "duplicata", "nuova"], again.Rows.Select(x => x.Status));
     }
 
-    private async Task<TreasuryImportPreview> UploadStatement(long accountId, string fileName, string text)
+    private Task<TreasuryImportPreview> UploadStatement(long accountId, string fileName, string text) => UploadStatement(accountId, fileName, Encoding.UTF8.GetBytes(text));
+
+    private async Task<TreasuryImportPreview> UploadStatement(long accountId, string fileName, byte[] bytes)
     {
         var form = new MultipartFormDataContent();
-        var part = new ByteArrayContent(Encoding.UTF8.GetBytes(text));
+        var part = new ByteArrayContent(bytes);
         part.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         form.Add(part, "file", fileName);
         using var response = await Admin.Http.PostAsync($"api/v1/treasury/accounts/{accountId}/preview", form);
@@ -175,17 +174,17 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
     [Fact]
     public async Task PriceBatches_PreviewAppliedAnotherCancelled_Exported()
     {
-        var cable = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=Pellicola")).Items.Single();
+        var film = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=Pellicola%20vetro")).Items.Single();
         var batch = await Admin.PostAsync<PriceBatchDto>("api/v1/pricing/batches/preview",
-            new PriceBatchPreviewRequest("Pellicola", null!, null, "gross", 250, "Aumento fornitore pellicole", Guid.NewGuid().ToString("N")));
+            new PriceBatchPreviewRequest("Pellicola vetro", null!, null, "gross", 250, "Aumento fornitore pellicole", Guid.NewGuid().ToString("N")));
         Assert.Equal(("draft", 1), (batch.State, batch.Products));
         var line = Assert.Single((await Admin.GetAsync<Page<PriceBatchLineDto>>($"api/v1/pricing/batches/{batch.Id}/lines?pageSize=100&page=1")).Items);
-        Assert.Equal((cable.PriceCents, cable.PriceCents + 250), (line.OldGrossCents, line.NewGrossCents));
-        Assert.Equal(cable.PriceCents, (await Admin.GetAsync<ProductDto>($"api/v1/products/{cable.Id}")).PriceCents);
+        Assert.Equal((film.PriceCents, film.PriceCents + 250), (line.OldGrossCents, line.NewGrossCents));
+        Assert.Equal(film.PriceCents, (await Admin.GetAsync<ProductDto>($"api/v1/products/{film.Id}")).PriceCents);
 
         var applied = await Admin.PostAsync<PriceBatchDto>($"api/v1/pricing/batches/{batch.Id}/apply", new PriceBatchActionRequest(batch.Version));
         Assert.Equal("applied", applied.State);
-        Assert.Equal(cable.PriceCents + 250, (await Admin.GetAsync<ProductDto>($"api/v1/products/{cable.Id}")).PriceCents);
+        Assert.Equal(film.PriceCents + 250, (await Admin.GetAsync<ProductDto>($"api/v1/products/{film.Id}")).PriceCents);
 
         var other = await Admin.PostAsync<PriceBatchDto>("api/v1/pricing/batches/preview",
             new PriceBatchPreviewRequest("Cover", null!, null, "net", 100, "Prova da archiviare", Guid.NewGuid().ToString("N")));
@@ -195,7 +194,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         Assert.Contains(list.Items, x => x.Id == batch.Id && x.State == "applied");
 
         var csv = Encoding.UTF8.GetString(await Admin.Http.GetByteArrayAsync($"api/v1/pricing/batches/{batch.Id}/export?format=csv"));
-        Assert.Contains(cable.Code + ";Pellicola vetro iPhone 15;22;15;17,5;gross;2,5", csv);
+        Assert.Contains(film.Code + ";Pellicola vetro iPhone 15;22;15;17,5;gross;2,5", csv);
         var sheet = ReadSheet(await Admin.Http.GetByteArrayAsync($"api/v1/pricing/batches/{batch.Id}/export?format=xlsx"));
         Assert.Equal((double)batch.Id, Convert.ToDouble(sheet[1][0]));
         Assert.Equal(17.5, Convert.ToDouble(sheet[1][6]));
@@ -316,7 +315,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         Assert.True(unread >= 1);
         var messages = await clerk.GetAsync<List<ChatMessageDto>>($"api/v1/chat/channels/{general.Id}/messages?after=0&limit=200");
         Assert.Equal("Inventario sabato alle 9", messages[^1].Body);
-        await clerk.PostAsync($"api/v1/chat/channels/{general.Id}/read/{messages[^1].Id}");
+        await clerk.SendAsync<JsonElement>(HttpMethod.Post, $"api/v1/chat/channels/{general.Id}/read/{messages[^1].Id}");
         Assert.Equal(0, (await clerk.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.Id == general.Id).UnreadCount);
 
         var me = (await Admin.GetAsync<JsonElement>("api/v1/auth/me")).GetProperty("operator").GetProperty("id").GetInt64();
@@ -439,22 +438,36 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         var before = await terminal.GetAsync<List<ChangeEventDto>>("api/v1/changes?since=0");
         var since = before.Count == 0 ? 0 : before[^1].Seq;
 
-        using var stream = await terminal.Http.GetAsync("api/v1/changes/stream", HttpCompletionOption.ResponseHeadersRead);
+        // The stream is read as RealtimeService reads it: "event:" names the event, "data:" carries it, a blank line ends it.
+        var request = new HttpRequestMessage(HttpMethod.Get, "api/v1/changes/stream");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        using var stream = await Admin.Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
         Assert.Equal("text/event-stream", stream.Content.Headers.ContentType?.MediaType);
         using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
-        Assert.Equal("event: hello", await reader.ReadLineAsync());
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        async Task<(string Event, string Data)> NextEvent()
+        {
+            string? name = null, data = null;
+            for (var line = await reader.ReadLineAsync(timeout.Token); line!.Length > 0 || name is null; line = await reader.ReadLineAsync(timeout.Token))
+            {
+                if (line.StartsWith("event:")) name = line[6..].Trim();
+                else if (line.StartsWith("data:")) data = line[5..].Trim();
+            }
+            return (name, data!);
+        }
+        var hello = await NextEvent();
+        Assert.Equal("hello", hello.Event);
+        Assert.True(JsonSerializer.Deserialize<JsonElement>(hello.Data).GetProperty("seq").GetInt64() >= since);
 
         var general = (await Admin.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.Kind == "generale");
         await Admin.PostAsync<ChatMessageDto>($"api/v1/chat/channels/{general.Id}/messages", new ChatSendRequest("Consegna corriere alle 11", null, null));
         var sale = await SellAsync("Cover trasparente", 1);
 
         var received = new List<ChangeEventDto>();
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         while (!received.Any(x => x.Entity == "chat") || !received.Any(x => x.Entity == "sale"))
         {
-            var line = await reader.ReadLineAsync(timeout.Token);
-            if (line!.StartsWith("data: ") && line.Contains("\"entity\""))
-                received.Add(JsonSerializer.Deserialize<ChangeEventDto>(line[6..], ServerHost.Json)!);
+            var (name, data) = await NextEvent();
+            if (name == "change") received.Add(JsonSerializer.Deserialize<ChangeEventDto>(data, ServerHost.Json)!);
         }
         var chat = received.First(x => x.Entity == "chat");
         Assert.Equal((general.Id.ToString(), "message"), (chat.EntityId, chat.Action));
@@ -466,6 +479,175 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         var inbox = await Admin.GetAsync<List<JsonElement>>("api/v1/mobile/events?after=0");
         var alert = inbox.First(x => x.GetProperty("kind").GetString() == "sale" && x.GetProperty("entityId").GetInt64() == sale.Id);
         Assert.Equal("colli-aminei", alert.GetProperty("siteCode").GetString());
+    }
+
+    // ---------- Rules and error paths ----------
+
+    [Fact]
+    public async Task Payments_StaleVersionOverpaymentAndReplayedRequests()
+    {
+        var tax = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("F24 acconto IVA", 50000, DateTime.Now.AddDays(20).ToString("yyyy-MM-dd")));
+        Assert.Equal(HttpStatusCode.Conflict, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/admin/payments/{tax.Id}/pay", new AdminPaymentPayRequest(1000, null!, null!, tax.Version + 1, "stale")));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/admin/payments/{tax.Id}/pay", new AdminPaymentPayRequest(50001, null!, null!, tax.Version, "over")));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/admin/payments/{tax.Id}/series/true"));
+
+        // A pay or void repeated after a lost answer is recognised by its request id and not applied twice.
+        var pay = new AdminPaymentPayRequest(10000, null!, null!, tax.Version, "manual:replay");
+        var paid = await Admin.PostAsync<AdminPaymentDto>($"api/v1/admin/payments/{tax.Id}/pay", pay);
+        Assert.Equal(10000, (await Admin.PostAsync<AdminPaymentDto>($"api/v1/admin/payments/{tax.Id}/pay", pay)).PaidCents);
+        var paymentEvent = Assert.Single(await Admin.GetAsync<List<PaymentEventDto>>($"api/v1/admin/payments/{tax.Id}/history"));
+        var voidRequest = new PaymentVoidRequest("void:replay", "Registrato per errore", paid.Version);
+        var voided = await Admin.PostAsync<AdminPaymentDto>($"api/v1/admin/payments/{tax.Id}/history/{paymentEvent.Id}/void", voidRequest);
+        Assert.Equal(0, (await Admin.PostAsync<AdminPaymentDto>($"api/v1/admin/payments/{tax.Id}/history/{paymentEvent.Id}/void", voidRequest)).PaidCents);
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/admin/payments/{tax.Id}/history/{paymentEvent.Id}/void", new PaymentVoidRequest("void:other", "Ancora", voided.Version)));
+        Assert.Equal("da_pagare", voided.Status);
+    }
+
+    [Fact]
+    public async Task Treasury_RowsNotBookable_AmbiguousRepeats_AllocationLimits()
+    {
+        var account = await Admin.PostAsync<TreasuryAccountDto>("api/v1/treasury/accounts", new TreasuryAccountRequest("Conto Poste", "imposte", 0, "2025-01-01"));
+        var csv = "Data;Descrizione;Importo\r\n10/03/2025;Commissioni tenuta conto;-5,00\r\n11/03/2025;Versamento contanti;300,00\r\n12/03/2025;Senza importo;\r\n";
+        var preview = await UploadStatement(account.Id, "marzo.csv", csv);
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/treasury/imports/{preview.Id}/commit", new TreasuryImportCommitRequest([preview.Rows[2].Row])));
+        await Admin.PostAsync<TreasuryImportPreview>($"api/v1/treasury/imports/{preview.Id}/commit", new TreasuryImportCommitRequest([preview.Rows[0].Row, preview.Rows[1].Row]));
+
+        // Without a bank reference an equal movement may be a second operation: booked only when confirmed.
+        var repeat = await UploadStatement(account.Id, "marzo-bis.csv", "Data;Descrizione;Importo\r\n10/03/2025;Commissioni tenuta conto;-5,00\r\n");
+        Assert.Equal("da_verificare", repeat.Rows[0].Status);
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/treasury/imports/{repeat.Id}/commit", new TreasuryImportCommitRequest([repeat.Rows[0].Row])));
+        await Admin.PostAsync<TreasuryImportPreview>($"api/v1/treasury/imports/{repeat.Id}/commit", new TreasuryImportCommitRequest([repeat.Rows[0].Row], true));
+        var transactions = await Admin.GetAsync<List<TreasuryTransactionDto>>($"api/v1/treasury/accounts/{account.Id}/transactions");
+        Assert.Equal(2, transactions.Count(x => x.AmountCents == -500));
+
+        // A spreadsheet statement with debit and credit columns reads like the CSV one.
+        var xlsx = BelviNex.Data.Stores.TabularExport.Xlsx([
+            ["Data operazione", "Descrizione", "Dare", "Avere"], ["14/03/2025", "Addebito SDD Telecom", 49.9, null], ["15/03/2025", "Bonifico cliente", null, 120.0]]);
+        var sheet = await UploadStatement(account.Id, "aprile.xlsx", xlsx);
+        Assert.Equal([(-4990L, "nuova"), (12000L, "nuova")], sheet.Rows.Select(x => (x.AmountCents, x.Status)));
+
+        var fee = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Canone conto", 1000, DateTime.Now.AddDays(5).ToString("yyyy-MM-dd")));
+        var inflow = transactions.Single(x => x.AmountCents > 0);
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/treasury/transactions/{inflow.Id}/allocate", new TreasuryAllocationRequest(fee.Id, 500, fee.Version, "in")));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/treasury/transactions/{transactions[0].Id}/allocate", new TreasuryAllocationRequest(fee.Id, 600, fee.Version, "over")));
+        Assert.Equal(0, (await PaymentAsync(fee.Id)).PaidCents);
+    }
+
+    [Fact]
+    public async Task PriceBatches_ChangedProductBlocksApply_ReusedRequestIdRefused()
+    {
+        var product = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=Auricolari")).Items.Single();
+        var requestId = Guid.NewGuid().ToString("N");
+        var batch = await Admin.PostAsync<PriceBatchDto>("api/v1/pricing/batches/preview", new PriceBatchPreviewRequest("Auricolari", null!, null, "gross", 100, "Listino audio", requestId));
+        Assert.Equal(batch.Id, (await Admin.PostAsync<PriceBatchDto>("api/v1/pricing/batches/preview", new PriceBatchPreviewRequest("Auricolari", null!, null, "gross", 100, "Listino audio", requestId))).Id);
+        Assert.Equal(HttpStatusCode.Conflict, await Admin.StatusAsync(HttpMethod.Post, "api/v1/pricing/batches/preview", new PriceBatchPreviewRequest("Auricolari", null!, null, "gross", 200, "Listino audio", requestId)));
+
+        // Another batch moves the price first: the older preview no longer applies and changes nothing.
+        var first = await Admin.PostAsync<PriceBatchDto>("api/v1/pricing/batches/preview", new PriceBatchPreviewRequest("Auricolari", null!, null, "net", 82, "Prima variazione", Guid.NewGuid().ToString("N")));
+        await Admin.PostAsync<PriceBatchDto>($"api/v1/pricing/batches/{first.Id}/apply", new PriceBatchActionRequest(first.Version));
+        var moved = (await Admin.GetAsync<ProductDto>($"api/v1/products/{product.Id}")).PriceCents;
+        Assert.Equal(product.PriceCents + 100, moved);
+        Assert.Equal(HttpStatusCode.Conflict, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/pricing/batches/{batch.Id}/apply", new PriceBatchActionRequest(batch.Version)));
+        Assert.Equal(moved, (await Admin.GetAsync<ProductDto>($"api/v1/products/{product.Id}")).PriceCents);
+        Assert.Equal(HttpStatusCode.Conflict, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/pricing/batches/{first.Id}/cancel", new PriceBatchActionRequest(first.Version + 1)));
+    }
+
+    [Fact]
+    public async Task SupplierCatalog_UnknownLayoutKeptButNotPublishable_NonPdfRefused()
+    {
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(PageSize.A4).AddText("Listino generico senza formato noto 01/01/2025", 10, new PdfPoint(40, 780), builder.AddStandard14Font(Standard14Font.Helvetica));
+        var unknown = await Admin.PostAsync<SupplierImportDetail>("api/v1/supplier-catalog/upload", new SupplierUploadRequest("altro.pdf", Convert.ToBase64String(builder.Build())));
+        Assert.Equal(("Da riconoscere", 0), (unknown.Document.Supplier, unknown.Document.ItemsCount));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/supplier-catalog/imports/{unknown.Document.Id}/publish", new SupplierPublishRequest(unknown.Document.Revision, true, true)));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, "api/v1/supplier-catalog/upload", new SupplierUploadRequest("listino.pdf", Convert.ToBase64String("non un pdf"u8.ToArray()))));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, "api/v1/supplier-catalog/upload", new SupplierUploadRequest("listino.pdf", "%%%")));
+
+        // A review against an old revision is refused, and an unreviewed list cannot go live.
+        var pdf = SupplierPdf(DateTime.Now.ToString("dd/MM/yyyy"), ("HONOR Magic 6 Lite 256GB", "199,00"));
+        var detail = await Admin.PostAsync<SupplierImportDetail>("api/v1/supplier-catalog/upload", new SupplierUploadRequest("honor.pdf", Convert.ToBase64String(pdf)));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/supplier-catalog/imports/{detail.Document.Id}/publish", new SupplierPublishRequest(detail.Document.Revision, true, false)));
+        Assert.Equal(HttpStatusCode.Conflict, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/supplier-catalog/imports/{detail.Document.Id}/review", new SupplierReviewRequest(detail.Document.Revision + 1, detail.Items)));
+    }
+
+    [Fact]
+    public async Task PrintQueue_OnlyTheClaimingTerminalWithItsCurrentClaimReports()
+    {
+        var terminalId = await TerminalIdAsync(Admin.TerminalToken!);
+        var terminal = new Api(_server.BaseAddress, Admin.TerminalToken, null);
+        await terminal.PutAsync<JsonElement>("api/v1/print/preferences", new PrinterPreferenceDto("etichetta_prodotto", "Zebra GK420", "50x30", "{}"));
+        var otherToken = await _server.PairAsync("print-other-pc");
+        await Admin.PostAsync($"api/v1/terminals/{await TerminalIdAsync(otherToken)}/approve", new { siteCode = "colli-aminei", name = "Cassa 3" });
+        var other = new Api(_server.BaseAddress, otherToken, null);
+
+        var product = (await Admin.GetAsync<Page<ProductDto>>("api/v1/products?q=Cavo USB-C")).Items.First();
+        var job = await Admin.PostAsync<PrintJobDto>("api/v1/print/product-labels", new ProductLabelRequest(Guid.NewGuid().ToString(), product.Id, product.Version, terminalId, 1));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/print/jobs/{job.Id}/claim-label", new PrintLabelClaimRequest(job.Version, "Brother QL")));
+        var claimed = await Admin.PostAsync<PrintJobDto>($"api/v1/print/jobs/{job.Id}/claim-label", new PrintLabelClaimRequest(job.Version, "Zebra GK420"));
+        Assert.Equal(HttpStatusCode.Forbidden, await other.StatusAsync(HttpMethod.Post, $"api/v1/print/jobs/{job.Id}/result", new PrintJobResultRequest("completato", null, claimed.ClaimToken)));
+        var failed = await terminal.PostAsync<PrintJobDto>($"api/v1/print/jobs/{job.Id}/result", new PrintJobResultRequest("errore", "Inceppata", claimed.ClaimToken));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/print/jobs/{job.Id}/retry", new PrintJobRetryRequest(failed.Version, "ok")));
+        var requeued = await Admin.PostAsync<PrintJobDto>($"api/v1/print/jobs/{job.Id}/retry", new PrintJobRetryRequest(failed.Version, "Rullo pulito e carta reinserita"));
+        var reclaimed = await Admin.PostAsync<PrintJobDto>($"api/v1/print/jobs/{job.Id}/claim-label", new PrintLabelClaimRequest(requeued.Version, "Zebra GK420"));
+        // The first attempt's late answer cannot overwrite the new one.
+        Assert.Equal(HttpStatusCode.Conflict, await terminal.StatusAsync(HttpMethod.Post, $"api/v1/print/jobs/{job.Id}/result", new PrintJobResultRequest("completato", null, claimed.ClaimToken)));
+        Assert.Equal("completato", (await terminal.PostAsync<PrintJobDto>($"api/v1/print/jobs/{job.Id}/result", new PrintJobResultRequest("completato", null, reclaimed.ClaimToken))).Status);
+    }
+
+    [Fact]
+    public async Task Chat_OtherSiteChannelClosed_SelfDirectAndEmptyRefused_ResendKept()
+    {
+        var (clerk, clerkId) = await ClerkAsync("lbianchi", "735190");
+        var otherSite = (await Admin.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels")).Single(x => x.SiteCode == "rione-alto");
+        Assert.Equal(HttpStatusCode.Forbidden, await clerk.StatusAsync(HttpMethod.Get, $"api/v1/chat/channels/{otherSite.Id}/messages?after=0&limit=200"));
+        Assert.Equal(HttpStatusCode.Forbidden, await clerk.StatusAsync(HttpMethod.Post, $"api/v1/chat/channels/{otherSite.Id}/messages", new ChatSendRequest("ciao", null, null)));
+        Assert.Equal(HttpStatusCode.BadRequest, await clerk.StatusAsync(HttpMethod.Post, "api/v1/chat/direct", new ChatDirectRequest(clerkId)));
+        var general = (await clerk.GetAsync<List<ChatChannelDto>>("api/v1/chat/channels"))[0];
+        Assert.Equal(HttpStatusCode.BadRequest, await clerk.StatusAsync(HttpMethod.Post, $"api/v1/chat/channels/{general.Id}/messages", new ChatSendRequest("   ", null, null)));
+        var send = new ChatSendRequest("Messaggio inviato una volta", null, "resend-1");
+        var first = await clerk.PostAsync<ChatMessageDto>($"api/v1/chat/channels/{general.Id}/messages", send);
+        Assert.Equal(first.Id, (await clerk.PostAsync<ChatMessageDto>($"api/v1/chat/channels/{general.Id}/messages", send)).Id);
+    }
+
+    [Fact]
+    public async Task Import_UnknownXmlAndFolderWithoutDumpRefused()
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "api/v1/import/danea/preview") { Content = new StringContent("<Listino/>", Encoding.UTF8, "application/xml") };
+        Assert.Equal(HttpStatusCode.BadRequest, (await Admin.Http.SendAsync(request)).StatusCode);
+        var empty = Directory.CreateTempSubdirectory("not-a-dump-").FullName;
+        Assert.Equal(HttpStatusCode.BadRequest, (await Admin.Http.PostAsync("api/v1/import/danea/run?dumpDirectory=" + Uri.EscapeDataString(empty), new StringContent(""))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Admin.Http.PostAsync("api/v1/import/danea/preview", new StringContent(""))).StatusCode);
+        Directory.Delete(empty);
+    }
+
+    [Fact]
+    public async Task BackOffice_RefusedToAClerkAndToUnknownTerminals()
+    {
+        var (clerk, _) = await ClerkAsync("lbianchi", "735190");
+        foreach (var (method, path) in new[]
+        {
+            (HttpMethod.Get, "api/v1/admin/payments"), (HttpMethod.Get, "api/v1/treasury/accounts"), (HttpMethod.Get, $"api/v1/reports/sales?from={Today}&to={Today}"),
+            (HttpMethod.Get, $"api/v1/statistics?from={Today}&to={Today}"), (HttpMethod.Get, "api/v1/pricing/batches"), (HttpMethod.Get, "api/v1/supplier-catalog/imports"),
+            (HttpMethod.Get, "api/v1/import/danea/runs"), (HttpMethod.Get, "api/v1/diagnostics/events"), (HttpMethod.Get, "api/v1/audit"),
+            (HttpMethod.Post, "api/v1/server/backup"), (HttpMethod.Get, "api/v1/server/backups"), (HttpMethod.Put, "api/v1/settings/company"),
+        })
+            Assert.True(await clerk.StatusAsync(method, path, method == HttpMethod.Get ? null : new { }) == HttpStatusCode.Forbidden, path);
+
+        var stranger = new Api(_server.BaseAddress, "0000", null);
+        Assert.Equal(HttpStatusCode.Unauthorized, await stranger.StatusAsync(HttpMethod.Get, "api/v1/changes?since=0"));
+        Assert.Equal(HttpStatusCode.Unauthorized, await stranger.StatusAsync(HttpMethod.Post, "api/v1/diagnostics/events", new ClientDiagnosticRequest("info", "x", "y", "z", null!)));
+        var pending = new Api(_server.BaseAddress, await _server.PairAsync("pending-pc"), null);
+        Assert.Equal(HttpStatusCode.Forbidden, await pending.StatusAsync(HttpMethod.Post, "api/v1/print/jobs/claim"));
+    }
+
+    [Fact]
+    public async Task Settings_ValueMustBeJson_BackupNamesConfined_UnknownServerActionRefused()
+    {
+        using (var response = await Admin.Http.PutAsync("api/v1/settings/company", new StringContent("Belvi senza virgolette", Encoding.UTF8, "application/json")))
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, "api/v1/server/backups/elravia-1.db/verify"));
+        Assert.Equal(HttpStatusCode.NotFound, await Admin.StatusAsync(HttpMethod.Post, "api/v1/server/backups/elravia-assente.zip/verify"));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, "api/v1/server/stop"));
     }
 
     private static List<object?[]> ReadSheet(byte[] xlsx)

@@ -115,6 +115,9 @@ public static class BackupBundle
 
     public static Verification RestoreToEmpty(string archive, string destination)
     {
+        // The restore-backup subcommand runs without a SqliteDatabase, which is what otherwise
+        // sets up the column mapping (stored_path to StoredPath) read below.
+        SqliteDatabase.ConfigureDapper();
         destination = Path.GetFullPath(destination);
         // Restore never overwrites: any existing entry in the destination aborts before anything
         // is written.
