@@ -32,10 +32,11 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
 {
     private readonly ServerHost _server = fixture.Host;
     private Api Admin => _server.Admin;
-    private static readonly string Today = DateTime.Now.ToString("yyyy-MM-dd");
+    /// <summary>The server's business day (Rome), which dates sales and price lists.</summary>
+    private static readonly string Today = BelviNex.Core.Logic.Iso.BusinessDate(DateTimeOffset.UtcNow);
 
-    private static AdminPaymentUpsertRequest Payment(string description, long cents, string due, string recurrence = "nessuna", long? version = null)
-        => new("fornitore", description, "Fornitore Srl", cents, due, recurrence, "colli-aminei", null!, version, false, null!);
+    private static AdminPaymentUpsertRequest Payment(string description, long cents, string due, string recurrence = "nessuna")
+        => new("fornitore", description, "Fornitore Srl", cents, due, recurrence, "colli-aminei", null!, null, false, null!);
 
     private Task<AdminPaymentDto> PaymentAsync(long id)
         => Admin.GetAsync<List<AdminPaymentDto>>("api/v1/admin/payments").ContinueWith(t => t.Result.Single(x => x.Id == id));
@@ -43,7 +44,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
     [Fact]
     public async Task Payments_DueSeriesPayHistoryVoidAndReminders()
     {
-        var due = DateTime.Now.AddDays(3).ToString("yyyy-MM-dd");
+        var due = DateTime.Parse(Today).AddDays(3).ToString("yyyy-MM-dd");
         var rent = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Affitto negozio", 120000, due, "mensile"));
         Assert.Equal("da_pagare", rent.Status);
 
@@ -85,7 +86,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
     {
         var account = await Admin.PostAsync<TreasuryAccountDto>("api/v1/treasury/accounts",
             new TreasuryAccountRequest("Conto BCC", "operativo", 500000, "2025-01-01"));
-        var bill = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Bolletta luce", 18000, DateTime.Now.AddDays(10).ToString("yyyy-MM-dd")));
+        var bill = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Bolletta luce", 18000, DateTime.Parse(Today).AddDays(10).ToString("yyyy-MM-dd")));
 
         var csv = "Data contabile;Data valuta;Descrizione;Importo;Riferimento\r\n" +
                   "03/02/2025;03/02/2025;Addebito ENEL bolletta;-180,00;CRO1001\r\n" +
@@ -222,7 +223,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
     [Fact]
     public async Task SupplierCatalog_PdfUploadedReviewedPublishedWithdrawn()
     {
-        var pdf = SupplierPdf(DateTime.Now.ToString("dd/MM/yyyy"),
+        var pdf = SupplierPdf(DateTime.Parse(Today).ToString("dd/MM/yyyy"),
             ("APPLE iPhone 15 128GB Nero", "612,50"), ("SAMSUNG Galaxy A55 5G Blu", "289,90"), ("XIAOMI Redmi Note 13 Pro", "IN ARRIVO"));
         var detail = await Admin.PostAsync<SupplierImportDetail>("api/v1/supplier-catalog/upload", new SupplierUploadRequest("listino-techlist.pdf", Convert.ToBase64String(pdf)));
         Assert.Equal(("Techlist", Today), (detail.Document.Supplier, detail.Document.SourceDate));
@@ -420,7 +421,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         var terminal = new Api(_server.BaseAddress, Admin.TerminalToken, null);
         Assert.Equal(HttpStatusCode.Accepted, await terminal.StatusAsync(HttpMethod.Post, "api/v1/diagnostics/events",
             new ClientDiagnosticRequest("error", "stampa", "spooler", "Stampante etichette non raggiungibile", "{\"printer\":\"Zebra\"}")));
-        var events = await Admin.GetAsync<List<DiagnosticEventDto>>("api/v1/diagnostics/events?limit=200");
+        var events = await Admin.GetAsync<List<DiagnosticEventDto>>("api/v1/diagnostics/events?limit=300&level=info");
         Assert.Contains(events, x => x.Area == "client:stampa" && x.Code == "spooler" && x.Level == "error" && x.TerminalId == 1);
         var status = await Admin.GetAsync<ServerStatusDto>("api/v1/diagnostics/status");
         Assert.Contains(status.RecentErrors, x => x.Area == "client:stampa");
@@ -486,7 +487,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
     [Fact]
     public async Task Payments_StaleVersionOverpaymentAndReplayedRequests()
     {
-        var tax = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("F24 acconto IVA", 50000, DateTime.Now.AddDays(20).ToString("yyyy-MM-dd")));
+        var tax = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("F24 acconto IVA", 50000, DateTime.Parse(Today).AddDays(20).ToString("yyyy-MM-dd")));
         Assert.Equal(HttpStatusCode.Conflict, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/admin/payments/{tax.Id}/pay", new AdminPaymentPayRequest(1000, null!, null!, tax.Version + 1, "stale")));
         Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/admin/payments/{tax.Id}/pay", new AdminPaymentPayRequest(50001, null!, null!, tax.Version, "over")));
         Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/admin/payments/{tax.Id}/series/true"));
@@ -526,7 +527,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         var sheet = await UploadStatement(account.Id, "aprile.xlsx", xlsx);
         Assert.Equal([(-4990L, "nuova"), (12000L, "nuova")], sheet.Rows.Select(x => (x.AmountCents, x.Status)));
 
-        var fee = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Canone conto", 1000, DateTime.Now.AddDays(5).ToString("yyyy-MM-dd")));
+        var fee = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Canone conto", 1000, DateTime.Parse(Today).AddDays(5).ToString("yyyy-MM-dd")));
         var inflow = transactions.Single(x => x.AmountCents > 0);
         Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/treasury/transactions/{inflow.Id}/allocate", new TreasuryAllocationRequest(fee.Id, 500, fee.Version, "in")));
         Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/treasury/transactions/{transactions[0].Id}/allocate", new TreasuryAllocationRequest(fee.Id, 600, fee.Version, "over")));
@@ -564,7 +565,7 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, "api/v1/supplier-catalog/upload", new SupplierUploadRequest("listino.pdf", "%%%")));
 
         // A review against an old revision is refused, and an unreviewed list cannot go live.
-        var pdf = SupplierPdf(DateTime.Now.ToString("dd/MM/yyyy"), ("HONOR Magic 6 Lite 256GB", "199,00"));
+        var pdf = SupplierPdf(DateTime.Parse(Today).ToString("dd/MM/yyyy"), ("HONOR Magic 6 Lite 256GB", "199,00"));
         var detail = await Admin.PostAsync<SupplierImportDetail>("api/v1/supplier-catalog/upload", new SupplierUploadRequest("honor.pdf", Convert.ToBase64String(pdf)));
         Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/supplier-catalog/imports/{detail.Document.Id}/publish", new SupplierPublishRequest(detail.Document.Revision, true, false)));
         Assert.Equal(HttpStatusCode.Conflict, await Admin.StatusAsync(HttpMethod.Post, $"api/v1/supplier-catalog/imports/{detail.Document.Id}/review", new SupplierReviewRequest(detail.Document.Revision + 1, detail.Items)));
