@@ -32,6 +32,9 @@ public sealed class ServerOptions
 
     public bool Demo { get; set; }
 
+    /// <summary>Hosting the initial database is downloaded from (InitialDatabaseService).</summary>
+    public string InitialDatabaseHost { get; set; } = BelviNex.Server.Services.InitialDatabaseService.Host;
+
     /// <summary>
     /// A rooted DatabaseFile is used as is; a relative one resolves under DataDirectory, so
     /// "elravia.db" becomes DataDirectory/elravia.db.

@@ -48,13 +48,13 @@ public sealed class InitialDatabaseService
             client.Timeout=TimeSpan.FromMinutes(10);client.DefaultRequestHeaders.UserAgent.ParseAdd("BelviNex/1.0");
             client.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",link.Token);
             client.DefaultRequestHeaders.Add("X-Elravia-Site",siteOrigin);
-            using var manifestResponse=await client.GetAsync(Host+"/v1/database/manifest",ct);Check(manifestResponse);
+            using var manifestResponse=await client.GetAsync(options.InitialDatabaseHost+"/v1/database/manifest",ct);Check(manifestResponse);
             var manifest=await manifestResponse.Content.ReadFromJsonAsync<InitialDatabaseManifest>(ct)??throw new ValidationException("Manifest del database non valido.");
             // The manifest must give a size of 1 to 100,000,000 bytes and a SHA-256 of exactly 64
             // hex characters.
             if(manifest.SizeBytes<=0||manifest.SizeBytes>100_000_000||manifest.Sha256.Length!=64||!manifest.Sha256.All(Uri.IsHexDigit))throw new ValidationException("Dimensione o impronta del database non valida.");
             Directory.CreateDirectory(temporary);var archive=Path.Combine(temporary,"database.zip");
-            using(var response=await client.GetAsync(Host+"/v1/database/archive",HttpCompletionOption.ResponseHeadersRead,ct))
+            using(var response=await client.GetAsync(options.InitialDatabaseHost+"/v1/database/archive",HttpCompletionOption.ResponseHeadersRead,ct))
             {
                 Check(response);
                 await using(var input=await response.Content.ReadAsStreamAsync(ct))

@@ -199,13 +199,13 @@ public sealed class SiteSyncOutboxStore(SqliteDatabase db, IClock clock)
         // cannot roll it back.
         if (state is "confirmed" or "confirmed_manual")
             c.Execute("UPDATE site_sync_settings SET last_revision=MAX(COALESCE(last_revision,0),@revision),last_sent_at=@now,last_result=@message,last_error=NULL,last_products=@products,last_stock=@stock,updated_at=@now WHERE id=1",
-                new { row.Revision, now, message, row.Products, row.Stock }, t);
+                new { revision = row.Revision, now, message, products = row.Products, stock = row.Stock }, t);
         else c.Execute("UPDATE site_sync_settings SET last_error=@message,updated_at=@now WHERE id=1", new { message, now }, t);
         // A 401 marks the link as revoked and turns off automatic sync, so later claims fail in
         // RequireLink until the link is approved again.
         if (code == 401) c.Execute("UPDATE site_sync_settings SET status='revoked',auto_enabled=0 WHERE id=1", transaction: t);
         c.Execute("INSERT INTO site_sync_log(at,kind,revision,products,stock,status_code,message,operator_id) VALUES(@now,@kind,@revision,@products,@stock,@code,@message,@operatorId)",
-            new { now, kind = state is "confirmed" or "confirmed_manual" ? "send" : "error", row.Revision, row.Products, row.Stock, code, message, operatorId }, t);
+            new { now, kind = state is "confirmed" or "confirmed_manual" ? "send" : "error", revision = row.Revision, products = row.Products, stock = row.Stock, code, message, operatorId }, t);
     }
 
     private static void RequireLink(IDbConnection c, IDbTransaction? t, long version, string url)

@@ -179,16 +179,18 @@ public sealed class SiteSyncStore
 
     /// <summary>
     /// Pairing requested to the site: stores the site, the workstation name and the link id the
-    /// site returned (none when it refused), with a new local token; any earlier link is dropped.
+    /// site returned, with a new local token; any earlier link is dropped. When the site refused
+    /// (no link id) the stored link stays as it was.
     /// </summary>
     public void Save(string? linkId, string siteUrl, string deviceName)
     {
+        if (linkId is null) return;
         var token = Tokens.NewToken();
         var now = Iso.Now(clock);
         db.InTransaction((c, t) =>
         {
             Ensure(c, t, now);
-            c.Execute("UPDATE site_sync_settings SET site_url = @siteUrl, device_name = @deviceName, link_id = @linkId, token_protected = @tok, token_hash = @hash, status = CASE WHEN @linkId IS NULL THEN 'none' ELSE 'pending' END, pending_until = NULL, linked_at = NULL, link_version = link_version + 1, auto_enabled = 0, updated_at = @now WHERE id = 1",
+            c.Execute("UPDATE site_sync_settings SET site_url = @siteUrl, device_name = @deviceName, link_id = @linkId, token_protected = @tok, token_hash = @hash, status = 'pending', pending_until = NULL, linked_at = NULL, link_version = link_version + 1, auto_enabled = 0, updated_at = @now WHERE id = 1",
                 new { siteUrl, deviceName, linkId, tok = Protect(token), hash = Tokens.Sha256Hex(token), now }, t);
         });
     }
