@@ -33,7 +33,8 @@ public sealed class SchemaTests
         t.Db.InTransaction((c, tx) => c.Execute("""
             CREATE TABLE eo_schema_migrations(version INTEGER PRIMARY KEY, name TEXT NOT NULL, applied_at TEXT NOT NULL);
             INSERT INTO eo_schema_migrations VALUES (10, 'V010__connettori', '2024-01-01T00:00:00Z');
-            INSERT INTO eo_schema_migrations SELECT value, 'older', '2024-01-01T00:00:00Z' FROM json_each('[1,2,3,4,5,6,7,8,9]');
+            WITH RECURSIVE v(n) AS (SELECT 1 UNION ALL SELECT n + 1 FROM v WHERE n < 99)
+            INSERT INTO eo_schema_migrations SELECT n, 'older', '2024-01-01T00:00:00Z' FROM v WHERE n NOT IN (10, 11);
             CREATE TABLE connector_agents(agent_id TEXT PRIMARY KEY, site_code TEXT, name TEXT);
             INSERT INTO connector_agents VALUES ('agent-1', 'colli-aminei', 'PC cassa');
             """, transaction: tx));
