@@ -30,6 +30,11 @@ public sealed class ServerOptions
 
     public string? ClientUpdateManifestPath { get; set; }
 
+    /// <summary>IMAP server read by the supplier price-list mailbox check.</summary>
+    public string SupplierMailHost { get; set; } = "imap.gmail.com";
+
+    public int SupplierMailPort { get; set; } = 993;
+
     public bool Demo { get; set; }
 
     /// <summary>

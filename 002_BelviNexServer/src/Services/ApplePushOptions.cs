@@ -15,6 +15,11 @@ public sealed class ApplePushOptions
     /// PEM text of the P8 key, including its header and footer lines.
     /// </summary>
     public string PrivateKeyPem { get; set; } = "";
+    /// <summary>
+    /// Push service host (optionally host:port) for each environment; not part of Configured.
+    /// </summary>
+    public string ProductionHost { get; set; } = "api.push.apple.com";
+    public string SandboxHost { get; set; } = "api.sandbox.push.apple.com";
 
     public bool Configured => Enabled && !string.IsNullOrWhiteSpace(TeamId) && !string.IsNullOrWhiteSpace(KeyId)
                               && !string.IsNullOrWhiteSpace(BundleId) && !string.IsNullOrWhiteSpace(PrivateKeyPem);

@@ -49,7 +49,7 @@ public sealed class ApplePushService : BackgroundService
                         // A job that is no longer valid ends this device's turn without being
                         // completed here.
                         if (job is null || !store.StillValid(job)) break;
-                        var host = job.Environment == "production" ? "api.push.apple.com" : "api.sandbox.push.apple.com";
+                        var host = job.Environment == "production" ? options.ProductionHost : options.SandboxHost;
                         using var request = new HttpRequestMessage(HttpMethod.Post, $"https://{host}/3/device/{job.Token}");
                         request.Version = HttpVersion.Version20;
                         // Exact version policy makes the request fail instead of falling back to

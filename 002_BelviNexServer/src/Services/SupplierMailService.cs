@@ -12,7 +12,7 @@ using System.Text;
 using System.Text.Json;
 
 namespace BelviNex.Server.Services;
-public sealed class SupplierMailService(BelviNex.Data.Stores.SupplierMailStore mail,BelviNex.Data.Stores.SupplierCatalogStore catalog)
+public sealed class SupplierMailService(BelviNex.Data.Stores.SupplierMailStore mail,BelviNex.Data.Stores.SupplierCatalogStore catalog,BelviNex.Server.Infrastructure.ServerOptions options)
 {
   readonly BelviNex.Data.Stores.SupplierMailStore _mail=mail; readonly BelviNex.Data.Stores.SupplierCatalogStore _catalog=catalog;
   readonly SemaphoreSlim gate=new(1,1);
@@ -30,7 +30,7 @@ public sealed class SupplierMailService(BelviNex.Data.Stores.SupplierMailStore m
       // automatic receipt is disabled.
       if(p is null&&!settings.Enabled) return new(0,0,0,"Ricezione automatica disattivata.");
       using var client=new ImapClient(); client.Timeout=30000;
-      await client.ConnectAsync("imap.gmail.com",993,MailKit.Security.SecureSocketOptions.SslOnConnect,ct);
+      await client.ConnectAsync(options.SupplierMailHost,options.SupplierMailPort,MailKit.Security.SecureSocketOptions.SslOnConnect,ct);
       await client.AuthenticateAsync(settings.Address,password,ct);
       var folder=await client.GetFolderAsync(settings.Folder,ct); await folder.OpenAsync(FolderAccess.ReadOnly,ct);
       var matches=await folder.SearchAsync(MailKit.Search.SearchQuery.All,ct);

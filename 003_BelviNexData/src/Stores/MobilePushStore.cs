@@ -53,12 +53,12 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
 
     public bool Enabled(Session session) => db.Read(c => c.ExecuteScalar<long>(
         "SELECT COUNT(*) FROM mobile_push_devices WHERE terminal_id=@terminal AND session_id=@id AND enabled=1",
-        new { terminal = session.TerminalId, session.Id }) == 1);
+        new { terminal = session.TerminalId, id = session.Id }) == 1);
     /// <summary>
     /// Also bumps version, so in-flight deliveries for this session can no longer complete.
     /// </summary>
     public void Disable(Session session) => db.Read(c => c.Execute("UPDATE mobile_push_devices SET enabled=0,version=version+1 WHERE terminal_id=@terminal AND session_id=@id",
-        new { terminal = session.TerminalId, session.Id }));
+        new { terminal = session.TerminalId, id = session.Id }));
 
     public IReadOnlyList<Event> Inbox(Principal p, long after)
     {
@@ -68,6 +68,13 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
         return db.Read(c => c.Query<Event>("SELECT * FROM mobile_events WHERE id>@after AND (@admin=1 OR site_code=@site) ORDER BY id DESC LIMIT 100",
             new { after = Math.Max(0, after), admin = p.IsAdmin ? 1 : 0, site = p.SiteCode }).Where(e => Allowed(e, p)).ToList());
     }
+
+    /// <summary>
+    /// Queues an alert in the caller's transaction; the inbox and the push sender read it from
+    /// mobile_events.
+    /// </summary>
+    public static void Raise(IDbConnection c, IDbTransaction t, string kind, long entityId, string? siteCode, string now) =>
+        c.Execute("INSERT INTO mobile_events(kind,entity_id,site_code,at) VALUES(@kind,@entityId,@siteCode,@now)", new { kind, entityId, siteCode, now }, t);
 
     public IReadOnlyList<long> Devices() => db.Read(c => c.Query<long>("SELECT terminal_id FROM mobile_push_devices WHERE enabled=1 ORDER BY terminal_id").ToList());
 
