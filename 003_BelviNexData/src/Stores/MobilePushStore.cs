@@ -69,13 +69,6 @@ public sealed class MobilePushStore(SqliteDatabase db, IClock clock, SecretBox s
             new { after = Math.Max(0, after), admin = p.IsAdmin ? 1 : 0, site = p.SiteCode }).Where(e => Allowed(e, p)).ToList());
     }
 
-    /// <summary>
-    /// Queues an alert in the caller's transaction; the inbox and the push sender read it from
-    /// mobile_events.
-    /// </summary>
-    public static void Raise(IDbConnection c, IDbTransaction t, string kind, long entityId, string? siteCode, string now) =>
-        c.Execute("INSERT INTO mobile_events(kind,entity_id,site_code,at) VALUES(@kind,@entityId,@siteCode,@now)", new { kind, entityId, siteCode, now }, t);
-
     public IReadOnlyList<long> Devices() => db.Read(c => c.Query<long>("SELECT terminal_id FROM mobile_push_devices WHERE enabled=1 ORDER BY terminal_id").ToList());
 
     public Delivery? Next(long terminal)

@@ -210,7 +210,6 @@ public sealed class RepairStore
             var dto = Load(c, t, id);
             StoreHelpers.Audit(c, t, actor with { OperatorId = principal.OperatorId }, now,
                 "create", "repair", id, null, new { dto.DisplayNumber, dto.CustomerId, dto.DeviceType, dto.Brand, dto.Model });
-            MobilePushStore.Raise(c, t, "repair_new", id, request.SiteCode, now);
             change = StoreHelpers.Change(c, t, now, "repair", id, "create", request.SiteCode);
             return (dto, change);
         });
@@ -329,7 +328,6 @@ public sealed class RepairStore
             {
                 c.Execute("INSERT INTO repair_events(repair_id, at, operator_id, terminal_id, kind, from_status, to_status, note) VALUES (@id, @now, @op, @term, 'stato', @from, @to, @note)",
                     new { id, now, op = principal.OperatorId, term = actor.TerminalId, from = r.Status, to = status, note = StoreHelpers.Clean(request.EventNote) ?? StoreHelpers.Clean(request.CancelReason) }, t);
-                MobilePushStore.Raise(c, t, "repair_status", id, r.SiteCode, now);
                 // Cancelling returns every reserved part to stock at the custody site.
                 if (status == "annullato")
                     ReleaseReservedParts(c, t, now, actor with { OperatorId = principal.OperatorId }, id, r.CustodySite);

@@ -264,7 +264,6 @@ public sealed class SalesStore
             // them would be zero.
             var saleDto = Load(c, t, saleId) with { ChangeDueCents = totals.ChangeDueCents };
             StoreHelpers.Audit(c, t, actor with { OperatorId = principal.OperatorId }, now, "create", "sale", saleId, null, new { saleDto.DisplayNumber, saleDto.TotalCents, saleDto.Lines.Count, change = totals.ChangeDueCents });
-            MobilePushStore.Raise(c, t, "sale", saleId, request.SiteCode, now);
             return (saleDto, StoreHelpers.Change(c, t, now, "sale", saleId, "create", request.SiteCode));
         });
         // The change is null only for an idempotent replay. Publishing is skipped so listeners see

@@ -65,9 +65,6 @@ public sealed class StockStore
         // A null location keeps the stored one, so a movement without a location never clears it.
         c.Execute("UPDATE stock_levels SET quantity = @next, location = COALESCE(@location, location), updated_at = @now WHERE product_id = @productId AND site_code = @siteCode",
             new { next, location = StoreHelpers.Clean(location), now, productId, siteCode }, t);
-        // A managed product that runs out at a site alerts that site's phones.
-        if (product.ManageStock && level.Quantity > 0.0001 && next <= 0.0001)
-            MobilePushStore.Raise(c, t, "stock_empty", productId, siteCode, now);
 
         long id = c.ExecuteScalar<long>(@"INSERT INTO stock_movements(product_id, site_code, movement_type, quantity_delta, unit_cost_cents, reason, ref_type, ref_id, counterpart_site_code, operator_id, terminal_id, created_at)
             VALUES (@productId, @siteCode, @movementType, @delta, @unitCostCents, @reason, @refType, @refId, @counterpartSite, @op, @term, @now); SELECT last_insert_rowid();",
