@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -21,18 +20,7 @@ public sealed class BackOfficeServerControlTests : IAsyncLifetime
     private sealed record Verification(string Directory, int Files, int Tables, bool KeyPresent, bool MachineBoundKey);
     private sealed record ControlResult(int ActiveSessions, int ConnectedClients, string Action, string ScheduledAt);
 
-    /// <summary>Runs the server program with a subcommand, as an administrator does from a console.</summary>
-    private static async Task<(int Code, string Output)> ServerCommand(params string[] args)
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "BelviNex.Server.dll"));
-        foreach (var a in args) info.ArgumentList.Add(a);
-        using var process = Process.Start(info)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        return (process.ExitCode, await output + await error);
-    }
+    private static Task<(int Code, string Output)> ServerCommand(params string[] args) => ServerHost.RunCommandAsync(null, args);
 
     [Fact]
     public async Task Backup_MadeListedVerifiedRestored_ThenRestartExitsWithConsoleCode()

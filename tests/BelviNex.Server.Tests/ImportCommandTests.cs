@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using BelviNex.Tests.Data;
 
@@ -6,16 +5,7 @@ namespace BelviNex.Server.Tests;
 
 public sealed class ImportCommandTests
 {
-    private static async Task<(int Code, string Output)> RunServerCommand(params string[] args)
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "BelviNex.Server.dll"));
-        foreach (var a in args) info.ArgumentList.Add(a);
-        using var p = Process.Start(info)!;
-        var output = await p.StandardOutput.ReadToEndAsync() + await p.StandardError.ReadToEndAsync();
-        await p.WaitForExitAsync();
-        return (p.ExitCode, output);
-    }
+    private static Task<(int Code, string Output)> RunServerCommand(params string[] args) => ServerHost.RunCommandAsync(null, args);
 
     [Fact]
     public async Task ImportDanea_IntoNewDataFolder_ThenServedByTheServer()

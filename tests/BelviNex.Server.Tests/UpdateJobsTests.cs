@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -47,17 +46,7 @@ public sealed class UpdateJobsFixture : IAsyncLifetime
     }
 
     /// <summary>Runs the server program with a subcommand, in <see cref="Work"/>.</summary>
-    public (int Code, string Output) Run(string[] args)
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Work };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "BelviNex.Server.dll"));
-        foreach (var a in args) info.ArgumentList.Add(a);
-        using var process = Process.Start(info)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output.Result + error);
-    }
+    public (int Code, string Output) Run(string[] args) => ServerHost.RunCommandAsync(Work, args).GetAwaiter().GetResult();
 
     /// <summary>A package and its manifest signed with release-manifest and the fixture key.</summary>
     public (string Manifest, string Package) Release(string version, byte[]? bytes = null)
