@@ -241,6 +241,9 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         var catalog = await Admin.GetAsync<List<SupplierSellingOffer>>("api/v1/supplier-catalog");
         Assert.Equal(["APPLE iPhone 15 128GB Nero", "SAMSUNG Galaxy A55 5G Blu"], catalog.Select(x => x.Description));
         Assert.All(catalog, x => Assert.Equal((79900L, false), (x.PublicPriceCents, x.Stale)));
+        // A clerk who sells reads the same offers (SupplierCatalogViewModel).
+        var (clerk, _) = await ClerkAsync("lbianchi", "735190");
+        Assert.Equal(catalog, await clerk.GetAsync<List<SupplierSellingOffer>>("api/v1/supplier-catalog"));
 
         await Admin.PostAsync($"api/v1/supplier-catalog/imports/{detail.Document.Id}/withdraw", new SupplierPublishRequest(published.Document.Revision, true, false));
         Assert.Equal("verificato", (await Admin.GetAsync<SupplierImportDetail>($"api/v1/supplier-catalog/imports/{detail.Document.Id}")).Document.Status);

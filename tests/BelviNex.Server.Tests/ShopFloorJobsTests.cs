@@ -392,6 +392,8 @@ public sealed class ShopFloorJobsTests(ServerHost server) : IClassFixture<Server
         // The customer's card (CustomersViewModel) lists the sale and the repair.
         Assert.Contains((await clerk.GetAsync<Page<SaleDto>>($"api/v1/sales?customerId={customer.Id}&pageSize=50&page=1")).Items, s => s.Id == sale.Id);
         Assert.Contains((await clerk.GetAsync<Page<RepairDto>>($"api/v1/repairs?customerId={customer.Id}&activeOnly=false&pageSize=50&page=1")).Items, r => r.Id == repair.Id);
+        // The repairs screen's search with a status filter and a text (RepairsViewModel).
+        Assert.Contains((await clerk.GetAsync<Page<RepairDto>>($"api/v1/repairs?pageSize=300&status=consegnato&q={repair.Barcode}&activeOnly=false&page=1")).Items, r => r.Id == repair.Id);
     }
 
     [Fact]

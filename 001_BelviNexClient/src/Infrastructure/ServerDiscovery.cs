@@ -31,8 +31,8 @@ public static class ServerDiscovery
 			try
 			{
 				using var response = await http.GetAsync(url.TrimEnd('/') + "/api/v1/health", ct);
-				// Only a success status whose body contains "ok":true counts as a server.
-				if (response.IsSuccessStatusCode && (await response.Content.ReadAsStringAsync(ct)).Contains("\"ok\":true", StringComparison.Ordinal))
+				// Only a success status whose body contains "up":true counts as a server.
+				if (response.IsSuccessStatusCode && (await response.Content.ReadAsStringAsync(ct)).Contains("\"up\":true", StringComparison.Ordinal))
 					found.Add(url.TrimEnd('/'));
 			}
 			catch

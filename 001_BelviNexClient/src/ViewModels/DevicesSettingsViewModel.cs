@@ -236,7 +236,7 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
                 var status = await Api.GetAsync<ConnectorSeenDto>("api/v1/carriers/connector-status");
                 ConnectorSeen = status.LastSeenAt is null
                     ? "Nessuna estensione ha ancora contattato il server."
-                    : $"Ultimo contatto di un'estensione: {status.LastSeenAt} (versione {status.LastSeenVersion}).";
+                    : $"Ultimo contatto di un'estensione: {status.LastSeenAt} (versione {status.Version}).";
             }
         }, null, true);
     }
@@ -505,7 +505,7 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
         }
     }
 
-    private sealed record ConnectorSeenDto(string? LastSeenVersion, string? LastSeenAt);
+    private sealed record ConnectorSeenDto(string? Version, string? LastSeenAt);
 
     private sealed record PosPaymentsDto(List<PosPaymentDto> Payments);
 }

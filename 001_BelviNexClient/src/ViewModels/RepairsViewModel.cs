@@ -201,7 +201,8 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
             }
             if (!string.IsNullOrWhiteSpace(Query))
             {
-                q += "&q=" + Uri.EscapeDataString(Query.Trim()) + "&activeOnly=false";
+                // A status filter or "tutte" has already lifted the open-only limit.
+                q += "&q=" + Uri.EscapeDataString(Query.Trim()) + (string.IsNullOrEmpty(StatusFilter.Code) ? "&activeOnly=false" : "");
             }
             var page = await Api.GetAllPagesAsync<RepairDto>(q);
             // A newer search started while this one was waiting. Its results are obsolete and are

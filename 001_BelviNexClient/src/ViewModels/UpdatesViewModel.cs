@@ -276,12 +276,12 @@ public sealed partial class UpdatesViewModel : ViewModelBase, INavigationAware
     private Task ServerCheckNow() => RunAsync(async () =>
     {
         var r = await Api.PostAsync<ServerCheck>("api/v1/updates/server/check", new { });
-        // A null State means nothing is assigned to the server.
-        Notifier.Info(r.State is null ? "Nessun aggiornamento assegnato al server." : $"Server: {UpdateStates.Label(r.State)}");
+        // A null Result means nothing is assigned to the server.
+        Notifier.Info(r.Result is null ? "Nessun aggiornamento assegnato al server." : $"Server: {UpdateStates.Label(r.Result)}");
         await RefreshAsync();
     });
 
-    private sealed record ServerCheck(string? State);
+    private sealed record ServerCheck(string? Result);
 
     partial void OnOverviewChanged(UpdateOverviewDto? value)
     {

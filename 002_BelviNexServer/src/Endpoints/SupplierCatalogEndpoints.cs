@@ -19,11 +19,11 @@ public static class SupplierCatalogEndpoints
     {
         var g = api.MapGroup("/supplier-catalog");
 
-        // Catalogo attivo (riservato agli operatori con export).
+        // Catalogo attivo (riservato agli operatori che vendono).
         g.MapGet("", async (SupplierCatalogStore store, SupplierSiteService site,
             RequestContext ctx, CancellationToken ct) =>
             await site.SellingCatalog(store.Catalog(ctx.RequirePrincipal()), ct))
-         .RequireOperator(Permission.SupplierPriceListsManage);
+         .RequireOperator(Permission.SalesCreate);
 
         g.MapGet("/imports", (SupplierCatalogStore store, RequestContext ctx) =>
                 store.Imports(ctx.RequirePrincipal()))

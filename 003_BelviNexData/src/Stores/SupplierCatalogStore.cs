@@ -167,8 +167,8 @@ public sealed class SupplierCatalogStore
 
     public IReadOnlyList<SupplierSellingOffer> Catalog(Principal p)
     {
-        // Quote managers can read the catalogue without the import permissions.
-        if (!p.Has(Permission.SiteQuotesEdit)) Manage(p);
+        // Sellers and quote managers can read the catalogue without the import permissions.
+        if (!p.Has(Permission.SalesCreate) && !p.Has(Permission.SiteQuotesEdit)) Manage(p);
         // The cutoff is three days before the business date; offers whose list date is earlier, or
         // missing, are flagged as outdated.
         DateOnly today = DateOnly.Parse(Iso.BusinessDate(_clock.UtcNow), CultureInfo.InvariantCulture).AddDays(-3);
