@@ -508,6 +508,22 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
     }
 
     [Fact]
+    public async Task Payments_PersonalDeadlineOwnedByItsCreator_ReplayedCreateReturnsIt()
+    {
+        var request = Payment("Bollo auto", 21000, DateTime.Parse(Today).AddDays(30).ToString("yyyy-MM-dd")) with { Personal = true, RequestId = "personal:replay" };
+        var personal = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", request);
+        Assert.True(personal.Personal);
+        Assert.Equal(personal, await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", request));
+        Assert.True((await PaymentAsync(personal.Id)).Personal);
+
+        var list = await Admin.GetAsync<List<OperatorDto>>("api/v1/operators");
+        if (list.All(x => x.Username != "mconti"))
+            await Admin.PostAsync("api/v1/operators", new { username = "mconti", displayName = "Marco Conti", role = "amministratore", siteCode = (string?)null, pin = "519374", active = true, extraGrant = Array.Empty<string>(), extraDeny = Array.Empty<string>() });
+        var other = await _server.LoginAsync(Admin.TerminalToken!, "mconti", "519374");
+        Assert.DoesNotContain(await other.GetAsync<List<AdminPaymentDto>>("api/v1/admin/payments"), x => x.Id == personal.Id);
+    }
+
+    [Fact]
     public async Task Treasury_RowsNotBookable_AmbiguousRepeats_AllocationLimits()
     {
         var account = await Admin.PostAsync<TreasuryAccountDto>("api/v1/treasury/accounts", new TreasuryAccountRequest("Conto Poste", "imposte", 0, "2025-01-01"));

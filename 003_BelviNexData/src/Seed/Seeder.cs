@@ -49,7 +49,7 @@ public sealed class Seeder(SqliteDatabase db, IClock clock)
                 ("repairs.secrets_retention_days", "180"),
                 ("import.reference_date", "\"\""),
                 ("ui.simplified_default", "false"),
-                ("company", Json.Serialize(new { legalName = "Negozio Esempio S.A.S.", vatNumber = "00000000000", taxCode = "00000000000", street = "Via Esempio 1", postalCode = "80100", city = "Napoli", province = "NA", country = "IT", phone = "081 000 0001", email = "info@negozio.example", website = "negozio.example" }))
+                ("company", Json.Serialize(new { name = "Negozio Esempio S.A.S.", vatNumber = "00000000000", taxCode = "00000000000", address = "Via Esempio 1", zip = "80100", city = "Napoli", province = "NA", country = "IT", phone = "081 000 0001", email = "info@negozio.example", website = "negozio.example" }))
             }) c.Execute("INSERT OR IGNORE INTO settings(key, value_json, updated_at) VALUES (@key, @value, @now)", new { key, value, now }, t);
             // An active admin with an empty PIN hash, as left by PrepareHandover, gets a fresh PIN
             // instead of a new admin being created.

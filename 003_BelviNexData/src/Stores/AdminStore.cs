@@ -59,9 +59,10 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
                     {
                         // A retried create with the same request id returns the stored row only
                         // when every field matches what was saved; notes are cleaned the same way
-                        // as on insert so whitespace differences do not count as a mismatch.
+                        // as on insert so whitespace differences do not count as a mismatch; an owned
+                        // row was a personal create.
                         var comparable = r with { RequestId = null, Notes = StoreHelpers.Clean(r.Notes) };
-                        var stored = new AdminPaymentUpsertRequest(existing.Category, existing.Description, existing.Counterpart, existing.AmountCents, existing.DueDate, existing.Recurrence, existing.SiteCode, existing.Notes, null);
+                        var stored = new AdminPaymentUpsertRequest(existing.Category, existing.Description, existing.Counterpart, existing.AmountCents, existing.DueDate, existing.Recurrence, existing.SiteCode, existing.Notes, null, existing.OwnerId != null);
                         // The record comparison is by value, so any differing field, including
                         // amount or due date, makes the reused id an error.
                         if (comparable != stored)
@@ -75,6 +76,12 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
                 dto = ToDto(c.QuerySingle<AdminPayment>(@"INSERT INTO admin_payments(category,description,counterpart,amount_cents,due_date,recurrence,site_code,notes,request_id,created_at,updated_at)
  VALUES(@Category,@Description,@Counterpart,@AmountCents,@DueDate,@Recurrence,@SiteCode,@Notes,@RequestId,@now,@now)
  RETURNING *", new { r.Category, Description = r.Description.Trim(), Counterpart = StoreHelpers.Clean(r.Counterpart), r.AmountCents, r.DueDate, r.Recurrence, r.SiteCode, Notes = StoreHelpers.Clean(r.Notes), now, RequestId = requestId }, t));
+                // A personal deadline belongs to the caller, and only he sees it.
+                if (r.Personal)
+                {
+                    c.Execute("UPDATE admin_payments SET owner_id=@owner WHERE id=@id", new { owner = p.OperatorId, id = dto.Id }, t);
+                    dto = dto with { Personal = true };
+                }
             }
             else
             {

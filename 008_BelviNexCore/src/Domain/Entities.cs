@@ -49,7 +49,7 @@ public class Operator
     public string Username { get; set; } = "";
     public string DisplayName { get; set; } = "";
     public string Role { get; set; } = "";
-    public string SiteCode { get; set; } = "";
+    public string? SiteCode { get; set; }
     public string PinHash { get; set; } = "";
     public string? ExtraPermissionsJson { get; set; }
     public bool MustChangePin { get; set; }

@@ -69,15 +69,15 @@ public sealed class Principal
     }
 
     /// <summary>
-    /// The role's rights plus the extra grants, less the extra denies; the administrator has all.
-    /// Unknown names in the JSON are ignored.
+    /// The role's rights plus the extra grants, less the extra denies; the administrator has all
+    /// but his denies (a deny wins over the role and a grant). Unknown names in the JSON are ignored.
     /// </summary>
     public static IReadOnlySet<Permission> Resolve(string role, string? extraPermissionsJson)
     {
         var result = new HashSet<Permission>(RolePermissions.GetValueOrDefault(role) ?? []);
-        if (role == Roles.Amministratore || string.IsNullOrWhiteSpace(extraPermissionsJson)) return result;
+        if (string.IsNullOrWhiteSpace(extraPermissionsJson)) return result;
         var extra = JsonSerializer.Deserialize<ExtraPermissions>(extraPermissionsJson, JsonHelpers.Options);
-        foreach (var name in extra?.Grant ?? [])
+        foreach (var name in role == Roles.Amministratore ? [] : extra?.Grant ?? [])
             if (Enum.GetNames<Permission>().Contains(name)) result.Add(Enum.Parse<Permission>(name));
         foreach (var name in extra?.Deny ?? [])
             if (Enum.GetNames<Permission>().Contains(name)) result.Remove(Enum.Parse<Permission>(name));

@@ -15,9 +15,9 @@ public class PrincipalResolveTests
         => Assert.Equal(expected, Principal.Resolve(role, null).Contains(permission));
 
     [Fact]
-    public void Administrator_HasEverything_DeniesIgnored()
-        => Assert.True(Principal.Resolve("amministratore", """{"deny":["AdminArea","SalesCreate"]}""")
-            .SetEquals(Enum.GetValues<Permission>()));
+    public void Administrator_HasEverything_ButHisDenies()
+        => Assert.True(Principal.Resolve("amministratore", """{"grant":["MobileAlertsReceive"],"deny":["MobileAlertsReceive"]}""")
+            .SetEquals(Enum.GetValues<Permission>().Where(p => p != Permission.MobileAlertsReceive)));
 
     [Fact]
     public void Extras_GrantAdd_DenyRemove_DenyWins()
