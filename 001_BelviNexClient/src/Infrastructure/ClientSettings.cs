@@ -25,8 +25,9 @@ public sealed class ClientSettings
             Directory.CreateDirectory(MachineDirectory); Directory.CreateDirectory(UserDirectory); Directory.CreateDirectory(LogDirectory);
             var machinePath = Path.Combine(MachineDirectory, "postazione.json");
             // An earlier fallback may have written the machine file to the user profile; it is
-            // read only when ProgramData has none.
-            if (!File.Exists(machinePath) && File.Exists(Path.Combine(UserDirectory, "postazione.json"))) machinePath = Path.Combine(UserDirectory, "postazione.json");
+            // read when ProgramData has none or only an older one.
+            var profileMachinePath = Path.Combine(UserDirectory, "postazione.json");
+            if (File.Exists(profileMachinePath) && (!File.Exists(machinePath) || File.GetLastWriteTimeUtc(profileMachinePath) > File.GetLastWriteTimeUtc(machinePath))) machinePath = profileMachinePath;
             if (File.Exists(machinePath)) settings.Machine = JsonSerializer.Deserialize<MachineSettings>(File.ReadAllText(machinePath), Json) ?? new MachineSettings();
             var userPath = Path.Combine(UserDirectory, "preferenze.json");
             if (File.Exists(userPath)) settings.User = JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(userPath), Json) ?? new UserSettings();
@@ -54,7 +55,7 @@ public sealed class ClientSettings
             // The installation normally owns this directory. If a machine policy
             // denies it, keep the workstation usable and local instead of losing setup.
             Directory.CreateDirectory(UserDirectory);
-            // The fallback file is the same one Load checks when ProgramData has no machine file.
+            // The fallback file is the same one Load checks when ProgramData has no newer machine file.
             File.WriteAllText(Path.Combine(UserDirectory, "postazione.json"), JsonSerializer.Serialize(Machine, Json));
             DiagnosticsService.WriteLocal("settings", "ProgramData non scrivibile: impostazioni postazione salvate nel profilo utente.");
         }
