@@ -53,12 +53,12 @@ public sealed class PrintingService
     public string PrinterFor(string documentKind) => documentKind switch { "etichetta_prodotto" or "etichetta_riparazione" => settings.User.DefaultLabelPrinter, "ricevuta" or "chiusura_cassa" => settings.User.DefaultReceiptPrinter, _ => settings.User.DefaultDocumentPrinter };
     public async Task SavePreferenceAsync(string documentKind, string printerName)
     {
-        // Only product labels and receipts have their own cases, so a repair label or cash closing
-        // choice here lands in the document printer.
+        // Each kind is stored in the same printer slot PrinterFor reads; any other kind lands in
+        // the document printer.
         switch (documentKind)
         {
-            case "etichetta_prodotto": settings.User.DefaultLabelPrinter = printerName; break;
-            case "ricevuta": settings.User.DefaultReceiptPrinter = printerName; break;
+            case "etichetta_prodotto": case "etichetta_riparazione": settings.User.DefaultLabelPrinter = printerName; break;
+            case "ricevuta": case "chiusura_cassa": settings.User.DefaultReceiptPrinter = printerName; break;
             default: settings.User.DefaultDocumentPrinter = printerName; break;
         }
         settings.SaveUser();
