@@ -131,7 +131,8 @@ public sealed partial class CashViewModel : ViewModelBase, INavigationAware, ICh
             return;
         }
         var diff = counted - snapshot.CashCents;
-        if (!Dialogs.Confirm($"Chiusura {Session.SiteName} del {Iso.BusinessDateDisplay(snapshot.BusinessDate)}: vendite {snapshot.SalesCount}, totale {Money.Format(snapshot.TotalCents)}, contanti attesi {Money.Format(snapshot.CashCents)}, contati {Money.Format(counted)} (differenza {Money.Format(diff)}). Confermare?", "Chiusura di cassa"))
+        var siteName = Sites.FirstOrDefault(s => s.Code == snapshot.SiteCode)?.Name ?? Site?.Name ?? Session.SiteName;
+        if (!Dialogs.Confirm($"Chiusura {siteName} del {Iso.BusinessDateDisplay(snapshot.BusinessDate)}: vendite {snapshot.SalesCount}, totale {Money.Format(snapshot.TotalCents)}, contanti attesi {Money.Format(snapshot.CashCents)}, contati {Money.Format(counted)} (differenza {Money.Format(diff)}). Confermare?", "Chiusura di cassa"))
             return;
 
         await RunAsync(async () =>
