@@ -162,6 +162,7 @@ public sealed partial class ChatViewModel : ViewModelBase, INavigationAware, ICh
     private async Task Attach()
     {
         if (Channel is null) return;
+        var channelId = Channel.Id;
         var file = Dialogs.OpenFile(
             "Immagini e documenti|*.jpg;*.jpeg;*.png;*.pdf;*.xlsx;*.docx|Tutti i file|*.*",
             "Allega file alla chat");
@@ -169,12 +170,12 @@ public sealed partial class ChatViewModel : ViewModelBase, INavigationAware, ICh
         await RunAsync(async () =>
         {
             await using var stream = File.OpenRead(file);
-            var attachment = await Api.UploadAsync("chat", Channel.Id, Path.GetFileName(file), stream);
+            var attachment = await Api.UploadAsync("chat", channelId, Path.GetFileName(file), stream);
             var message = await Api.PostAsync<ChatMessageDto>(
-                $"api/v1/chat/channels/{Channel.Id}/messages",
+                $"api/v1/chat/channels/{channelId}/messages",
                 new ChatSendRequest(string.IsNullOrWhiteSpace(Draft) ? null : Draft.Trim(), attachment.Id, "attachment:" + attachment.Id));
             Draft = "";
-            if (!Messages.Any(m => m.Id == message.Id)) Messages.Add(message);
+            if (Channel?.Id == channelId && !Messages.Any(m => m.Id == message.Id)) Messages.Add(message);
         }, "Allegato inviato.");
     }
 
