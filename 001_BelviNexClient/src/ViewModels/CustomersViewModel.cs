@@ -65,7 +65,7 @@ public sealed partial class CustomersViewModel(AppServices app) : ViewModelBase(
     {
         OnPropertyChanged(nameof(HasSelection));
         // History is loaded without being awaited; a quick change of selection can start two
-        // loads, and the one that finishes last fills the lists.
+        // loads, and only a load for the customer still selected fills the lists.
         if (value is not null) _ = LoadHistoryAsync(value.Id); else { Sales.Clear(); Repairs.Clear(); }
     }
     partial void OnDraftChanged(CustomerDraft? value) => OnPropertyChanged(nameof(IsEditing));
@@ -76,8 +76,12 @@ public sealed partial class CustomersViewModel(AppServices app) : ViewModelBase(
         {
             // The two lists load one after the other, so a failure on sales leaves repairs
             // unchanged from the previous customer.
-            Replace(Sales, (await Api.GetAllPagesAsync<SaleDto>($"api/v1/sales?customerId={customerId}&pageSize=50")).Items);
-            Replace(Repairs, (await Api.GetAllPagesAsync<RepairDto>($"api/v1/repairs?customerId={customerId}&activeOnly=false&pageSize=50")).Items);
+            var sales = (await Api.GetAllPagesAsync<SaleDto>($"api/v1/sales?customerId={customerId}&pageSize=50")).Items;
+            if (Selected?.Id != customerId) return;
+            Replace(Sales, sales);
+            var repairs = (await Api.GetAllPagesAsync<RepairDto>($"api/v1/repairs?customerId={customerId}&activeOnly=false&pageSize=50")).Items;
+            if (Selected?.Id != customerId) return;
+            Replace(Repairs, repairs);
         }
         catch (ApiException) { /* la scheda resta utilizzabile anche senza lo storico */ }
     }
