@@ -201,6 +201,10 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
         {
             var site = SiteCodeSelected;
             var fiscal = await Api.GetAsync<FiscalSettingsDto>($"api/v1/fiscal/settings?siteCode={site}");
+            if (site != SiteCodeSelected)
+            {
+                return;
+            }
             FiscalEnabled = fiscal.Enabled;
             // First throws if the server returns a fiscal mode that FiscalModes does not list. The
             // LRC mode below instead falls back to the first entry.
@@ -216,6 +220,10 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
             FiscalTimeout = fiscal.TimeoutMs.ToString();
 
             var pos = await Api.GetAsync<PosSettingsDto>($"api/v1/pos/settings?siteCode={site}");
+            if (site != SiteCodeSelected)
+            {
+                return;
+            }
             PosEnabled = pos.Enabled;
             PosHost = pos.Host;
             PosPort = pos.Port.ToString();
@@ -225,6 +233,10 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
             PosVerified = pos.Verified;
 
             var page = await Api.GetAsync<PosPaymentsDto>($"api/v1/pos/payments?siteCode={site}");
+            if (site != SiteCodeSelected)
+            {
+                return;
+            }
             Replace(PosPayments, page.Payments);
 
             // The connector key and its last-contact status are fetched only for admins, so for
