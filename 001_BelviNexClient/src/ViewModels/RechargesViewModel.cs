@@ -271,14 +271,20 @@ public sealed partial class RechargesViewModel : ViewModelBase, INavigationAware
             return;
         }
 
-        var cash = Dialogs.Confirm(
+        var answer = System.Windows.MessageBox.Show(
             $"Incasso di {Money.Format(SelectedReceipt.AmountCents)} per la ricarica " +
             $"{SelectedReceipt.Description} ({SelectedReceipt.Phone}).\n\n" +
             "Sì = contanti · No = carta/bancomat",
-            "Registra incasso");
-        // Confirm gives only yes or no, so any answer other than yes is recorded as a card
-        // payment.
-        var method = cash ? "contanti" : "carta";
+            "Registra incasso",
+            System.Windows.MessageBoxButton.YesNoCancel,
+            System.Windows.MessageBoxImage.Question);
+        // Yes is cash and No is card; Cancel or closing the dialog registers nothing.
+        if (answer is not (System.Windows.MessageBoxResult.Yes or System.Windows.MessageBoxResult.No))
+        {
+            return;
+        }
+
+        var method = answer == System.Windows.MessageBoxResult.Yes ? "contanti" : "carta";
 
         await RunAsync(async () =>
         {
