@@ -170,6 +170,11 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
         try
         {
             var attachments = await Api.GetAsync<List<AttachmentDto>>($"api/v1/attachments?refType=repair&refId={repairId}");
+            // Only the reply for the repair still selected updates the list.
+            if (Selected?.Id != repairId)
+            {
+                return;
+            }
             Replace(Attachments, attachments);
         }
         catch (ApiException)
