@@ -331,6 +331,9 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
                 }
                 if (matched is not null)
                 {
+                    if ((Cart.Count > 0 || Payments.Count > 0 || Customer is not null || DiscountText.Length > 0)
+                        && !Dialogs.Confirm("Svuotare il carrello e aggiungere la pratica " + matched.DisplayNumber + "?", "Conferma"))
+                        return;
                     await StartFromRepairAsync(matched);
                     Notifier.Success("Pratica " + matched.DisplayNumber + " aggiunta al carrello.");
                     return;
