@@ -457,6 +457,20 @@ public sealed partial class ShellViewModel : ViewModelBase
             return;
         }
 
+        if (item.Key == "catalogo-fornitori"
+            && !Can(Permission.SalesCreate)
+            && !(Can(Permission.SiteSettingsEdit) && Can(Permission.SupplierPriceListsManage)))
+        {
+            Notifier.Warning("Funzione non abilitata.");
+            return;
+        }
+
+        if (item.Key is ("listini" or "aggiornamenti") && !Session.IsAdmin)
+        {
+            Notifier.Warning("Sezione non disponibile con i tuoi permessi.");
+            return;
+        }
+
         if (item.Required is { } p && !Can(p))
         {
             Notifier.Warning("Sezione non disponibile con i tuoi permessi.");
