@@ -10,6 +10,7 @@ namespace BelviNex.Client.ViewModels;
 public sealed partial class StartupViewModel : ViewModelBase
 {
     private CancellationTokenSource? _discovery;
+    private bool _completed;
     private readonly DispatcherTimer _poll = new()
     {
         Interval = TimeSpan.FromSeconds(5)
@@ -126,6 +127,7 @@ public sealed partial class StartupViewModel : ViewModelBase
     /// </param>
     public void Start(Mode mode, string message)
     {
+        _completed = false;
         Message = message;
         CurrentMode = mode;
 
@@ -295,10 +297,17 @@ public sealed partial class StartupViewModel : ViewModelBase
     {
         PairingStatusResponse? status = await Session.RefreshTerminalStatusAsync();
 
-        // Once online, polling stops before Completed is raised, so no later tick raises it again.
+        // Once online, polling stops before Completed is raised, and a poll still pending does not
+        // raise it again.
         if (Session.Connection == ConnectionState.Online)
         {
             _poll.Stop();
+            if (_completed)
+            {
+                return;
+            }
+
+            _completed = true;
             Completed?.Invoke(this, EventArgs.Empty);
             return;
         }
