@@ -150,10 +150,10 @@ public static class StatisticsCsv
         var text = value switch { null => "", string s => s, int i => i.ToString(CultureInfo.InvariantCulture),
             long l => l.ToString(CultureInfo.InvariantCulture), _ => value.ToString() ?? "" };
         // Only string values get the apostrophe prefix, and the check looks past leading spaces,
-        // so " =SUM(...)" is guarded too. Numbers and amounts never come here as strings starting
-        // with '-', but Euro output does: a negative amount like "-12,50" is a string and gets the
-        // prefix as well.
-        if (value is string && text.TrimStart().Length > 0 && "=+-@".Contains(text.TrimStart()[0]))
+        // so " =SUM(...)" is guarded too. A string that reads as a plain number, such as a
+        // negative amount like "-12,50" from Euro, is left as it is so it stays numeric.
+        if (value is string && text.TrimStart().Length > 0 && "=+-@".Contains(text.TrimStart()[0])
+            && !decimal.TryParse(text, NumberStyles.Number, Money.Italian, out _))
             text = "'" + text;
         // Quoting is needed for ';' because it is the column separator. Embedded quotes are
         // doubled, so a"b becomes "a""b". Commas need no quoting because they are never separators
