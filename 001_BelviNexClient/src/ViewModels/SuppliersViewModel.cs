@@ -15,6 +15,7 @@ public sealed partial class SuppliersViewModel : ViewModelBase, INavigationAware
     [ObservableProperty] private SupplierDraft? _draft;
     [ObservableProperty] private string _query = "";
     private int _searchSequence;
+    private int _productsSequence;
 
     public SuppliersViewModel(AppServices app) : base(app) { }
 
@@ -68,10 +69,12 @@ public sealed partial class SuppliersViewModel : ViewModelBase, INavigationAware
 
     private async Task LoadProductsAsync(SupplierDto supplier)
     {
+        var sequence = ++_productsSequence;
         try
         {
             var page = await Api.GetAsync<Page<ProductDto>>(
                 $"api/v1/products?q={Uri.EscapeDataString(supplier.Name)}&pageSize=100&siteCode={SiteCode}");
+            if (sequence != _productsSequence) return;
             // The product query is a text search by supplier name, so results are filtered to this
             // supplier's id; only the first 100 matches are considered.
             Replace(Products, page.Items.Where(p => p.SupplierId == supplier.Id));
