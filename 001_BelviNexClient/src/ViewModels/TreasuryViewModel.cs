@@ -86,7 +86,10 @@ public sealed partial class TreasuryViewModel : ViewModelBase, INavigationAware
         await RunAsync(async () =>
         {
             await using var stream = File.OpenRead(path);
-            Preview = await Api.UploadFormAsync<TreasuryImportPreview>($"api/v1/treasury/accounts/{id}/preview", Path.GetFileName(path), stream);
+            var preview = await Api.UploadFormAsync<TreasuryImportPreview>($"api/v1/treasury/accounts/{id}/preview", Path.GetFileName(path), stream);
+            // The preview is applied only if the same account is still selected.
+            if (Account?.Id != id) return;
+            Preview = preview;
             // Ambiguous rows must be confirmed again for each new preview.
             ConfirmAmbiguous = false;
             Replace(ImportRows, Preview.Rows.Select(x => new ImportRowChoice(x)));
