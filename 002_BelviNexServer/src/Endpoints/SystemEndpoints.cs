@@ -68,11 +68,12 @@ public static class SystemEndpoints
                         cancellationToken);
                     await http.Response.Body.FlushAsync(cancellationToken);
 
+                    // One read task stays pending across loops. When the 25 s delay wins, the
+                    // same read is awaited again on the next pass; a new ReadAsync is started
+                    // only after the previous one has delivered its event.
+                    var readTask = reader.ReadAsync(cancellationToken).AsTask();
                     while (!cancellationToken.IsCancellationRequested)
                     {
-                        // A new read task is made on every loop. When the 25 s delay wins, the
-                        // pending read is dropped and a new ReadAsync is started on the next pass.
-                        var readTask = reader.ReadAsync(cancellationToken).AsTask();
                         // The delay uses the request token, so a client disconnect ends both the
                         // wait and the loop. The OperationCanceledException is caught below.
                         var winner = await Task.WhenAny(readTask, Task.Delay(TimeSpan.FromSeconds(25), cancellationToken));
@@ -80,6 +81,7 @@ public static class SystemEndpoints
                         if (winner == readTask)
                         {
                             var evt = await readTask;
+                            readTask = reader.ReadAsync(cancellationToken).AsTask();
                             await http.Response.WriteAsync(
                                 $"event: change\nid: {evt.Seq}\ndata: {System.Text.Json.JsonSerializer.Serialize(evt, Json.Options)}\n\n",
                                 cancellationToken);
