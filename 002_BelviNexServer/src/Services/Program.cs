@@ -75,8 +75,8 @@ namespace BelviNex.Server.Services
                 var resolved = organization.Resolve(authorization["Bearer ".Length..].Trim());
                 // A session bound to a terminal is only honoured for that very terminal.
                 if (resolved is not null
-                    && (requestContext.Terminal is null || resolved.Session.TerminalId is null
-                        || resolved.Session.TerminalId == requestContext.Terminal.Id))
+                    && (resolved.Session.TerminalId is null
+                        || (requestContext.Terminal is not null && resolved.Session.TerminalId == requestContext.Terminal.Id)))
                 {
                     requestContext.Session = resolved;
                     requestContext.Principal = new Principal(
