@@ -34,12 +34,13 @@ public sealed class SupplierMailService(BelviNex.Data.Stores.SupplierMailStore m
       await client.AuthenticateAsync(settings.Address,password,ct);
       var folder=await client.GetFolderAsync(settings.Folder,ct); await folder.OpenAsync(FolderAccess.ReadOnly,ct);
       var matches=await folder.SearchAsync(MailKit.Search.SearchQuery.All,ct);
-      int imported=0,seen=0,failed=0;
-      // Already-processed messages are skipped before the cap, so each run handles at most 50 new
-      // messages and the rest wait for the next check.
-      var batch=matches.Where(uid=>!_mail.Seen(Key(settings,folder.UidValidity,uid.Id))).Take(50).ToList();
+      int imported=0,seen=0,failed=0,received=0;
+      // Already-processed messages are skipped and messages that fail do not count toward the cap,
+      // so each run receives at most 50 new messages and the rest wait for the next check.
+      var batch=matches.Where(uid=>!_mail.Seen(Key(settings,folder.UidValidity,uid.Id)));
       foreach(var uid in batch)
       {
+        if(received>=50) break;
         ct.ThrowIfCancellationRequested(); var key=Key(settings,folder.UidValidity,uid.Id);
         var summary=await folder.FetchAsync([uid],MailKit.MessageSummaryItems.Size,ct);
         // Oversized messages are counted as failed but never marked received, so they are counted
@@ -66,7 +67,7 @@ public sealed class SupplierMailService(BelviNex.Data.Stores.SupplierMailStore m
           // Marked received only after all its PDFs are ingested; a failure partway leaves the
           // message unmarked and it is retried, with earlier PDFs then counting as already
           // present.
-          _mail.Received(key,count);
+          _mail.Received(key,count); received++;
         }
         catch(Exception ex) when(ex is not OperationCanceledException and not OutOfMemoryException) { failed++; }
       }
