@@ -161,7 +161,12 @@ public sealed class UpdateHubService
 		using var client = FeedTransport is not null ? new HttpClient(FeedTransport, disposeHandler: false) : new HttpClient();
 		// The long timeout leaves room for large packages on slow links.
 		client.Timeout = TimeSpan.FromMinutes(15);
-		var token = FeedToken();
+		// The feed token goes only to the server of the configured feed address.
+		var feedUrl = _system.Setting<string>("updates.feed_url");
+		var token = Uri.TryCreate(feedUrl, UriKind.Absolute, out var feedUri)
+			&& Uri.Compare(feedUri, uri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
+			? FeedToken()
+			: null;
 		if (token is not null)
 		{
 			client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
