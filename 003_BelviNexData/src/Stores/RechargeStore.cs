@@ -86,6 +86,7 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
         var now = Iso.Now(clock);
         return db.InTransaction((c, t) =>
         {
+            Expire(c, t);
             // An operator has at most one open native session per site. A repeat call returns that
             // session, and the expiry is not extended.
             var live = c.QueryFirstOrDefault<SessionRow>(
