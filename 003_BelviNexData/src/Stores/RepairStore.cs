@@ -317,8 +317,8 @@ public sealed class RepairStore
                     PromisedAt = request.PromisedAt is null ? r.PromisedAt : StoreHelpers.Clean(request.PromisedAt),
                     completed = status == "pronto" && r.Status != "pronto" ? now : r.CompletedAt,
                     delivered = status == "consegnato" ? r.DeliveredAt ?? now : r.DeliveredAt,
-                    cancelled = status == "annullato" ? now : null,
-                    cancelReason = status == "annullato" ? StoreHelpers.Clean(request.CancelReason) : null,
+                    cancelled = status == "annullato" ? r.CancelledAt ?? now : null,
+                    cancelReason = status == "annullato" ? StoreHelpers.Clean(request.CancelReason) ?? r.CancelReason : null,
                     now
                 }, t);
 
