@@ -424,10 +424,15 @@ public sealed class UpdateStore
         var gia = c.QueryFirstOrDefault<TargetRow>(
             "SELECT * FROM signed_update_targets WHERE ((@terminalId IS NULL AND terminal_id IS NULL) OR terminal_id = @terminalId) AND release_version = @version AND state NOT IN ('cancelled','failed') ORDER BY id DESC LIMIT 1",
             new { terminalId, version }, t);
-        // An open target for the same release is reused as it is, even when it belongs to an
-        // earlier rollout. It therefore keeps its old rollout_id and does not count toward this
-        // rollout.
-        if (gia != null && gia.State != "installed") return;
+        // An open target for the same release is reused, even when it belongs to an earlier
+        // rollout. It is moved to this rollout so that it counts toward it.
+        if (gia != null && gia.State != "installed")
+        {
+            c.Execute("UPDATE signed_update_targets SET rollout_id = @rolloutId, updated_at = @now WHERE id = @id",
+                new { rolloutId, now, id = gia.Id }, t);
+            if (gia.RolloutId is long oldRollout && oldRollout != rolloutId) RefreshRollout(c, t, oldRollout, now);
+            return;
+        }
         // An already-installed release gets a new 'installed' row tied to this rollout, so the
         // rollout's counts and completion include this device.
         if (gia != null && gia.State == "installed")
