@@ -68,9 +68,12 @@ public sealed class UpdaterCore
                 continue;
             }
 
+            // The package stays open with write and delete denied from validation until msiexec
+            // has finished, so the file that is checked is the file that is installed.
+            using FileStream? packageLock = TryLockPackage(request.PackagePath);
             // Requests that parse but fail validation are deleted, not moved to "rejected", and
             // are reported with exit code -1.
-            string? error = Validate(request);
+            string? error = Validate(request) ?? (packageLock is null ? "pacchetto non accessibile" : null);
             if (error is not null)
             {
                 _log($"Richiesta {request.Version} respinta: {error}");
@@ -197,6 +200,19 @@ public sealed class UpdaterCore
         if (request.RelaunchExe is not null && !IsInsideProgramFolder(request.RelaunchExe))
             return "programma da riavviare fuori dalla cartella di installazione";
         return null;
+    }
+
+    private FileStream? TryLockPackage(string path)
+    {
+        if (!IsInsideAllowedRoots(path)) return null;
+        try
+        {
+            return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
     }
 
     private bool IsInsideAllowedRoots(string path)
