@@ -229,8 +229,9 @@ public sealed class DaneaImporter
                     if (DaneaDocumentTypes.SaleTypes.Contains(d.Type))
                     {
                         importedSalesTotal += d.GrossTotal;
-                        var numbering = Numbering.SaleScope(d.Type == "B" ? "vendita_banco" : d.Type == "R" ? "ricevuta" : "fattura", options.SiteCode, year);
-                        long saleId = InsertSale(c, t, d, numbering, options.SiteCode, adminId, customerId, "vendita_banco", null, historicalAt, productIds, lineTargets, "sale");
+                        var saleDocumentType = d.Type == "B" ? "vendita_banco" : d.Type == "R" ? "ricevuta" : "fattura";
+                        var numbering = Numbering.SaleScope(saleDocumentType, options.SiteCode, year);
+                        long saleId = InsertSale(c, t, d, numbering, options.SiteCode, adminId, customerId, saleDocumentType, null, historicalAt, productIds, lineTargets, "sale");
                         saleCentsFromImportedRows += DaneaImporter.Cents(d.GrossTotal) ?? 0;
                         record("TDocTestate", d.SourceKey, "sales", saleId, "importato");
                     }
