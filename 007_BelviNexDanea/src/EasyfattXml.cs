@@ -119,8 +119,8 @@ public static class EasyfattXml
                 decimal price = Decimal(r, "Price") ?? 0m;
                 string? vatCodeStr = (string?)r.Element("VatCode")?.Attribute("Perc");
                 // The rate comes from the Perc attribute. When it is missing or unparsable the
-                // rate is 0. Unlike Decimal, a comma is not turned into a dot here.
-                decimal? vatRate = vatCodeStr != null && decimal.TryParse(vatCodeStr, NumberStyles.Any,
+                // rate is 0. As in Decimal, a comma is turned into a dot here.
+                decimal? vatRate = vatCodeStr != null && decimal.TryParse(vatCodeStr.Replace(',', '.'), NumberStyles.Any,
                     CultureInfo.InvariantCulture, out decimal vr) ? vr : 0m;
                 // Example: Price 10 with Perc 22 gives 12.2. The unit price is rounded to 4 places
                 // first, and the gross total is this rounded value times qty.
