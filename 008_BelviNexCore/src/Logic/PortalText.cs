@@ -60,6 +60,7 @@ public static class PortalText
         // an optional +39 prefix then 7 to 13 digits with single space, dot or dash separators
         // becomes [numero].
         text = Regex.Replace(text, "\\b(?:\\+?39[\\s.-]?)?(?:\\d[\\s.-]?){7,13}\\b", "[numero]");
+        text = Regex.Replace(text, "\\b\\d{14,}\\b", "[numero]");
         // Hex runs of 24 or more are replaced only when not already consumed by the number pass; a
         // long all-digit run becomes [numero] first.
         text = Regex.Replace(text, "\\b[0-9a-f]{24,}\\b", "[token]", RegexOptions.IgnoreCase);
