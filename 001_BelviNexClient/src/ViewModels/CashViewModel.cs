@@ -87,6 +87,8 @@ public sealed partial class CashViewModel : ViewModelBase, INavigationAware, ICh
         await RunAsync(async () =>
         {
             var s = await Api.GetAsync<CashSummaryDto>($"api/v1/cash/summary?siteCode={site}&date={Date:yyyy-MM-dd}");
+            // A reply for a site that is no longer selected is dropped.
+            if (site != (Site?.Code ?? SiteCode)) return;
             Summary = s;
             Replace(ByOperator, Summary!.ByOperator);
             Replace(ByMethod, Summary.ByMethod);
