@@ -36,6 +36,9 @@ public sealed class FirstAccessTests : IAsyncLifetime
         await _server.Admin.PostAsync("api/v1/operators", new { username = "lbianchi", displayName = "Luca Bianchi", role = "operatore", siteCode = "colli-aminei", pin = "735190", active = true, extraGrant = Array.Empty<string>(), extraDeny = Array.Empty<string>() });
         var clerk = await _server.LoginAsync(second, "lbianchi", "735190");
         Assert.Equal(HttpStatusCode.Forbidden, await clerk.StatusAsync(HttpMethod.Get, "api/v1/terminals"));
+        // The session is bound to its terminal: the same token sent without it is not honoured.
+        var bare = new Api(_server.BaseAddress, null, clerk.Http.DefaultRequestHeaders.Authorization!.Parameter);
+        Assert.Equal(HttpStatusCode.Unauthorized, await bare.StatusAsync(HttpMethod.Get, "api/v1/auth/me"));
 
         // An operator with no assigned site ("qualsiasi sede") logs in at any approved terminal.
         await _server.Admin.PostAsync("api/v1/operators", new { username = "sferri", displayName = "Sara Ferri", role = "operatore", siteCode = (string?)null, pin = "846203", active = true, extraGrant = Array.Empty<string>(), extraDeny = Array.Empty<string>() });

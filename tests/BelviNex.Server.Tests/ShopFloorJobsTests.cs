@@ -152,6 +152,10 @@ public sealed class ShopFloorJobsTests(ServerHost server) : IClassFixture<Server
         var child = await Admin.PostAsync<CategoryDto>("api/v1/categories", new CategoryUpsertRequest("Smartphone", parent.Id, "vendita"));
         var tree = await Admin.GetAsync<List<CategoryDto>>("api/v1/categories");
         Assert.Contains(tree.Single(c => c.Id == parent.Id).Children, c => c.Id == child.Id);
+        // One level only: a category under itself, or one with children under another, is refused.
+        var root = await Admin.PostAsync<CategoryDto>("api/v1/categories", new CategoryUpsertRequest("Informatica", null, "vendita"));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Put, $"api/v1/categories/{root.Id}", new CategoryUpsertRequest("Informatica", root.Id, "vendita")));
+        Assert.Equal(HttpStatusCode.BadRequest, await Admin.StatusAsync(HttpMethod.Put, $"api/v1/categories/{parent.Id}", new CategoryUpsertRequest("Telefonia", root.Id, "vendita")));
         Assert.NotEmpty(await Admin.GetAsync<List<PriceListDto>>("api/v1/price-lists"));
 
         var product = await ProductAsync("Cover silicone", 1490, 400, categoryId: parent.Id);
@@ -394,6 +398,13 @@ public sealed class ShopFloorJobsTests(ServerHost server) : IClassFixture<Server
         Assert.Contains((await clerk.GetAsync<Page<RepairDto>>($"api/v1/repairs?customerId={customer.Id}&activeOnly=false&pageSize=50&page=1")).Items, r => r.Id == repair.Id);
         // The repairs screen's search with a status filter and a text (RepairsViewModel).
         Assert.Contains((await clerk.GetAsync<Page<RepairDto>>($"api/v1/repairs?pageSize=300&status=consegnato&q={repair.Barcode}&activeOnly=false&page=1")).Items, r => r.Id == repair.Id);
+
+        // A cancelled repair keeps its reason and time when a note is added later.
+        var dropped = await clerk.PostAsync<RepairDto>("api/v1/repairs", new RepairCreateRequest(Site, customer.Id, null, "Tablet", "Samsung", "Tab A8",
+            null, null, null, "Batteria", null, null, null, null, null, 0, null, null, null, Guid.NewGuid().ToString("N")));
+        dropped = await Admin.PutAsync<RepairDto>($"api/v1/repairs/{dropped.Id}", StatusUpdate(dropped, "annullato") with { CancelReason = "Il cliente rinuncia" });
+        var noted = await Admin.PutAsync<RepairDto>($"api/v1/repairs/{dropped.Id}", StatusUpdate(dropped, "annullato") with { EventNote = "Ritirato dal cliente" });
+        Assert.Equal(("Il cliente rinuncia", dropped.CancelledAt), (noted.CancelReason, noted.CancelledAt));
     }
 
     [Fact]

@@ -200,6 +200,21 @@ public sealed class UpdateJobsTests(UpdateJobsFixture f) : IClassFixture<UpdateJ
     }
 
     [Fact]
+    public async Task Rollout_OpenTargetOfAnEarlierRolloutCountsForTheNewOne()
+    {
+        await f.ImportOkAsync("1.5.0");
+        var (pilot, pilotId) = await f.TerminalAsync("Cassa riassegnata");
+        var first = await f.Admin.PostAsync<UpdateRolloutDto>("api/v1/updates/assign", new UpdateAssignRequest("1.5.0", "single", pilotId, null, false));
+        var second = await f.Admin.PostAsync<UpdateRolloutDto>("api/v1/updates/assign", new UpdateAssignRequest("1.5.0", "progressive", null, pilotId, false));
+        foreach (var state in new[] { "downloading", "downloaded", "verified", "installing" })
+            await pilot.PostAsync<UpdateTargetDto>("api/v1/updates/report", Report("1.5.0", state, 100));
+        await pilot.PostAsync<UpdateTargetDto>("api/v1/updates/report", Report("1.5.0", "installed", 100, installed: "1.5.0"));
+
+        var states = (await f.OverviewAsync()).Rollouts.ToDictionary(r => r.Id, r => r.State);
+        Assert.Equal(("done", "pilot_ok"), (states[first.Id], states[second.Id]));
+    }
+
+    [Fact]
     public async Task TerminalReportingFailure_ClosesTargetAndRolloutAsFailed()
     {
         await f.ImportOkAsync("1.4.0");

@@ -80,4 +80,29 @@ public sealed class DaneaImportTests
         Assert.True(second.Existing.Values.Sum() > 0);
         Assert.Equal(0, second.Imported.Values.Sum());
     }
+
+    [Fact]
+    public void DumpFolder_ReceiptKeepsItsDocumentType()
+    {
+        using var t = new TestDatabase();
+        new Migrator(t.Db).Apply();
+        new Seeder(t.Db, t.Clock).EnsureBaseline();
+        var folder = DaneaDump.Write(Path.Combine(t.Folder, "dump"));
+        var documents = Path.Combine(folder, "TDocTestate.jsonl");
+        File.WriteAllText(documents, File.ReadAllText(documents).Replace("\"TipoDoc\":\"B\"", "\"TipoDoc\":\"R\""));
+        var importer = new DaneaImporter(t.Db, t.Clock, SecretBox.FromBase64(SecretBox.NewKeyBase64(), "test"));
+
+        Assert.Empty(importer.Import(DumpReader.Read(folder), "dump", "sha-1", new ImportOptions { ReferenceDate = "2025-12-31" }, Actor.System).Errors);
+        Assert.Equal("ricevuta", t.Db.Read(c => c.ExecuteScalar<string>("SELECT document_type FROM sales")));
+    }
+
+    [Fact]
+    public void EasyfattDocuments_VatPercentWrittenWithAComma()
+    {
+        var row = EasyfattXml.ParseDocuments("""
+            <EasyfattDocuments><Documents><Document><DocumentType>I</DocumentType><Date>2025-03-10</Date><Number>4</Number>
+            <Rows><Row><Code>COV01</Code><Qty>2</Qty><Price>10</Price><VatCode Perc="22,00">22</VatCode></Row></Rows></Document></Documents></EasyfattDocuments>
+            """).Single().Rows.Single();
+        Assert.Equal((12.2m, 24.4m), (row.GrossPrice, row.GrossTotal));
+    }
 }
