@@ -33,7 +33,7 @@ public sealed partial class AdminViewModel : ViewModelBase, INavigationAware, IC
     ];
     public IReadOnlyList<Choice> RoleChoices { get; } = Choice.From(Roles.All);
 
-    /// <summary>Elenco dei permessi disponibili mostrato nel pannello operatori (§9.6): i nomi riflettendo lo stesso enum delle regole API.</summary>
+    /// <summary>Elenco dei permessi disponibili mostrato nel pannello operatori: i nomi riflettendo lo stesso enum delle regole API.</summary>
     public IReadOnlyList<string> PermissionNames { get; } = Enum.GetNames<Permission>();
 
     [ObservableProperty] public partial Choice PaymentStatusFilter { get; set; }
@@ -208,7 +208,7 @@ public sealed partial class AdminViewModel : ViewModelBase, INavigationAware, IC
         }, "Documento allegato.");
     }
 
-    /// <summary>Storico riconciliazioni (§9.3): mostra i pagamenti registrati, manuali o abbinati a un movimento, e le eventuali revoche.</summary>
+    /// <summary>Storico riconciliazioni: mostra i pagamenti registrati, manuali o abbinati a un movimento, e le eventuali revoche.</summary>
     [RelayCommand]
     private async Task PaymentHistory()
     {
@@ -222,7 +222,7 @@ public sealed partial class AdminViewModel : ViewModelBase, INavigationAware, IC
         });
     }
 
-    /// <summary>Revoca di un pagamento (§9.3): corregge l'abbinamento senza cancellare lo storico né disporre un rimborso bancario, che non esiste. Chiede l'evento dal registro, perché un pagamento può matchare più movimenti.</summary>
+    /// <summary>Revoca di un pagamento: corregge l'abbinamento senza cancellare lo storico né disporre un rimborso bancario, che non esiste. Chiede l'evento dal registro, perché un pagamento può matchare più movimenti.</summary>
     [RelayCommand]
     private async Task RevokePayment()
     {

@@ -9,7 +9,7 @@ using BelviNex.Server.Services;
 
 namespace BelviNex.Server.Infrastructure;
 
-/// <summary>Importazione storica ed una tantum da riga di comando (spec §25.2). Non avvia il server HTTP.</summary>
+/// <summary>Importazione storica ed una tantum da riga di comando. Non avvia il server HTTP.</summary>
 public static class ImportCommand
 {
     private const string Help = """

@@ -6,7 +6,7 @@ using BelviNex.Core.Logic;
 namespace BelviNex.Server.Infrastructure;
 
 /// <summary>
-/// Utilità di firma e verifica del pacchetto desktop (spec §33.1).
+/// Utilità di firma e verifica del pacchetto desktop.
 /// </summary>
 public static class ReleaseCommand
 {

@@ -6,7 +6,7 @@ using BelviNex.Server.Infrastructure;
 namespace BelviNex.Server.Services;
 
 /// <summary>
-/// Aggiornamento del server (fase 16, «toccare l'oro»). Il servizio non sostituisce mai i propri file:
+/// Aggiornamento del server («toccare l'oro»). Il servizio non sostituisce mai i propri file:
 /// verifica il pacchetto firmato e consegna il lavoro all'Updater con una richiesta firmata; l'Updater ferma,
 /// backup, magazzino, installazione, avvio, verifica /health, e a un esito negativo ripristina da solo e
 /// avvia la versione vecchia.
@@ -89,7 +89,7 @@ public sealed class ServerUpdateAgent : BackgroundService
 		// Stato osservabile dalla gestione anche mentre si aspetta la finestra di quiete e si esegue il backup.
 		_store.Report(null, new UpdateReportRequest(target.ReleaseVersion, "verified", 100, "Pacchetto verificato sul server", null, null));
 
-		// Due casse nello stesso momento non esistono (fase 15): finestra di quiete e silenzio a operatore presente.
+		// Due casse nello stesso momento non esistono: finestra di quiete e silenzio a operatore presente.
 		var busy = _store.ServerBusyReasons();
 		// While the server is busy the target becomes "deferred" and is retried on later ticks.
 		if (busy.Count > 0)

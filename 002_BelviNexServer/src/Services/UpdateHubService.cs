@@ -8,7 +8,7 @@ using BelviNex.Server.Infrastructure;
 namespace BelviNex.Server.Services;
 
 /// <summary>
-/// Hub degli aggiornamenti (v1.0, fase 16): import e verifica delle release firmate, assegnazioni a rollout,
+/// Hub degli aggiornamenti: import e verifica delle release firmate, assegnazioni a rollout,
 /// stato dei terminali e aggiornamento del server. Le operazioni «toccano l'oro»: import, installazione,
 /// rollback e aggiornamento del server sono azioni consapevoli con audit, mai automatiche.
 /// </summary>

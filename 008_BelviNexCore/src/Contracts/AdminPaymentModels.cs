@@ -5,7 +5,7 @@ namespace BelviNex.Core.Contracts;
 
 /// <summary>
 /// Request /api/admin/payments -- crea o aggiorna una scadenza a nostro
-/// nome (colonna Pagamenti, E19.I.2, migration 0167). AmountCents e in
+/// nome (colonna Pagamenti). AmountCents e in
 /// centesimi (EUR): il converter in IdWebServer.Shared converte euro ->
 /// centesimi per la storage. Date come
 /// stringa ISO yyyy-MM-dd, formata dal converter del gestionale.
@@ -25,14 +25,14 @@ public sealed record AdminPaymentUpsertRequest(
     /// </summary>
     long? ExpectedVersion,
     /// <summary>
-    /// E422.R3: scadenza PERSONALE dell'operatore (voce privata sua,
+    /// Scadenza PERSONALE dell'operatore (voce privata sua,
     /// nascosta agli altri anche admin). Con Personal=true il Created_By
     /// viene forzato server-side all'utente autenticato, che diventa
     /// proprietario (Payment_Admin_Owner). Default false.
     /// </summary>
     bool Personal = false,
     /// <summary>
-    /// E422.R11: UUIDv7 generato dalla UI, replay idempotente per
+    /// UUIDv7 generato dalla UI, replay idempotente per
     /// RequestId (letto solo sulla creazione). Opzionale.
     /// </summary>
     string RequestId = null);
@@ -53,6 +53,6 @@ public sealed record AdminPaymentPayRequest(
     string Notes,
     long ExpectedVersion,
     /// <summary>
-    /// E422.R11: UUIDv7 generato dalla UI, replay idempotente per RequestId.
+    /// UUIDv7 generato dalla UI, replay idempotente per RequestId.
     /// </summary>
     string RequestId = null);

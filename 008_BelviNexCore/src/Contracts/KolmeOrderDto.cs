@@ -1,7 +1,7 @@
 namespace BelviNex.Core.Contracts;
 
-// #526 — Kolme boundary typed row for /api/kolme/orders (handoff to #527 charging).
-// Mirrors the orders table; ReceiptId null until #527 links the receipt.
+// Kolme boundary typed row for /api/kolme/orders.
+// Mirrors the orders table; ReceiptId null until the receipt is linked.
 public sealed record KolmeOrderDto(
     string Id,
     string SiteCode,

@@ -1,6 +1,6 @@
 namespace BelviNex.Core.Contracts;
 
-// #526 — Kolme boundary input for order creation (frozen quote shape).
+// Kolme boundary input for order creation (frozen quote shape).
 public sealed record KolmeOrderRequest(
     string SiteCode,
     string? Phone,

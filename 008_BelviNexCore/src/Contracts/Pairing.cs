@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace BelviNex.Core.Contracts;
 
 /// <summary>
-/// フェーズ4-2a: POST /api/pairing のリクエスト本体。クライアントが最初に送る。
+/// POST /api/pairing のリクエスト本体。クライアントが最初に送る。
 /// </summary>
 public sealed record PairingRequest(
     string MachineId,        // ClientIdService のマシンIDそのもの
@@ -13,7 +13,7 @@ public sealed record PairingRequest(
 );
 
 /// <summary>
-/// フェーズ4-2a: POST /api/pairing の戻り値。
+/// POST /api/pairing の戻り値。
 /// PairingCode は人間がサーバ側で照合するための短いコード。
 /// </summary>
 public sealed record PairingResponse(
@@ -26,7 +26,7 @@ public sealed record PairingResponse(
 );
 
 /// <summary>
-/// フェーズ4-2b: GET /api/pairing/status?machineId=... の戻り値。
+/// GET /api/pairing/status?machineId=... の戻り値。
 /// </summary>
 public sealed record PairingStatusResponse(
     long TerminalId,
@@ -38,7 +38,7 @@ public sealed record PairingStatusResponse(
 );
 
 /// <summary>
-/// フェーズ4-2c: GET /api/terminals の戻り値要素。Web GUI の端末一覧で表示する。
+/// GET /api/terminals の戻り値要素。Web GUI の端末一覧で表示する。
 /// </summary>
 public sealed record TerminalDto(
     long Id,
@@ -58,7 +58,7 @@ public sealed record TerminalDto(
 );
 
 /// <summary>
-/// フェーズ4-2c: POST /api/terminals/{id}/approve のリクエスト本体。
+/// POST /api/terminals/{id}/approve のリクエスト本体。
 /// 管理者が支店と端末名を指定して承認する。
 /// </summary>
 public sealed record TerminalApproveRequest(

@@ -66,14 +66,14 @@ public sealed record PosPayRequest(
 /// charged. Required by <c>Outcome = approved</c>, which by itself is
 /// indistinguishable from a blind click.</param>
 /// <param name="Stan">The STAN the probe discovered, when the terminal allowed
-/// one above 999999 (Phase 30).</param>
+/// one above 999999.</param>
 public sealed record PosResolveRequest(
     string Outcome,
     string Evidence,
-    // Pre-Phase-9 clients omit this; the default keeps them deserializable, and
+    // Older clients omit this; the default keeps them deserializable, and
     // the service still rejects an unconfirmed approved resolution.
     bool Confirmed = false,
-    // Omitted by pre-Phase-30 clients; null keeps the manual pool authoritative.
+    // Omitted by older clients; null keeps the manual pool authoritative.
     string? Stan = null
 );
 

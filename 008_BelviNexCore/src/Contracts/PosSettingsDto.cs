@@ -1,7 +1,7 @@
 namespace BelviNex.Core.Contracts;
 
-// #527 — PaGO merchant POS config surface (parallels #469 MerchantDto). Read shape:
-// secrets are masked, not returned. Matches ApiModels.PosSettings (PR #556).
+// PaGO merchant POS config surface. Read shape:
+// secrets are masked, not returned. Matches ApiModels.PosSettings.
 public sealed record PosSettingsDto(
     string SiteCode,
     bool Enabled,

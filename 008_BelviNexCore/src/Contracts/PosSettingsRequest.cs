@@ -1,6 +1,6 @@
 namespace BelviNex.Core.Contracts;
 
-// #527 — PaGO merchant POS config create/edit (parallels #469 MerchantRequest).
+// PaGO merchant POS config create/edit.
 public sealed record PosSettingsRequest(
     bool Enabled,
     string Host,

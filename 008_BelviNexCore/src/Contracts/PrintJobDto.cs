@@ -17,8 +17,8 @@ namespace BelviNex.Core.Contracts;
 /// Version = CAS su Print_Job.Version per update idempotenti
 /// (PrintJobStatusMutationRule + PrintJobLeaseMutationRule).
 /// ClaimToken = uuid scambiato dal claim per autorizzare il complete/fail/heartbeat
-///   successivo (leftover di E422.R14.4: gli agent legacy non lo inviano piu,
-///   il gate di ownership sul fencing_token resta autoritativo da S4.3.A).
+///   successivo (gli agent legacy non lo inviano piu,
+///   il gate di ownership sul fencing_token resta autoritativo).
 /// LeaseExpiresAt = scadenza del lock pessimistico del worker (±5s bidirezionale,
 ///   registrato dall'heartbeat). Version/ClaimToken/LeaseExpiresAt
 ///   restano opzionali con default, cosi le fixture E2E invariate e gli agent
