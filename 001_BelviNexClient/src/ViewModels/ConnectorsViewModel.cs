@@ -27,7 +27,7 @@ public sealed partial class ConnectorsViewModel(AppServices app) : ViewModelBase
         new("devices", "Dispositivi Next"),
     ];
     /// <summary>
-    /// The "completa" mode is offered only to users with HardwareManage; others can only pick
+    /// The "completa" mode is offered only to users with TerminalsManage; others can only pick
     /// "standard".
     /// </summary>
     public IReadOnlyList<string> Modes => Can(Permission.TerminalsManage) ? ["standard", "completa"] : ["standard"];

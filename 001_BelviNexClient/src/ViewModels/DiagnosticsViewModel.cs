@@ -51,7 +51,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, INavigationAwa
         {
             Status = await Api.GetAsync<ServerStatusDto>("api/v1/diagnostics/status");
             // Server status is fetched for everyone, but the event list only with the
-            // ViewDiagnostics permission; without it Events keeps whatever it held before.
+            // DiagnosticsView permission; without it Events keeps whatever it held before.
             if (Can(Permission.DiagnosticsView))
             {
                 // LevelFilter comes from Levels, so it is placed in the query unescaped; at most
