@@ -107,17 +107,17 @@ public static class AdminEndpoints
     {
         // A dumpDirectory query value takes precedence and the request body is then never read;
         // only without it is the body treated as an Easyfatt XML export.
-        var form = http.Query["dumpDirectory"].FirstOrDefault();
-        if (!string.IsNullOrWhiteSpace(form))
+        var dumpDirectory = http.Query["dumpDirectory"].FirstOrDefault();
+        if (!string.IsNullOrWhiteSpace(dumpDirectory))
         {
-            if (!DumpReader.LooksLikeDump(form))
+            if (!DumpReader.LooksLikeDump(dumpDirectory))
             {
                 throw new ValidationException("La cartella indicata non contiene un dump Danea valido (schema.json e TArticoli.jsonl).");
             }
 
             // The source label is the dump folder's last segment; trimming the trailing separator
             // first keeps "C:\dumps\shop\" from yielding an empty name.
-            return (DumpReader.Read(form), Path.GetFileName(form.TrimEnd(Path.DirectorySeparatorChar)));
+            return (DumpReader.Read(dumpDirectory), Path.GetFileName(dumpDirectory.TrimEnd(Path.DirectorySeparatorChar)));
         }
 
         // Body grezzo: XML Easyfatt, nome del file dall'header X-File-Name.

@@ -362,8 +362,8 @@ public static class DeviceEndpoints
             var port = Math.Clamp(body?.Port ?? 9100, 1, 65535);
             // The scan target comes from the settings of the admin's own site, not from the
             // request, so discovery never takes a site code from the caller.
-            var scan = store.Settings(principal.SiteCode).EcrIp;
-            var found = await FiscalDeviceService.DiscoverAsync(port, scan, ct);
+            var knownIp = store.Settings(principal.SiteCode).EcrIp;
+            var found = await FiscalDeviceService.DiscoverAsync(port, knownIp, ct);
             return Results.Ok(new { devices = found, port });
         }).RequireOperator(Permission.SettingsEdit);
 

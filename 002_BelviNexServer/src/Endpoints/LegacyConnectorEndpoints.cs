@@ -93,7 +93,7 @@ public static class LegacyConnectorEndpoints
     {
         // Every route below passes through this filter. CORS headers are set before the key check
         // so that even a 401 reply stays readable by the browser connector.
-        var vodafone = app.MapGroup("/api/connector").AddEndpointFilter(
+        var connectorApi = app.MapGroup("/api/connector").AddEndpointFilter(
             async (ctx, next) =>
             {
                 var h = ctx.HttpContext;
@@ -117,20 +117,20 @@ public static class LegacyConnectorEndpoints
             });
 
         // Preflight CORS del Gateway.
-        vodafone.MapMethods("/{**path}", new[] { "OPTIONS" }, () => Results.NoContent());
+        connectorApi.MapMethods("/{**path}", new[] { "OPTIONS" }, () => Results.NoContent());
 
-        vodafone.MapGet("/ping", (HttpRequest request, SystemStore system) =>
+        connectorApi.MapGet("/ping", (HttpRequest request, SystemStore system) =>
         {
             Seen(system, request);
             return Results.Ok(Ping());
         });
-        vodafone.MapGet("/carrier/ping", () => Results.Ok(new
+        connectorApi.MapGet("/carrier/ping", () => Results.Ok(new
         {
             success = true, serverVersion = ServerInfo.Version,
             protocol = "elravia-connector/1", source = "gestori"
         }));
 
-        vodafone.MapPost("/carrier/heartbeat", (HeartbeatBody d, HttpRequest request,
+        connectorApi.MapPost("/carrier/heartbeat", (HeartbeatBody d, HttpRequest request,
             LegacyConnectorStore store, IClock clock) =>
         {
             var agentId = PortalText.AgentId(d.AgentId);
@@ -156,7 +156,7 @@ public static class LegacyConnectorEndpoints
                 protocol = "elravia-connector/1", now = Iso.Now(clock) });
         });
 
-        vodafone.MapPost("/carrier/mapping", (MappingBody d, HttpRequest request,
+        connectorApi.MapPost("/carrier/mapping", (MappingBody d, HttpRequest request,
             LegacyConnectorStore store) =>
         {
             var agentId = PortalText.AgentId(d.AgentId);
@@ -187,7 +187,7 @@ public static class LegacyConnectorEndpoints
         });
 
         // Il Gateway pubblica la scheda anagrafica del cliente aperta nel portale.
-        vodafone.MapPost("/carrier/customer", (CustomerBody d, HttpRequest request,
+        connectorApi.MapPost("/carrier/customer", (CustomerBody d, HttpRequest request,
             LegacyConnectorStore store, RequestContext ctx) =>
         {
             var agentId = PortalText.AgentId(d.AgentId);
@@ -240,7 +240,7 @@ public static class LegacyConnectorEndpoints
                 statusCode: 201);
         });
 
-        vodafone.MapGet("/carrier/customer-lookups/next", (string? agentId,
+        connectorApi.MapGet("/carrier/customer-lookups/next", (string? agentId,
             string? store, string? portal, LegacyConnectorStore connectors) =>
         {
             var id = PortalText.AgentId(agentId);
@@ -267,7 +267,7 @@ public static class LegacyConnectorEndpoints
         });
 
         // Avanzamento della ricerca pubblicato dal connettore.
-        vodafone.MapPost("/carrier/customer-lookups/{id:long}/progress", (long id,
+        connectorApi.MapPost("/carrier/customer-lookups/{id:long}/progress", (long id,
             ProgressBody d, LegacyConnectorStore store) =>
         {
             var agentId = PortalText.AgentId(d.AgentId);
@@ -282,7 +282,7 @@ public static class LegacyConnectorEndpoints
         });
 
         // Richiesta dell'OTP per la ricerca in corso.
-        vodafone.MapPost("/carrier/customer-lookups/{id:long}/otp/request", (long id,
+        connectorApi.MapPost("/carrier/customer-lookups/{id:long}/otp/request", (long id,
             AgentBody d, LegacyConnectorStore store) =>
         {
             var agentId = PortalText.AgentId(d.AgentId);
@@ -295,7 +295,7 @@ public static class LegacyConnectorEndpoints
         });
 
         // Il Gateway chiede al server se è il suo turno di immettere un codice.
-        vodafone.MapGet("/carrier/customer-lookups/{id:long}/otp/next", (long id,
+        connectorApi.MapGet("/carrier/customer-lookups/{id:long}/otp/next", (long id,
             string? agentId, LegacyConnectorStore store) =>
         {
             var a = PortalText.AgentId(agentId);
@@ -313,7 +313,7 @@ public static class LegacyConnectorEndpoints
             };
         });
 
-        vodafone.MapPost("/carrier/customer-lookups/{id:long}/result", (long id,
+        connectorApi.MapPost("/carrier/customer-lookups/{id:long}/result", (long id,
             LookupResultBody d, LegacyConnectorStore store) =>
         {
             var agentId = PortalText.AgentId(d.AgentId);
@@ -341,7 +341,7 @@ public static class LegacyConnectorEndpoints
             return Results.Ok(new { success = true });
         });
 
-        vodafone.MapGet("/carrier/activations/next", (string? agentId, string? store,
+        connectorApi.MapGet("/carrier/activations/next", (string? agentId, string? store,
             LegacyConnectorStore connectors) =>
         {
             var id = PortalText.AgentId(agentId);
@@ -355,7 +355,7 @@ public static class LegacyConnectorEndpoints
             return Results.Ok(new { job = (object?)claimed.Job, command = (object?)claimed.Command });
         });
 
-        vodafone.MapPost("/carrier/activations/{id:long}/progress", (long id,
+        connectorApi.MapPost("/carrier/activations/{id:long}/progress", (long id,
             ActivationProgressBody d, LegacyConnectorStore store) =>
         {
             var agentId = PortalText.AgentId(d.AgentId);
@@ -374,14 +374,14 @@ public static class LegacyConnectorEndpoints
                 : Results.Ok(new { success = true, job = updated });
         });
 
-        vodafone.MapGet("/orders", (HttpRequest request, SupplierQuoteStore quotes, SystemStore system) =>
+        connectorApi.MapGet("/orders", (HttpRequest request, SupplierQuoteStore quotes, SystemStore system) =>
         {
             Seen(system, request);
             // This returns at most 100 open requests per call.
             return Results.Ok(new { requests = quotes.OpenRequests(100) });
         });
 
-        vodafone.MapGet("/jobs/next", (HttpRequest request, SupplierQuoteStore quotes,
+        connectorApi.MapGet("/jobs/next", (HttpRequest request, SupplierQuoteStore quotes,
             SystemStore system) =>
         {
             Seen(system, request);
@@ -402,7 +402,7 @@ public static class LegacyConnectorEndpoints
             });
         });
 
-        vodafone.MapPost("/jobs/{id:long}/result", (long id, QuoteResultBody d,
+        connectorApi.MapPost("/jobs/{id:long}/result", (long id, QuoteResultBody d,
             HttpRequest request, SupplierQuoteStore quotes, SystemStore system) =>
         {
             Seen(system, request);
@@ -425,7 +425,7 @@ public static class LegacyConnectorEndpoints
         });
 
         // Offerta inserita a mano dal connettore.
-        vodafone.MapPost("/offers", (ManualOfferBody d, HttpRequest request,
+        connectorApi.MapPost("/offers", (ManualOfferBody d, HttpRequest request,
             SupplierQuoteStore quotes, SystemStore system) =>
         {
             Seen(system, request);
@@ -443,7 +443,7 @@ public static class LegacyConnectorEndpoints
         });
 
         // ---- Ricariche Kolme ----
-        vodafone.MapGet("/recharges/next", (string? agentId, RechargeStore recharges) =>
+        connectorApi.MapGet("/recharges/next", (string? agentId, RechargeStore recharges) =>
         {
             // An invalid agent id is raised as ForbiddenException. The group filter turns it into
             // a 403.
@@ -460,7 +460,7 @@ public static class LegacyConnectorEndpoints
             });
         });
 
-        vodafone.MapPost("/recharges/receipt", (ReceiptBody d, RechargeStore recharges) =>
+        connectorApi.MapPost("/recharges/receipt", (ReceiptBody d, RechargeStore recharges) =>
         {
             var id = PortalText.AgentId(d.AgentId);
             // Both the agent id and the session id are required before the receipt is validated.

@@ -23,8 +23,8 @@ public static class SystemEndpoints
                 var site = siteCode ?? p.SiteCode;
                 p.RequireSite(site);
                 var today = Iso.Today(clock);
-                var (nOrders, day, paid, due) = sales.DayTotals(site, today);
-                var (open, achieved, late) = repairs.Counters(site, today);
+                var (salesCount, salesTotal, cash, cards) = sales.DayTotals(site, today);
+                var (open, ready, late) = repairs.Counters(site, today);
                 var (_, pending) = system.TerminalCounts();
                 var alerts = new List<string>();
                 // Pending terminals are shown in the alert and in the DTO only to users who can
@@ -33,11 +33,11 @@ public static class SystemEndpoints
                 if (late > 0) alerts.Add($"{late} riparazioni con consegna prevista entro oggi.");
                 var low = stock.LowStockCount(site);
                 if (low > 0) alerts.Add($"{low} articoli sotto scorta minima.");
-                // AdminStore is queried only with the AdministrationUse permission. Otherwise the
+                // AdminStore is queried only with the AdminArea permission. Otherwise the
                 // count stays 0 and no alert is added.
                 var adminOpen = p.Has(Permission.AdminArea) ? admin.PendingCount(p) : 0;
                 if (adminOpen > 0) alerts.Add($"{adminOpen} scadenze amministrative entro 7 giorni.");
-                return Results.Ok(new DashboardDto(site, today, nOrders, day, paid, due, open, achieved, late, low,
+                return Results.Ok(new DashboardDto(site, today, salesCount, salesTotal, cash, cards, open, ready, late, low,
                     p.Has(Permission.TerminalsManage) ? pending : 0, chat.UnreadCount(p), adminOpen,
                     sales.Recent(site, 8), repairs.Recent(site, 8), alerts));
             }));

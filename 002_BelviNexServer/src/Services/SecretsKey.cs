@@ -32,10 +32,10 @@ public static class SecretsKey
             id=text.StartsWith("dpapi:",StringComparison.Ordinal)?"srv-1":"dev-1";
             content=text;
         }
-        var key2=Unprotect(content);
+        var keyBase64=Unprotect(content);
         // On Windows, a non-portable key in plain text is rewritten in the prefixed DPAPI form.
-        if(!portable&&OperatingSystem.IsWindows()&&!content.StartsWith("dpapi:",StringComparison.Ordinal))File.WriteAllText(path,"elravia-key;"+id+";"+Protect(key2));
-        return new(Convert.FromBase64String(key2),id);
+        if(!portable&&OperatingSystem.IsWindows()&&!content.StartsWith("dpapi:",StringComparison.Ordinal))File.WriteAllText(path,"elravia-key;"+id+";"+Protect(keyBase64));
+        return new(Convert.FromBase64String(keyBase64),id);
     }
     private static string Protect(string keyBase64)
     {

@@ -94,11 +94,11 @@ public sealed class SupplierMailService(BelviNex.Data.Stores.SupplierMailStore m
   /// </summary>
   sealed class LimitedAttachmentStream(int limit):MemoryStream
   {
-    int left=limit;
+    int maxBytes=limit;
     public override void Write(byte[] b,int o,int n)
-    { if(Length+n>left) throw new InvalidDataException("Allegato troppo grande."); base.Write(b,o,n); }
+    { if(Length+n>maxBytes) throw new InvalidDataException("Allegato troppo grande."); base.Write(b,o,n); }
     public override void Write(ReadOnlySpan<byte> b)
-    { if(Length+b.Length>left) throw new InvalidDataException("Allegato troppo grande."); base.Write(b); }
+    { if(Length+b.Length>maxBytes) throw new InvalidDataException("Allegato troppo grande."); base.Write(b); }
     public override Task WriteAsync(byte[] b,int o,int n,CancellationToken ct)
     { Write(b,o,n); return Task.CompletedTask; }
     public override ValueTask WriteAsync(ReadOnlyMemory<byte> b,CancellationToken ct=default)
