@@ -73,7 +73,7 @@ public static class ConnectorEndpoints
             return ProtocolPing();
         });
         protocol.MapGet("/carrier/customer-lookups/next", (string agentId, string store, string portal, ConnectorStore s, HttpContext ctx) =>
-                new { job = (object?)s.ClaimLookup(Agent(ctx), agentId, store, portal) });
+                new { job = s.ClaimLookup(Agent(ctx), agentId, store, portal) });
         protocol.MapPost("/carrier/customer-lookups/{id:long}/progress", (long id, ConnectorProgress r, ConnectorStore s, HttpContext ctx) =>
             {
                 s.LookupProgress(id, Agent(ctx), r);
@@ -85,7 +85,7 @@ public static class ConnectorEndpoints
                 return Results.Ok(new { saved = true });
             });
         protocol.MapGet("/carrier/activations/next", (string agentId, string store, ConnectorStore s, HttpContext ctx) =>
-                new { activation = (object?)s.ClaimActivation(Agent(ctx), agentId, store), wizards = (object?)null });
+                new { activation = s.ClaimActivation(Agent(ctx), agentId, store), wizards = (object?)null });
         protocol.MapPost("/carrier/activations/{id:long}/progress", (long id, ConnectorActivationProgress r, ConnectorStore s, HttpContext ctx) =>
             {
                 s.ActivationProgress(id, Agent(ctx), r);

@@ -177,7 +177,7 @@ public static class LegacyConnectorEndpoints
                 FirstNonEmpty(Ver(request), d.Version), d.Browser, null);
             var controls = (page.Controls ?? [])
                 .Select(c => (IReadOnlyDictionary<string, object?>)c.ToDictionary(
-                    k => k.Key, k => (object?)ToPlain(k.Value)))
+                    k => k.Key, k => ToPlain(k.Value)))
                 .ToList();
             var (profileId, signals, exact) = store.SaveMapping(agentId, portal,
                 origin, new LegacyConnectorStore.PortalPage(page.Origin, page.Path, page.Title,
@@ -352,7 +352,7 @@ public static class LegacyConnectorEndpoints
             if (agent is null || agent.Value.Item2 != storeCode)
                 return Results.Json(new { error = "PC del Gateway non riconosciuto." }, statusCode: 400);
             var claimed = connectors.ClaimActivation(id!, storeCode);
-            return Results.Ok(new { job = (object?)claimed.Job, command = (object?)claimed.Command });
+            return Results.Ok(new { job = claimed.Job, command = claimed.Command });
         });
 
         connectorApi.MapPost("/carrier/activations/{id:long}/progress", (long id,

@@ -150,7 +150,7 @@ public sealed class StatisticsStore
             p, s.Costs, totals.NetCents);
         var byDocument = Groups(c,
             "SELECT s.document_type Key, s.document_type Label, COUNT(*) Count, 0 Quantity, COALESCE(SUM(s.total_cents),0) Total, NULL Margin FROM sales s WHERE s.business_date BETWEEN @from AND @to AND (@site IS NULL OR s.site_code = @site) AND (@internalAllowed OR s.document_type <> 'registrazione_interna') AND s.status <> 'annullata' GROUP BY s.document_type ORDER BY Total DESC",
-            p, false, totals.NetCents + (long)interni.Total, DocumentLabel);
+            p, false, totals.NetCents + interni.Total, DocumentLabel);
         var byMethod = Groups(c,
             "SELECT p.method Key, p.method Label, COUNT(DISTINCT s.id) Count, 0 Quantity, COALESCE(SUM(p.amount_cents),0) Total, NULL Margin FROM payments p JOIN sales s ON s.id = p.sale_id WHERE s.business_date BETWEEN @from AND @to AND (@site IS NULL OR s.site_code = @site) AND s.status <> 'annullata' AND s.document_type <> 'registrazione_interna' GROUP BY p.method ORDER BY Total DESC",
             p, false, cash + card + other, PaymentMethods.Label);
