@@ -260,8 +260,7 @@ public static class PrintDocuments
 
     private static FixedPage Page(double widthMm, double heightMm)
     {
-        var page = new FixedPage { Width = PrinterService.MmToDip(widthMm), Height = PrinterService.MmToDip(heightMm), Background = Brushes.White };
-        return page;
+        return new FixedPage { Width = PrinterService.MmToDip(widthMm), Height = PrinterService.MmToDip(heightMm), Background = Brushes.White };
     }
 
     private static FixedDocument Wrap(FixedPage page, UIElement content)

@@ -72,8 +72,7 @@ public sealed class ClientSettings
         if (string.IsNullOrEmpty(value)) return null; if (!OperatingSystem.IsWindows()) return value;
         // LocalMachine scope lets any user on this PC decrypt the token, which matches the shared
         // machine file.
-        var protectedBytes = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(value), null, DataProtectionScope.LocalMachine);
-        return Convert.ToBase64String(protectedBytes);
+        return Convert.ToBase64String(ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(value), null, DataProtectionScope.LocalMachine));
     }
     private static string? Unprotect(string? value)
     {

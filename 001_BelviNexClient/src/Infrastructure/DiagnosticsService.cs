@@ -59,8 +59,7 @@ public sealed class DiagnosticsService
     public static string Sanitize(string text)
     {
         // Hex runs of 32 or more characters are masked, on word boundaries only.
-        text = System.Text.RegularExpressions.Regex.Replace(text, @"\b[A-Fa-f0-9]{32,}\b", "«token»");
-        return text;
+        return System.Text.RegularExpressions.Regex.Replace(text, @"\b[A-Fa-f0-9]{32,}\b", "«token»");
     }
 
     public static IReadOnlyList<string> LocalLogFiles() =>

@@ -243,8 +243,7 @@ public sealed partial class DevicesSettingsViewModel : ViewModelBase
             // other users these fields keep their previous values.
             if (IsAdmin)
             {
-                var key = await Api.GetAsync<ConnectorKeyDto>("api/v1/carriers/connector-key");
-                ConnectorKey = key;
+                ConnectorKey = await Api.GetAsync<ConnectorKeyDto>("api/v1/carriers/connector-key");
                 var status = await Api.GetAsync<ConnectorSeenDto>("api/v1/carriers/connector-status");
                 ConnectorSeen = status.LastSeenAt is null
                     ? "Nessuna estensione ha ancora contattato il server."

@@ -630,8 +630,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigationAware, 
         {
             // A null reply means no data is stored. The panel stays closed and an information
             // message is shown.
-            var secrets = await Api.GetAsync<RepairSecretsDto?>($"api/v1/repairs/{Selected.Id}/secrets");
-            Secrets = secrets;
+            Secrets = await Api.GetAsync<RepairSecretsDto?>($"api/v1/repairs/{Selected.Id}/secrets");
             if (Secrets is null)
             {
                 Notifier.Info("Nessun dato di sblocco registrato per questa riparazione.");

@@ -213,9 +213,8 @@ public sealed partial class SalesViewModel : ViewModelBase, INavigationAware, IC
         _posRequestId ??= Guid.NewGuid().ToString();
         await RunAsync(async () =>
         {
-            var result = await Api.PostAsync<PosPaymentDto>("api/v1/pos/pay", new PosPayRequest(
+            PosPayment = await Api.PostAsync<PosPaymentDto>("api/v1/pos/pay", new PosPayRequest(
                 _posRequestId, SiteCode, amount, Cart.FirstOrDefault()?.Description));
-            PosPayment = result;
             if (PosPayment.Status == "approved")
             {
                 var existing = Payments.FirstOrDefault(p => p.Method == "carta");

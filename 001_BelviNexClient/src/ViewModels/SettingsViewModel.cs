@@ -403,9 +403,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigationAware
         }
         await RunAsync(async () =>
         {
-            var suggestion = await Api.PostAsync<PriceSuggestionDto>("api/v1/pricing/suggest",
+            Simulation = await Api.PostAsync<PriceSuggestionDto>("api/v1/pricing/suggest",
                 new PriceSuggestRequest(cost, "22", null, null, null, null));
-            Simulation = suggestion;
         });
     }
 

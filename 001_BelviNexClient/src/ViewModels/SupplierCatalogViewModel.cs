@@ -68,7 +68,7 @@ public sealed partial class SupplierCatalogViewModel : ViewModelBase
     [RelayCommand] async Task Activate(){if(detail is null)return;if(!Dialogs.Confirm("Attivare la revisione salvata per gli operatori? Sostituirà il precedente listino dello stesso fornitore. I documenti datati restano esclusi dal sito.","Attiva listino"))return;
         // AcknowledgeDated is passed as shown at the moment of confirming; it was cleared by the
         // last Show, so it is true only if ticked after the document was loaded.
-        await RunAsync(async()=>{SupplierImportDetail a=await Api.PostAsync<SupplierImportDetail>($"{Root}/imports/{detail.Document.Id}/publish",new SupplierPublishRequest(detail.Document.Revision,true,AcknowledgeDated));Show(a);await RefreshCore();State="Listino attivato nel gestionale. Premi Sincronizza sito per aggiornare la vetrina.";});}
+        await RunAsync(async()=>{Show(await Api.PostAsync<SupplierImportDetail>($"{Root}/imports/{detail.Document.Id}/publish",new SupplierPublishRequest(detail.Document.Revision,true,AcknowledgeDated)));await RefreshCore();State="Listino attivato nel gestionale. Premi Sincronizza sito per aggiornare la vetrina.";});}
     [RelayCommand] async Task Withdraw(){if(detail is null)return;if(!Dialogs.Confirm("Ritirare il listino dal catalogo operatori? Dopo il ritiro sincronizza il sito per rimuoverlo anche dalla vetrina.","Ritira listino"))return;
         // Withdraw returns no body, so the detail is fetched again to show the new status and
         // revision.

@@ -64,8 +64,7 @@ public sealed class FiscalDeviceService
         try {
             var r = await WithPrinter(siteCode, c, 6000, async session => {
                 await Form200Procedures.HandshakeAsync(session, ct);
-                var status = await session.SendAsync("$1033", ct);
-                return status;
+                return await session.SendAsync("$1033", ct);
             }, ct);
             var state = OlivettiProtocol.FiscalState(r.Response);
             return new FiscalPrinterStatusDto(siteCode, true, true, c.EcrIp, c.EcrPort, true, r.Ok, state, r.Response,

@@ -19,7 +19,7 @@ public static partial class Ecr17
     /// The checksum follows the "noext" rule over the code and ETX, so ACK gives 0x7F^0x06^0x03 =
     /// 0x7A.
     /// </summary>
-    public static byte[] Confirmation(byte code=Ack){var c=new byte[]{code,Etx,(byte)(0x7F^code^Etx)};return c;}
+    public static byte[] Confirmation(byte code=Ack){return new byte[]{code,Etx,(byte)(0x7F^code^Etx)};}
     static string Id(string v){if(v is null||!Regex.IsMatch(v,@"^\d{8}$"))throw new PosProtocolException("Identificativo terminale/cassa: servono 8 cifre.");return v;}
     /// <summary>
     /// Fixed-width layout: 8-digit terminal id, "0P", 8-digit register id, 5 zeros, 8-digit amount,

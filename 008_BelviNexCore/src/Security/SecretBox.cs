@@ -28,8 +28,7 @@ public sealed class SecretBox
 
     public static SecretBox FromBase64(string base64Key, string keyId)
     {
-        var raw = Convert.FromBase64String(base64Key.Trim());
-        return new SecretBox(raw, keyId);
+        return new SecretBox(Convert.FromBase64String(base64Key.Trim()), keyId);
     }
 
     public static string NewKeyBase64()
