@@ -451,7 +451,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigationAware
         var profile = LabelProfileFromForm();
         PrinterService.PrintLabel(
             area => PrintDocuments.ProductLabel("ETICHETTA DI PROVA BELVINEX",
-                1990, Ean13.Make("200", 1), "PROVA", profile, area),
+                1990, Ean13.Make(Ean13.ProductPrefix, 1), "PROVA", profile, area),
             LabelPrinter.Name, "Etichetta di prova", profile, 1);
         return Task.CompletedTask;
     }, "Etichetta inviata alla coda Windows: verifica l’uscita e la lettura del barcode.", false);

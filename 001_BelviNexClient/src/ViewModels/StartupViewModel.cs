@@ -227,7 +227,7 @@ public sealed partial class StartupViewModel : ViewModelBase
         // senza porta la aggiunge da solo.
         if (!url.Contains(':', StringComparison.Ordinal) || url.LastIndexOf(':') < 6)
         {
-            url = url.TrimEnd('/') + ":" + 8788.ToString();
+            url = url.TrimEnd('/') + ":" + ServerDiscovery.DefaultPort.ToString();
         }
 
         if (string.IsNullOrWhiteSpace(TerminalName))

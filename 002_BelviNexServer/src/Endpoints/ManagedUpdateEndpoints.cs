@@ -67,14 +67,14 @@ public static class ManagedUpdateEndpoints
             // The declared length must be present and between 8 bytes and 250 MiB (262144000). A
             // request without Content-Length is rejected. At least 8 bytes are needed for the
             // header check below.
-            if (sha256.Length != 64 || !sha256.All(Uri.IsHexDigit) || request.ContentLength is not (>= 8 and <= 262144000))
+            if (sha256.Length != 64 || !sha256.All(Uri.IsHexDigit) || request.ContentLength is not (>= 8 and <= ManagedUpdateStore.MaximumBytes))
                 throw new ValidationException("Dimensione o SHA-256 del pacchetto non validi.");
 
             // Raises the server's body limit to 250 MiB for this request. If the feature is
             // already read-only, the default limit stays in force.
             var maximumBody = request.HttpContext.Features.Get<IHttpMaxRequestBodySizeFeature>();
             if (maximumBody is { IsReadOnly: false })
-                maximumBody.MaxRequestBodySize = 250L * 1024 * 1024;
+                maximumBody.MaxRequestBodySize = ManagedUpdateStore.MaximumBytes;
 
             Directory.CreateDirectory(Folder(options));
             // A random name per upload keeps concurrent uploads apart. CreateNew fails instead of
@@ -92,7 +92,7 @@ public static class ManagedUpdateEndpoints
                         total += n;
                         // The running count stops a body that sends more than the declared length,
                         // independently of the server limit.
-                        if (total > 250L * 1024 * 1024)
+                        if (total > ManagedUpdateStore.MaximumBytes)
                             throw new ValidationException("Pacchetto troppo grande.");
                         await output.WriteAsync(buffer.AsMemory(0, n), ct);
                     }

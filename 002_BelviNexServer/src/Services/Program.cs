@@ -36,16 +36,16 @@ namespace BelviNex.Server.Services
                 && !path.StartsWith("/api/v1/updates", StringComparison.Ordinal) && !path.StartsWith("/api/v1/pairing", StringComparison.Ordinal)
                 && !path.StartsWith("/api/v1/health", StringComparison.Ordinal) && !path.StartsWith("/api/v1/version", StringComparison.Ordinal)
                 && Version.TryParse(clientVersion.Split('-', '+')[0], out _)
-                && ReleaseSigning.Compare(clientVersion, "0.1.0") < 0)
+                && ReleaseSigning.Compare(clientVersion, ServerInfo.MinimumClientVersion) < 0)
             {
                 context.Response.StatusCode = StatusCodes.Status426UpgradeRequired;
                 await context.Response.WriteAsJsonAsync(new
                 {
                     error = $"Versione della postazione {clientVersion} non più supportata da questo server "
-                        + $"({ServerInfo.Version}): serve almeno la {"0.1.0"}. "
+                        + $"({ServerInfo.Version}): serve almeno la {ServerInfo.MinimumClientVersion}. "
                         + "L'aggiornamento assegnato viene scaricato automaticamente.",
                     code = "client_too_old",
-                    minClientVersion = "0.1.0",
+                    minClientVersion = ServerInfo.MinimumClientVersion,
                     serverVersion = ServerInfo.Version,
                 });
                 return;

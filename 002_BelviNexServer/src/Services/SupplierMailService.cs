@@ -55,7 +55,7 @@ public sealed class SupplierMailService(BelviNex.Data.Stores.SupplierMailStore m
           var count=0;
           foreach(var part in pdfs)
           {
-            using var memory=new LimitedAttachmentStream(10*1024*1024); await part.Content.DecodeToAsync(memory,ct);
+            using var memory=new LimitedAttachmentStream(BelviNex.Data.Importing.SupplierPdfParser.MaxBytes); await part.Content.DecodeToAsync(memory,ct);
             var data=memory.ToArray();
             var before=_catalog.ImportsForIntakeCount();
             _catalog.Ingest(part.FileName,data,"email",Actor.System);

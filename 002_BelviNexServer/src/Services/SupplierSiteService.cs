@@ -53,12 +53,12 @@ public sealed class SupplierSiteService(BelviNex.Data.Stores.SiteSyncStore link,
         if(!file.IsSuccessStatusCode) throw new ValidationException("Scaricamento listino non riuscito.");
         // Content-Length is only a first check; the read loop below enforces the 10 MiB limit when
         // the header is absent or wrong.
-        if(file.Content.Headers.ContentLength>10*1024*1024) throw new ValidationException("PDF troppo grande.");
+        if(file.Content.Headers.ContentLength>BelviNex.Data.Importing.SupplierPdfParser.MaxBytes) throw new ValidationException("PDF troppo grande.");
         using var stream=await file.Content.ReadAsStreamAsync(ct);
         using var buffer=new MemoryStream();
         var block=new byte[81920]; int n;
         while((n=await stream.ReadAsync(block,ct))>0)
-        { if(buffer.Length+n>10*1024*1024) throw new ValidationException("PDF troppo grande."); buffer.Write(block,0,n); }
+        { if(buffer.Length+n>BelviNex.Data.Importing.SupplierPdfParser.MaxBytes) throw new ValidationException("PDF troppo grande."); buffer.Write(block,0,n); }
         catalog.Import(item.GetProperty("filename").GetString()??"listino.pdf",buffer.ToArray(),p,actor);
         // The receipt is recorded only after a successful import, so an interrupted pull resumes
         // with the remaining items.

@@ -251,10 +251,10 @@ public sealed class UpdateHubService
 		var target = _store.ActiveTarget(terminalId);
 		// With no active rollout the terminal gets an empty assignment that still carries the
 		// server version.
-		if (target is null) return new UpdateAssignmentDto(null, null, null, null, ServerInfo.Version, "0.1.0");
+		if (target is null) return new UpdateAssignmentDto(null, null, null, null, ServerInfo.Version, ServerInfo.MinimumClientVersion);
 		var release = _store.Release(target.ReleaseVersion, ServerInfo.Version);
 		var manifest = _store.Manifest(target.ReleaseVersion);
 		var downloadUrl = $"api/v1/updates/releases/{target.ReleaseVersion}/package";
-		return new UpdateAssignmentDto(target, release, manifest, downloadUrl, ServerInfo.Version, "0.1.0");
+		return new UpdateAssignmentDto(target, release, manifest, downloadUrl, ServerInfo.Version, ServerInfo.MinimumClientVersion);
 	}
 }

@@ -62,7 +62,7 @@ public sealed class RechargeStore(SqliteDatabase db, IClock clock)
             Expire(c, t);
             var agent = c.QuerySingleOrDefault<AgentRow>(
                 "SELECT * FROM legacy_connector_agents WHERE agent_id = @agentId AND site_code = @siteCode AND last_seen >= @since",
-                new { agentId = r.AgentId, siteCode, since = Iso.Format(clock.UtcNow.AddSeconds(-90)) }, t);
+                new { agentId = r.AgentId, siteCode, since = Iso.Format(clock.UtcNow.AddSeconds(-LegacyConnectorStore.OnlineSeconds)) }, t);
             // A missing agent, one not seen in the last 90 seconds, one at another site, or one
             // with no version or an older version all end here with the same error.
             if (agent?.Version is null || !ExtensionVersion.IsMatch(agent.Version))

@@ -60,7 +60,7 @@ public sealed class RepairStore
             // the repair id it carries. In both cases the like, exact and digits parameters stay
             // bound but are mostly unused.
             if (Ean13.TryParseInternal(q, "280", out _)) filters[^1] = "EXISTS(SELECT 1 FROM repair_barcode_aliases ba WHERE ba.repair_id=r.id AND ba.barcode=@exact)";
-            else if (Ean13.TryParseInternal(q, "210", out var linkedId))
+            else if (Ean13.TryParseInternal(q, Ean13.RepairPrefix, out var linkedId))
             {
                 filters[^1] = "r.id = @barcodeId";
                 p.Add("barcodeId", linkedId);
@@ -617,7 +617,7 @@ public sealed class RepairStore
                 withSecrets.Contains(id),
                 events[id].Select(e => new RepairEventDto(e.Id, e.At, e.OperatorId, OperatorName(e.OperatorId), e.Kind, e.FromStatus, e.ToStatus, e.Note)).ToList(),
                 parts[id].Select(p => new RepairPartDto(p.Id, p.ProductId, p.ProductCode, p.Description, p.Quantity, p.Status, p.UnitCostCents, p.UnitPriceCents, p.CreatedAt)).ToList(),
-                aliases.GetValueOrDefault(r.Id) ?? Ean13.Make("210", r.Id), r.CreatedAt, r.UpdatedAt, r.Version,
+                aliases.GetValueOrDefault(r.Id) ?? Ean13.Make(Ean13.RepairPrefix, r.Id), r.CreatedAt, r.UpdatedAt, r.Version,
                 r.CustodySite);
         }).ToList();
     }
