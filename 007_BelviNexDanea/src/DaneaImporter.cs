@@ -94,7 +94,7 @@ public sealed class DaneaImporter
                 var known = c.Query<(string SourceType, string SourceKey, long? TargetId)>("SELECT source_type, source_key, target_id FROM import_items WHERE status IN ('importato','esistente')", transaction: t).ToDictionary(x => (x.SourceType, x.SourceKey), x => x.TargetId);
                 // The previous fingerprint is captured before this replay overwrites
                 // its audit row, so a reimported source can be compared with its archive.
-                var previousHashes = c.Query<(string SourceType, string SourceKey, string? Source)>("SELECT source_type,source_key,source_hash FROM import_items WHERE status IN ('importato','esistente')", transaction: t).ToDictionary(x => (x.SourceType, x.SourceKey), x => x.Source);
+                var previousHashes = c.Query<(string SourceType, string SourceKey, string? SourceHash)>("SELECT source_type,source_key,source_hash FROM import_items WHERE status IN ('importato','esistente')", transaction: t).ToDictionary(x => (x.SourceType, x.SourceKey), x => x.SourceHash);
                 // Known matches on type and key only; the fingerprint never decides whether a
                 // record is skipped. A changed hash adds one note per record, and a missing stored
                 // hash counts the record as unknown. In both cases the record is still reported as
@@ -251,8 +251,8 @@ public sealed class DaneaImporter
                         if (d.Notes is not null) repairNotes.Add(d.Notes);
                         // A zero amount means an unpaid/to-settle job: its rows still map to the
                         // repair so their stock movements are retained.
-                        long? depositCents = DaneaImporter.Cents(d.GrossTotal);
-                        long repairId = c.ExecuteScalar<long>("INSERT INTO repairs(number, numbering, site_code, customer_id, status, brand, issue, notes, internal_notes, estimate_cents, deposit_cents, total_cents, operator_id, created_at, updated_at, source, source_key)\n                            VALUES (@number, @numbering, @site, @customerId, 'storico', @brand, @issue, @notes, @internal, @total, 0, @total, @op, @created, @created, @Source, @SourceKey); SELECT last_insert_rowid();", new { number = d.Number, numbering, site = options.SiteCode, customerId, brand = d.Extra2, issue, notes = repairNotes.Count == 0 ? null : string.Join("\n", repairNotes), @internal = d.InternalNotes, total = depositCents is > 0 ? depositCents : null, op = adminId, created = historicalAt, Source, d.SourceKey }, t);
+                        long? totalCents = DaneaImporter.Cents(d.GrossTotal);
+                        long repairId = c.ExecuteScalar<long>("INSERT INTO repairs(number, numbering, site_code, customer_id, status, brand, issue, notes, internal_notes, estimate_cents, deposit_cents, total_cents, operator_id, created_at, updated_at, source, source_key)\n                            VALUES (@number, @numbering, @site, @customerId, 'storico', @brand, @issue, @notes, @internal, @total, 0, @total, @op, @created, @created, @Source, @SourceKey); SELECT last_insert_rowid();", new { number = d.Number, numbering, site = options.SiteCode, customerId, brand = d.Extra2, issue, notes = repairNotes.Count == 0 ? null : string.Join("\n", repairNotes), @internal = d.InternalNotes, total = totalCents is > 0 ? totalCents : null, op = adminId, created = historicalAt, Source, d.SourceKey }, t);
                         // Danea's historical status was not exported, so every imported row gets the same neutral event.
                         c.Execute("INSERT INTO repair_events(repair_id, at, operator_id, kind, from_status, to_status, note) VALUES (@repairId, @created, @op, 'importato', NULL, 'storico', @note)", new { repairId, created = historicalAt, op = adminId, note = $"Rapporto d'intervento Danea n. {d.Number}/{year}: stato non presente nell'origine" }, t);
                         if (!string.IsNullOrWhiteSpace(d.Extra1))
@@ -267,7 +267,7 @@ public sealed class DaneaImporter
                         // A paid repair writes its rows as sale lines of an internal sale.
                         // lineTargets then points them to the repair id (lineKind "repair"), so
                         // movements reference the repair, not the sale.
-                        if (depositCents is > 0)
+                        if (totalCents is > 0)
                         {
                             // The ":incasso" suffix gives the internal sale its own source_key,
                             // distinct from the repair's.

@@ -100,9 +100,9 @@ public sealed class UpdateService
 		Validate(manifest);
 		// Machines with the server service installed are refused, so the client installer never
 		// replaces the server.
-		using (var zeroTouchKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\BelviNexServer"))
+		using (var serverServiceKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\BelviNexServer"))
 		{
-			if (zeroTouchKey is not null) throw new InvalidOperationException("Questa postazione ospita il server: usare l'agente di aggiornamento server con backup.");
+			if (serverServiceKey is not null) throw new InvalidOperationException("Questa postazione ospita il server: usare l'agente di aggiornamento server con backup.");
 		}
 		// The file is checked again right before install, since it may have changed after
 		// download.

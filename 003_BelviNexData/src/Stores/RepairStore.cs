@@ -91,7 +91,7 @@ public sealed class RepairStore
     {
         principal.Require(Permission.ImportRun);
         // The SHA-256 must be exactly 64 hex characters of either case. It is stored lowercased.
-        if (!Ean13.TryParseInternal(request.Barcode, "280", out var semantic) ||
+        if (!Ean13.TryParseInternal(request.Barcode, "280", out _) ||
             string.IsNullOrWhiteSpace(request.SourceReference) || request.SourceReference.Length > 500 ||
             !Regex.IsMatch(request.SourceSha256 ?? "", "^[a-fA-F0-9]{64}$"))
             throw new ValidationException("Indica barcode legacy 280 valido, riferimento del dato sorgente e impronta SHA-256 del file verificato.");

@@ -8,8 +8,8 @@ using System.Globalization;
 namespace BelviNex.Data.Stores;
 public sealed class ReportStore
 {
-    private readonly SqliteDatabase dhn;
-    public ReportStore(SqliteDatabase db) { dhn = db; }
+    private readonly SqliteDatabase _db;
+    public ReportStore(SqliteDatabase db) { _db = db; }
     public ReportDto Sales(ReportQuery query, Principal principal)
     {
         principal.Require(Permission.ReportsView);
@@ -19,7 +19,7 @@ public sealed class ReportStore
         // whatever site was asked for.
         if (!principal.Has(Permission.SalesViewAllSites)) query=query with{ SiteCode=principal.SiteCode};
         if(query.IncludeInternal)principal.Require(Permission.SalesInternalSca);
-        return dhn.Read<ReportDto>(c =>
+        return _db.Read<ReportDto>(c =>
         {
             var from=DateOnly.ParseExact(query.From,"yyyy-MM-dd",CultureInfo.InvariantCulture);
             var to=DateOnly.ParseExact(query.To,"yyyy-MM-dd",CultureInfo.InvariantCulture);
@@ -46,7 +46,7 @@ SELECT s.id sale_id,s.site_code,s.operator_id,o.display_name operator_name,l.pro
             // here.
             lines=lines.Where(x=>string.CompareOrdinal(x.Day,previousFrom)>=0 && string.CompareOrdinal(x.Day,query.To)<=0).ToList();
             // Current-period lines only; the rest of lines are the previous period.
-            var filters=lines.Where(x=>string.CompareOrdinal(x.Day,query.From)>=0).ToList();
+            var current=lines.Where(x=>string.CompareOrdinal(x.Day,query.From)>=0).ToList();
             // Sales without a product are grouped by their description, so manual lines with the
             // same text merge.
             string key(Line x)=>query.GroupBy switch{"mese"=>x.Day[..7],"sede"=>x.SiteCode,"operatore"=>x.OperatorId?.ToString()??"nessuno","articolo"=>x.ProductId?.ToString()??"manuale:"+x.Description,"gestore"=>x.Carrier,_=>x.Day};
@@ -55,13 +55,13 @@ SELECT s.id sale_id,s.site_code,s.operator_id,o.display_name operator_name,l.pro
             // a return not put back in stock needs no cost and adds zero. Return lines carry
             // negative units and amounts, so sums are net of returns.
             ReportRow row(string key,string label,IEnumerable<Line> items){var xs=items.ToList();var gross=xs.Sum(x=>x.GrossCents);var vat=xs.Sum(x=>x.VatCents);var missing=xs.Count(x=>(x.UnitCost is null||x.CostBasis!="net")&&(!x.IsReturn||x.Restock));var cost=!principal.Has(Permission.CostsView)||missing>0?null:(long?)xs.Sum(x=>x.IsReturn&&!x.Restock?0:Money.MultiplyQuantity(x.UnitCost.GetValueOrDefault(),x.Units));return new(key,label,xs.Where(x=>!x.IsReturn).Select(x=>x.SaleId).Distinct().Count(),xs.Sum(x=>x.Units),gross,vat,gross-vat,-xs.Where(x=>x.IsReturn).Sum(x=>x.GrossCents),cost,cost is null?null:gross-vat-cost.Value,missing);}
-            var rows=filters.GroupBy(key).OrderBy(g=>g.Key).Select(g=>row(g.Key,label(g.First()),g)).ToList();
-            var total=row("totale","Totale periodo",filters);
+            var rows=current.GroupBy(key).OrderBy(g=>g.Key).Select(g=>row(g.Key,label(g.First()),g)).ToList();
+            var total=row("totale","Totale periodo",current);
             // Gross of the previous period, net of its returns; the change is left null when it is
             // zero and is measured against its absolute value so a negative base keeps the sign
             // meaningful.
-            var day=lines.Where(x=>string.CompareOrdinal(x.Day,query.From)<0).Sum(x=>x.GrossCents);
-            return new(query,rows,total,day,day==0?null:Math.Round((total.GrossCents-day)*100.0/Math.Abs(day),2),"Vendite al netto dei resi registrati nel periodo; margine su imponibile e costo storico. Se manca un costo o la sua base IVA verificata, il margine resta non disponibile. Acconti, budget e SCA esclusi salvo filtro esplicito autorizzato.");
+            var previousGross=lines.Where(x=>string.CompareOrdinal(x.Day,query.From)<0).Sum(x=>x.GrossCents);
+            return new(query,rows,total,previousGross,previousGross==0?null:Math.Round((total.GrossCents-previousGross)*100.0/Math.Abs(previousGross),2),"Vendite al netto dei resi registrati nel periodo; margine su imponibile e costo storico. Se manca un costo o la sua base IVA verificata, il margine resta non disponibile. Acconti, budget e SCA esclusi salvo filtro esplicito autorizzato.");
         });
     }
     private sealed class Line{public string? ReturnAt{get;set;}public long SaleId{get;set;}public long? OperatorId{get;set;}public string? OperatorName{get;set;}public long? ProductId{get;set;}public double Units{get;set;}public long GrossCents{get;set;}public long VatCents{get;set;}public long? UnitCost{get;set;}public bool IsReturn{get;set;}public bool Restock{get;set;}public string CostBasis{get;set;}="unknown";public string Day{get;set;}="";public string SiteCode{get;set;}="";public string Description{get;set;}="";public string Carrier{get;set;}="";}

@@ -604,10 +604,10 @@ public sealed class SalesStore
         {
             // These day totals leave out cancelled sales and internal registrations, and ignore
             // returns and cash entries.
-            var constants = c.QuerySingle<(long Count, long Total)>("SELECT COUNT(*), COALESCE(SUM(total_cents), 0) FROM sales WHERE site_code = @siteCode AND business_date = @businessDate AND status <> 'annullata' AND document_type <> 'registrazione_interna'", new { siteCode, businessDate });
+            var totals = c.QuerySingle<(long Count, long Total)>("SELECT COUNT(*), COALESCE(SUM(total_cents), 0) FROM sales WHERE site_code = @siteCode AND business_date = @businessDate AND status <> 'annullata' AND document_type <> 'registrazione_interna'", new { siteCode, businessDate });
             var cash = c.ExecuteScalar<long>("SELECT COALESCE(SUM(p.amount_cents), 0) FROM payments p JOIN sales s ON s.id = p.sale_id WHERE s.site_code = @siteCode AND s.business_date = @businessDate AND s.status <> 'annullata' AND s.document_type <> 'registrazione_interna' AND p.method = 'contanti'", new { siteCode, businessDate });
             var card = c.ExecuteScalar<long>("SELECT COALESCE(SUM(p.amount_cents), 0) FROM payments p JOIN sales s ON s.id = p.sale_id WHERE s.site_code = @siteCode AND s.business_date = @businessDate AND s.status <> 'annullata' AND s.document_type <> 'registrazione_interna' AND p.method IN ('carta','bancomat')", new { siteCode, businessDate });
-            return ((int)constants.Count, constants.Total, cash, card);
+            return ((int)totals.Count, totals.Total, cash, card);
         });
 
     private static long Sum(IEnumerable<CashFlow> xs, Func<string, bool> match) => xs.Where(x => match(x.Method)).Sum(x => x.AmountCents);

@@ -382,7 +382,7 @@ public sealed class SiteSyncStore
     private static void Log(IDbConnection c, IDbTransaction t, string now, string kind, long? revision, int? products, int? stock, int? statusCode, string? message, long? operatorId) =>
         c.Execute("INSERT INTO site_sync_log(at, kind, revision, products, stock, status_code, message, operator_id) VALUES (@now, @kind, @revision, @products, @stock, @statusCode, @message, @operatorId)",
             new { now, kind, revision, products, stock, statusCode, message, operatorId }, t);
-    private string Protect(string token) { var (key,n)=secrets.Encrypt(token); return Convert.ToBase64String(n)+":"+Convert.ToBase64String(key); }
+    private string Protect(string token) { var (cipher,nonce)=secrets.Encrypt(token); return Convert.ToBase64String(nonce)+":"+Convert.ToBase64String(cipher); }
     /// <summary>
     /// Returns null when the value is empty, is not two colon-separated Base64 parts, or fails to
     /// decrypt. Callers then see no token instead of an exception.

@@ -171,8 +171,8 @@ public sealed class SupplierCatalogStore
         if (!p.Has(Permission.SalesCreate) && !p.Has(Permission.SiteQuotesEdit)) Manage(p);
         // The cutoff is three days before the business date; offers whose list date is earlier, or
         // missing, are flagged as outdated.
-        DateOnly today = DateOnly.Parse(Iso.BusinessDate(_clock.UtcNow), CultureInfo.InvariantCulture).AddDays(-3);
-        string cutoff = today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        DateOnly cutoffDate = DateOnly.Parse(Iso.BusinessDate(_clock.UtcNow), CultureInfo.InvariantCulture).AddDays(-3);
+        string cutoff = cutoffDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         return _db.Read(c => c.Query<SaleRow>("SELECT i.id,i.description,i.brand,i.suggested_price_cents,i.availability,l.supplier_name,l.source_date FROM supplier_price_items i JOIN supplier_price_lists l ON l.id=i.price_list_id WHERE l.status='pubblicato' AND i.enabled=1 AND i.needs_review=0 AND l.original_bytes IS NOT NULL ORDER BY l.supplier_name,i.description")
             .Select(x => new SupplierSellingOffer(x.Id, x.SupplierName, x.Description, x.Brand, x.SuggestedPriceCents, x.Availability, x.SourceDate, x.SourceDate == null || string.CompareOrdinal(x.SourceDate, cutoff) < 0, false)).ToArray());
     }
