@@ -129,7 +129,7 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
     public void SetSeries(long id, bool active, Principal p, Actor actor)
     {
         var now = Iso.Now(_clock);
-        _db.InTransaction(new Func<IDbConnection, IDbTransaction, int>((c, t) =>
+        _db.InTransaction((c, t) =>
         {
             var payment = RequirePayment(c, t, id, p);
             if (payment.SeriesId == null)
@@ -155,7 +155,7 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
             }
             StoreHelpers.Audit(c, t, actor, now, active ? "series_start" : "series_stop", "admin_payment", id, null);
             return 0;
-        }));
+        });
         Generate();
     }
 

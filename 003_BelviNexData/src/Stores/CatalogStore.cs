@@ -87,8 +87,8 @@ public sealed class CatalogStore
             {
                 // The parent must exist and have no parent of its own, which keeps the tree to one
                 // level and rules out cycles.
-                var uplineExists = c.ExecuteScalar<long>("SELECT COUNT(*) FROM categories WHERE id = @p AND parent_id IS NULL AND id IS NOT @id", new { p = request.ParentId, id }, t);
-                if (uplineExists == 0) throw new ValidationException("La categoria padre non esiste o è a sua volta una sottocategoria.");
+                var parentExists = c.ExecuteScalar<long>("SELECT COUNT(*) FROM categories WHERE id = @p AND parent_id IS NULL AND id IS NOT @id", new { p = request.ParentId, id }, t);
+                if (parentExists == 0) throw new ValidationException("La categoria padre non esiste o è a sua volta una sottocategoria.");
                 if (id is not null && c.ExecuteScalar<long>("SELECT COUNT(*) FROM categories WHERE parent_id = @id", new { id }, t) > 0)
                     throw new ValidationException("Una categoria con sottocategorie non può diventare una sottocategoria.");
             }

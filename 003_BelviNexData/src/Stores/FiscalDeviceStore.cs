@@ -474,19 +474,19 @@ public sealed class FiscalDeviceStore
         string now = Iso.Now(_clock);
         return _db.InTransaction((c, t) =>
         {
-            var path = c.QuerySingleOrDefault<ClosureRow>("SELECT * FROM fiscal_daily_closures WHERE id = @id", new { id }, t) ?? throw new NotFoundException("Chiusura non trovata.");
-            principal.RequireSite(path.SiteCode);
+            var closure = c.QuerySingleOrDefault<ClosureRow>("SELECT * FROM fiscal_daily_closures WHERE id = @id", new { id }, t) ?? throw new NotFoundException("Chiusura non trovata.");
+            principal.RequireSite(closure.SiteCode);
             // A guided confirmation applies only to guided_manual closures in 'pending' or
             // 'confirmed'. A confirmed one is then returned unchanged by the next check.
-            if (guidedOnly && (path.Mode != "guided_manual" || path.Status is not ("pending" or "confirmed")))
+            if (guidedOnly && (closure.Mode != "guided_manual" || closure.Status is not ("pending" or "confirmed")))
                 throw new ConcurrencyException("Solo una chiusura guidata in attesa può essere confermata manualmente.");
             // Confirming is idempotent, and a confirmed closure is never changed to 'failed'.
-            if (path.Status == "confirmed") return ToDto(path);
+            if (closure.Status == "confirmed") return ToDto(closure);
             string status = ok ? "confirmed" : "failed";
             // A null response or an empty note keeps the values already stored.
             c.Execute("UPDATE fiscal_daily_closures SET status = @status, z10_reset_response = COALESCE(@response, z10_reset_response), note = COALESCE(@note, note), completed_at = @now WHERE id = @id",
                 new { id, status, response, note = PortalText.Clean(note, 1000) is { Length: > 0 } n ? n : null, now }, t);
-            StoreHelpers.Audit(c, t, actor, now, ok ? "confirm" : "fail", "fiscal_daily_close", id, null, new { path.SiteCode, path.BusinessDay });
+            StoreHelpers.Audit(c, t, actor, now, ok ? "confirm" : "fail", "fiscal_daily_close", id, null, new { closure.SiteCode, closure.BusinessDay });
             return ToDto(c.QuerySingle<ClosureRow>("SELECT * FROM fiscal_daily_closures WHERE id = @id", new { id }, t));
         }, false);
     }

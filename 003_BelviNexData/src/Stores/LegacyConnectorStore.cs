@@ -359,10 +359,10 @@ public sealed class LegacyConnectorStore(SqliteDatabase db, IClock clock)
             else
             {
                 const string gatewayOnline = "SELECT COUNT(*) FROM legacy_connector_agents WHERE site_code = @siteCode AND browser = @browser AND last_seen >= @since";
-                var since = new { siteCode, browser = GatewayBrowser, since = Iso.Format(now.AddSeconds(-OnlineSeconds)) };
+                var gatewayArgs = new { siteCode, browser = GatewayBrowser, since = Iso.Format(now.AddSeconds(-OnlineSeconds)) };
                 // If a gateway heartbeat with the GatewayBrowser name reached this site within
                 // OnlineSeconds, only wind-ng-pos rows are offered here.
-                row = c.ExecuteScalar<long>(gatewayOnline, since, t) > 0
+                row = c.ExecuteScalar<long>(gatewayOnline, gatewayArgs, t) > 0
                     ? c.QueryFirstOrDefault<LookupRow>("SELECT * FROM portal_lookup_jobs WHERE site_code = @siteCode AND portal = 'wind-ng-pos' AND status = 'queued' ORDER BY id LIMIT 1", new { siteCode }, t)
                     : c.QueryFirstOrDefault<LookupRow>("SELECT * FROM portal_lookup_jobs WHERE site_code = @siteCode AND portal IN ('wind-ng-pos','vodafone-next') AND status = 'queued' ORDER BY id LIMIT 1", new { siteCode }, t);
             }

@@ -16,28 +16,28 @@ public sealed class OrganizationStore
     /// <summary>Quanto resta valida una richiesta di abbinamento non approvata, rispetto all'ultima volta in cui si è fatta vedere.</summary>
     public static readonly TimeSpan PairingPendingDuration = TimeSpan.FromHours(24);
 
-    private readonly SqliteDatabase dgo;
-    private readonly IClock dgp;
-    private readonly IChangeNotifier dgq;
+    private readonly SqliteDatabase _db;
+    private readonly IClock _clock;
+    private readonly IChangeNotifier _notifier;
 
     /// <summary>Costruisce lo store usando le dipendenze fornite dal chiamante.</summary>
     public OrganizationStore(SqliteDatabase db, IClock clock, IChangeNotifier notifier)
     {
-        dgo = db;
-        dgp = clock;
-        dgq = notifier;
+        _db = db;
+        _clock = clock;
+        _notifier = notifier;
     }
 
     /// <summary>Tutte le sedi, nell'ordine di visualizzazione.</summary>
     public IReadOnlyList<Site> Sites()
     {
-        return dgo.Read(c => c.Query<Site>("SELECT * FROM sites ORDER BY sort_order, name").ToList());
+        return _db.Read(c => c.Query<Site>("SELECT * FROM sites ORDER BY sort_order, name").ToList());
     }
 
     /// <summary>Legge una sede per codice: se manca, la risposta è `null`.</summary>
     public Site? Site(string code)
     {
-        return dgo.Read(c => c.QuerySingleOrDefault<Site>("SELECT * FROM sites WHERE code = @code", new { code }));
+        return _db.Read(c => c.QuerySingleOrDefault<Site>("SELECT * FROM sites WHERE code = @code", new { code }));
     }
 
     /// <summary>Proiezione nella forma che la rete invia ai client.</summary>
@@ -49,7 +49,7 @@ public sealed class OrganizationStore
     /// <summary>True lascia vedere anche gli operatori disattivati (gestione) e false solo i validi, sono gli unici che possono accedere.</summary>
     public IReadOnlyList<Operator> Operators(bool includeInactive = true)
     {
-        return dgo.Read(c => c.Query<Operator>(includeInactive
+        return _db.Read(c => c.Query<Operator>(includeInactive
             ? "SELECT * FROM operators ORDER BY display_name"
             : "SELECT * FROM operators WHERE active = 1 ORDER BY display_name").ToList());
     }
@@ -57,13 +57,13 @@ public sealed class OrganizationStore
     /// <summary>Legge un operatore per identificativo numerico: se manca, la risposta è `null`.</summary>
     public Operator? Operator(long id)
     {
-        return dgo.Read(c => c.QuerySingleOrDefault<Operator>("SELECT * FROM operators WHERE id = @id", new { id }));
+        return _db.Read(c => c.QuerySingleOrDefault<Operator>("SELECT * FROM operators WHERE id = @id", new { id }));
     }
 
     /// <summary>Cerca per nome utente senza distinguere maiuscole e minuscole (`COLLATE NOCASE`).</summary>
     public Operator? OperatorByUsername(string username)
     {
-        return dgo.Read(c => c.QuerySingleOrDefault<Operator>(
+        return _db.Read(c => c.QuerySingleOrDefault<Operator>(
           "SELECT * FROM operators WHERE username = @username COLLATE NOCASE", new { username = username.Trim() }));
     }
 
@@ -80,8 +80,8 @@ public sealed class OrganizationStore
     public Core.Domain.Operator CreateOperator(OperatorUpsertRequest request, Infrastructure.Actor actor)
     {
         Validate(request, isNew: true);
-        string now = Core.Logic.Iso.Now(dgp);
-        return dgo.InTransaction((c, t) =>
+        string now = Core.Logic.Iso.Now(_clock);
+        return _db.InTransaction((c, t) =>
         {
             // Uniqueness is checked case-insensitively inside the transaction, matching
             // OperatorByUsername, so "Mario" and "mario" collide.
@@ -107,8 +107,8 @@ public sealed class OrganizationStore
     public Core.Domain.Operator UpdateOperator(long id, OperatorUpsertRequest request, Infrastructure.Actor actor)
     {
         Validate(request, isNew: false);
-        string now = Core.Logic.Iso.Now(dgp);
-        (Core.Domain.Operator op, ChangeEvent change) = dgo.InTransaction((c, t) =>
+        string now = Core.Logic.Iso.Now(_clock);
+        (Core.Domain.Operator op, ChangeEvent change) = _db.InTransaction((c, t) =>
         {
             Operator before = c.QuerySingleOrDefault<Operator>("SELECT * FROM operators WHERE id = @id", new { id }, t)
               ?? throw new NotFoundException("Operatore non trovato.");
@@ -139,7 +139,7 @@ public sealed class OrganizationStore
         });
         // Publishing happens after the transaction returns, so listeners are only notified of
         // committed changes.
-        dgq.Publish(change);
+        _notifier.Publish(change);
         return op;
     }
 
@@ -148,8 +148,8 @@ public sealed class OrganizationStore
     {
         if (!PasswordHasher.IsAcceptablePin(newPin))
             throw new ValidationException("Il nuovo PIN deve avere da 4 a 12 cifre e non essere banale (es. 1234, 0000).");
-        string now = Core.Logic.Iso.Now(dgp);
-        dgo.InTransaction((c, t) =>
+        string now = Core.Logic.Iso.Now(_clock);
+        _db.InTransaction((c, t) =>
         {
             Operator op = c.QuerySingleOrDefault<Operator>("SELECT * FROM operators WHERE id = @operatorId", new { operatorId }, t)
               ?? throw new NotFoundException("Operatore non trovato.");
@@ -188,13 +188,13 @@ public sealed class OrganizationStore
     /// <summary>Tutte le postazioni: prima quelle in attesa, poi le approvate, poi le altre, ciascun gruppo per nome.</summary>
     public IReadOnlyList<Terminal> Terminals()
     {
-        return dgo.Read(c => c.Query<Terminal>("SELECT * FROM terminals ORDER BY CASE status WHEN 'pending' THEN 0 WHEN 'approved' THEN 1 ELSE 2 END, name").ToList());
+        return _db.Read(c => c.Query<Terminal>("SELECT * FROM terminals ORDER BY CASE status WHEN 'pending' THEN 0 WHEN 'approved' THEN 1 ELSE 2 END, name").ToList());
     }
 
     /// <summary>Legge una postazione per identificativo numerico: se manca, la risposta è `null`.</summary>
     public Terminal? Terminal(long id)
     {
-        return dgo.Read(c => c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE id = @id", new { id }));
+        return _db.Read(c => c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE id = @id", new { id }));
     }
 
     /// <summary>Proiezione nella forma che la rete invia ai client.</summary>
@@ -214,10 +214,10 @@ public sealed class OrganizationStore
         new Validator()
           .Require(request.MachineId, "Identificativo macchina", 120).Require(request.TerminalName, "Nome postazione", 80)
           .Require(request.ClientVersion, "Versione client", 40).ThrowIfInvalid();
-        string now = Core.Logic.Iso.Now(dgp);
+        string now = Core.Logic.Iso.Now(_clock);
         string token = Tokens.NewToken();
         string hash = Tokens.Sha256Hex(token);
-        (Terminal term, ChangeEvent change) = dgo.InTransaction((c, t) =>
+        (Terminal term, ChangeEvent change) = _db.InTransaction((c, t) =>
         {
             Terminal? existing = c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE machine_id = @m", new { m = request.MachineId }, t);
             // Only a loopback request, or one with no IP, can be auto-approved, and only while no
@@ -277,7 +277,7 @@ public sealed class OrganizationStore
             StoreHelpers.Audit(c, t, Infrastructure.Actor.System with { TerminalId = id, Ip = ip }, now, "pairing_request", "terminal", id, after: ToDto(result));
             return (result, StoreHelpers.Change(c, t, now, "terminal", id, existing is null ? "create" : "update"));
         });
-        dgq.Publish(change);
+        _notifier.Publish(change);
         return (term, token);
     }
 
@@ -288,16 +288,16 @@ public sealed class OrganizationStore
         // re-pairing overwrites it.
         if (string.IsNullOrWhiteSpace(token) || token.Length != 64) return null;
         string hash = Tokens.Sha256Hex(token);
-        return dgo.Read(c => c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE token_hash = @hash", new { hash }));
+        return _db.Read(c => c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE token_hash = @hash", new { hash }));
     }
 
     /// <summary>Aggiorna solo i metadati di una postazione dopo l'autenticazione del suo token, senza rinnovarlo né toccare sedi o stato.</summary>
     public void TouchTerminal(long id, string? clientVersion, string? ip)
     {
-        string now = Core.Logic.Iso.Now(dgp);
+        string now = Core.Logic.Iso.Now(_clock);
         // Read is used for a write here. The single UPDATE runs without a transaction, and
         // COALESCE keeps the stored version and IP when the caller passes null.
-        dgo.Read(c => c.Execute(
+        _db.Read(c => c.Execute(
           "UPDATE terminals SET last_seen_at = @now, client_version = COALESCE(@clientVersion, client_version), ip_address = COALESCE(@ip, ip_address) WHERE id = @id",
           new { now, clientVersion, ip, id }));
     }
@@ -306,8 +306,8 @@ public sealed class OrganizationStore
     public Terminal ApproveTerminal(long id, TerminalApproveRequest request, Infrastructure.Actor actor)
     {
         new Validator().OneOf(request.SiteCode, SiteCodes.All, "Sede").ThrowIfInvalid();
-        string now = Core.Logic.Iso.Now(dgp);
-        (Terminal term, ChangeEvent change) = dgo.InTransaction((c, t) =>
+        string now = Core.Logic.Iso.Now(_clock);
+        (Terminal term, ChangeEvent change) = _db.InTransaction((c, t) =>
         {
             Terminal before = c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE id = @id", new { id }, t)
               ?? throw new NotFoundException("Postazione non trovata.");
@@ -319,8 +319,8 @@ public sealed class OrganizationStore
             // PairingPendingDuration. For example, a request created 30h ago that was last seen 2h
             // ago is still approvable. A LastSeenAt that fails to parse makes the request never
             // expire here.
-            if (Core.Logic.Iso.Parse(before.CreatedAt) + PairingPendingDuration < dgp.UtcNow
-               && Core.Logic.Iso.TryParse(before.LastSeenAt, out DateTimeOffset lastSeen) && lastSeen + PairingPendingDuration < dgp.UtcNow)
+            if (Core.Logic.Iso.Parse(before.CreatedAt) + PairingPendingDuration < _clock.UtcNow
+               && Core.Logic.Iso.TryParse(before.LastSeenAt, out DateTimeOffset lastSeen) && lastSeen + PairingPendingDuration < _clock.UtcNow)
                 throw new ValidationException("Richiesta di abbinamento scaduta: ripetere l'abbinamento dalla postazione.");
             c.Execute(
                 "UPDATE terminals SET status = 'approved', site_code = @site, name = COALESCE(@name, name), approved_at = @now, approved_by = @by, pairing_code = NULL, version = version + 1 WHERE id = @id",
@@ -331,15 +331,15 @@ public sealed class OrganizationStore
             // notified.
             return (after, StoreHelpers.Change(c, t, now, "terminal", id, "update", request.SiteCode));
         });
-        dgq.Publish(change);
+        _notifier.Publish(change);
         return term;
     }
 
     /// <summary>La revoca tronca subito l'accesso: sessioni della postazione fissate a revocata e codice di richiesta bruciato.</summary>
     public Terminal RevokeTerminal(long id, Infrastructure.Actor actor)
     {
-        string now = Core.Logic.Iso.Now(dgp);
-        (Terminal term, ChangeEvent change) = dgo.InTransaction((c, t) =>
+        string now = Core.Logic.Iso.Now(_clock);
+        (Terminal term, ChangeEvent change) = _db.InTransaction((c, t) =>
         {
             Terminal before = c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE id = @id", new { id }, t)
               ?? throw new NotFoundException("Postazione non trovata.");
@@ -352,7 +352,7 @@ public sealed class OrganizationStore
             // The pre-revoke site is sent because revocation does not change site_code.
             return (after, StoreHelpers.Change(c, t, now, "terminal", id, "update", before.SiteCode));
         });
-        dgq.Publish(change);
+        _notifier.Publish(change);
         return term;
     }
 
@@ -361,8 +361,8 @@ public sealed class OrganizationStore
     public Terminal UpdateTerminal(long id, TerminalUpdateRequest request, Infrastructure.Actor actor)
     {
         if (request.SiteCode is not null) new Validator().OneOf(request.SiteCode, SiteCodes.All, "Sede").ThrowIfInvalid();
-        string now = Core.Logic.Iso.Now(dgp);
-        (Terminal term, ChangeEvent change) = dgo.InTransaction((c, t) =>
+        string now = Core.Logic.Iso.Now(_clock);
+        (Terminal term, ChangeEvent change) = _db.InTransaction((c, t) =>
         {
             Terminal before = c.QuerySingleOrDefault<Terminal>("SELECT * FROM terminals WHERE id = @id", new { id }, t)
               ?? throw new NotFoundException("Postazione non trovata.");
@@ -374,21 +374,21 @@ public sealed class OrganizationStore
             StoreHelpers.Audit(c, t, actor, now, "update", "terminal", id, ToDto(before), ToDto(after));
             return (after, StoreHelpers.Change(c, t, now, "terminal", id, "update", after.SiteCode));
         });
-        dgq.Publish(change);
+        _notifier.Publish(change);
         return term;
     }
 
     /// <summary>Verifica nome utente e PIN, sceglie la sede di lavoro e apre una nuova sessione restituendone il token.</summary>
     public LoginResult Login(LoginRequest request, Terminal? terminal, string? ip)
     {
-        string now = Core.Logic.Iso.Now(dgp);
+        string now = Core.Logic.Iso.Now(_clock);
         Operator? op = OperatorByUsername(request.Username ?? "");
         // Unknown user, inactive operator and wrong PIN all give the same message and the same
         // diagnostic entry, so the response does not reveal which check failed.
         if (op is null || !op.Active || !PasswordHasher.Verify(request.Pin, op.PinHash))
         {
             // il tentativo fallito resta tra gli eventi diagnostici.
-            dgo.Read(c => c.Execute(
+            _db.Read(c => c.Execute(
               """INSERT INTO diagnostic_events(at, level, area, code, message, terminal_id, details_json) VALUES (@now, 'warn', 'auth', 'login_failed', 'Accesso rifiutato', @term, @details)""",
               new { now, term = terminal?.Id, details = Json.Serialize(new { username = request.Username, ip }) }));
             throw new ForbiddenException("Nome utente o PIN non corretti.");
@@ -397,10 +397,10 @@ public sealed class OrganizationStore
         // no audit row.
         string siteCode = ResolveSite(op, request.SiteCode, terminal);
         string token = Tokens.NewToken();
-        // Expiry is computed from dgp.UtcNow rather than parsing now. With the 14h duration, a
+        // Expiry is computed from _clock.UtcNow rather than parsing now. With the 14h duration, a
         // login at 08:00 UTC expires at 22:00 UTC unless Resolve extends it.
-        string expires = Core.Logic.Iso.Format(dgp.UtcNow + SessionDuration);
-        Session session = dgo.InTransaction((c, t) =>
+        string expires = Core.Logic.Iso.Format(_clock.UtcNow + SessionDuration);
+        Session session = _db.InTransaction((c, t) =>
         {
             long sid = c.ExecuteScalar<long>(
                 """
@@ -435,8 +435,8 @@ public sealed class OrganizationStore
         // hashing, with no database hit.
         if (string.IsNullOrWhiteSpace(token) || token.Length != 64) return null;
         string hash = Tokens.Sha256Hex(token);
-        var now = dgp.UtcNow;
-        return dgo.Read(c =>
+        var now = _clock.UtcNow;
+        return _db.Read(c =>
         {
             // The hash lookup only finds non-revoked sessions. Revoked and unknown tokens both
             // yield null, so callers cannot tell them apart.
@@ -461,7 +461,7 @@ public sealed class OrganizationStore
     {
         string hash = Tokens.Sha256Hex(token);
         // Unknown or malformed tokens simply update zero rows. No error is raised.
-        dgo.Read(c => c.Execute("UPDATE sessions SET revoked = 1 WHERE token_hash = @hash", new { hash }));
+        _db.Read(c => c.Execute("UPDATE sessions SET revoked = 1 WHERE token_hash = @hash", new { hash }));
     }
 
     /// <summary>Conta le sessioni non revocate e non ancora scadute.</summary>
@@ -469,7 +469,7 @@ public sealed class OrganizationStore
     {
         // Expiry is compared as ISO strings, which relies on Iso.Format producing a consistently
         // ordered UTC text form.
-        return dgo.Read(c => (int)c.ExecuteScalar<long>("SELECT COUNT(*) FROM sessions WHERE revoked = 0 AND expires_at > @now", new { now = Core.Logic.Iso.Now(dgp) }));
+        return _db.Read(c => (int)c.ExecuteScalar<long>("SELECT COUNT(*) FROM sessions WHERE revoked = 0 AND expires_at > @now", new { now = Core.Logic.Iso.Now(_clock) }));
     }
 
     /// <summary>Cancella le sessioni scadute da più di sette giorni: le attive non si toccano, così un login non viene mai annullato in silenzio.</summary>
@@ -477,7 +477,7 @@ public sealed class OrganizationStore
     {
         // Only sessions expired more than 7 days ago are deleted, measured against the current
         // clock. Revoked but unexpired sessions stay until they age out.
-        return dgo.Read(c => c.Execute("DELETE FROM sessions WHERE expires_at < @cutoff", new { cutoff = Core.Logic.Iso.Format(dgp.UtcNow - TimeSpan.FromDays(7)) }));
+        return _db.Read(c => c.Execute("DELETE FROM sessions WHERE expires_at < @cutoff", new { cutoff = Core.Logic.Iso.Format(_clock.UtcNow - TimeSpan.FromDays(7)) }));
     }
 
     /// <summary>Esito di un accesso riuscito: il chiamante usa l'operatore e la sessione creata.</summary>
