@@ -47,6 +47,9 @@ public sealed class BackOfficeJobsTests(BackOfficeServer fixture) : IClassFixtur
         var due = DateTime.Parse(Today).AddDays(3).ToString("yyyy-MM-dd");
         var rent = await Admin.PostAsync<AdminPaymentDto>("api/v1/admin/payments", Payment("Affitto negozio", 120000, due, "mensile"));
         Assert.Equal("da_pagare", rent.Status);
+        // The save is audited and goes out on the change feed that the Admin and Dashboard screens reload on.
+        Assert.Equal("create", Assert.Single(await Admin.GetAsync<List<AuditEntryDto>>($"api/v1/audit?entity=admin_payment&entityId={rent.Id}")).Action);
+        Assert.Contains(await Admin.GetAsync<List<ChangeEventDto>>("api/v1/changes?since=0"), x => x.Entity == "admin_payment" && x.EntityId == rent.Id.ToString());
 
         // The series generates the next deadlines up to 90 days ahead (MaintenanceService runs the
         // same generation every 15 minutes).

@@ -101,7 +101,8 @@ public sealed partial class AdminStore(SqliteDatabase db, IClock clock, IChangeN
                 }
                 dto = ToDto(RequirePayment(c, t, id.Value, p));
             }
-            return (dto, null as ChangeEvent);
+            StoreHelpers.Audit(c, t, actor, now, id == null ? "create" : "update", "admin_payment", dto.Id, null);
+            return (dto, StoreHelpers.Change(c, t, now, "admin_payment", dto.Id, id == null ? "create" : "update"));
         });
         if (result.Item2 != null)
         {
