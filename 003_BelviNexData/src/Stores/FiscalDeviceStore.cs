@@ -53,6 +53,7 @@ public sealed class FiscalDeviceStore
     {
         principal.Require(Permission.TerminalsManage);
         if (!SiteCodes.All.Contains(siteCode)) throw new ValidationException("Sede non valida.");
+        principal.RequireSite(siteCode);
         // Only these two modes are accepted. Any other value, null included, is refused.
         string mode = r.Mode is "tcp" or "ela_file" ? r.Mode : throw new ValidationException("Modalità non valida (tcp | ela_file).");
         string? ip = PortalText.Clean(r.EcrIp, 80);
