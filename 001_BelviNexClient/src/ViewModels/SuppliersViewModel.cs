@@ -136,9 +136,9 @@ public sealed partial class SuppliersViewModel : ViewModelBase, INavigationAware
         }
         // wa.me expects digits only, so spaces, plus signs and punctuation are stripped.
         var digits = new string(raw.Where(char.IsDigit).ToArray());
-        // Ten digits not already starting with 39 get the 39 prefix, e.g. "333 123 4567" becomes
-        // "393331234567"; other lengths are passed unchanged.
-        if (digits.Length == 10 && !digits.StartsWith("39", StringComparison.Ordinal)) digits = "39" + digits;
+        // Ten digits are a national number and get the 39 prefix, e.g. "393 123 4567" becomes
+        // "393931234567"; other lengths are passed unchanged.
+        if (digits.Length == 10) digits = "39" + digits;
         Dialogs.OpenUrl("https://wa.me/" + digits);
     }
 }
